@@ -1,0 +1,343 @@
+using System;
+using System.Windows.Data;
+using System.Windows.Media;
+using Telrero.USBLib;
+
+namespace MTDiagnosticTool
+{
+    /// <summary>
+    /// Converter for the LED battery display
+    /// </summary>
+    public class LedValueConverter : IMultiValueConverter
+    {
+        /// <summary>
+        /// IMultiValueConverter Convert
+        /// </summary>
+        /// <param name="values"></param>
+        /// <param name="targetType"></param>
+        /// <param name="parameter"></param>
+        /// <param name="culture"></param>
+        /// <returns></returns>
+        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            //[0] - MainWindowViewModel
+            //[1] - Led to check
+            MainWindowViewModel mainWindowVM = values[0] as MainWindowViewModel;
+            // Values[0] may instead be a popup view model. In that case ConvertEx applies the
+            // popup's own settings and camera source.
+            LEDDataPopupViewModel led = values[0] as LEDDataPopupViewModel;
+            if (mainWindowVM == null)
+            {
+                if (led == null)
+                {
+                    return Brushes.Transparent;
+                }
+                return ConvertEx(values, targetType, parameter, culture);
+            }
+            CameraViewModel selectedCam = mainWindowVM.SelectedCamera;
+            if (selectedCam == null)
+            {
+                return Brushes.Transparent;
+            }
+            Led LEDToCheck = values[1] as Led;
+            if (LEDToCheck == null)
+            {
+                return Brushes.Transparent;
+            }
+            
+            //if the LED value is 32767, gray is used for that LED.
+            if (LEDToCheck.Value == 32767)
+            {
+                // A reading of exactly 32767 always shows grey, before any visibility or threshold
+                // check.
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 128, 128, 128));
+            }
+
+            // The brush starts in the fail colour. Every branch below either returns early or
+            // replaces it with green only when its check passes.
+            SolidColorBrush brush = new SolidColorBrush();
+
+            //if statements dependent on whether the LED should be using LED group visibilty settings or the camera setting configuration.
+            if ((string)parameter == "Border")
+                brush.Color = mainWindowVM.LedFailColor;
+            else
+                brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+            // In group mode the saved setup is not consulted. The LED's group flag and its own
+            // visibility flag decide the colour.
+            if (mainWindowVM.Settings.VisibilityUsage == VisibilityUsage.Group)
+            {
+                if (!LEDToCheck.GroupVisibility)
+                {
+                    if ((string)parameter == "Border")
+                        brush.Color = mainWindowVM.LedFailColor;
+                    else
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                    return brush;
+                }
+                else
+                {
+                    if (!LEDToCheck.Visibility)
+                    {
+                        // Visible to the group but not to the LED itself shows blue, not fail.
+                        if ((string)parameter == "Border")
+                            brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
+
+                        return brush;
+                    }
+                    else
+                    {
+                        if ((string)parameter == "Border")
+                            brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+
+                        return brush;
+                    }
+                }
+            }
+            else
+            {
+                SettingsModel SelectedSettings = mainWindowVM.Settings;
+
+                // Per-camera mode compares the live LED against the saved setup's camera with the
+                // same id.
+                Camera cam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(selectedCam.Id);
+
+                if (cam == null)
+                {
+                    // The selected camera is missing from the saved setup, so a dark grey is shown
+                    // instead of any pass/fail colour.
+                    brush.Color = System.Windows.Media.Color.FromArgb(255, 100, 100, 100);
+                    return brush;
+                }
+
+                // Cam.Leds is indexed by the LED's Id, so that entry must exist in the saved
+                // camera.
+                if (cam.Leds[LEDToCheck.Id].Visibility != LEDToCheck.Visibility)
+                {
+                    if ((string)parameter == "Border")
+                        brush.Color = mainWindowVM.LedFailColor;
+                    else
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                    return brush;
+                }
+
+                // Both the setup and the reading agree the LED is hidden, which shows blue.
+                if (!cam.Leds[LEDToCheck.Id].Visibility)
+                {
+                    if ((string)parameter == "Border")
+                        brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
+                    else
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
+
+                    return brush;
+                }
+                else
+                {
+                    if (!LEDToCheck.Visibility)
+                    {
+                        if ((string)parameter == "Border")
+                            brush.Color = mainWindowVM.LedFailColor;
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                        return brush;
+                    }
+                    else
+                    {
+                        // Range mode accepts readings between the saved Min and Max, inclusive.
+                        if (mainWindowVM.Settings.UseLEDRangeValues)
+                        {
+                            // These are nested checks, so a reading outside either bound keeps the
+                            // fail colour.
+                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Max.Value)
+                            {
+                                if (LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Min.Value)
+                                {
+                                    if ((string)parameter == "Border")
+                                        brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                                    else
+                                        brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Ratio mode needs all four bounds to hold. The reading must lie
+                            // between the saved value times LedThresholdMin and times
+                            // LedThresholdMax, and also between the absolute caps. Example: a
+                            // saved value of 1000 with ratios 0.8 and 1.2 accepts 800 to 1200,
+                            // provided the caps allow it.
+                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMax &&
+                                LEDToCheck.Value <= SelectedSettings.LedThresholdMaxCap &&
+                                LEDToCheck.Value >= SelectedSettings.LedThresholdMinCap &&
+                                LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMin)
+                            {
+                                if ((string)parameter == "Border")
+                                    brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                                else
+                                    brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+                            }
+                        }
+                    }
+                }
+            }
+
+            return brush;
+        }
+
+        /// <summary>
+        /// Popup variant of Convert. Colours, settings and fail colour come from
+        /// LEDDataPopupViewModel, and the setup source depends on LEDDataFromXMLFile.
+        /// </summary>
+        public object ConvertEx(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            //[0] - LEDDataPopupViewModel
+            //[1] - Led to check
+            LEDDataPopupViewModel mainWindowVM = values[0] as LEDDataPopupViewModel;
+            if (mainWindowVM == null)
+            {
+                return Brushes.Transparent;
+            }
+            CameraViewModel selectedCam = mainWindowVM.SelectedCamera;
+            if (selectedCam == null)
+            {
+                return Brushes.Transparent;
+            }
+            Led LEDToCheck = values[1] as Led;
+            if (LEDToCheck == null)
+            {
+                return Brushes.Transparent;
+            }
+            // Same grey marker for 32767 as in Convert.
+            if (LEDToCheck.Value == 32767)
+            {
+                return new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 128, 128, 128));
+            }
+            SolidColorBrush brush = new SolidColorBrush();
+
+            if ((string)parameter == "Border")
+                brush.Color = mainWindowVM.LedFailColor;
+            else
+                brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+            // Group mode follows the same rules as in Convert.
+            if (mainWindowVM.Settings.VisibilityUsage == VisibilityUsage.Group)
+            {
+                if (!LEDToCheck.GroupVisibility)
+                {
+                    if ((string)parameter == "Border")
+                        brush.Color = mainWindowVM.LedFailColor;
+                    else
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                    return brush;
+                }
+                else
+                {
+                    if (!LEDToCheck.Visibility)
+                    {
+                        if ((string)parameter == "Border")
+                            brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
+
+                        return brush;
+                    }
+                    else
+                    {
+                        if ((string)parameter == "Border")
+                            brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+
+                        return brush;
+                    }
+                }
+            }
+            else
+            {
+                SettingsModel SelectedSettings = mainWindowVM.Settings;
+
+                Camera cam = null;
+                // Chooses which loaded setup to compare against. SetupConfigurationEx is used when
+                // the popup's data came from an XML file.
+                if (mainWindowVM.LEDDataFromXMLFile)
+                    cam = XMLConfigReader.Instance.SetupConfigurationEx.GetCameraById(selectedCam.Id);
+                else
+                    cam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(selectedCam.Id);
+
+                if (cam == null)
+                {
+                    brush.Color = System.Windows.Media.Color.FromArgb(255, 100, 100, 100);
+                    return brush;
+                }
+                // Unlike Convert, there is no separate visibility-mismatch check here. If the
+                // setup has the LED hidden, it shows blue whatever the reading says.
+                if (!cam.Leds[LEDToCheck.Id].Visibility)
+                {
+                    if ((string)parameter == "Border")
+                        brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
+                    else
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
+
+                    return brush;
+                }
+                else
+                {
+                    if (!LEDToCheck.Visibility)
+                    {
+                        if ((string)parameter == "Border")
+                            brush.Color = mainWindowVM.LedFailColor;
+                        else
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                        return brush;
+                    }
+                    else
+                    {
+                        if (mainWindowVM.Settings.UseLEDRangeValues)
+                        {
+                            // Range bounds are compared directly here, without the .Value used in
+                            // Convert.
+                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Max && LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Min)
+                            {
+                                if ((string)parameter == "Border")
+                                    brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                                else
+                                    brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+                            }
+                        }
+                        else
+                        {
+                            // Same four-bound ratio test as in Convert.
+                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMax &&
+                                LEDToCheck.Value <= SelectedSettings.LedThresholdMaxCap &&
+                                LEDToCheck.Value >= SelectedSettings.LedThresholdMinCap &&
+                                LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMin)
+                            {
+                                if ((string)parameter == "Border")
+                                    brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
+                                else
+                                    brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+                            }
+                        }
+                    }
+                }
+            }
+
+            return brush;
+        }
+
+        /// <summary>
+        /// Not implemented
+        /// </summary>
+        /// <param name="value"></param>
+        /// <param name="targetTypes"></param>
+        /// <param name="parameter"></param>
+        /// <param name="culture"></param>
+        /// <returns></returns>
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

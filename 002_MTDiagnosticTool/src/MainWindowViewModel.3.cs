@@ -1,0 +1,1443 @@
+#region Using Directives
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using Cinch;
+using MEFedMVVM.ViewModelLocator;
+using Telrero.USBLib;
+using Telrero.DFULib;
+using NLog;
+#endregion
+
+namespace MTDiagnosticTool
+{
+    public partial class MainWindowViewModel : ViewModelBase, IDisposable
+    {
+        #region Commands
+
+        public SimpleCommand<object, object> ShowLedDataCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> ExportCalibrationCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> ImportCalibrationCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> DiagnosticViewCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> SettingsViewCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> TestViewCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> TestReportCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> StartTestCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> StopTestCommand { get; private set; }
+
+        public SimpleCommand<Object, Object> UpgradeViewCommand { get; private set; }
+
+        public SimpleCommand<object, EventToCommandArgs> EnableFlyoutCommand { get; private set; }
+        public SimpleCommand<object, EventToCommandArgs> GetShape { get; private set; }
+
+        public SimpleCommand<Object, Object> TaskbarIconClosePopupCommand { get; private set; }
+        public SimpleCommand<Object, Object> TaskbarIconProfileSelectedCommand { get; private set; }
+
+        #endregion
+
+        #region Properties
+
+        public string Now
+        {
+            get
+            {
+                return DateTime.Now.ToShortDateString();
+            }
+        }
+
+        public int TotalFailedLeds
+        {
+            get
+            {
+                return this.totalFailedLeds;
+            }
+            set
+            {
+                this.totalFailedLeds = value;
+                this.NotifyPropertyChanged(this.totalFailedLedsChangeArgs);
+            }
+        }
+
+        public Color LedFailColor
+        {
+            get
+            {
+                return this.ledFailColor;
+            }
+            set
+            {
+                this.ledFailColor = value;
+                // A new brush is built from the colour's ARGB parts each time the colour is
+                // assigned, and LedFailColorBrush is updated with it.
+                this.LedFailColorBrush = new SolidColorBrush(Color.FromArgb(LedFailColor.A, LedFailColor.R, LedFailColor.G, LedFailColor.B));
+                this.NotifyPropertyChanged(this.ledFailColorChangeArgs);
+            }
+        }
+
+        public SolidColorBrush LedFailColorBrush
+        {
+            get
+            {
+                return this.ledFailColorBrush;
+            }
+            set
+            {
+                this.ledFailColorBrush = value;
+                this.NotifyPropertyChanged(this.ledFailColorBrushChangeArgs);
+            }
+        }
+
+        public List<Stencil> StencilList
+        {
+            get
+            {
+                return this.stencilList;
+            }
+            set
+            {
+                this.stencilList = value;
+                this.NotifyPropertyChanged(this.stencilListChangeArgs);
+            }
+        }
+
+        public Stencil CurrentStencil
+        {
+            get
+            {
+                return this.currentStencil;
+            }
+            set
+            {
+                this.currentStencil = value;
+                // The stencil is loaded before the change is announced, so bindings see the newly
+                // loaded image source.
+                LoadStencil(this.currentStencil);
+                this.NotifyPropertyChanged(this.currentStencilChangeArgs);
+            }
+        }
+
+        public BitmapSource SelectedStencilSource
+        {
+            get
+            {
+                return this.selectedStencilSource;
+            }
+            set
+            {
+                this.selectedStencilSource = value;
+                this.NotifyPropertyChanged(this.selectedStencilSourceChangeArgs);
+            }
+        }
+
+        public ScreenRotationMode CurrentScreenRotation
+        {
+            get
+            {
+                return this.currentScreenRotation;
+            }
+            set
+            {
+                // The rotation is pushed to Settings only when it changes, but the notification is
+                // always raised.
+                if (value != this.currentScreenRotation)
+                {
+                    this.currentScreenRotation = value;
+                    Settings.ScreenRotation = this.currentScreenRotation.Orientation;
+                }
+                this.NotifyPropertyChanged(this.currentScreenRotationChangeArgs);
+            }
+        }
+
+        public List<ScreenRotationMode> ScreenRotationList
+        {
+            get
+            {
+                return this.screenRotationList;
+            }
+            set
+            {
+                this.screenRotationList = value;
+                this.NotifyPropertyChanged(this.screenRotationListChangeArgs);
+            }
+        }
+
+        public DrawControl DrawControl
+        {
+            get
+            {
+                return this.drawControl;
+            }
+            set
+            {
+                this.drawControl = value;
+                this.NotifyPropertyChanged(this.drawControlChangeArgs);
+            }
+        }
+
+        public string AppVersion
+        {
+            get
+            {
+                return appVersion.ToString();
+            }
+        }
+
+        public bool InputSerialShowing
+        {
+            get
+            {
+                return this.inputSerialShowing;
+            }
+            set
+            {
+                this.inputSerialShowing = value;
+                this.NotifyPropertyChanged(this.inputSerialShowingChangeArgs);
+            }
+        }
+
+        public bool CMMode
+        {
+            get
+            {
+                return this.cmMode;
+            }
+            set
+            {
+                this.cmMode = value;
+                this.NotifyPropertyChanged(this.cmModeChangeArgs);
+            }
+        }
+
+        public bool ThicknessEnabled
+        {
+            get
+            {
+                return this.thicknessEnabled;
+            }
+            set
+            {
+                this.thicknessEnabled = value;
+                this.NotifyPropertyChanged(this.thicknessEnabledChangeArgs);
+                // Every drawing option change passes all four current options to the draw control
+                // together.
+                this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
+            }
+        }
+
+        public bool StylusEnabled
+        {
+            get
+            {
+                return this.stylusEnabled;
+            }
+            set
+            {
+                this.stylusEnabled = value;
+                this.NotifyPropertyChanged(this.stylusEnabledChangeArgs);
+                this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
+            }
+        }
+
+        public ObservableCollection<VirtualButtonViewModel> Com1VirtualButtons 
+        {
+            get
+            {
+                return this.com1VirtualButtons;
+            }
+            set
+            {
+                this.com1VirtualButtons = value;
+                this.NotifyPropertyChanged(this.com1VirtualButtonsChangeArgs);
+            }
+        }
+
+        public ObservableCollection<VirtualButtonViewModel> Com2VirtualButtons
+        {
+            get
+            {
+                return this.com2VirtualButtons;
+            }
+            set
+            {
+                this.com2VirtualButtons = value;
+                this.NotifyPropertyChanged(this.com2VirtualButtonsChangeArgs);
+            }
+        }
+
+        public bool DeviceDetected
+        {
+            get
+            {
+                return this.deviceDetected;
+            }
+            set
+            {
+                this.deviceDetected = value;
+                this.NotifyPropertyChanged(this.deviceDetectedChangeArgs);
+            }
+        }
+
+        public bool StencilIsChecked
+        {
+            get
+            {
+                return this.stencilIsChecked;
+            }
+            set
+            {
+                this.stencilIsChecked = value;
+                NotifyPropertyChanged(stencilIsCheckedChangeArgs);
+            }
+        }
+
+        public byte SaveSettingsProgress
+        {
+            get
+            {
+                return this.saveSettingsProgress;
+            }
+            set
+            {
+                this.saveSettingsProgress = value;
+                NotifyPropertyChanged(this.saveSettingsProgressChangeArgs);
+            }
+        }
+
+        public byte SaveSettingsProgressTotal
+        {
+            get
+            {
+                return this.saveSettingsProgressTotal;
+            }
+            set
+            {
+                this.saveSettingsProgressTotal = value;
+                NotifyPropertyChanged(this.saveSettingsProgressTotalChangeArgs);
+            }
+        }
+
+        public bool SavingSettings
+        {
+            get
+            {
+                return this.savingSettings;
+            }
+            set
+            {
+                this.savingSettings = value;
+                NotifyPropertyChanged(this.savingSettingsChangeArgs);
+            }
+        }
+
+        public WorkspaceData CurrentWorkSpace
+        {
+            get
+            {
+                return this.currentWorkSpace;
+            }
+            set
+            {
+                this.currentWorkSpace = value;
+                this.NotifyPropertyChanged(this.currentWorkSpaceChangeArgs);
+            }
+        }
+
+        public bool WorkerBusy
+        {
+            get
+            {
+                return this.workerBusy;
+            }
+            set
+            {
+                this.workerBusy = value;
+                this.NotifyPropertyChanged(this.workerBusyChangeArgs);
+            }
+        }
+
+        public bool SettingsViewEnabled
+        {
+            get
+            {
+                return this.settingsViewEnabled;
+            }
+            set
+            {
+                this.settingsViewEnabled = value;
+                this.NotifyPropertyChanged(this.settingsViewEnabledChangeArgs);
+            }
+        }
+
+        public bool DiagnosticViewEnabled
+        {
+            get
+            {
+                return this.diagnosticViewEnabled;
+            }
+            set
+            {
+                this.diagnosticViewEnabled = value;
+                this.NotifyPropertyChanged(this.diagnosticViewEnabledChangeArgs);
+            }
+        }
+
+        public bool IsCalibrating
+        {
+            get
+            {
+                return this.isCalibrating;
+            }
+            set
+            {
+                this.isCalibrating = value;
+                this.NotifyPropertyChanged(this.isCalibratingChangeArgs);
+            }
+        }
+
+        public bool TestViewEnabled
+        {
+            get
+            {
+                return this.testViewEnabled;
+            }
+            set
+            {
+                this.testViewEnabled = value;
+                NotifyPropertyChanged(this.testViewEnabledChangeArgs);
+            }
+        }
+
+        public bool UpgradeViewEnabled
+        {
+            get
+            {
+                return this.upgradeViewEnabled;
+            }
+            set
+            {
+                this.upgradeViewEnabled = value;
+                NotifyPropertyChanged(this.upgradeViewEnabledChangeArgs);
+            }
+        }
+
+		public bool WizardViewEnabled
+        {
+            get
+            {
+                return this.wizardViewEnabled;
+            }
+            set
+            {
+                this.wizardViewEnabled = value;
+                NotifyPropertyChanged(this.wizardViewEnabledChangeArgs);
+            }
+        }
+
+        public DevicePowerMode PowerState
+        {
+            get
+            {
+                return this.powerState;
+            }
+            set
+            {
+                this.powerState = value;
+                NotifyPropertyChanged(this.powerStateChangeArgs);
+            }
+        }
+
+        public int SelectedSettingsTab
+        {
+            get
+            {
+                return this.selectedSettingsTab;
+            }
+            set
+            {
+                this.selectedSettingsTab = value;
+                // Tab index 5 of the settings view triggers a fresh power-mode read each time it
+                // is selected.
+                if(selectedSettingsTab == 5)
+                {
+                    Settings.GetPowerMode();
+                }
+                NotifyPropertyChanged(this.selectedSettingsTabChangeArgs);
+            }
+        }
+
+        public bool WindowFullscreen
+        {
+            get
+            {
+                return this.windowFullscreen;
+            }
+            set
+            {
+                this.windowFullscreen = value;
+                NotifyPropertyChanged(this.windowFullscreenChangeArgs);
+            }
+        }
+
+        public bool AdminUsb 
+        {
+            get
+            {
+                return this.adminUsb;
+            }
+            set
+            {
+                // Only a changed value is saved to App.Config, reloaded into the appSettings
+                // section and passed to the USB library; setting the same value again raises no
+                // notification.
+                if(value != this.adminUsb)
+                {
+                    this.adminUsb = value;
+                    // Open App.Config of executable
+                    System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+
+                    // Add an Application Setting.
+                    config.AppSettings.Settings["AdminUsb"].Value = this.adminUsb.ToString();
+
+                    // Save the configuration file.
+                    config.Save(ConfigurationSaveMode.Modified);
+
+                    
+                    // Without the refresh, ConfigurationManager.AppSettings would keep returning
+                    // the cached value instead of the newly saved one.
+                    ConfigurationManager.RefreshSection("appSettings");
+                    TelreroUSB.Instance.AdminUsb = adminUsb;
+                    NotifyPropertyChanged(this.adminUsbChangeArgs);
+                }
+            }
+        }
+
+        public bool LogData
+        {
+            get
+            {
+                return this.logData;
+            }
+            set
+            {
+                // Logging in the USB library follows this flag; repeating the same value does
+                // nothing.
+                if(value != this.logData)
+                {
+                    this.logData = value;
+                    NotifyPropertyChanged(this.logDataChangeArgs);
+                    TelreroUSB.Instance.LogOn = this.LogData;
+                }
+            }
+        }
+
+        public SensorBarStatus CalibrationStatus
+        {
+            get
+            {
+                return this.calibrationStatus;
+            }
+            set
+            {
+                this.calibrationStatus = value;
+                NotifyPropertyChanged(this.calibrationStatusChangeArgs);
+            }
+        }
+
+        public bool Is401Ready
+        {
+            get
+            {
+                return this.is401Ready;
+            }
+            set
+            {
+                this.is401Ready = value;
+                NotifyPropertyChanged(this.is401ReadyChangeArgs);
+            }
+        }
+
+        public bool Is500Ready
+        {
+            get
+            {
+                return this.is500Ready;
+            }
+            set
+            {
+                this.is500Ready = value;
+                NotifyPropertyChanged(this.is500ReadyChangeArgs);
+            }
+        }
+
+        public bool Is530Ready
+        {
+            get
+            {
+                return this.is530Ready;
+            }
+            set
+            {
+                this.is530Ready = value;
+                NotifyPropertyChanged(this.is530ReadyChangeArgs);
+            }
+        }
+
+        public bool Is650Ready
+        {
+            get
+            {
+                return this.is650Ready;
+            }
+            set
+            {
+                this.is650Ready = value;
+                NotifyPropertyChanged(this.is650ReadyChangeArgs);
+            }
+        }
+
+        public bool Is720Ready
+        {
+            get
+            {
+                return this.is720Ready;
+            }
+            set
+            {
+                this.is720Ready = value;
+                NotifyPropertyChanged(this.is720ReadyChangeArgs);
+            }
+        }
+
+        public bool Is741Ready
+        {
+            get
+            {
+                return this.is741Ready;
+            }
+            set
+            {
+                this.is741Ready = value;
+                NotifyPropertyChanged(this.is741ReadyChangeArgs);
+            }
+        }
+
+        public bool Is743Ready
+        {
+            get
+            {
+                return this.is743Ready;
+            }
+            set
+            {
+                this.is743Ready = value;
+                NotifyPropertyChanged(this.is743ReadyChangeArgs);
+            }
+        }
+
+        public bool Is751Ready
+        {
+            get
+            {
+                return this.is751Ready;
+            }
+            set
+            {
+                this.is751Ready = value;
+                NotifyPropertyChanged(this.is751ReadyChangeArgs);
+            }
+        }
+
+        public bool Is994Ready
+        {
+            get
+            {
+                return this.is994Ready;
+            }
+            set
+            {
+                this.is994Ready = value;
+                NotifyPropertyChanged(this.is994ReadyChangeArgs);
+            }
+        }
+
+        public bool Is1033Ready
+        {
+            get
+            {
+                return this.is1033Ready;
+            }
+            set
+            {
+                this.is1033Ready = value;
+                NotifyPropertyChanged(this.is1033ReadyChangeArgs);
+            }
+        }
+
+        public bool Is1040Ready
+        {
+            get
+            {
+                return this.is1040Ready;
+            }
+            set
+            {
+                this.is1040Ready = value;
+                NotifyPropertyChanged(this.is1040ReadyChangeArgs);
+            }
+        }
+
+        public SettingsModel Settings
+        {
+            get
+            {
+                return this.settings;
+            }
+            set
+            {
+                this.settings = value;
+                NotifyPropertyChanged(this.settingsChangeArgs);
+            }
+        }
+
+        public bool TestInProgress
+        {
+            get
+            {
+                return this.testInProgress;
+            }
+            set
+            {
+                this.testInProgress = value;
+                NotifyPropertyChanged(this.testInProgressChangeArgs);
+            }
+        }
+
+        public string SerialNumber
+        {
+            get
+            {
+                return this.serialNumber;
+            }
+            set
+            {
+                this.serialNumber = value;
+                NotifyPropertyChanged(this.serialNumberChangeArgs);
+            }
+        }
+
+        public string InfoPopupMessage
+        {
+            get
+            {
+                return this.infoPopupMessage;
+            }
+            set
+            {
+                this.infoPopupMessage = value;
+                NotifyPropertyChanged(this.infoPopupMessageChangeArgs);
+            }
+        }
+
+        public string CMName
+        {
+            get
+            {
+                return this.cmName;
+            }
+            set
+            {
+                this.cmName = value; 
+                NotifyPropertyChanged(this.cmNameChangeArgs);
+            }
+        }
+
+        public string CMSerial
+        {
+            get
+            {
+                return this.cmSerial;
+            }
+            set
+            {
+                this.cmSerial = value;
+                NotifyPropertyChanged(this.cmSerialChangeArgs);
+            }
+        }
+
+        public string DeviceRev
+        {
+            get
+            {
+                // The getter calls Trim, so reading it while the value is still null throws.
+                return this.deviceRev.Trim();
+            }
+            set
+            {
+                this.deviceRev = value;
+                NotifyPropertyChanged(this.deviceRevChangeArgs);
+            }
+        }
+
+        public string DeviceSerial
+        {
+            get
+            {
+                // The getter calls Trim, so reading it while the value is still null throws.
+                return this.deviceSerial.Trim();
+            }
+            set
+            {
+                this.deviceSerial = value;
+                NotifyPropertyChanged(this.deviceSerialChangeArgs);
+            }
+        }
+
+        public string DeviceName
+        {
+            get
+            {
+                return this.deviceName;
+            }
+            set
+            {
+                this.deviceName = value;
+                NotifyPropertyChanged(this.deviceNameChangeArgs);
+            }
+        }
+
+        public UpgradeViewModel Upgrade
+        {
+            get
+            {
+                return this.upgradeVM;
+            }
+            set
+            {
+                this.upgradeVM = value;
+                NotifyPropertyChanged(this.upgradeChangeArgs);
+            }
+        }
+
+        public string DeviceModeString
+        {
+            get 
+            { 
+                // This is read-only in effect: it always mirrors the upgrade view model, and
+                // assignments are ignored.
+                return Upgrade.DeviceModeString; 
+            }
+            set
+            {
+            }
+        }
+
+        /// <summary>
+        /// This property determines the showing of the diagnostic view
+        /// </summary> 
+        public ConfigurationViewMode ConfigurationViewMode 
+        {
+            get
+            {
+                return this.configurationViewMode;
+            }
+            set
+            {
+                // Advanced mode sends the current settings and detection state to the wizard via
+                // the mediator. Advanced and Expert show the diagnostic view, while Walkup hides
+                // it.
+                if (value != this.configurationViewMode)
+                {
+                    this.configurationViewMode = value;
+                    if (this.configurationViewMode == MTDiagnosticTool.ConfigurationViewMode.Advanced)
+                    {
+                        Mediator.Instance.NotifyColleagues<SettingsModel>("UpdateWizardConfigurationDataMessage", this.Settings);
+                        Mediator.Instance.NotifyColleagues<bool>("DeviceDetectedMessage", this.DeviceDetected);
+                        DiagnosticViewEnabled = true;
+                    }
+                    if (this.configurationViewMode == MTDiagnosticTool.ConfigurationViewMode.Expert)
+                    {
+                        DiagnosticViewEnabled = true;
+                    }
+                    if (this.configurationViewMode == MTDiagnosticTool.ConfigurationViewMode.Walkup)
+                    {
+                        DiagnosticViewEnabled = false;
+                    }
+                    NotifyPropertyChanged(this.configurationViewModeChangeArgs);
+                }
+            }
+        }
+
+
+        public DrawColorMode DrawColorMode
+        {
+            get
+            {
+                return this.drawColorMode;
+            }
+            set
+            {
+                // The value is saved to App.Config only when it changes, then the draw control is
+                // updated with all four drawing options.
+                if (value != drawColorMode)
+                {
+                    drawColorMode = value;
+                    // Open App.Config of executable
+                    System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+
+                    // Add an Application Setting.
+                    config.AppSettings.Settings["DrawColorMode"].Value = drawColorMode.ToString();
+
+                    // Save the configuration file.
+                    config.Save(ConfigurationSaveMode.Modified);
+
+
+                    ConfigurationManager.RefreshSection("appSettings");
+                    NotifyPropertyChanged(this.drawColorModeChangeArgs);
+                    this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
+                }
+            }
+        }
+
+        public DrawMode DrawMode
+        {
+            get
+            {
+                return this.drawMode;
+            }
+            set
+            {
+                // The value is saved to App.Config only when it changes, then the draw control is
+                // updated with all four drawing options.
+                if (value != drawMode)
+                {
+                    drawMode = value;
+                    // Open App.Config of executable
+                    System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+
+                    // Add an Application Setting.
+                    config.AppSettings.Settings["DrawMode"].Value = drawMode.ToString();
+
+                    // Save the configuration file.
+                    config.Save(ConfigurationSaveMode.Modified);
+
+
+                    ConfigurationManager.RefreshSection("appSettings");
+                    NotifyPropertyChanged(this.drawModeChangeArgs);
+                    this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
+                }
+            }
+        }
+
+        public ITest TestVersionVM
+        {
+            get
+            {
+                return testVersionVM;
+            }
+        }
+
+        public ITest TestConfigurationVM
+        {
+            get
+            {
+                return testConfigurationVM;
+            }
+        }
+
+        public TestVisibilityViewModel TestVisibilityVM
+        {
+            get
+            {
+                //explicit cast to subclass from interface; necessary for handling command args
+                return (TestVisibilityViewModel)testVisibilityVM;
+            }
+        }
+
+        public ITest TestTapVM
+        {
+            get
+            {
+                return testTapVM;
+            }
+        }
+
+        public ITest TestDrawVM
+        {
+            get
+            {
+                return testDrawVM;
+            }
+        }
+
+        /// <summary>
+        /// An observable collection of <see cref="StatusModel"/> instances for set messages
+        /// </summary>
+        public ObservableCollection<StatusModel> SetStatus
+        {
+            get
+            {
+                return this.setStatus;
+            }
+            set
+            {
+                this.setStatus = value;
+                NotifyPropertyChanged(this.setStatusChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// An observable collection of <see cref="StatusModel"/> instances for get messages
+        /// </summary>
+        public ObservableCollection<StatusModel> GetStatus
+        {
+            get
+            {
+                return this.getStatus;
+            }
+            set
+            {
+                this.getStatus = value;
+                NotifyPropertyChanged(this.getStatusChangeArgs);
+            }
+        }
+
+        public ObservableCollection<ITest> Tests
+        {
+            get
+            {
+                return this.tests;
+            }
+            set
+            {
+                this.tests = value;
+                NotifyPropertyChanged(this.testsChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// The currently selected (visible) tab item
+        /// </summary>
+        public int CurrentTabitem
+        {
+            get
+            {
+                return this.currentTabitem;
+            }
+            set
+            {
+                // While the DFU device is busy the tab change is refused: the stored index is kept
+                // and the change is re-raised so the bound tab control snaps back to the current
+                // tab, and command states are re-queried.
+                if (TelreroDFU.Instance.Device.Busy)
+                {
+                    this.NotifyPropertyChanged(this.currentTabitemChangeArgs);
+                    CommandManager.InvalidateRequerySuggested();
+                    return;
+                }
+
+                this.currentTabitem = value;
+                // The tab index is cast straight to OperatingMode, so the tab order in the view
+                // must match the enum values.
+                ViewMode = (OperatingMode)currentTabitem;
+                SetActiveTab(ViewMode);
+                NotifyPropertyChanged(this.currentTabitemChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// A count of the completed tests
+        /// </summary>
+        public int CompletedTests
+        {
+            get
+            {
+                return this.completedTests;
+            }
+            set
+            {
+                this.completedTests = value;
+                NotifyPropertyChanged(this.completedTestsChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// The mode of operation of the view model; determines the displayed Control
+        /// </summary>
+        public OperatingMode ViewMode
+        {
+            get
+            {
+                return this.viewMode;
+            }
+            set
+            {
+                this.viewMode = value;
+                NotifyPropertyChanged(this.viewModeChangeArgs);
+            }
+        }
+
+        public Dispatcher Dispatcher
+        {
+            get
+            {
+                return this.dispatcher;
+            }
+            set
+            {
+                this.dispatcher = value;
+                NotifyPropertyChanged(dispatcherChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// Holds all the LED LabelIDs on the device 
+        /// </summary>
+        public List<string> LedIds
+        {
+            get
+            {
+                return this.ledIds;
+            }
+            set
+            {
+                this.ledIds = value;
+                NotifyPropertyChanged(this.ledIdsChangeArgs);
+            }
+        }
+
+        public Telrero.USBLib.Configuration SetupConfiguration
+        {
+            get
+            {
+                return this.setupConfiguration;
+            }
+            set
+            {
+                this.setupConfiguration = value;
+                NotifyPropertyChanged(this.setupConfigurationChangeArgs);
+            }
+        }
+
+        public Dictionary<int, SensorBarViewModel> SensorBars
+        {
+            get
+            {
+                return this.sensorBars;
+            }
+            set
+            {
+                this.sensorBars = value;
+                NotifyPropertyChanged(this.sensorBarsChangeArgs);
+            }
+        }
+
+        public List<LedBarViewModel> LedBars
+        {
+            get
+            {
+                return this.ledBars;
+            }
+            set
+            {
+                this.ledBars = value;
+                NotifyPropertyChanged(this.ledBarsChangeArgs);
+            }
+        }
+
+        public CameraViewModel SelectedCamera
+        {
+            get
+            {
+                return this.selectedCamera;
+            }
+
+            set
+            {
+                this.selectedCamera = value;
+                NotifyPropertyChanged(this.selectedCameraChangeArgs);
+                // IsaCameraSelected is derived from the selection, so it must be re-announced
+                // here.
+                NotifyPropertyChanged(isACameraSelectedChangeArgs);
+            }
+        }
+
+        public bool IsaCameraSelected
+        {
+            get
+            {
+                // True whenever a camera is selected, false when the selection is null.
+                return this.selectedCamera != null;
+            }
+        }
+
+        public List<Camera> CameraConfiguration
+        {
+            get
+            {
+                return this.cameraConfiguration;
+            }
+
+            set
+            {
+                this.cameraConfiguration = value;
+                NotifyPropertyChanged(this.cameraConfigurationChangeArgs);
+            }
+        }
+
+        public ObservableCollection<string> ProfileList
+        {
+            get
+            {
+                return this.profileList;
+            }
+
+            set
+            {
+                this.profileList = value;
+                NotifyPropertyChanged(this.profileListChangeArgs);
+            }
+        }
+        #endregion
+
+        #region Private Methods
+
+        /// <summary>
+        /// Switches to the view belonging to the given mode
+        /// </summary>
+        private void SetActiveTab(OperatingMode mode)
+        {
+            // Entering or leaving the upgrade view must be reported to the DFU library
+            if (mode == OperatingMode.Upgrade || viewModeOld == OperatingMode.Upgrade)
+            {
+                // The DFU library is told only on the transition into or out of the upgrade view,
+                // not on moves between other views; true means entering, false means leaving.
+                TelreroDFU.Instance.OnSelectedUpgradeMode(mode == OperatingMode.Upgrade);
+            }
+            // The previous mode must be updated after the check above, otherwise leaving the
+            // upgrade view would not be detected next time.
+            viewModeOld = mode;
+
+            switch (mode)
+            {
+                case OperatingMode.Diagnostic:
+                    DiagnosticViewCommand.Execute(true);
+                    break;
+                case OperatingMode.Configuration:
+                    SettingsViewCommand.Execute(true);
+                    break;
+                case OperatingMode.Test:
+                    TestViewCommand.Execute(true);
+                    break;
+                case OperatingMode.Upgrade:
+                    UpgradeViewCommand.Execute(true);
+                    break;
+            }
+        }
+
+        private void ViewAwareStatusService_ViewUnLoaded()
+        {
+            // The timer handler is detached so the setup timer no longer ticks into this view
+            // model after the view unloads.
+            this.setupTimer.Tick -= OnSetupTimerTick;
+            TelreroUSB.Instance.CloseDevice();
+        }
+
+        private void ViewAwareStatusService_ViewLoaded()
+        {
+            // Device events
+            TelreroUSB.Instance.DeviceRemoved += DeviceRemoved;
+            TelreroUSB.Instance.TouchDownEvent += TouchDown;
+            TelreroUSB.Instance.TouchMoveEvent += TouchMove;
+            TelreroUSB.Instance.TouchUpEvent += TouchUp;
+            TelreroUSB.Instance.ShapeMoveEvent += ShapeMove;
+            TelreroUSB.Instance.ShapeUpEvent += ShapeUp;
+            TelreroUSB.Instance.PhysicalSizeChanged += PhysicalSizeChanged;
+            TelreroUSB.Instance.SetupChanged += SetupDataChanged;
+            TelreroUSB.Instance.RevisionNumberChanged += SensorRevChanged;
+            TelreroUSB.Instance.CameraSetupChanged += CameraDataChanged;
+            TelreroUSB.Instance.SensorStatusChanged += SensorStatusChanged;
+            TelreroUSB.Instance.CalibrationStatusChanged += CalibrationStatusChanged;
+            TelreroUSB.Instance.RunWorkerCompleted += RunWorkerCompleted;
+            TelreroUSB.Instance.WriteAcknowledge += OnWriteAcknowledge;
+            TelreroUSB.Instance.ReadAcknowledge += OnReadAcknowledge;
+
+            this.setupTimer.Interval = TimeSpan.FromMilliseconds(5000);
+            this.setupTimer.Tick += OnSetupTimerTick;
+
+            // Only the visible tests are listed
+            foreach (ITest test in new ITest[] { testVersionVM, testConfigurationVM, testVisibilityVM, testTapVM, testDrawVM })
+            {
+                // Tests whose state is Hidden are never added, so the view only lists the others.
+                if (test.State != TestState.Hidden)
+                {
+                    Tests.Add(test);
+                }
+            }
+
+            // Read the stored preferences from App.Config
+            string configurationViewModeSetting = ConfigurationManager.AppSettings.Get("ConfigurationViewMode");
+            // Enum.IsDefined throws on a null value, so a missing "ConfigurationViewMode" key
+            // makes view loading fail here. An undefined name leaves the current mode unchanged.
+            if (Enum.IsDefined(typeof(ConfigurationViewMode), configurationViewModeSetting))
+            {
+                // This goes through the property setter, so choosing Advanced also broadcasts the
+                // settings and detection state to colleagues.
+                this.ConfigurationViewMode = (ConfigurationViewMode)Enum.Parse(typeof(ConfigurationViewMode), configurationViewModeSetting);
+            }
+
+            bool flag;
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("CMMode"), out flag))
+            {
+                CMMode = flag;
+            }
+            CMName = ConfigurationManager.AppSettings.Get("CMName");
+            CMSerial = ConfigurationManager.AppSettings.Get("CMSerial");
+
+            // The stored start mode is only applied further down, after the draw and colour
+            // preferences have been read and applied.
+            OperatingMode startMode = ViewMode;
+            string startModeSetting = ConfigurationManager.AppSettings.Get("StartMode");
+            if (Enum.IsDefined(typeof(OperatingMode), startModeSetting))
+            {
+                startMode = (OperatingMode)Enum.Parse(typeof(OperatingMode), startModeSetting);
+            }
+
+            string drawColorModeSetting = ConfigurationManager.AppSettings.Get("DrawColorMode");
+            if (Enum.IsDefined(typeof(DrawColorMode), drawColorModeSetting))
+            {
+                // Assigning through the setter writes the value back to App.Config when it differs
+                // from the field.
+                this.DrawColorMode = (DrawColorMode)Enum.Parse(typeof(DrawColorMode), drawColorModeSetting);
+            }
+
+            string drawModeSetting = ConfigurationManager.AppSettings.Get("DrawMode");
+            if (Enum.IsDefined(typeof(DrawMode), drawModeSetting))
+            {
+                this.DrawMode = (DrawMode)Enum.Parse(typeof(DrawMode), drawModeSetting);
+            }
+
+            // When the value differs, the setter also saves it to App.Config and pushes it to the
+            // USB library.
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("AdminUsb"), out flag))
+            {
+                AdminUsb = flag;
+            }
+
+            // This is called explicitly because the setters above call AlertDrawControl only when
+            // a value actually changes.
+            this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
+
+            // ConvertFromString accepts colour names or hex forms such as "#FFFF0000". A missing
+            // or invalid "LEDFailColor" entry throws here.
+            LedFailColor = (Color)ColorConverter.ConvertFromString(ConfigurationManager.AppSettings.Get("LEDFailColor"));
+            // The converter keeps a static brush, so it takes the brush built by the LedFailColor
+            // setter.
+            LedVisibilityValueConverter.LedFailColorBrush = LedFailColorBrush;
+
+            ViewMode = startMode;
+            // Setting the tab index runs SetActiveTab, which executes the command for the start
+            // view.
+            CurrentTabitem = (int)ViewMode;
+
+            // Which views are available
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("DiagnosticView"), out flag))
+            {
+                DiagnosticViewEnabled = flag;
+            }
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("SettingsView"), out flag))
+            {
+                SettingsViewEnabled = flag;
+            }
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("TestView"), out flag))
+            {
+                TestViewEnabled = flag;
+            }
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("UpgradeView"), out flag))
+            {
+                UpgradeViewEnabled = flag;
+            }
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("WizardView"), out flag))
+            {
+                WizardViewEnabled = flag;
+            }
+
+            // Keep trying to connect to the device
+            this.timer = new DispatcherTimer();
+            this.timer.Interval = TimeSpan.FromMilliseconds(500);
+            this.timer.Tick += OnConnectTimerTick;
+            this.timer.Start();
+
+            // Load the stencil images
+            this.stencilList = new List<Stencil>();
+            // The folder is the directory of the executing assembly with a Templates subfolder
+            // appended.
+            string templatePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\\\Templates\\\\";
+            if (Directory.Exists(templatePath))
+            {
+                List<string> files = Directory.GetFiles(templatePath).ToList();
+                foreach (string file in files)
+                {
+                    string lowerFile = file.ToLower();
+                    // The match is a substring test on the lower-cased full path, so ".jpg" or
+                    // ".png" anywhere in the path matches, not only as the extension.
+                    if (lowerFile.Contains(".jpg") || lowerFile.Contains(".png"))
+                    {
+                        this.stencilList.Add(new Stencil(file, templatePath));
+                    }
+                }
+            }
+        }
+
+        private void BgWorker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            ConnectToTelreroUSB();
+        }
+
+        private void OnConnectTimerTick(object o, EventArgs e)
+        {
+            // A tick is skipped while the previous connection attempt is still running, so
+            // attempts never overlap.
+            if (!this.bgWorker.IsBusy)
+            {
+                this.bgWorker.RunWorkerAsync(null);
+            }
+        }
+
+        private void ConnectToTelreroUSB()
+        {
+            // This runs on the background worker, every 500 ms, until a device opens. The timer is
+            // stopped only after a full connection; a deferred DFU connection returns early and
+            // leaves the timer running so the attempt repeats.
+            if (TelreroUSB.Instance.OpenDevice())
+            {
+                TelreroDFU.Instance.DeviceConnected();
+                if (TelreroDFU.Instance.Device.DefferedConnection)
+                {
+                    return;
+                }
+                this.timer.Stop();
+                ConnectDevice();
+            }
+        }
+
+        #endregion
+    }
+}

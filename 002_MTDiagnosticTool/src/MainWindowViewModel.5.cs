@@ -1,0 +1,904 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Xml;
+using System.Reflection;
+using System.Windows.Controls;
+using System.Configuration;
+using System.Windows.Media;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using Microsoft.Win32;
+using Telrero.USBLib;
+using Telrero.DFULib;
+using Cinch;
+using MTDiagnosticTool.Tests;
+using Telerik.Windows.Data;
+using Telrero.Tools;
+
+namespace MTDiagnosticTool
+{
+    public partial class MainWindowViewModel : ViewModelBase, IDisposable
+    {
+        #region Commands
+
+        #region ShowLEDDataCommand
+
+        private void ExecuteShowLedDataCommand(object args)
+        {
+            // Guard against null device
+            if (this.selectedCamera == null)
+            {
+                return;
+            }
+
+            // Guard against usb not connected
+            if (!TelreroUSB.Instance.IsConnected)
+            {
+                return;
+            }
+
+            // Load the config on empty.
+            if (XMLConfigReader.Instance.SetupConfiguration.SensorBars.Count() == 0)
+            {
+                // With no sensor bars loaded, the configuration is built first, because the LED
+                // counts read below come from it.
+                XMLConfigReader.Instance.CreateConfig(null, null);
+            }
+
+            // generates the LED id list for the data table
+            int max;
+            this.ledIds.Clear();
+            // Sizes the LED id list to the longer side so one column set fits both bars. For
+            // example, 48 horizontal and 32 vertical LEDs give 48 ids, "L 0" to "L 47".
+            max = Math.Max(this.SetupConfiguration.HorizontalLeds, this.SetupConfiguration.VerticalLeds);
+            for (int i = 0; i < max; i++)
+            {
+                this.ledIds.Add(string.Format("L {0}", i));
+            }
+
+            // make sure the led bars are property sorted
+            this.LedBars = this.LedBars.OrderBy(x => x.Id).ToList();
+
+            LEDDataPopupViewModel ledDataPopupViewModel = new LEDDataPopupViewModel(this.uiVisualizerService, this.messageBoxService);
+            ledDataPopupViewModel.LedFailColorBrush = this.ledFailColorBrush;
+
+
+            ledDataPopupViewModel.TotalFailedLeds = this.TotalFailedLeds;
+
+            // Update the device name and firmware revision every time this is run
+            ledDataPopupViewModel.DeviceName = TelreroUSB.Instance.ProductString;
+            ledDataPopupViewModel.RevisionNumber = TelreroUSB.Instance.RevisionNumber;
+
+            foreach (KeyValuePair<int, SensorBarViewModel> pair in this.sensorBars)
+            {
+                // Make a copy of the camera data
+                SensorBarViewModel sensorBarViewModel = pair.Value.Clone();
+                foreach (CameraViewModel camera in sensorBarViewModel.Cameras)
+                {
+                    // Each cloned camera is pointed at the popup view model rather than this one,
+                    // so its callbacks reach the popup.
+                    camera.parentLEDDataPopupVM = ledDataPopupViewModel;
+                }
+
+                ledDataPopupViewModel.SensorBarsVM.Add(sensorBarViewModel);
+
+                SensorBarControl sensorBarControl = new SensorBarControl();
+
+                // The control binds to the live dictionary pair, not to the clone added to
+                // SensorBarsVM above.
+                sensorBarControl.DataContext = pair;
+                ledDataPopupViewModel.SensorBars.Add(sensorBarControl);
+            }
+
+            // copy the led bars
+            foreach (var item in this.ledBars)
+            {
+                ledDataPopupViewModel.LedBars.Add(item.Clone());
+            }
+            
+            // Create the object to pass into the popup window.  This is done because we don't want
+            // any changes made to the popup to propagate back to this window. 
+            ledDataPopupViewModel.SelectedCamera = this.SelectedCamera.Clone();
+            ledDataPopupViewModel.Settings = this.Settings;
+
+            // Update the model from the device first to include the firmware revision information
+            XMLConfigReader.Instance.SetupConfiguration.RevisionNumber = TelreroUSB.Instance.RevisionNumber;
+            ledDataPopupViewModel.SetupConfiguration = XMLConfigReader.Instance.SetupConfiguration;
+
+            ledDataPopupViewModel.LedFailColor = this.LedFailColor;
+
+            ledDataPopupViewModel.ShowLedDataChartCommand.Execute(null);
+        }
+
+        #endregion
+
+        #region StartTestCommand
+
+        /// <summary>
+        /// Get the first selected entry in test;s collection
+        /// </summary>
+        /// <returns>The first selected test from selected Tests collection</returns>
+        private ITest GetCurrentTest()
+        {
+            // Tests are scanned in collection order. The first one that is checked and still Idle
+            // runs next; if none qualifies, null is returned.
+            foreach (ITest test in this.Tests)
+            {
+                if (test.IsChecked && test.Status == TestStatus.Idle)
+                {
+                    return test;
+                }
+            }
+
+            return null;
+        }
+
+        private bool CanExecuteStartTestCommand(object args)
+        {
+            return !this.TestInProgress;
+        }
+
+        private void ExecuteStartTestCommand(object args)
+        {
+            // Guard against the case of an out of bound condition
+            if (this.CompletedTests >= this.Tests.Count)
+            {
+                return;
+            }
+
+            ITest test;
+            test = this.GetCurrentTest();
+            if (test != null)
+            {
+                // Start the command on the first test
+                this.TestInProgress = true;
+                test.StartTestCommand.Execute(null);
+            }
+        }
+        #endregion
+
+        #region StopTestCommand
+
+        private void ExecuteStopTestCommand(object args)
+        {
+            // Due to this being an async process it may leave the test model in a bad state
+            this.TestInProgress = false;
+            this.CompletedTests = 0;
+
+            // Iterate through all tests,and reset their status to idle.
+            foreach (ITest test in this.Tests)
+            {
+                test.Message = "Waiting";
+                test.Status = TestStatus.Idle;
+            }
+        }
+        #endregion
+
+        #region SettingsViewCommand
+
+        private bool CanExecuteSettingsViewCommand(object args)
+        {
+            return this.SettingsViewEnabled;
+        }
+
+        private void ExecuteSettingsViewCommand(object args)
+        {
+            this.ViewMode = OperatingMode.Configuration;
+            // The tab index is the OperatingMode value cast to a byte. The tab order in the view
+            // has to follow the enum order, or the wrong tab is shown.
+            this.currentTabitem = (byte)this.ViewMode;
+
+            // Update the wizard data
+            if (this.ConfigurationViewMode == ConfigurationViewMode.Advanced)
+            {
+                // The wizard only gets the current settings when the configuration view is in
+                // Advanced mode. It receives them through the Cinch mediator message name, so that
+                // string must match the one the receiver registers for.
+                Cinch.Mediator.Instance.NotifyColleagues<SettingsModel>
+                                        ("UpdateWizardConfigurationDataMessage", this.Settings);
+            }
+
+            // The raw field is set, so the tab change has to be raised by hand here.
+            this.NotifyPropertyChanged(MainWindowViewModel.currentTabitemChangeArgs);
+        }
+
+        #endregion
+
+        #region DiagnosticViewCommand
+
+        private bool CanExecuteDiagnosticViewCommand(object args)
+        {
+            return this.DiagnosticViewEnabled;
+        }
+
+        private void ExecuteDiagnosticViewCommand(object args)
+        {
+            this.ViewMode = OperatingMode.Diagnostic;
+            this.currentTabitem = (byte)this.ViewMode;
+
+            this.NotifyPropertyChanged(MainWindowViewModel.currentTabitemChangeArgs);
+        }
+
+        #endregion
+
+        #region TestViewCommand
+
+        private bool CanExecuteTestViewCommand(object args)
+        {
+            return this.TestViewEnabled;
+        }
+
+        private void ExecuteTestViewCommand(object args)
+        {
+            this.ViewMode = OperatingMode.Test;
+            this.currentTabitem = (byte)this.ViewMode;
+
+            this.NotifyPropertyChanged(MainWindowViewModel.currentTabitemChangeArgs);
+        }
+
+        #endregion
+
+        #region TestReportCommand
+
+        private bool CanExecuteTestReportCommand(object args)
+        {
+            return true;
+        }
+
+        private void ExecuteTestReportCommand(object args)
+        {
+            var result = this.uiVisualizerService.ShowDialog("TestReportPopup", this);
+        }
+
+        #endregion
+
+        #region UpgradeViewCommand
+
+        private bool CanExecuteUpgradeViewCommand(object args)
+        {
+            return this.UpgradeViewEnabled;
+        }
+
+        private void ExecuteUpgradeViewCommand(object args)
+        {
+            // Store the old view mode.  In the case of cancelling the upgrade mode
+            // then the new view will be this old view model.
+            this.viewModeOld = this.ViewMode;
+            this.ViewMode = OperatingMode.Upgrade;
+            this.currentTabitem = (byte)this.ViewMode;
+
+            this.NotifyPropertyChanged(MainWindowViewModel.currentTabitemChangeArgs);
+
+            // Note this will start the upgrade:
+            TelreroDFU.Instance.OnSelectedUpgradeMode(true);
+        }
+        #endregion
+
+        #region HelpAboutViewCommand
+
+        private void ExecuteAboutCommand(object args)
+        {
+            var result = this.uiVisualizerService.ShowDialog("AboutPopup", this);
+        }
+        #endregion
+
+        #region DrawPopupCommand
+
+        private void ExecuteDrawPopupCommand(object args)
+        {
+            DrawPopupViewModel drawPopupViewModel = new DrawPopupViewModel();
+
+            var result = this.uiVisualizerService.ShowDialog("DrawPopup", this);
+        }
+        #endregion
+
+        #region XMLConverterPopupCommand
+
+        /// <summary>
+        /// Command to launch the XML conversion utility
+        /// </summary>
+        /// <param name="args">null</param>
+        private void ExecuteXMLConverterPopupCommand(object args)
+        {
+            XMLConverterViewModel xmlConverterViewModel = new XMLConverterViewModel(this.uiVisualizerService, this.messageBoxService, this.saveFileService,this.openFileService);
+            var result = this.uiVisualizerService.ShowDialog("XMLConverterPopup",xmlConverterViewModel);
+        }
+
+        #endregion 
+
+        #region MaximizeCommand
+
+        private bool CanExecuteMaximizeCommand(object args)
+        {
+            return !this.InputSerialShowing;
+        }
+
+        private void ExecuteMaximizeCommand(object args)
+        {
+            // Do nothing if the devices are not connected.  The button isn't visible anyway in the
+            // configuration view when there is no device being seen
+            if (!this.DeviceDetected)
+            {
+                return;
+            }
+
+            // The current mode is captured first because DiagnosticViewCommand changes viewMode.
+            // After the popup opens, the tab is set back to the captured mode.
+            OperatingMode oldMode = this.viewMode;
+            this.DiagnosticViewCommand.Execute(null);
+
+            // Remove the existing draw control.
+            if (this.drawControl != null)
+            {
+                // The draw control is cleared and removed from the grid before the popup opens. It
+                // is kept in mainDrawControl so the reference is not lost.
+                this.drawControl.Clear();
+                this.deviceGrid.Children.Remove(this.drawControl);
+
+                // Save the reference to the main control as well
+                this.mainDrawControl = this.drawControl;
+            }
+
+            // Show is non-modal, so this method returns at once. The draw control is rebuilt in
+            // OnDrawWindowClosed when the popup closes.
+            var result = this.uiVisualizerService.Show("DrawPopup", this, false, OnDrawWindowClosed);
+            this.CurrentTabitem = (byte)oldMode;
+        }
+
+        /// <summary>
+        /// Builds a new draw control, places it in the device grid and copies the current draw
+        /// options onto it. It runs each time the draw popup closes.
+        /// </summary>
+        private void OnDrawWindowClosed(object sender, EventArgs e)
+        {
+            // Re-instantiate the draw control new on re-entrance within the canvas.
+            DrawControl drawControl = new DrawControl(this);
+            // The span follows the configured rows and columns so the control fills the device
+            // area, starting at row 1, column 1.
+            Grid.SetRowSpan(drawControl, this.SetupConfiguration.Rows);
+            Grid.SetColumnSpan(drawControl, this.SetupConfiguration.Columns);
+            Grid.SetRow(drawControl, 1);
+            Grid.SetColumn(drawControl, 1);
+
+            // Add the new draw control back to the main device canvas.
+            this.deviceGrid.Children.Add(drawControl);
+
+            // Mirror the draw control orientation so the stylus location feedback 
+            // will be drawn in the correct position on the drawing canvas.
+            drawControl.RenderTransformOrigin = new Point(0.5, 0.5);
+
+            // With InAngle orientation the control is flipped horizontally around its centre
+            // (scale -1 on X). Every other orientation keeps scale 1, so stylus feedback shows on
+            // the matching side.
+            drawControl.RenderTransform = (this.Settings.LEDOrientation == Orientation.InAngle)
+                                           ? new ScaleTransform(-1, 1)
+                                           : new ScaleTransform(1, 1);
+
+            // assign the screen width/height values using the scale transform
+            if (Settings.ScreenWidth > 0 && Settings.ScreenHeight > 0)
+            {
+                drawControl.ScreenWidth = Settings.ScreenWidth;
+                drawControl.ScreenHeight = Settings.ScreenHeight;
+            }
+
+            drawControl.ThicknessEnabled = this.ThicknessEnabled;
+            drawControl.StylusEnabled = this.StylusEnabled;
+            drawControl.DrawColorMode = this.DrawColorMode;
+            drawControl.DrawMode = this.DrawMode;
+
+            // Clear any existing data in the control
+            drawControl.Clear();
+
+            // Keep track of the draw control globally.
+            this.DrawControl = drawControl;
+        }
+
+        #endregion
+
+        #region DefaultSettingsCommand
+
+        /// <summary>
+        /// This is async void, so callers cannot await it. It returns as soon as the task starts,
+        /// and callers do not see the outcome.
+        /// </summary>
+        private async void DefaultSettingsCommandAsync()
+        {
+            await DefaultSettingsCommandTaskAsync();
+        }
+
+
+        /// <summary>
+        ///  Request to write the default settings to the device.
+        /// </summary>
+        private void ExecuteDefaultSettingsCommand(object args)
+        {
+            double revision = 0.0;
+
+            // For fail safe purposes don't allow the settings
+            // to be updated unless the device is connected.
+            if (!TelreroUSB.Instance.IsConnected)
+            {
+                return;
+            }
+
+            var settings = new SettingsModel();
+
+            // Clearing the setting should keep the USB Pipe Dirty settings.
+            var lastSettings = this.Settings.CompareUsbPipesDirty(settings);
+
+            // The defaults replace the settings even when the revision below fails to parse. In
+            // that case nothing is written to the device.
+            this.Settings = settings;
+
+            if (lastSettings)
+            {
+                this.Settings.UsbPipesDirty = true;
+            }
+
+            // The firmware revision string is parsed with the invariant culture, so "7.16" parses
+            // the same way on machines that use a comma as the decimal separator.
+            if (double.TryParse(TelreroUSB.Instance.RevisionNumber,
+                                NumberStyles.Any,
+                                CultureInfo.InvariantCulture,
+                                out revision))
+            {
+                // The 7.16 threshold matches GetTotalSettings, where 7.16 and later count 7 or
+                // more settings. From that revision, defaults go through the asynchronous task.
+                if (revision >= 7.16)
+                {
+                    DefaultSettingsCommandAsync();
+                }
+                // Legacy mode does not use the worker queue.
+                else
+                {
+                    this.LoadLegacyScreenMask(false);
+                    // The legacy device gets a 100 ms pause after each step before the next one is
+                    // sent. This blocks the calling thread for those pauses.
+                    Thread.Sleep(100);
+
+                    this.LoadLegacyTransforms();
+                    Thread.Sleep(100);
+
+                    // loaded default settings will then update the device.
+                    this.ExecuteSaveSettingsCommand("Default Settings Applied");
+                }
+            }
+        }
+        #endregion
+
+        #region ToggleLogCommand
+
+        private bool CanExecuteToggleLogCommand(object args)
+        {
+            // Logging can only be toggled while a device is connected.
+            return TelreroUSB.Instance.IsConnected;
+        }
+
+        private void ExecuteToggleLogCommand(object args)
+        {
+            this.LogData = !this.LogData;
+            this.ShowTaskbarIconNotification(true);
+        }
+
+        #endregion
+
+        #region ToggleThicknessCommand
+
+        private bool CanExecuteToggleThicknessCommand(object args)
+        {
+            // Thickness cannot be toggled while the serial input is showing.
+            return !this.InputSerialShowing;
+        }
+
+        private void ExecuteToggleThicknessCommand(object args)
+        {
+            this.ThicknessEnabled = !this.ThicknessEnabled;
+        }
+        #endregion
+
+        #region ToggleStylusCommand
+
+        private void ExecuteToggleStylusCommand(object args)
+        {
+            this.StylusEnabled = !this.StylusEnabled;
+        }
+
+        #endregion
+
+        #region UninstallDeviceCommand
+
+        /// <summary>
+        /// Removes all customized USB Descriptors from the all devices.
+        /// MTDiagnostic will see these as standard devices and treat them as such
+        /// </summary>
+        /// <param name="args"></param>
+        private void ExecuteUninstallDevicesCommand(object args)
+        {
+            // A popup is shown only when the rescan fails. Success is silent.
+            if (!TelreroUSB.Instance.UninstallDevices())
+            {
+                this.InfoPopupMessage = "USB rescan was unsuccessful.";
+                this.uiVisualizerService.ShowDialog("InformationPopup", this);
+            }
+        }
+        #endregion
+
+        #region SavedFileSettingsCommand
+
+        private void ExecuteSaveFileSettingsCommand(object args)
+        {
+            double revision;
+            string displayString;
+
+            if (!TelreroUSB.Instance.IsConnected)
+            {
+                // Nothing can be saved without a connected device, because the Type and Revision
+                // attributes are read from it.
+                this.InfoPopupMessage = "Device not found: \nConnect ShadowSense device";
+                var result = this.uiVisualizerService.ShowDialog("InformationPopup", this);
+
+                return;
+            }
+
+            revision = 0.0;
+
+            if (double.TryParse(TelreroUSB.Instance.RevisionNumber,
+                                NumberStyles.Any,
+                                CultureInfo.InvariantCulture,
+                                out revision))
+            {
+                if (this.saveFileService != null)
+                {
+                    try
+                    {
+                        if (string.IsNullOrEmpty(this.lastSaveSettingsDirectory))
+                        {
+                            // With no previous save location, the dialog starts at the root of
+                            // drive C. After that, it reuses the last folder chosen.
+                            this.saveFileService.InitialDirectory = "C:\\";
+                        }
+                        else
+                        {
+                            this.saveFileService.InitialDirectory = this.lastSaveSettingsDirectory;
+                        }
+
+                        this.saveFileService.Filter = "XML files (*.xml)|*.xml";
+                        // The suggested file name comes from the device media name. For example,
+                        // "ABC" becomes "ABC_config.xml".
+                        this.saveFileService.FileName = string.Format("{0}_config.xml", TelreroUSB.Instance.MediaName);
+
+                        var result = this.saveFileService.ShowDialog(null);
+                        if (result != null && result == true)
+                        {
+                            FileInfo fileInfo = new FileInfo(this.saveFileService.FileName);
+                            this.lastSaveSettingsDirectory = fileInfo.DirectoryName;
+                            StringBuilder text = new StringBuilder();
+
+                            // Create the XmlWriter object and write some content. 
+                            XmlTextWriter xmlWriter = new XmlTextWriter(this.saveFileService.FileName, new UTF8Encoding(false));
+
+                            xmlWriter.Formatting = Formatting.Indented;
+
+                            xmlWriter.WriteStartDocument();
+                            // The root element sits in the "urn:mtdiagnostic_app" namespace, and
+                            // the loader reads from this root element. Type and Revision record
+                            // which device and firmware the file came from.
+                            xmlWriter.WriteStartElement("Device", "urn:mtdiagnostic_app");
+                            xmlWriter.WriteAttributeString("Type", TelreroUSB.Instance.ProductString);
+                            xmlWriter.WriteAttributeString("Revision", TelreroUSB.Instance.RevisionNumber);
+                            xmlWriter.WriteElementString("LEDOrientation", string.Format("{0}", this.Settings.LEDOrientation));
+                            xmlWriter.WriteElementString("UseLEDRangeValues", string.Format("{0}", this.Settings.UseLEDRangeValues));
+                            xmlWriter.WriteElementString("VisibilityUsage", string.Format("{0}", this.Settings.VisibilityUsage));
+                            // CompilerOptions is written as its integer value, not as the enum
+                            // name.
+                            xmlWriter.WriteElementString("CompilerOptions", string.Format("{0}", (int)this.Settings.CompilerOptions));
+                            xmlWriter.WriteElementString("UsbBootDelay", string.Format("{0}", this.Settings.UsbBootDelay));
+                            xmlWriter.WriteElementString("NewTouchDelay", string.Format("{0}", this.Settings.NewTouchDelay));
+                            xmlWriter.WriteElementString("SeparationThreshold", string.Format("{0}", this.Settings.SeparationThreshold));
+                            xmlWriter.WriteElementString("MaximumShadow", string.Format("{0}", this.Settings.MaximumShadow));
+                            xmlWriter.WriteElementString("MinimumShadow", string.Format("{0}", this.Settings.MinimumShadow));
+                            xmlWriter.WriteElementString("FilterSize", string.Format("{0}", this.Settings.FilterSize));
+                            xmlWriter.WriteElementString("FilterDepth", string.Format("{0}", this.Settings.FilterDepth));
+                            xmlWriter.WriteElementString("CalibrationPeriod", string.Format("{0}", this.Settings.CalibrationPeriod));
+                            xmlWriter.WriteElementString("RecoverySpeed", string.Format("{0}", this.Settings.RecoverySpeed));
+                            xmlWriter.WriteElementString("VersionNumber", string.Format("{0}", this.Settings.VersionNumber));
+                            xmlWriter.WriteElementString("TouchRejectMaxArea", string.Format("{0}", this.Settings.TouchRejectMaxArea));
+                            xmlWriter.WriteElementString("TouchRejectMinArea", string.Format("{0}", this.Settings.TouchRejectMinArea));
+                            xmlWriter.WriteElementString("TouchRejectEnable", string.Format("{0}", this.Settings.TouchRejectEnable));
+                            xmlWriter.WriteElementString("IdleModeFrameTime", string.Format("{0}", this.Settings.IMFrameTime));
+                            xmlWriter.WriteElementString("IdleModeBrightness", string.Format("{0}", this.Settings.IMBrightness));
+                            xmlWriter.WriteElementString("IdleModeIdleTime", string.Format("{0}", this.Settings.IMIdleTime));
+                            xmlWriter.WriteElementString("ActiveModeFrameTime", string.Format("{0}", this.Settings.AMFrameTime));
+                            xmlWriter.WriteElementString("ActiveModeBrightness", string.Format("{0}", this.Settings.AMBrightness));
+                            // Each block below is written only when the device revision is at or
+                            // above its threshold, so older firmware gets fewer elements. The
+                            // blocks are not in ascending order. For example, 10.33 elements come
+                            // before the 7.51 water settings in the file.
+                            if (revision >= 4.2)
+                            {
+                                xmlWriter.WriteElementString("TouchConfidence", string.Format("{0}", this.Settings.TouchConfidence));
+                                xmlWriter.WriteElementString("TopMask", string.Format("{0}", this.Settings.TopMask));
+                                xmlWriter.WriteElementString("LeftMask", string.Format("{0}", this.Settings.LeftMask));
+                                xmlWriter.WriteElementString("RightMask", string.Format("{0}", this.Settings.RightMask));
+                                xmlWriter.WriteElementString("BottomMask", string.Format("{0}", this.Settings.BottomMask));
+                            }
+                            if (revision >= 7.2)
+                            {
+                                // Region values come from this view model, not from Settings.
+                                xmlWriter.WriteElementString("RegionEnabled1", string.Format("{0}", this.RegionEnabled1));
+                                xmlWriter.WriteElementString("RegionMaskTop1", string.Format("{0}", this.RegionMaskTop1));
+                                xmlWriter.WriteElementString("RegionMaskLeft1", string.Format("{0}", this.RegionMaskLeft1));
+                                xmlWriter.WriteElementString("RegionMaskRight1", string.Format("{0}", this.RegionMaskRight1));
+                                xmlWriter.WriteElementString("RegionMaskBottom1", string.Format("{0}", this.RegionMaskBottom1));
+                                xmlWriter.WriteElementString("RegionEnabled2", string.Format("{0}", this.RegionEnabled2));
+                                xmlWriter.WriteElementString("RegionMaskTop2", string.Format("{0}", this.RegionMaskTop2));
+                                xmlWriter.WriteElementString("RegionMaskLeft2", string.Format("{0}", this.RegionMaskLeft2));
+                                xmlWriter.WriteElementString("RegionMaskRight2", string.Format("{0}", this.RegionMaskRight2));
+                                xmlWriter.WriteElementString("RegionMaskBottom2", string.Format("{0}", this.RegionMaskBottom2));
+                                xmlWriter.WriteElementString("RegionEnabled3", string.Format("{0}", this.RegionEnabled3));
+                                xmlWriter.WriteElementString("RegionMaskTop3", string.Format("{0}", this.RegionMaskTop3));
+                                xmlWriter.WriteElementString("RegionMaskLeft3", string.Format("{0}", this.RegionMaskLeft3));
+                                xmlWriter.WriteElementString("RegionMaskRight3", string.Format("{0}", this.RegionMaskRight3));
+                                xmlWriter.WriteElementString("RegionMaskBottom3", string.Format("{0}", this.RegionMaskBottom3));
+                                xmlWriter.WriteElementString("RegionEnabled4", string.Format("{0}", this.RegionEnabled4));
+                                xmlWriter.WriteElementString("RegionMaskTop4", string.Format("{0}", this.RegionMaskTop4));
+                                xmlWriter.WriteElementString("RegionMaskLeft4", string.Format("{0}", this.RegionMaskLeft4));
+                                xmlWriter.WriteElementString("RegionMaskRight4", string.Format("{0}", this.RegionMaskRight4));
+                                xmlWriter.WriteElementString("RegionMaskBottom4", string.Format("{0}", this.RegionMaskBottom4));
+                            }
+                            if (revision >= 5.3)
+                            {
+                                xmlWriter.WriteElementString("TouchWindowsEnableData", string.Format("{0}", this.Settings.TouchWindowsEnableData));
+                                xmlWriter.WriteElementString("TouchWindowsEnablePipe", string.Format("{0}", this.Settings.TouchWindowsEnablePipe));
+                                xmlWriter.WriteElementString("TouchTelreroEnableData", string.Format("{0}", this.Settings.TouchTelreroEnableData));
+                                xmlWriter.WriteElementString("TouchTelreroEnablePipe", string.Format("{0}", this.Settings.TouchTelreroEnablePipe));
+                                xmlWriter.WriteElementString("MouseEnableData", string.Format("{0}", this.Settings.MouseEnableData));
+                                xmlWriter.WriteElementString("MouseEnablePipe", string.Format("{0}", this.Settings.MouseEnablePipe));
+                                xmlWriter.WriteElementString("MouseRightClickEnable", string.Format("{0}", this.Settings.MouseRightClickEnable));
+                                xmlWriter.WriteElementString("MouseRightClickSensitivity", string.Format("{0}", this.Settings.MouseRightClickSensitivity));
+                                xmlWriter.WriteElementString("MouseDeadBand", string.Format("{0}", this.Settings.MouseDeadBand));
+                                xmlWriter.WriteElementString("MouseMode", string.Format("{0}", this.Settings.MouseMode));
+                                xmlWriter.WriteElementString("MouseMoveTrackMode", string.Format("{0}", this.Settings.MouseMoveTrackMode));
+                                xmlWriter.WriteElementString("SelectedTouchTransformMode", string.Format("{0}", this.Settings.SelectedTouchTransformMode));
+                                xmlWriter.WriteElementString("TouchMacTransformEnable", string.Format("{0}", this.Settings.TouchMacTransformEnable));
+                                xmlWriter.WriteElementString("ScreenRotation", string.Format("{0}", this.Settings.ScreenRotation));
+                                xmlWriter.WriteElementString("TouchTransformM11", string.Format("{0}", this.Settings.M11));
+                                xmlWriter.WriteElementString("TouchTransformM12", string.Format("{0}", this.Settings.M12));
+                                xmlWriter.WriteElementString("TouchTransformM13", string.Format("{0}", this.Settings.M13));
+                                xmlWriter.WriteElementString("TouchTransformM21", string.Format("{0}", this.Settings.M21));
+                                xmlWriter.WriteElementString("TouchTransformM22", string.Format("{0}", this.Settings.M22));
+                                xmlWriter.WriteElementString("TouchTransformM23", string.Format("{0}", this.Settings.M23));
+                                xmlWriter.WriteElementString("TouchTransformM31", string.Format("{0}", this.Settings.M31));
+                                xmlWriter.WriteElementString("TouchTransformM32", string.Format("{0}", this.Settings.M32));
+                                xmlWriter.WriteElementString("TouchTransformM33", string.Format("{0}", this.Settings.M33));
+                                xmlWriter.WriteElementString("TouchPositionGainX", string.Format("{0}", this.Settings.TouchPositionGainX));
+                                xmlWriter.WriteElementString("TouchPositionGainY", string.Format("{0}", this.Settings.TouchPositionGainY));
+                                xmlWriter.WriteElementString("TouchPositionOffsetX", string.Format("{0}", this.Settings.TouchPositionOffsetX));
+                                xmlWriter.WriteElementString("TouchPositionOffsetY", string.Format("{0}", this.Settings.TouchPositionOffsetY));
+                                xmlWriter.WriteElementString("ScreenWidth", string.Format("{0}", this.Settings.ScreenWidth));
+                                xmlWriter.WriteElementString("ScreenHeight", string.Format("{0}", this.Settings.ScreenHeight));
+                            }
+                            if (revision >= 7.0)
+                            {
+                                xmlWriter.WriteElementString("StylusEnabled", string.Format("{0}", this.Settings.StylusEnabled));
+                                xmlWriter.WriteElementString("StylusMaxArea", string.Format("{0}", this.Settings.StylusMaxArea));
+                                xmlWriter.WriteElementString("StylusMinArea", string.Format("{0}", this.Settings.StylusMinArea));
+                                xmlWriter.WriteElementString("EraserEnabled", string.Format("{0}", this.Settings.EraserEnabled));
+                                xmlWriter.WriteElementString("EraserMaxArea", string.Format("{0}", this.Settings.EraserMaxArea));
+                                xmlWriter.WriteElementString("EraserMinArea", string.Format("{0}", this.Settings.EraserMinArea));
+                            }
+                            if (revision >= 7.41)
+                            {
+                                xmlWriter.WriteElementString("StylusShadowMaxArea", string.Format("{0}", this.Settings.StylusShadowMaxArea));
+                                xmlWriter.WriteElementString("StylusShadowMinArea", string.Format("{0}", this.Settings.StylusShadowMinArea));
+                                xmlWriter.WriteElementString("EraserShadowMaxArea", string.Format("{0}", this.Settings.EraserShadowMaxArea));
+                                xmlWriter.WriteElementString("EraserShadowMinArea", string.Format("{0}", this.Settings.EraserShadowMinArea));
+                            }
+                            if (revision >= 7.43)
+                            {
+                                xmlWriter.WriteElementString("StylusPalmRejectionRadius", string.Format("{0}", this.Settings.StylusPalmRejectionRadius));
+                            }
+                            if (revision >= 9.94)
+                            {
+                                xmlWriter.WriteElementString("IRFrequency", string.Format("{0}", this.Settings.IRFrequency));
+                            }
+                            if (revision >= 10.33)
+                            {
+                                xmlWriter.WriteElementString("StylusUpThreshold", string.Format("{0}", this.Settings.StylusUpThreshold));
+                                xmlWriter.WriteElementString("HoverThreshold", string.Format("{0}", this.Settings.HoverThreshold));
+                            }
+                            if (revision >= 7.51)
+                            {
+                                // WaterRejectMode is written as its byte value.
+                                xmlWriter.WriteElementString("WaterRejectMode", string.Format("{0}", (byte)this.Settings.WaterRejectMode));
+                                xmlWriter.WriteElementString("WaterRejectAmount", string.Format("{0}", this.Settings.WaterRejectAmount));
+                                xmlWriter.WriteElementString("WaterShadowMaxArea", string.Format("{0}", this.Settings.WaterShadowMaxArea));
+                                xmlWriter.WriteElementString("WaterShadowMinArea", string.Format("{0}", this.Settings.WaterShadowMinArea));
+                            }
+                            xmlWriter.WriteEndElement();
+                            xmlWriter.WriteEndDocument();
+                            // The writer is closed only on the success path. An exception before
+                            // this point goes to the catch below without closing it.
+                            xmlWriter.Close();
+                        }
+                    }
+                    catch
+                    {
+                        this.InfoPopupMessage = "Error saving XML file";
+                        this.uiVisualizerService.ShowDialog("InformationPopup", this);
+                    }
+                }
+            }
+            else
+            {
+                // A revision string that cannot be parsed is reported as a save error, and no file
+                // is written.
+                this.InfoPopupMessage = "Error saving XML file";
+                this.uiVisualizerService.ShowDialog("InformationPopup", this);
+            }
+        }
+
+        #endregion
+
+        #region LoadFileSettingsCommand
+
+        /// <summary>
+        /// Load an xml file and process it's contents
+        /// </summary>
+        /// <param name="args"></param>
+        private void ExecuteLoadFileSettingsCommand(object args)
+        {
+            if (this.openFileService != null)
+            {
+                try
+                {
+                    // Look up the location of the executeable
+                    string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                    string relativePath = ConfigurationManager.AppSettings.Get("MediaFolder");
+
+                    if (string.IsNullOrEmpty(this.lastLoadSettingsDirectory))
+                    {
+                        // On first use the dialog starts at the MediaFolder app setting, joined to
+                        // the executable folder with a backslash. If the setting is missing, only
+                        // the folder with a trailing backslash is used.
+                        this.openFileService.InitialDirectory = path + string.Format(@"\") + relativePath;
+                    }
+                    else
+                    {
+                        this.openFileService.InitialDirectory = this.lastLoadSettingsDirectory;
+                    }
+                    // The file name is cleared so an earlier choice is not offered again.
+                    this.openFileService.FileName = "";
+                    this.openFileService.Filter = "XML files (*.xml)|*.xml|All files (*.*)|*.*";
+
+                    var result = this.openFileService.ShowDialog(null);
+                    if (result != null && result == true)
+                    {
+                        // Open XmlReader with the file data
+                        FileInfo fileInfo = new FileInfo(this.openFileService.FileName);
+                        this.lastLoadSettingsDirectory = fileInfo.DirectoryName;
+
+                        XmlReader xmlReader = XmlReader.Create(fileInfo.FullName);
+
+                        // Create an XmlDocument 
+                        XmlDocument itemconfigDoc = new XmlDocument();
+                        XmlNode deviceNode = null;
+
+                        // Reads the configuration data for each item in the collection
+                        // and reads the items state name configuration.
+                        itemconfigDoc.Load(xmlReader);
+                        // The reader is closed right after loading. The document keeps its own
+                        // copy of the nodes.
+                        xmlReader.Close();
+                        XmlElement elementRoot = itemconfigDoc.DocumentElement;
+
+                        // Load the base settings from the file selected by the user.  
+                        deviceNode = XMLConfigReader.Instance.LoadSettingsXmlNode(this.Settings, elementRoot);
+
+                        // Update the profile based on the default selected profile.
+                        if (deviceNode != null)
+                        {
+                            // Update the configured profile from the xml data
+                            XMLConfigReader.Instance.ApplyProfileToSettings(this.Settings, deviceNode, SettingsModel.CurrentProfile);
+                        }
+
+                        // Note these settings will come from the XML file and therefore 
+                        // won't be automatically updated. 
+                        this.Settings.UpdateTransformScreen();
+                        // The rotation is used as a byte index into ScreenRotationList. A value
+                        // outside the list throws, and the catch below reports that as a load
+                        // error.
+                        this.CurrentScreenRotation = this.ScreenRotationList[(byte)this.Settings.ScreenRotation];
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The exception message is logged, but the user only sees a generic popup.
+                    logger.Error("Error Loading XML file" + ex.Message);
+                    this.InfoPopupMessage = "Error loading XML file";
+                    this.uiVisualizerService.ShowDialog("InformationPopup", this);
+                }
+            }
+        }
+        #endregion
+
+        #region SaveSettingsCommand
+
+        /// <summary>
+        /// Logic to allow the save settings command
+        /// </summary>
+        /// <param name="args"></param>
+        /// <returns></returns>
+        private bool CanExecuteSaveSettingsCommand(object args)
+        {
+            // Saving is blocked while USB or the worker is busy, or while the device is in
+            // Shutdown.
+            return !this.usbBusy && this.PowerState != DevicePowerMode.Shutdown && !this.workerBusy;
+        }
+
+        /// <summary>
+        /// Get the total number of settings based on the revision number
+        /// </summary>
+        /// <param name="rev">revision number from the TelreroUSB class</param>
+        /// <returns>integer total based on the package mod number</returns>
+        private byte GetTotalSettings(double rev)
+        {
+            // Thresholds are checked from the highest down, so the first match wins. For example,
+            // 7.45 returns 9, 10.40 returns 11, and anything below 7.16 returns 6.
+            if (rev >= 10.40)
+            {
+                return 11;
+            }
+
+            if (rev >= 7.51)
+            {
+                return 10;
+            }
+
+            if (rev >= 7.41)
+            {
+                return 9;
+            }
+
+            if (rev >= 7.2)
+            {
+                return 8;
+            }
+
+            if (rev >= 7.16)
+            {
+                return 7;
+            }
+
+            return 6;
+        }
+
+        private async void ExecuteSaveSettingsCommand(object args)
+        {
+            await ExecuteSaveSettingsCommandTaskAsync(args);
+        }
+               
+        #endregion
+
+        #region LoadSettingsLegacy
+
+        /// <summary>
+        /// The legacy settings are loaded completely before the save runs, so the save writes the
+        /// values that were just loaded.
+        /// </summary>
+        private async void LoadSettingsLegacyAsync()
+        {
+            await LoadSettingsLegacyTaskAsync();
+            this.ExecuteSaveSettingsCommand("Device Settings Loaded");
+        }
+
+        #endregion
+
+        #endregion
+    }
+}

@@ -1,0 +1,349 @@
+using System;
+using System.Globalization;
+using System.Threading.Tasks;
+
+using Telrero.USBLib;
+using Cinch;
+
+namespace MTDiagnosticTool
+{
+    public partial class MainWindowViewModel : ViewModelBase, IDisposable
+    {
+        /// <summary>
+        /// Applies the default settings to the system
+        /// </summary>
+        private async void ApplyDefaults()
+        {
+            // The settings are saved only if loading was not cancelled, so a cancelled load never
+            // overwrites stored settings with partial values.
+            await this.LoadScreenMaskAndTransforms(false);
+            if (!this.token.IsCancellationRequested)
+            {
+                this.SaveSettings("Default settings applied");
+                // The profile name is assigned only when it differs, which avoids a needless
+                // change notification.
+                if (SettingsModel.CurrentProfile != SettingsProfile.Default.GetDescription())
+                {
+                    SettingsModel.CurrentProfile = SettingsProfile.Default.GetDescription();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Resets the transforms.
+        /// </summary>
+        /// <param name="sm">The SettingsModel containing the transform values to save.</param>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="bool"/></returns>
+        /// <remarks>The reset transform functions is intended to reset the transform back to factory as desired</remarks>
+        private async Task<bool> ResetTransforms(SettingsModel sm)
+        {
+            int count = 0;
+            AcknowledgeState state = AcknowledgeState.Busy;
+            double revision = 0d;
+
+            // The revision string is parsed with the invariant culture so a value such as "5.3"
+            // reads the same on systems that use a comma as the decimal separator; an unparsable
+            // revision or one below 5.3 skips the reset and returns false without a message.
+            if (double.TryParse(TelreroUSB.Instance.RevisionNumber, NumberStyles.Any, CultureInfo.InvariantCulture, out revision) && revision >= 5.3)
+            {
+                // The write id is set before the loop so the acknowledgement handler can match
+                // replies to this transform write.
+                this.currentWriteAcknowledgeId = WriteAcknowledgeId.Transform;
+                // Saving is retried until it succeeds, cancellation is requested or RETRYCOUNT
+                // attempts are used.
+                while (count < RETRYCOUNT && !(state == AcknowledgeState.Successful || this.token.IsCancellationRequested))
+                {
+                    state = await this.SaveTouchTransforms(sm);
+                    count++;
+                }
+
+                // Cancellation also leaves the state other than Successful, so a cancelled reset
+                // shows the failure dialog too.
+                if (state != AcknowledgeState.Successful)
+                {
+                    this.InfoPopupMessage = string.Format("Reset Transforms \nFailed. \n{0}", state.ToString());
+                    this.ShowInfoDialogFromAsync(null);
+                    return false;
+                }
+
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Loads the calibration ex async.
+        /// </summary>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
+        private async Task<AcknowledgeEventArgs> LoadCalibrationExAsync()
+        {
+            // A fresh TaskCompletionSource is created before the report is requested so that an
+            // acknowledgement raised by the read lands on this call's task; creating it after the
+            // read could let an early acknowledgement complete the previous, already abandoned
+            // source.
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            byte[] statusReport = new byte[InFeatureReport.CalibrationEx.GetLength()];
+            if (this.Is650Ready)
+            {
+                // From the 650 level on, the request goes through the extended read with a
+                // Command-sized buffer; the first byte still selects which report is wanted.
+                statusReport = new byte[InFeatureReport.Command.GetLength()];
+                statusReport[0] = (byte)InFeatureReport.CalibrationEx;
+                TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+            }
+            else
+            {
+                statusReport[0] = (byte)InFeatureReport.CalibrationEx;
+                TelreroUSB.Instance.ReadFeatureReport(statusReport);
+            }
+
+            // The wait is randomised between 150 ms and TIMEOUT so repeated retries do not hit the
+            // device at a fixed rhythm; a task that has not run to completion by then is reported
+            // as TimedOut.
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(3, AcknowledgeState.TimedOut, null);
+            }
+
+            // The buffer is attached only when the acknowledgement succeeded and carries the id
+            // this view model is currently waiting for, so a late or unrelated acknowledgement
+            // never hands back this buffer as its data.
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                 this.readAckEvent.Task.Result.Data = statusReport;
+            }
+
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Loads the masks ex from the doc
+        /// </summary>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
+        private async Task<AcknowledgeEventArgs>  LoadMaskAndTransformsEx()
+        {
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            byte[] statusReport = new byte[InFeatureReport.MaskEx.GetLength()];
+            // Below the 500 level no read is issued at all, so the wait always runs out and the
+            // caller sees TimedOut with id 6.
+            if (this.Is500Ready)
+            {
+                statusReport[0] = (byte)InFeatureReport.MaskEx;
+                if (this.Is650Ready)
+                {
+                    statusReport = new byte[InFeatureReport.Command.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.MaskEx;
+                    TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+                }
+                else
+                {
+                    statusReport[0] = (byte)InFeatureReport.MaskEx;
+                    TelreroUSB.Instance.ReadFeatureReport(statusReport);
+                }
+            }
+
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(6, AcknowledgeState.TimedOut, null);
+            }
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                       this.readAckEvent.Task.Result.Data = statusReport;
+            }
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Loads the screen mask and transforms ex.
+        /// </summary>
+        /// <returns></returns>
+        private async Task<AcknowledgeEventArgs> LoadScreenMaskAndTransformsEx()
+        {
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            byte[] statusReport = new byte[InFeatureReport.ScreenMaskEx.GetLength()];
+            statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+            // Below the 530 level nothing is sent and the call ends in TimedOut with id 8 after
+            // the wait.
+            if (this.Is530Ready)
+            {
+                if (this.Is650Ready)
+                {
+                    statusReport = new byte[InFeatureReport.Command.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+                    TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+                }
+                else
+                {
+                    statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+                    TelreroUSB.Instance.ReadFeatureReport(statusReport);
+                }
+
+            }
+
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(8, AcknowledgeState.TimedOut, null);
+            }
+          
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                 this.readAckEvent.Task.Result.Data = statusReport;
+            }
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Loads the touch rejection data
+        /// </summary>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="bool"/></returns>
+        private async Task<bool> LoadTouchRejectionDataAsync()
+        {        
+            AcknowledgeEventArgs r = new AcknowledgeEventArgs();
+            this.currentReadAcknowledgeId = ReadAcknowledgeId.TouchRejection;
+            AcknowledgeState state = AcknowledgeState.Busy;
+            int count = 0;
+            // Reads are retried up to RETRYCOUNT times and stop early on success or cancellation,
+            // so the state after the loop may be Busy, TimedOut or a device failure.
+            while (count < RETRYCOUNT && (state != AcknowledgeState.Successful && !this.token.IsCancellationRequested))
+            {
+                r = await this.LoadCalibrationExAsync();
+                state = r.State;
+                count++;
+            }
+
+            if (state != AcknowledgeState.Successful)
+            {
+                this.InfoPopupMessage = string.Format("Load Settings \nTouch Rejection Data Failed. \n{0}", state.ToString());
+                this.ShowInfoDialogFromAsync(null);
+                // On failure the setting is left unchanged and false is returned, the same value
+                // as a disabled flag, so callers cannot tell the two apart from the result.
+                return  false;
+            }
+            // Only bit 0 of the second byte holds the enable flag; for example a byte of 0x03
+            // gives true and 0x02 gives false.
+            bool retVal = Convert.ToBoolean(r.Data[1] & 0x01);
+            this.Settings.TouchRejectEnable = retVal;
+            return retVal;
+        }
+
+        /// <summary>
+        /// Loads the touch rejection ex.
+        /// </summary>
+        /// <returns></returns>
+        private async Task<AcknowledgeEventArgs> LoadTouchRejectionEx()
+        {
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            byte[] statusReport = new byte[InFeatureReport.TouchRejectionEx.GetLength()];
+            // Below the 401 level nothing is sent and the call ends in TimedOut with id 4 after
+            // the wait.
+            if (this.Is401Ready)
+            {
+                statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                if (this.Is650Ready)
+                {
+                    statusReport = new byte[InFeatureReport.Command.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                    TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+                }
+                else
+                {
+                    statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                    TelreroUSB.Instance.ReadFeatureReport(statusReport);
+                }
+            }
+
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(4, AcknowledgeState.TimedOut, null);
+            }
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                this.readAckEvent.Task.Result.Data = statusReport;
+            }
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Loads the touch report ex.
+        /// </summary>
+        /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
+        private async Task<AcknowledgeEventArgs> LoadTouchReportEx()
+        {
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            // The touch report is always requested through the extended read, with no
+            // firmware-level check.
+            byte[] statusReport = new byte[InFeatureReport.Command.GetLength()];
+            statusReport[0] = (byte)InFeatureReport.TouchReport;
+            TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(10, AcknowledgeState.TimedOut, null); 
+            }
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                 this.readAckEvent.Task.Result.Data = statusReport;
+            }
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Repeats the setup request until it succeeds, is cancelled or the retries run out.
+        /// </summary>
+        /// <returns>
+        /// True if the setup request was successful, otherwise false.
+        /// </returns>
+        private async Task<bool> RequestSetupAsync()
+        {
+            bool success = false;
+            int count = 0;
+            // The setup request is acknowledged under the ScreenMasks write id, which must be set
+            // before the first attempt.
+            this.currentWriteAcknowledgeId = WriteAcknowledgeId.ScreenMasks;
+            while (count < RETRYCOUNT && (!success && !this.token.IsCancellationRequested))
+            {
+                success = await this.RequestSetupTask();
+                count++;
+            }
+            return success;
+        }
+
+        /// <summary>
+        /// Sends the setup request to the damn thing and waits for succussful feature report.
+        /// </summary>
+        /// <returns>
+        /// True if setup request was sent and successul, otherwise false.
+        /// </returns>
+        private async Task<bool> RequestSetupTask()
+        {
+            // The new completion source is created before the cancellation check and before the
+            // request, so any acknowledgement for this request completes this task rather than an
+            // earlier one.
+            this.writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.writeAckEvent.Task;
+            if (this.token.IsCancellationRequested) return false;
+
+
+            TelreroUSB.Instance.RequestSetup();
+            // Success means only that some acknowledgement arrived in time; its state is not
+            // inspected.
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status == TaskStatus.RanToCompletion)
+            {
+                return true;
+            }
+            return false;
+        }
+    }
+}

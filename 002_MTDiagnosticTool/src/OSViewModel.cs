@@ -1,0 +1,118 @@
+using System.ComponentModel;
+
+using Cinch;
+
+namespace MTDiagnosticTool
+{
+	/// <summary>
+	/// View model for the host system page. The Mac transform flag is true exactly when the OS type
+	/// is MAC.
+	/// </summary>
+	public class OSViewModel : PageBaseViewModel
+	{
+		public OSViewModel()
+		{
+			// The fields are set directly, so no notifications fire during construction.
+			touchMacTransformEnable = false;
+			osType = OSType.Windows;
+		}
+
+		#region Variables
+		bool touchMacTransformEnable;
+		OSType osType;
+		#endregion
+
+		#region Property Change Args
+		static PropertyChangedEventArgs touchMacTransformEnableChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.TouchMacTransformEnable);
+		static PropertyChangedEventArgs Windows78ChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.IsWindows78);
+		static PropertyChangedEventArgs MACOSChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.IsMACOS);
+		static PropertyChangedEventArgs LinuxChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.IsLinux);
+		static PropertyChangedEventArgs OtherOSChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.IsOtherOS);
+		#endregion
+
+		#region Proterties
+		public bool TouchMacTransformEnable {
+			get {
+				return touchMacTransformEnable;
+			}
+			set {
+				touchMacTransformEnable = value;
+				// Keeps the OS type in step with the flag. Turning it off falls back to Windows,
+				// not the previous OS.
+				if (touchMacTransformEnable) {
+					osType = OSType.MAC;
+				} else {
+					osType = OSType.Windows;
+				}
+				// Only this property is notified. The four OS flags are not refreshed here, so
+				// their bindings keep old values.
+				NotifyPropertyChanged(touchMacTransformEnableChangeArgs);
+			}
+		}
+		/// <summary>
+		/// Raises all four OS flags together, since they all read the one osType field.
+		/// </summary>
+		public void OSPropertyChanged() {
+			NotifyPropertyChanged(Windows78ChangeArgs);
+			NotifyPropertyChanged(MACOSChangeArgs);
+			NotifyPropertyChanged(LinuxChangeArgs);
+			NotifyPropertyChanged(OtherOSChangeArgs);
+		}
+		// Settings
+		public bool IsWindows78 {
+			get {
+				return (osType == OSType.Windows);
+			}
+			// The assigned value is ignored; any assignment selects Windows and clears the Mac
+			// transform. TouchMacTransformEnable is not notified.
+			set {
+				osType = OSType.Windows;
+				touchMacTransformEnable = false;
+				OSPropertyChanged();
+			}
+		}
+		public bool IsMACOS {
+			get {
+				return (osType == OSType.MAC);
+			}
+			set {
+				// Selecting MAC is the only case that turns the transform on.
+				osType = OSType.MAC;
+				touchMacTransformEnable = true;
+				OSPropertyChanged();
+			}
+		}
+		public bool IsLinux {
+			get {
+				return (osType == OSType.Linux);
+			}
+			set {
+				osType = OSType.Linux;
+				touchMacTransformEnable = false;
+				OSPropertyChanged();
+			}
+		}
+		public bool IsOtherOS {
+			get {
+				return (osType == OSType.Other);
+			}
+			set {
+				osType = OSType.Other;
+				touchMacTransformEnable = false;
+				OSPropertyChanged();
+			}
+		}
+		/// <summary>
+		/// Byte-sized values, one per host system choice.
+		/// </summary>
+		public enum OSType : byte
+		{
+			Windows = 0x00,
+			MAC = 0x01,
+			Linux = 0x02,
+			Other = 0x03
+		};
+		#endregion
+	}
+
+}

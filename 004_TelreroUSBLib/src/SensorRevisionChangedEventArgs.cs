@@ -1,0 +1,22 @@
+using Telrero.USBLib;
+using System;
+
+namespace Telrero.USBLib
+{
+    /// <summary>
+    /// Passes the live configuration after a revision change.
+    /// </summary>
+    public class SensorRevisionChangedEventArgs : EventArgs
+    {
+
+        public Configuration Configuration;
+
+        public SensorRevisionChangedEventArgs(Configuration ws)
+        {
+
+            this.Configuration = ws;
+
+        }
+    }
+
+}
