@@ -353,7 +353,7 @@ namespace Telrero.USBLib
                     // left unchanged.
                     device.ReadFeatureData(data);
 
-                    for (int i = 0; i < (data.Length - 2); i++)
+                    for (int i = 0; i < (data.Length - 1); i++)
                         data[i] = data[i + 1];
 
                     // This returns true even if the read itself failed, because ReadFeatureData's
@@ -692,7 +692,7 @@ namespace Telrero.USBLib
              * the appropriate course of action based on the 
              * report id of the data passed in.
            */
-            if (report.Data.Length >= PACKET_LAST_BYTE)
+            if (report.Data.Length > PACKET_LAST_BYTE)
                 ParseState(report);
         }
 
@@ -810,8 +810,8 @@ namespace Telrero.USBLib
                             // 13 for hover.
                             temp.Width = contactWidth & 0x1FFF;
                             temp.State = TouchState.TouchMove;
-                            temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Finger : TouchType.Pen;
-                            temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Eraser : StylusMode.Pen;
+                            temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                            temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
                             temp.Hover = (contactWidth & 0x2000) > 0;
                             
                             //Update shape center match with touch 
@@ -841,8 +841,8 @@ namespace Telrero.USBLib
 
                         temp.State = TouchState.TouchDown;
 
-                        temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Finger : TouchType.Pen;
-                        temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Eraser : StylusMode.Pen;
+                        temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                        temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
                         temp.Hover = (contactWidth & 0x2000) > 0;
                         
                         if (TouchDownEvent != null)
@@ -859,8 +859,8 @@ namespace Telrero.USBLib
                     temp.Y = 0;
                     temp.Width = 0;
                     temp.State = TouchState.TouchUp;
-                    temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Finger : TouchType.Pen;
-                    temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Eraser : StylusMode.Pen;
+                    temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                    temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
                     temp.Hover = (contactWidth & 0x2000) > 0;
                  
                     if (TouchUpEvent != null)
@@ -981,7 +981,7 @@ namespace Telrero.USBLib
                 }
                 else
                 {
-                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, val, vertices);
+                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, val, vertices, touches.ContainsKey(id) ? new Point(touches[id].X, touches[id].Y) : new Point());
                     // A shape is stored only if its touch exists. A shape that arrives before its
                     // touch down is still returned once but not kept.
                     if (touches.ContainsKey(id))
