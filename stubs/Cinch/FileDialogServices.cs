@@ -1,0 +1,62 @@
+// Stand-in for Cinch's IOpenFileService and ISaveFileService: the standard Win32 file dialogs.
+using System.Windows;
+using Microsoft.Win32;
+
+namespace Cinch
+{
+    public interface IOpenFileService
+    {
+        string FileName { get; set; }
+
+        string Filter { get; set; }
+
+        string InitialDirectory { get; set; }
+
+        bool? ShowDialog(Window owner);
+    }
+
+    public interface ISaveFileService
+    {
+        string FileName { get; set; }
+
+        string Filter { get; set; }
+
+        string InitialDirectory { get; set; }
+
+        bool? ShowDialog(Window owner);
+    }
+
+    public class WPFOpenFileService : IOpenFileService
+    {
+        public string FileName { get; set; }
+
+        public string Filter { get; set; }
+
+        public string InitialDirectory { get; set; }
+
+        public bool? ShowDialog(Window owner)
+        {
+            var dialog = new OpenFileDialog { FileName = FileName, Filter = Filter, InitialDirectory = InitialDirectory };
+            bool? result = dialog.ShowDialog(owner);
+            FileName = dialog.FileName;
+            return result;
+        }
+    }
+
+    public class WPFSaveFileService : ISaveFileService
+    {
+        public string FileName { get; set; }
+
+        public string Filter { get; set; }
+
+        public string InitialDirectory { get; set; }
+
+        public bool? ShowDialog(Window owner)
+        {
+            var dialog = new SaveFileDialog { FileName = FileName, Filter = Filter, InitialDirectory = InitialDirectory, OverwritePrompt = true };
+            bool? result = dialog.ShowDialog(owner);
+            FileName = dialog.FileName;
+            return result;
+        }
+    }
+}
