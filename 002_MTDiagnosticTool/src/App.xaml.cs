@@ -5,7 +5,7 @@ using System.Configuration;
 using System.Linq;
 using System.Windows;
 using Cinch;
-using MTDiagnosticTool.Win32;
+using MTDiagnosticTool.Views;
 using System.Windows.Media;
 using MahApps.Metro.Controls;
 using System.IO;
@@ -171,6 +171,7 @@ namespace MTDiagnosticTool
                 currentDomain = AppDomain.CurrentDomain;
                 // The handler only logs. It does not stop the process from terminating.
                 currentDomain.UnhandledException += OnUnhandledException;
+                application.DispatcherUnhandledException += application.DispatcherUnhandledExceptionEventHandler;
 
                 MainWindow window = new MainWindow() { Topmost = true };
 
