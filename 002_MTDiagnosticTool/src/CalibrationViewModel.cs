@@ -4,7 +4,6 @@ using Cinch;
 using System.Drawing;
 using MTDiagnosticTool.Helpers;
 using System.Windows;
-using Utility;
 
 namespace MTDiagnosticTool
 {

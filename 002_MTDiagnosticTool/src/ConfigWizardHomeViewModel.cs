@@ -1,5 +1,4 @@
 using Cinch;
-using MTDiagnosticTool.Utility;
 using System.Windows;
 
 namespace MTDiagnosticTool

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using MEFedMVVM.ViewLoader;
 using Cinch;
 using WinInterop = System.Windows.Interop;
 using NLog;

@@ -63,13 +63,6 @@ namespace MTDiagnosticTool
         PortraitFlipped = 3
     }
 
-    public enum SettingsProfile : byte
-    {
-        Default = 0,
-        WhiteBoard = 1,
-        DigitalSignage = 2
-    }
-
     public enum TestState : int
     {
         Inactive = 0,

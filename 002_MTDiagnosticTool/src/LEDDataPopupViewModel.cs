@@ -13,16 +13,9 @@ namespace MTDiagnosticTool
     using System.Windows.Threading;
     using Telerik.Windows.Controls;
     using Telerik.Windows.Controls.Charting;
-    using Telerik.Windows.Data;
     using System.Windows.Controls;
     using Telrero.USBLib;
 
-    using System.Runtime.Remoting;
-    using System.Runtime.Remoting.Channels;
-    using System.Runtime.Remoting.Channels.Http;
-    using System.Runtime.Remoting.Channels.Ipc;
-    using System.Runtime.Remoting.Channels.Tcp;
-    using System.Runtime.Remoting.MetadataServices;
     using System.Windows.Media;
     using System.Xml.Serialization;
     using System.ComponentModel.Composition;

@@ -2,7 +2,6 @@ using System.Security;
 using System.Windows;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition;
-using MTDiagnosticTool.Win32;
 using System.ComponentModel;
 using Microsoft.Win32;
 using MahApps.Metro.Controls;
@@ -10,18 +9,6 @@ using Cinch;
 
 namespace MTDiagnosticTool
 {
-    /// <summary>
-    /// The values start at 1, so default(ScreenOrientation) is 0, which is not a named member and
-    /// is described as "Not Set".
-    /// </summary>
-    public enum ScreenOrientation
-    {
-        Landscape = 1,
-        LandscapeFlipped = 2,
-        Portrait = 3,
-        PortraitFlipped = 4
-    }
-    
     public static class ScreenOrientationExtensions
     {
         public static string GetDescription(this ScreenOrientation id)

@@ -2,7 +2,6 @@ using System.Security;
 using System.Windows;
 using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition;
-using MTDiagnosticTool.Win32;
 using Microsoft.Win32;
 using MahApps.Metro.Controls;
 using Cinch;

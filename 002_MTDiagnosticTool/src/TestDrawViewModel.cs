@@ -16,8 +16,6 @@ using System.Windows.Media;
 using MTDiagnosticTool.Helpers;
 using NLog;
 using System.Collections.Generic;
-using Telrero.USBLib.QueryCommand;
-using MTDiagnosticTool.ViewModels;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Media;

@@ -10,7 +10,6 @@ namespace MTDiagnosticTool
 
     using Cinch;
 
-    using Dashboard;
 
     using MahApps.Metro.Controls;
 

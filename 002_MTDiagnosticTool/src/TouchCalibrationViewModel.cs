@@ -8,8 +8,6 @@ using System.Windows;
 using System.ComponentModel;
 using Telrero.USBLib;
 using System.Windows.Markup;
-using Telrero.USBLib.Commands;
-using Telrero.USBLib.ExceptionHandler;
 
 namespace MTDiagnosticTool
 {

@@ -2,11 +2,6 @@ using System.ComponentModel;
 
 namespace MTDiagnosticTool
 {
-    public class UpgradeDevice
-    {
-        public string Name { get; set; }
-    }
-
     /// <summary>
     /// List entry wrapping an item with check and enable flags for binding. Each setter notifies
     /// unconditionally, even when the value is unchanged.

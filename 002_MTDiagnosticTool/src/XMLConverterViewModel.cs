@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using Cinch;
 using System.Reflection;
 using System.ComponentModel.Composition;
-using MTDiagnosticTool.Win32;
 using System.Windows.Threading;
 using System.Linq.Expressions;
 using System.ComponentModel;

@@ -29,11 +29,11 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// XmlSerializer cannot serialize Dictionary members, so these types are written by hand
-        /// with XmlTextWriter rather than serialized. The dictionary fields are never initialised
-        /// here, so a new XMLDevice has null collections.
+        /// with XmlTextWriter rather than serialized. Keyed by integer id; the same id is also held
+        /// in the value's Id property.
         /// </summary>
         [XmlElement("SensorBar", Type=typeof(XMLSensorBar))]
-        public Dictionary<int, XMLSensorBar> sensorBars;
+        public Dictionary<int, XMLSensorBar> sensorBars = new Dictionary<int, XMLSensorBar>();
     }
 
     [Serializable()]
@@ -44,7 +44,7 @@ namespace MTDiagnosticTool
         public int Id { get; set; }
 
         [XmlElement("Camera", Type = typeof(XMLCamera))]
-        public Dictionary<int, XMLCamera> cameras;
+        public Dictionary<int, XMLCamera> cameras = new Dictionary<int, XMLCamera>();
 	}
 
     [Serializable()]
@@ -55,7 +55,7 @@ namespace MTDiagnosticTool
         public int Id { get; set; }
 
         [XmlElement("Led", Type = typeof(XMLLed))]
-        public Dictionary<int, XMLLed> leds;
+        public Dictionary<int, XMLLed> leds = new Dictionary<int, XMLLed>();
 	}
 
     [Serializable()]

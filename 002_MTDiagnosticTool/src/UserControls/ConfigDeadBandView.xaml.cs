@@ -2,7 +2,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using Cinch;
-using MTDiagnosticTool.ViewModel;
 using NLog;
 
 namespace MTDiagnosticTool.UserControls

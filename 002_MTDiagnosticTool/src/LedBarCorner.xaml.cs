@@ -1,0 +1,16 @@
+namespace MTDiagnosticTool
+{
+    using System.Windows.Controls;
+
+    /// <summary>
+    /// Interaction logic for LedBarCorner.xaml: the LEDs of one bar (DataContext a
+    /// LedBarViewModel), each coloured by LedValueConverter against the window's view model.
+    /// </summary>
+    public partial class LedBarCorner : UserControl
+    {
+        public LedBarCorner()
+        {
+            InitializeComponent();
+        }
+    }
+}
