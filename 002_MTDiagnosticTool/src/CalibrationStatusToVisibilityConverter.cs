@@ -31,11 +31,11 @@ namespace MTDiagnosticTool
             // try to convert passed value into SensorBarStatus type
             // if value is defined and is equal to expected value
             Boolean calibrationValue = false;
-            // An undefined value or any status other than Calibrated counts as not calibrated, so
+            // An undefined value or any status other than CalibrationDone counts as not calibrated, so
             // the element shows for the false parameter.
             if (Enum.IsDefined(typeof(SensorBarStatus), value))
             {
-                if ((SensorBarStatus)value == SensorBarStatus.Calibrated)
+                if ((SensorBarStatus)value == SensorBarStatus.CalibrationDone)
                 {
                     calibrationValue = true;
                 }

@@ -11,21 +11,21 @@ namespace MTDiagnosticTool
     {
         private string message;
         private Led led;
-        LEDVisibilityStatusEx status = LEDVisibilityStatusEx.NotVisible;
+        LEDVisibilityStatusEx status = LEDVisibilityStatusEx.BadVisibility;
 
         int camId;
 
 
         public FailedLEDS()
         {
-            Led = new Led(0, 0, true, LEDVisibilityStatus.NotVisible);
+            Led = new Led(0, 0, true, LEDVisibilityStatus.Neutral);
             Message = "OK";
             camId = 0;
         }
 
         public FailedLEDS(int camId)
         {
-            Led = new Led(0, 0, true, LEDVisibilityStatus.NotVisible);
+            Led = new Led(0, 0, true, LEDVisibilityStatus.Neutral);
             Message = "??";
             this.camId = camId;
         }
@@ -45,7 +45,7 @@ namespace MTDiagnosticTool
                 return err;
             }
             
-            // Saturated is checked before Clipped; a value inside the band leaves errorValue at 0,
+            // BadHiThreshold is checked before BadLoThreshold; a value inside the band leaves errorValue at 0,
             // giving "00%".
             if (led.Value >= led.Max)
             {
@@ -57,7 +57,7 @@ namespace MTDiagnosticTool
                 // The cast to int truncates toward zero, so 12.9 becomes 12.
                 errorValue = (int)(((double)(led.Value - led.Max) / (double)led.Max) * 100);
 
-                status = LEDVisibilityStatusEx.Saturated;
+                status = LEDVisibilityStatusEx.BadHiThreshold;
             }
             else
             {
@@ -70,7 +70,7 @@ namespace MTDiagnosticTool
 
                     errorValue = (int)(((double)(led.Value - led.Min) / (double)led.Min) * 100);
 
-                    status = LEDVisibilityStatusEx.Clipped;
+                    status = LEDVisibilityStatusEx.BadLoThreshold;
                 }
             }
 
@@ -94,19 +94,19 @@ namespace MTDiagnosticTool
             Led.Status = led.Status;
             Led.StatusDescription = led.StatusDescription;
             // Status is reset from the LED status first; GetFailedErrorPercent may then refine it
-            // to Saturated or Clipped.
-            status = Led.Status;
+            // to BadHiThreshold or BadLoThreshold.
+            status = (LEDVisibilityStatusEx)Led.Status;
 
             switch (Led.Status)
             {
-                case LEDVisibilityStatus.OK:
+                case LEDVisibilityStatus.Good:
                     Message = "OK";
                     break;
-                case LEDVisibilityStatus.NotVisible:
-                case LEDVisibilityStatus.UnConnected:
+                case LEDVisibilityStatus.Neutral:
+                case LEDVisibilityStatus.Skipped:
                     Message = "--";
                     break;
-                case LEDVisibilityStatus.Failed:
+                case LEDVisibilityStatus.Bad:
                     Message = GetFailedErrorPercent();
                     break;
                 default:
@@ -142,7 +142,7 @@ namespace MTDiagnosticTool
         /// </summary>
         public bool Failed {
             get {
-                return led.Status == LEDVisibilityStatus.Failed;
+                return led.Status == LEDVisibilityStatus.Bad;
             }
             set {
             

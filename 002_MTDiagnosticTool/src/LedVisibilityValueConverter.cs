@@ -46,12 +46,12 @@ namespace MTDiagnosticTool
             SolidColorBrush retval = LedNeutralColorBrush;
             switch ((LEDVisibilityStatusEx)value)
             {
-                case LEDVisibilityStatusEx.OK:
+                case LEDVisibilityStatusEx.Good:
                     { retval = LedOKColorBrush; break; }
                 // All three failure statuses share the grey fail brush.
-                case LEDVisibilityStatusEx.No_ID:
-                case LEDVisibilityStatusEx.ERROR_mismatched_number:
-                case LEDVisibilityStatusEx.ERROR_mismatched_visibility:
+                case LEDVisibilityStatusEx.BadVisibility:
+                case LEDVisibilityStatusEx.BadHiThreshold:
+                case LEDVisibilityStatusEx.BadLoThreshold:
                     { retval = LedFailColorBrush; break; }
                 default:
                     break;
