@@ -737,7 +737,7 @@ namespace Telrero.DFULib
 
         public bool CorrectUpgradeFile
         {
-            get { return file.Status >= FileStatus.CorrectSlave; }
+            get { return file.Status >= FileStatus.Correct; }
             set
             {
             }
@@ -864,6 +864,7 @@ namespace Telrero.DFULib
             get { return BatchUpgradeMgr.BatchMode; }
             set
             {
+                BatchUpgradeMgr.BatchMode = value;
             }
         }
 
@@ -1745,7 +1746,7 @@ namespace Telrero.DFULib
 
         public bool CanExecuteStartForcedUpgradeCommand()
         {
-            if (File.Status == FileStatus.NotOpened || File.Status == FileStatus.FileError || File.Status == FileStatus.DeviceError)
+            if (File.Status == FileStatus.Empty || File.Status == FileStatus.FileError || File.Status == FileStatus.DeviceError)
             {
                 return false;
             }
@@ -1763,7 +1764,7 @@ namespace Telrero.DFULib
                 return false;
             }
             // Check if File correct
-            if (File.Status < FileStatus.CorrectSlave)
+            if (File.Status < FileStatus.Correct)
             {
                 return false;
             }
@@ -2035,7 +2036,7 @@ namespace Telrero.DFULib
             // Check if no device found
             if (DeviceMode == DeviceMode.NotFound || DeviceMode == DeviceMode.Unnamed_Old_Dfu)
             {
-                if (file.Status >= FileStatus.CorrectSlave)
+                if (file.Status >= FileStatus.Correct)
                 {
                     file.Status = FileStatus.Opened;
                 }
@@ -2060,7 +2061,7 @@ namespace Telrero.DFULib
             }
 
             // Remove previous slave extension
-            if ((DeviceMode == DeviceMode.Unnamed_Dfu) && (file.Status >= FileStatus.CorrectSlave))
+            if ((DeviceMode == DeviceMode.Unnamed_Dfu) && (file.Status >= FileStatus.Correct))
             {
                 if ((hyphen >= 0) && (UpgradeStatus == UpgradeStatus.Idle) && !UpgradeAborted)
                 {
@@ -2213,7 +2214,7 @@ namespace Telrero.DFULib
                     TelreroDFU.Instance.Device.DeviceName = TelreroUSB.Instance.ProductString;
                     // The app version is major × 100 + minor, e.g. 2 and 5 give 205 (" 02.05").
                     // The minor is added through the setter so the string is rebuilt.
-                    versionNumberApp = TelreroUSB.Instance.MajorRevision * 100;
+                    versionNumberApp = (uint)(TelreroUSB.Instance.MajorRevision * 100);
                     VersionNumberApp += TelreroUSB.Instance.MinorRevision;
                     CheckNextBatchUpgradeStep();
                 }
