@@ -19,7 +19,7 @@ public class TelreroDFU
 
     private static TelreroDFU telreroDFU;
     private readonly DeviceManagementDfu deviceManagement = new DeviceManagementDfu();
-    private HwndSource notificationWindow;
+    private IDisposable notificationWindow;
 
     private TelreroDFU()
     {
@@ -102,8 +102,9 @@ public class TelreroDFU
 
     private void OpenNotificationWindow()
     {
-        notificationWindow = new HwndSource(new HwndSourceParameters("TelreroDFU") { ParentWindow = HWND_MESSAGE });
-        notificationWindow.AddHook(WndProc);
-        Device.WindowHandle = notificationWindow.Handle;
+        HwndSource window = new HwndSource(new HwndSourceParameters("TelreroDFU") { ParentWindow = HWND_MESSAGE });
+        window.AddHook(WndProc);
+        Device.WindowHandle = window.Handle;
+        notificationWindow = window;
     }
 }

@@ -2,13 +2,14 @@
  * Stand-in for STDFU.dll, the ST DFU driver library, and for the DFU device behind it: one simulated
  * DfuSe device held in memory. The file named by the environment variable STDFU_DEVICE describes it,
  * one key=value a line; the device is present while that file exists:
- *   name=TOUCH     product name         dfu=21     DFU version digits (21 = Rev 2.1, 20 = Rev 2.0)
+ *   name=TOUCH     product name         dfu=2.10   DFU version (2.10 = Rev 2.1, 2.0 = Rev 2.0)
  *   app=7.18       application version (absent: unnamed device)
  *   slaves=2       slaves behind a Rev 2.1 master
  *   flaw=1         a flash byte that keeps its erased value (verify then fails)
  * It answers status/state (dfuIDLE), DNLOAD block 0 commands (address pointer, SETDFUMODE,
  * SELECTSLAVE, SETSLAVESNUM, FINALIZE, RESET) and UPLOAD of block 1 ("VER" + DFU version + app
- * version + name) and block 2 (slave inventory: configured count, found count, slave ids).
+ * version + name, each version as the characters '0' + major, '0' + minor) and block 2 (slave
+ * inventory: configured count, found count, slave ids).
  * The flash of the master and of each slave is exported to the STDFUPRT stand-in (stdfusim_*).
  */
 #include <stdint.h>
@@ -37,7 +38,8 @@ typedef struct {
 static struct {
     char path[1024];
     char name[64];
-    int dfu, named, slaves, flaw, scan, target, alt;
+    int named, slaves, flaw, scan, target, alt;
+    unsigned dfuMajor, dfuMinor, dfu;
     uint8_t major[TARGETS], minor[TARGETS];
     uint8_t *flash[TARGETS];
 } dev;
@@ -58,7 +60,8 @@ static int load(void)
     for (int t = 0; t < TARGETS; t++) free(dev.flash[t]);
     memset(&dev, 0, sizeof dev);
     strncpy(dev.path, path, sizeof dev.path - 1);
-    dev.dfu = 21;
+    dev.dfuMajor = 2;
+    dev.dfuMinor = 10;
     dev.scan = 16;
     dev.target = -1;
     FILE *fp = fopen(path, "r");
@@ -67,7 +70,7 @@ static int load(void)
     while (fp && fgets(line, sizeof line, fp)) {
         line[strcspn(line, "\r\n")] = 0;
         if (strncmp(line, "name=", 5) == 0) strncpy(dev.name, line + 5, sizeof dev.name - 1);
-        else if (sscanf(line, "dfu=%d", &dev.dfu) == 1) continue;
+        else if (sscanf(line, "dfu=%u.%u", &dev.dfuMajor, &dev.dfuMinor) == 2) continue;
         else if (sscanf(line, "app=%u.%u", &a, &b) == 2) {
             dev.named = 1;
             for (int t = 0; t < TARGETS; t++) { dev.major[t] = a; dev.minor[t] = b; }
@@ -76,6 +79,7 @@ static int load(void)
         else if (sscanf(line, "flaw=%d", &dev.flaw) == 1) continue;
     }
     if (fp) fclose(fp);
+    dev.dfu = dev.dfuMajor * 100 + dev.dfuMinor;
     return 1;
 }
 
@@ -146,12 +150,12 @@ uint32_t STDFU_Dnload(uint32_t *phDevice, uint8_t *buf, uint32_t n, uint16_t blo
 {
     if (!load()) return STDFU_OPENDRIVERERROR;
     if (block != 0 || n == 0) return STDFU_BADPARAMETER;
-    int slave = dev.dfu >= 21 && n >= 2 && buf[1] < dev.slaves && buf[1] < dev.scan;
+    int slave = dev.dfu >= 210 && n >= 2 && buf[1] < dev.slaves && buf[1] < dev.scan;
     switch (buf[0]) {
     case 0x21: /* set address pointer */
         return STDFU_NOERROR;
     case 0x33: /* SETDFUMODE: master, or 0x11 + size + slave id */
-        if (dev.dfu < 21) return STDFU_BADPARAMETER;
+        if (dev.dfu < 210) return STDFU_BADPARAMETER;
         if (n >= 7 && buf[1] == 0x11) {
             if (buf[6] >= dev.slaves) return STDFU_BADPARAMETER;
             dev.target = buf[6];
@@ -164,11 +168,11 @@ uint32_t STDFU_Dnload(uint32_t *phDevice, uint8_t *buf, uint32_t n, uint16_t blo
         dev.target = buf[1];
         return STDFU_NOERROR;
     case 0x37: /* SETSLAVESNUM */
-        if (dev.dfu < 21 || n < 2) return STDFU_BADPARAMETER;
+        if (dev.dfu < 210 || n < 2) return STDFU_BADPARAMETER;
         dev.scan = buf[1];
         return STDFU_NOERROR;
     case 0x34: /* FINALIZE: stores the new version of the selected target */
-        if (dev.dfu < 21 || n < 3) return STDFU_BADPARAMETER;
+        if (dev.dfu < 210 || n < 3) return STDFU_BADPARAMETER;
         dev.major[dev.target + 1] = buf[1];
         dev.minor[dev.target + 1] = buf[2];
         if (dev.target < 0) dev.named = 1;
@@ -187,13 +191,13 @@ uint32_t STDFU_Upload(uint32_t *phDevice, uint8_t *buf, uint32_t n, uint16_t blo
     if (dev.alt != 1 || n < 8) return STDFU_ERRORWHILEREADING;
     memset(buf, 0, n);
     if (block == 1) {
-        snprintf((char *)buf, n, "VER%c%c", '0' + dev.dfu / 10, '0' + dev.dfu % 10);
+        snprintf((char *)buf, n, "VER%c%c", '0' + dev.dfuMajor, '0' + dev.dfuMinor);
         buf[5] = dev.named ? '0' + dev.major[0] : 0xFF;
         buf[6] = dev.named ? '0' + dev.minor[0] : 0xFF;
         strncpy((char *)buf + 7, dev.name, n - 8);
         return STDFU_NOERROR;
     }
-    if (block == 2 && dev.dfu >= 21) {
+    if (block == 2 && dev.dfu >= 210) {
         int found = dev.slaves < dev.scan ? dev.slaves : dev.scan;
         buf[0] = dev.scan;
         buf[1] = found;

@@ -314,16 +314,15 @@ uint32_t STDFUFILES_GetImageNbElement(uint32_t handle, uint32_t *pNbElements)
     return STDFUFILES_NOERROR;
 }
 
-/* With Data NULL only the address and length are returned, else the data is copied to Data. */
+/* With Data NULL only the address and length are returned, else the whole data is also copied to
+ * Data, which the caller sized from an earlier call. */
 uint32_t STDFUFILES_GetImageElement(uint32_t handle, uint32_t rank, DFUIMAGEELEMENT *pElement)
 {
     Image *im = image(handle);
     if (!im || rank >= im->count) return STDFUFILES_BADPARAMETER;
     pElement->dwAddress = im->elems[rank].dwAddress;
-    if (pElement->Data)
-        memcpy(pElement->Data, im->elems[rank].Data,
-               pElement->dwDataLength < im->elems[rank].dwDataLength ? pElement->dwDataLength : im->elems[rank].dwDataLength);
     pElement->dwDataLength = im->elems[rank].dwDataLength;
+    if (pElement->Data) memcpy(pElement->Data, im->elems[rank].Data, im->elems[rank].dwDataLength);
     return STDFUFILES_NOERROR;
 }
 
