@@ -13,7 +13,6 @@ public class TelreroDFU
     private const int WM_DEVICECHANGE = 0x0219;
     private const int DBT_DEVICEARRIVAL = 0x8000;
     private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
-    private const int DBT_DEVTYP_DEVICEINTERFACE = 5;
     private const int DBCC_NAME_OFFSET = 28;
     private static readonly IntPtr HWND_MESSAGE = new IntPtr(-3);
 
@@ -85,7 +84,7 @@ public class TelreroDFU
         int eventType = wParam.ToInt32();
         if (msg == WM_DEVICECHANGE && lParam != IntPtr.Zero
             && (eventType == DBT_DEVICEARRIVAL || eventType == DBT_DEVICEREMOVECOMPLETE)
-            && Marshal.ReadInt32(lParam, 4) == DBT_DEVTYP_DEVICEINTERFACE)
+            && Marshal.ReadInt32(lParam, 4) == DeviceManagementDfu.DBT_DEVTYP_DEVICEINTERFACE)
         {
             string path = Marshal.PtrToStringAuto(new IntPtr(lParam.ToInt64() + DBCC_NAME_OFFSET));
             if (eventType == DBT_DEVICEARRIVAL)

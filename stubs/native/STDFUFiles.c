@@ -9,6 +9,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "dfuse.h"
 
 #define STDFUFILES_NOERROR 0x12340000u
 #define STDFUFILES_ERROR_OFFSET 0x12346000u
@@ -17,12 +18,6 @@
 #define STDFUFILES_BADFORMAT (STDFUFILES_ERROR_OFFSET + 0x05)
 #define STDFUFILES_BADPARAMETER (STDFUFILES_ERROR_OFFSET + 0x08)
 
-typedef struct { uint32_t dwAddress; uint32_t dwDataLength; uint8_t *Data; } DFUIMAGEELEMENT;
-typedef struct {
-    uint32_t dwStartAddress, dwAliasedAddress, dwSectorIndex, dwSectorSize;
-    uint8_t bSectorType; uint8_t UseForOperation;
-} MAPPINGSECTOR;
-typedef struct { uint8_t nAlternate; char *Name; uint32_t NbSectors; MAPPINGSECTOR *pSectors; } MAPPING;
 
 typedef struct { uint8_t alt; char name[256]; uint32_t count; DFUIMAGEELEMENT *elems; } Image;
 typedef struct { char *path; uint16_t vid, pid, bcd; uint32_t count; Image **targets; } DfuFile;

@@ -11,6 +11,7 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include "dfuse.h"
 
 #define STDFUPRT_NOERROR 0x12340000u
 #define STDFUPRT_ERROR_OFFSET 0x12350000u
@@ -20,12 +21,6 @@
 
 enum { OPERATION_DETACH, OPERATION_RETURN, OPERATION_UPLOAD, OPERATION_ERASE, OPERATION_UPGRADE };
 
-typedef struct { uint32_t dwAddress; uint32_t dwDataLength; uint8_t *Data; } DFUIMAGEELEMENT;
-typedef struct {
-    uint32_t dwStartAddress, dwAliasedAddress, dwSectorIndex, dwSectorSize;
-    uint8_t bSectorType; uint8_t UseForOperation;
-} MAPPINGSECTOR;
-typedef struct { uint8_t nAlternate; char *Name; uint32_t NbSectors; MAPPINGSECTOR *pSectors; } MAPPING;
 
 #pragma pack(push, 1)
 typedef struct {
