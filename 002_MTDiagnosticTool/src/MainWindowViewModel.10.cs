@@ -38,7 +38,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private async Task SaveSettingsAsync(string args)
         {
-            AcknowledgeState ackState = AcknowledgeState.Pending;
+            AcknowledgeState ackState = AcknowledgeState.Idle;
             bool rebootRequired = false;
             if (!TelreroUSB.Instance.IsConnected || usbBusy)
             {
@@ -86,11 +86,11 @@ namespace MTDiagnosticTool
                                 // The loop ends on the first acknowledgement, after RETRYCOUNT
                                 // tries, or on cancellation. Cancellation leaves ackState
                                 // non-acknowledged, so the failure path below reports it.
-                                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                                 {
-                                    ackState = await SaveModes(clone);
+                                    ackState = await WriteTouchSettingsAsync(clone);
                                 }
-                                if (ackState != AcknowledgeState.Acknowledged)
+                                if (ackState != AcknowledgeState.Ok)
                                 {
                                     SavingSettings = false;
                                     InfoPopupMessage = String.Format("Save Settings \nMode Data Failed. \n{0}", ackState.ToString());
@@ -115,11 +115,11 @@ namespace MTDiagnosticTool
                     else
                     {
                         currentWriteAcknowledgeId = 7;
-                        for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                        for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                         {
-                            ackState = await SaveModes(clone);
+                            ackState = await WriteTouchSettingsAsync(clone);
                         }
-                        if (ackState != AcknowledgeState.Acknowledged)
+                        if (ackState != AcknowledgeState.Ok)
                         {
                             SavingSettings = false;
                             InfoPopupMessage = String.Format("Save Settings \nMode Data Failed. \n{0}", ackState.ToString());
@@ -135,12 +135,12 @@ namespace MTDiagnosticTool
                 currentWriteAcknowledgeId = 3;
                 // ackState is reset before each group. Otherwise the previous group's Acknowledged
                 // would skip this loop entirely.
-                ackState = AcknowledgeState.Pending;
-                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                ackState = AcknowledgeState.Idle;
+                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ackState = await SaveCalibration(clone);
+                    ackState = await WriteAlgorithmSettings(clone);
                 }
-                if (ackState != AcknowledgeState.Acknowledged)
+                if (ackState != AcknowledgeState.Ok)
                 {
                     SavingSettings = false;
                     InfoPopupMessage = String.Format("Save Settings \nShadow Data Failed. \n{0}", ackState.ToString());
@@ -155,12 +155,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 4.0)
                 {
                     currentWriteAcknowledgeId = 4;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveTouchReject(clone);
+                        ackState = await WriteOperationTimesSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nShadow Data Failed. \n{0}", ackState.ToString());
@@ -174,12 +174,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 4.2)
                 {
                     currentWriteAcknowledgeId = 6;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveScreenMask(clone);
+                        ackState = await WriteTouchConfidenceSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nCharms Data Failed. \n{0}", ackState.ToString());
@@ -193,12 +193,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 5.3)
                 {
                     currentWriteAcknowledgeId = 8;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveTouchTransforms(clone);
+                        ackState = await WriteTouchPositionSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nTransforms Data Failed. \n{0}", ackState.ToString());
@@ -213,12 +213,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 7.0)
                 {
                     currentWriteAcknowledgeId = 9;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveStylusSettings(clone);
+                        ackState = await WriteTouchColorChangeSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nStylus Data Failed. \n{0}", ackState.ToString());
@@ -232,12 +232,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 7.2)
                 {
                     currentWriteAcknowledgeId = 10;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveRegionsMask(clone);
+                        ackState = await WriteScreenMaskSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nRegions Mask Data Failed. \n{0}", ackState.ToString());
@@ -253,12 +253,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 7.51)
                 {
                     currentWriteAcknowledgeId = 11;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
-                        ackState = await SaveWater(clone);
+                        ackState = await WriteWatershedShadowSettings(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nLiquid Rejection Data Failed. \n{0}", ackState.ToString());
@@ -272,12 +272,12 @@ namespace MTDiagnosticTool
                 if (firmwareVersion >= 7.41)
                 {
                     currentWriteAcknowledgeId = 12;
-                    ackState = AcknowledgeState.Pending;
-                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                    ackState = AcknowledgeState.Idle;
+                    for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
                         ackState = await SaveStylusShadows(clone);
                     }
-                    if (ackState != AcknowledgeState.Acknowledged)
+                    if (ackState != AcknowledgeState.Ok)
                     {
                         SavingSettings = false;
                         InfoPopupMessage = String.Format("Save Settings \nStylus Shadows Data Failed. \n{0}", ackState.ToString());
@@ -291,12 +291,12 @@ namespace MTDiagnosticTool
                 // The auxiliary port group has no version gate and is sent to every device whose
                 // revision parses.
                 currentWriteAcknowledgeId = 13;
-                ackState = AcknowledgeState.Pending;
-                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                ackState = AcknowledgeState.Idle;
+                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
                     ackState = await SaveAuxPort(clone);
                 }
-                if (ackState != AcknowledgeState.Acknowledged)
+                if (ackState != AcknowledgeState.Ok)
                 {
                     SavingSettings = false;
                     InfoPopupMessage = String.Format("Save Settings \nAuxiliary Port Data Failed. \n{0}", ackState.ToString());
@@ -361,11 +361,11 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Sends one ConnectPipes feature report built from the snapshot, then waits for the
+        /// Sends one StylusShadows feature report built from the snapshot, then waits for the
         /// matching acknowledgement. A timeout returns Timeout, and cancellation before sending
         /// returns Canceled.
         /// </summary>
-        private async Task<AcknowledgeState> SaveModes(SettingsModel dummy)
+        private async Task<AcknowledgeState> SaveStylusShadows(SettingsModel dummy)
         {
             // A fresh completion source is created before the report is sent, so an ack from an
             // earlier attempt cannot complete this one.
@@ -375,9 +375,9 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] buffer = new byte[(int)OutFeatureReport.ConnectPipes.GetLength()];
+            byte[] buffer = new byte[(int)OutFeatureReport.StylusShadows.GetLength()];
             buffer[0] = 32;
-            buffer[1] = (byte)OutFeatureReport.ConnectPipes;
+            buffer[1] = (byte)OutFeatureReport.StylusShadows;
             // 16-bit values are packed low byte first. For example, 300 (0x012C) is written as
             // 0x2C at byte 2 and 0x01 at byte 3. Bits above 16 are dropped.
             buffer[2] = (byte)(dummy.StylusShadowMinArea & 0xFF);

@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 
 namespace MTDiagnosticTool
 {
-    public partial class MainWindowViewModel : ViewModelBase, IDisposable
+    public partial class MainWindowViewModel : Cinch.ViewModelBase, IDisposable
     {
         /// <summary>
         /// Each writer follows the same sequence: arm a fresh acknowledgement source, stop if
@@ -39,15 +39,15 @@ namespace MTDiagnosticTool
             // always waits for the acknowledgement or the timeout.
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
             // The buffer size comes from the report code's GetLength(). Writing an index past that
             // length throws, so new fields need the length to grow with them.
-            byte[] data = new byte[(int)OutFeatureReport.TOUCHCOLORCHANGE.GetLength()];
+            byte[] data = new byte[(int)OutFeatureReport.Stylus.GetLength()];
             // In this report the code sits at index 1 after a leading 32, so all field offsets are
             // shifted by one compared with reports that start with the code.
             data[0] = 32;
-            data[1] = (byte)OutFeatureReport.TOUCHCOLORCHANGE;
+            data[1] = (byte)OutFeatureReport.Stylus;
             data[2] = Convert.ToByte(sm.StylusEnabled);
             data[3] = Convert.ToByte(sm.EraserEnabled);
             // 16-bit fields are sent low byte first. For example, 300 becomes 0x2C then 0x01. The
@@ -81,16 +81,16 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
 
             // The mode flag decides how offsets 4-39 are filled. False sends the full 3x3 matrix;
             // true sends gain and offset values placed into the same nine slots.
             bool tm = sm.SelectedTouchTransformMode;
             bool en = sm.TouchMacTransformEnable;
-            byte[] data = new byte[(int)OutFeatureReport.ADVANCEDCALIBRATION.GetLength()];
+            byte[] data = new byte[(int)OutFeatureReport.TouchTransform.GetLength()];
 
-            data[0] = (byte)OutFeatureReport.ADVANCEDCALIBRATION;
+            data[0] = (byte)OutFeatureReport.TouchTransform;
             data[1] = Convert.ToByte(tm);
             data[2] = Convert.ToByte(en);
             data[3] = (byte)sm.ScreenRotation;
@@ -219,10 +219,10 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.TOUCHCONFIDENCE.GetLength()];
-            data[0] = (byte)OutFeatureReport.TOUCHCONFIDENCE;
+            byte[] data = new byte[(int)OutFeatureReport.ScreenMask.GetLength()];
+            data[0] = (byte)OutFeatureReport.ScreenMask;
             data[1] = (byte)sm.TouchConfidence;
             // Edge masks are percentages mapped onto the 16-bit range. 25 gives a quarter of
             // MAX_UINT16, truncated, then sent low byte first. The fraction is recomputed for the
@@ -252,13 +252,13 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.WATERSHEDSHADOW.GetLength()];
+            byte[] data = new byte[(int)OutFeatureReport.Water.GetLength()];
             // Like the colour-change report, this one carries a leading 32, with the report code
             // at index 1.
             data[0] = 32;
-            data[1] = (byte)OutFeatureReport.WATERSHEDSHADOW;
+            data[1] = (byte)OutFeatureReport.Water;
             data[2] = (byte)sm.WaterRejectMode;
             data[3] = (byte)sm.WaterRejectAmount;
             data[4] = (byte)(sm.WaterShadowMinArea & 0xff);
@@ -282,11 +282,11 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.SCREENMASK.GetLength()];
+            byte[] data = new byte[(int)OutFeatureReport.RegionsMask.GetLength()];
             data[0] = 32;
-            data[1] = (byte)OutFeatureReport.SCREENMASK;
+            data[1] = (byte)OutFeatureReport.RegionsMask;
             // Byte 2 holds the region enable state, taken from Settings rather than from the model
             // passed in.
             data[2] = Settings.RegionMaskEnabledToData();
@@ -342,10 +342,10 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.OPERATIONTIMES.GetLength()];
-            data[0] = (byte)OutFeatureReport.OPERATIONTIMES;
+            byte[] data = new byte[(int)OutFeatureReport.CalibrationDataEx.GetLength()];
+            data[0] = (byte)OutFeatureReport.CalibrationDataEx;
             // Byte 1 is a bit field. Bit 0 is the reject enable, and bit 1 is set when the maximum
             // area means the full screen.
             data[1] = Convert.ToByte(sm.TouchRejectEnable);
@@ -380,10 +380,10 @@ namespace MTDiagnosticTool
             task = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
-                return AcknowledgeState.RunAborted;
+                return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.ALGORITHM.GetLength()];
-            data[0] = (byte)OutFeatureReport.ALGORITHM;
+            byte[] data = new byte[(int)OutFeatureReport.CalibrationData.GetLength()];
+            data[0] = (byte)OutFeatureReport.CalibrationData;
             data[1] = (byte)sm.UsbBootDelay;
             data[2] = (byte)sm.NewTouchDelay;
             // The threshold is cast to byte before the multiply by 10, and the product is cast to

@@ -36,9 +36,9 @@ namespace MTDiagnosticTool
 
             var task1 = this.writeAckEvent.Task;
             // The buffer size comes from the report id, so every byte not set below is sent as 0.
-            var data = new byte[(int)OutFeatureReport.TOUCH_SETTINGS.GetLength()];
+            var data = new byte[(int)OutFeatureReport.TouchModes.GetLength()];
 
-            data[0] = (byte)OutFeatureReport.TOUCH_SETTINGS;
+            data[0] = (byte)OutFeatureReport.TouchModes;
             data[1] = (byte)settings.MouseMode;
 
             data[2] = Convert.ToByte(settings.TouchWindowsEnableData);
@@ -85,7 +85,7 @@ namespace MTDiagnosticTool
         /// <summary>
         ///     Loads the auxiliary configuration.
         /// </summary>
-        private async void LoadAuxConfig()
+        private async void ExecuteLoadAuxConfig(object args)
         {
             // Off the UI thread, the command is re-posted to the dispatcher and this call ends, so
             // the loading below only runs on the UI thread.
@@ -117,12 +117,12 @@ namespace MTDiagnosticTool
                 this.ShowInfoDialogFromAsync(this);
             });
 
-            if (await this.LoadAuxPort())
+            if (await this.LoadAuxPortSettingsAsync())
             {
                 // Port 1 has no Baantan case, so a port 1 in Baantan mode loads nothing extra.
                 switch (this.Settings.ComPortFunction)
                 {
-                    case AuxPortFunction.Baanthru:
+                    case AuxPortFunction.VirtualButtons:
                         this.Com1VirtualButtons = await this.LoadVirtualButtons(4);
 
                         if (this.Com1VirtualButtons.Count > 0)
@@ -136,13 +136,13 @@ namespace MTDiagnosticTool
                         }
 
                         break;
-                    case AuxPortFunction.UsbMirror:
+                    case AuxPortFunction.USBMirror:
                         
                         // usb mirror segment
                         this.InfoPopupMessage = string.Format("Load Settings \nUSB Mirror Mask  ");
-                        var readMaskResult = await this.LoadUSBMirrorMask();
+                        var readMaskResult = await this.LoadMirrorMask();
 
-                        if (readMaskResult.State == AcknowledgeState.READ_USB_MIRROR_MASK)
+                        if (readMaskResult.State == AcknowledgeState.Ok)
                         {
                             // Byte 0 of the reply is the report id, and the mask is in byte 1.
                             this.Com1UsbMirrorMask = readMaskResult.Data[1];
@@ -159,7 +159,7 @@ namespace MTDiagnosticTool
 
                 switch (this.Settings.AuxPortFunction)
                 {
-                    case AuxPortFunction.Baantan:
+                    case AuxPortFunction.GPIOButtons:
                         this.Com2VirtualButtons = await this.LoadVirtualButtons(2);
 
                         if (this.Com2VirtualButtons.Count > 0)
@@ -173,17 +173,17 @@ namespace MTDiagnosticTool
                         }
 
                         break;
-                    case AuxPortFunction.Baanthru:
+                    case AuxPortFunction.VirtualButtons:
                         this.Com2VirtualButtons = await this.LoadVirtualButtons(4);
 
                         break;
-                    case AuxPortFunction.UsbMirror:
+                    case AuxPortFunction.USBMirror:
 
                         // usb mirror segment
                         this.InfoPopupMessage = string.Format("Load Settings \nUSB Mirror Mask  ");
-                        var readMaskResult = await this.LoadUSBMirrorMask();
+                        var readMaskResult = await this.LoadMirrorMask();
 
-                        if (readMaskResult.State == AcknowledgeState.READ_USB_MIRROR_MASK)
+                        if (readMaskResult.State == AcknowledgeState.Ok)
                         {
                             this.Com2UsbMirrorMask = readMaskResult.Data[1];
                             this.SetMirrorMask(this.Com2UsbMirrorMask);
@@ -202,7 +202,7 @@ namespace MTDiagnosticTool
         /// <summary>
         ///     Saves the auxiliary configuration.
         /// </summary>
-        private async void SaveAuxConfig()
+        private async void ExecuteSaveAuxConfig(object args)
         {
             // Same dispatcher hand-off as in loading: the save runs only on the UI thread.
             if (this.Dispatcher.Thread != Thread.CurrentThread)
@@ -211,7 +211,7 @@ namespace MTDiagnosticTool
                 return;
             }
 
-            var writeAct = AcknowledgeState.SAVE_AUX_SETTING_ERROR;
+            var writeAct = AcknowledgeState.Fail;
             var counter = 0;
             // The clone takes the encoded port parameters, leaving this.Settings unchanged until
             // the device accepts them.
@@ -225,7 +225,7 @@ namespace MTDiagnosticTool
 
             // In Baantan mode the second port parameters are always sent as 0, and the com2 fields
             // are ignored.
-            cloneSettings.AuxPortParameters = (cloneSettings.AuxPortFunction == AuxPortFunction.Baantan) ? 0
+            cloneSettings.AuxPortParameters = (cloneSettings.AuxPortFunction == AuxPortFunction.GPIOButtons) ? 0
                 : this.GetAuxParameters(
                     this.com2StopBits,
                     this.com2DataBits,
@@ -246,15 +246,15 @@ namespace MTDiagnosticTool
 
                 // This is set before the retries so the acknowledgement handler can match replies
                 // to the connector-setting write.
-                this.currentWriteAcknowledgeId = (byte)OutFeatureReport.SAVE_CONNECTOR_SETTING;
+                this.currentWriteAcknowledgeId = (byte)OutFeatureReport.ComPort;
                 
                 // Retry until the save is acknowledged.
-                while (counter++ < RETRYCOUNT && writeAct != AcknowledgeState.SAVE_AUX_SETTING_OK && !this.token.IsCancellationRequested)
+                while (counter++ < RETRYCOUNT && writeAct != AcknowledgeState.Ok && !this.token.IsCancellationRequested)
                 {
                     writeAct = await this.SaveAuxPort(cloneSettings);
                 }
 
-                if (writeAct != AcknowledgeState.SAVE_AUX_SETTING_OK)
+                if (writeAct != AcknowledgeState.Ok)
                 {
                     this.InfoPopupMessage = string.Format("Save Settings \nAuxiliary Port Data Failed. \n{0}", writeAct.ToString());
                     this.ShowInfoDialogFromAsync();
@@ -265,7 +265,7 @@ namespace MTDiagnosticTool
                 // returns at once, so the port 2 extras and the OK popup are skipped.
                 switch (this.Settings.ComPortFunction)
                 {
-                    case AuxPortFunction.Baanthru:
+                    case AuxPortFunction.VirtualButtons:
                         this.InfoPopupMessage = string.Format("Save Settings \nVirtual Buttons");
 
                         var result = await this.SendVirtualButtons(this.com1VirtualButtons);
@@ -279,10 +279,10 @@ namespace MTDiagnosticTool
                         }
 
                         break;
-                    case AuxPortFunction.UsbMirror:
+                    case AuxPortFunction.USBMirror:
                         this.InfoPopupMessage = string.Format("Save Settings \nUSB Mirror Mask");
 
-                        result = await this.SendMirrorMask();
+                        result = await this.SaveMirrorMask(RETRYCOUNT);
 
                         if (!result)
                         {
@@ -298,8 +298,8 @@ namespace MTDiagnosticTool
                 {
                     // Baantan and Baanthru both send com2VirtualButtons. Loading reads 2 buttons
                     // for Baantan and 4 for Baanthru.
-                    case AuxPortFunction.Baantan:
-                    case AuxPortFunction.Baanthru:
+                    case AuxPortFunction.GPIOButtons:
+                    case AuxPortFunction.VirtualButtons:
                         this.InfoPopupMessage = string.Format("Save Settings \nVirtual Buttons");
 
                         var result = await this.SendVirtualButtons(this.com2VirtualButtons);
@@ -312,10 +312,10 @@ namespace MTDiagnosticTool
                         }
 
                         break;
-                    case AuxPortFunction.UsbMirror:
+                    case AuxPortFunction.USBMirror:
                         this.InfoPopupMessage = string.Format("Save Settings \nUSB Mirror Mask");
 
-                        result = await this.SendMirrorMask();
+                        result = await this.SaveMirrorMask(RETRYCOUNT);
 
                         if (!result)
                         {
@@ -348,7 +348,7 @@ namespace MTDiagnosticTool
             for (byte i = 0; i < count; i++)
             {
                 var result = await this.LoadVirtualButton(i);
-                if (result.State == AcknowledgeState.READ_VIRTUAL_BUTTON)
+                if (result.State == AcknowledgeState.Ok)
                 {
                     // Raw.
                     var raw = new StringBuilder();
@@ -359,7 +359,7 @@ namespace MTDiagnosticTool
                     var x2 = ((uint)result.Data[9] << 8) | result.Data[8]; // keycode 2
 
                     // filter out if keycodes are zero
-                    if (x1 != 0 || (x2 != 0 && result.Data[0] == (int)OutFeatureReport.READ_VIRTUAL_BUTTON))
+                    if (x1 != 0 || (x2 != 0 && result.Data[0] == (int)OutFeatureReport.VirtualButtons))
                     {
                         var button = new VirtualButtonViewModel(result.Data[1], x1, x2);
                         button.X = ((uint)result.Data[3] << 8) | result.Data[2];

@@ -57,11 +57,11 @@ namespace MTDiagnosticTool
             var saveButton = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
-                return AcknowledgeState.Cancelled;
+                return AcknowledgeState.Canceled;
 
-            var vbdata = new byte[OutFeatureReport.SaveVirtualButtons.GetLength()];            
+            var vbdata = new byte[OutFeatureReport.VirtualButtons.GetLength()];            
             vbdata[0] = 32;
-            vbdata[1] = (byte)OutFeatureReport.SaveVirtualButtons;
+            vbdata[1] = (byte)OutFeatureReport.VirtualButtons;
             vbdata[2] = (byte)vb.Id;
             // Coordinates and sizes go out little-endian, low byte first; X = 0x0123 gives bytes
             // 0x23 then 0x01. Only the low 16 bits are kept.
@@ -107,41 +107,41 @@ namespace MTDiagnosticTool
         }
         async Task<bool> SendVirtualButton(VirtualButtonViewModel vb)
         {
-            var ret = AcknowledgeState.NotInitiated;
+            var ret = AcknowledgeState.Idle;
             // The expected acknowledgement id is set once before the retries; it tells which write
             // report an incoming acknowledgement belongs to.
-            currentWriteAcknowledgeId = (int)OutFeatureReport.SaveVirtualButtons;
+            currentWriteAcknowledgeId = (int)OutFeatureReport.VirtualButtons;
             // Retries stop on the first acknowledgement, on cancellation, or after RETRYCOUNT
             // attempts; if the token is already cancelled no attempt runs and the result is false.
-            for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Acknowledged  && !token.IsCancellationRequested; i++)
+            for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Ok  && !token.IsCancellationRequested; i++)
                 ret = await SaveVirtualButtons(vb);
 
-            return ret == AcknowledgeState.Acknowledged;
+            return ret == AcknowledgeState.Ok;
         }
-        async Task<AcknowledgeEventArgs> LoadVirtualButtons(byte id)
+        async Task<AcknowledgeEventArgs> LoadVirtualButton(byte id)
         {
-            AcknowledgeState state = AcknowledgeState.NotInitiated;
+            AcknowledgeState state = AcknowledgeState.Idle;
             AcknowledgeEventArgs args = new AcknowledgeEventArgs();
 
             if (Is1040Ready)
             {
-                currentReadAcknowledgeId = (int)InFeatureReport.VirtualButtonsBulk;
-                state = AcknowledgeState.NotInitiated;
+                currentReadAcknowledgeId = (int)InFeatureReport.VirtualButtons;
+                state = AcknowledgeState.Idle;
                 // A load is repeated until it is acknowledged, cancelled, or RETRYCOUNT is
                 // reached; anything short of an acknowledgement is reported as Failed with no
                 // data.
-                for (int i = 0; i < RETRYCOUNT && state != AcknowledgeState.Acknowledged  && !token.IsCancellationRequested; i++)
+                for (int i = 0; i < RETRYCOUNT && state != AcknowledgeState.Ok  && !token.IsCancellationRequested; i++)
                 {
-                    args = await LoadCOMReportAsync(InFeatureReport.VirtualButtonsBulk, id);
+                    args = await LoadCOMReportAsync(InFeatureReport.VirtualButtons, id);
                     state = args.State;
                 }
-                if (state != AcknowledgeState.Acknowledged)
-                    return new AcknowledgeEventArgs(0, AcknowledgeState.Failed, null);
+                if (state != AcknowledgeState.Ok)
+                    return new AcknowledgeEventArgs(0, AcknowledgeState.Fail, null);
                 else
-                    return new AcknowledgeEventArgs(0, AcknowledgeState.Acknowledged, args.Data);
+                    return new AcknowledgeEventArgs(0, AcknowledgeState.Ok, args.Data);
             }
             else
-                return new AcknowledgeEventArgs(0, AcknowledgeState.Failed, null);
+                return new AcknowledgeEventArgs(0, AcknowledgeState.Fail, null);
         }
         async Task<AcknowledgeState> SaveMirrorMask()
         {
@@ -149,11 +149,11 @@ namespace MTDiagnosticTool
             var saveButton = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
-                return AcknowledgeState.Cancelled;
+                return AcknowledgeState.Canceled;
 
-            var mmData = new byte[OutFeatureReport.SaveMirrorMask.GetLength()];            
+            var mmData = new byte[OutFeatureReport.USBMirror.GetLength()];            
             mmData[0] = 32;
-            mmData[1] = (byte)OutFeatureReport.SaveMirrorMask;
+            mmData[1] = (byte)OutFeatureReport.USBMirror;
             mmData[2] = (byte)GetMirrorMask();
 
             TelreroUSB.Instance.SaveSettings(mmData);
@@ -170,68 +170,68 @@ namespace MTDiagnosticTool
         /// </summary>
         async Task<bool> SaveMirrorMask(int retryCount)
         {
-            var ret = AcknowledgeState.NotInitiated;
+            var ret = AcknowledgeState.Idle;
             if (Is1040Ready)
             {
-                currentWriteAcknowledgeId = (int)OutFeatureReport.SaveMirrorMask;
-                ret = AcknowledgeState.NotInitiated;
-                for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                currentWriteAcknowledgeId = (int)OutFeatureReport.USBMirror;
+                ret = AcknowledgeState.Idle;
+                for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     ret = await SaveMirrorMask();
 
-                return ret == AcknowledgeState.Acknowledged;
+                return ret == AcknowledgeState.Ok;
             }
             else
                 return false;
         }
         async Task<AcknowledgeEventArgs> LoadMirrorMask()
         {
-            AcknowledgeState state = AcknowledgeState.NotInitiated;
+            AcknowledgeState state = AcknowledgeState.Idle;
             AcknowledgeEventArgs args = new AcknowledgeEventArgs();
 
             if (Is1040Ready)
             {
-                currentReadAcknowledgeId = (int)InFeatureReport.MirrorMask;
-                state = AcknowledgeState.NotInitiated;
-                for (int i = 0; i < RETRYCOUNT && state != AcknowledgeState.Acknowledged && !token.IsCancellationRequested; i++)
+                currentReadAcknowledgeId = (int)InFeatureReport.USBMirror;
+                state = AcknowledgeState.Idle;
+                for (int i = 0; i < RETRYCOUNT && state != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
                     // 255 is passed as the id argument here, whereas a virtual button load passes
                     // the button id.
-                    args = await LoadCOMReportAsync(InFeatureReport.MirrorMask, 255);
+                    args = await LoadCOMReportAsync(InFeatureReport.USBMirror, 255);
                     state = args.State;
                 }
                 // On failure the saving state is cleared and the user is told the last state seen,
                 // such as Timeout or Cancelled, before Failed is returned.
-                if (state != AcknowledgeState.Acknowledged)
+                if (state != AcknowledgeState.Ok)
                 {
                     SavingSettings = false;
                     InfoPopupMessage = String.Format("Load USB Mirror Mask Failed. \n{0}", state.ToString());
 
                     ShowInfoDialogFromAsync(null);
                         
-                    return new AcknowledgeEventArgs(0, AcknowledgeState.Failed, null);
+                    return new AcknowledgeEventArgs(0, AcknowledgeState.Fail, null);
                 }
                 else
-                    return new AcknowledgeEventArgs(0, AcknowledgeState.Acknowledged, args.Data);
+                    return new AcknowledgeEventArgs(0, AcknowledgeState.Ok, args.Data);
             }
             else
-                return new AcknowledgeEventArgs(0, AcknowledgeState.Failed, null);
+                return new AcknowledgeEventArgs(0, AcknowledgeState.Fail, null);
         }
-        async Task<AcknowledgeState> SaveSettings(SettingsModel sm)
+        async Task<AcknowledgeState> SaveAuxPort(SettingsModel sm)
         {
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             var saveSettings = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
-                return AcknowledgeState.Cancelled;
+                return AcknowledgeState.Canceled;
                 
             var comParity = GetParityFromParams(sm.ComPortParameters);
             byte comStop = GetStopFromParams(sm.ComPortParameters);
             byte comData = GetDataFromParams(sm.ComPortParameters);
             uint comBaud = GetBaudFromParams(sm.ComPortParameters);
 
-            var cpData = new byte[OutFeatureReport.SaveComPortFunction.GetLength()];
+            var cpData = new byte[OutFeatureReport.ComPort.GetLength()];
             cpData[0] = 32;
-            cpData[1] = (byte)OutFeatureReport.SaveComPortFunction;
+            cpData[1] = (byte)OutFeatureReport.ComPort;
             cpData[2] = (byte)sm.ComPortFunction;
             cpData[3] = 0;
             cpData[4] = 0;

@@ -22,11 +22,11 @@ using Telerik.Windows.Controls.Charting;
 
 namespace MTDiagnosticTool
 {
-	public partial class MainWindowViewModel : ViewModelBase, IDisposable
+	public partial class MainWindowViewModel : Cinch.ViewModelBase, IDisposable
 	{
 		private async Task<bool> LoadAuxPortSettingsAsync()
 		{
-			AcknowledgeState ackState = AcknowledgeState.InternalError;
+			AcknowledgeState ackState = AcknowledgeState.Fail;
 			int retry;
 			AcknowledgeEventArgs e = new AcknowledgeEventArgs();
 			if (!Is1040Ready)
@@ -39,7 +39,7 @@ namespace MTDiagnosticTool
 			// so the load fails.
 			for (retry = 0; retry < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); retry++)
 			{
-				e = await LoadCOMReportAsync(InFeatureReport.AuxPortSettings, 0xFF);
+				e = await LoadCOMReportAsync(InFeatureReport.ComPort, 0xFF);
 				ackState = e.State;
 			}
 
@@ -78,7 +78,7 @@ namespace MTDiagnosticTool
 
 		private async Task<CompilerState> LoadCompilerOptions()
 		{
-			AcknowledgeState ackState = AcknowledgeState.InternalError;
+			AcknowledgeState ackState = AcknowledgeState.Fail;
 			AcknowledgeEventArgs e = new AcknowledgeEventArgs();
 			byte i = 3;
 			// The acknowledge id is set to 3 before the loop reuses i as the retry counter.
@@ -109,15 +109,15 @@ namespace MTDiagnosticTool
 		{
 			SettingsModel sm = Settings.Clone();
 			// Works on a clone so the background reset sees a fixed snapshot of the settings.
-			await TaskEx.Run<bool>(() => ResetDeviceTransformMatrixAsync(sm));
+			await ResetTransforms(sm);
 		}
 
 		public async void ApplyDefaultScreenMask()
 		{
-			bool res = await TaskEx.Run<bool>(() => LoadScreenMaskAndTransforms(false));
+			bool res = await LoadTransformsAndRegionsMaskAsync();
 			if (res)
 			{
-				SaveSettings("Default settings applied");
+				await SaveSettingsAsync("Default settings applied");
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace MTDiagnosticTool
 			if (Is1040Ready == true)
 			{
 				// The buffer is resized to the Com2Response length, whatever report was asked for.
-				buffer = new Byte[InFeatureReport.Com2Response.GetLength()];
+				buffer = new Byte[InFeatureReport.Input.GetLength()];
 				buffer[0] = (byte)report;
 				if (id != 0xFF)
 				{
@@ -145,7 +145,7 @@ namespace MTDiagnosticTool
 			await Utility.TimeoutAfter(readAck, r.Next(150, TIMEOUT));
 			if (readAck.Status != TaskStatus.RanToCompletion)
 			{
-				return new AcknowledgeEventArgs((int)report, AcknowledgeState.NoResponse);
+				return new AcknowledgeEventArgs((int)report, AcknowledgeState.Timeout);
 			}
 
 			// Data is replaced by the buffer only for an Ok acknowledge whose id matches the
@@ -158,53 +158,5 @@ namespace MTDiagnosticTool
 			return readAckEvent.Task.Result;
 		}
 
-		public async void LoadSettings()
-		{
-			if (savingSettings)
-			{
-				// Blocks the calling thread until the save in progress signals.
-				savingSettingsEvent.WaitOne();
-			}
-
-			await
-				TaskEx.Run<bool>(() => ReadInternalSettings())
-					.ContinueWith(
-						(antecedent) =>
-						{
-							try
-							{
-								if (!antecedent.Result)
-								{
-									OnMessageReceivedCmd(Settings == null);
-									return;
-								}
-
-								if (Settings != null)
-								{
-									Settings.OnColorChannelSelectionChanged += Settings_OnColorChannelSelectionChanged;
-									Settings.PropertyChanged += Settings_PropertyChanged;
-									OnMessageReceivedCmd(true);
-									CmdSettingsEdit_CmdExecuteBlack(null);
-								}
-							}
-
-							catch (Exception e)
-							{
-								settingsLoaded = false;
-								MessageBox.Show(e.Message);
-							}
-							finally
-							{
-								// Runs on every path, so the busy state is always cleared.
-								IsBusy = false;
-								SendMessageUpdated = true;
-							}
-						});
-		}
-
-		public async void ReloadSettings()
-		{
-			await TaskEx.Run<bool>(() => ReadSettingsBackground()).ContinueWith(OnSettingsRead);
-		}
 	}
 }

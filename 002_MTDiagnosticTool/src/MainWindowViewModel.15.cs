@@ -66,7 +66,7 @@ namespace MTDiagnosticTool
                     {
                         // Awaiting here resumes on the UI thread, so the Set that follows runs
                         // after that save finishes.
-                        await SaveSettings(string.Empty);
+                        await SaveSettingsAsync(string.Empty);
                         this.savingSettingsEvent.Set();
                         return;
                     }
@@ -94,10 +94,10 @@ namespace MTDiagnosticTool
                             if (result == true)
                             {
                                 //set usb pipe settings here
-                                byte[] pipesReport = new byte[OutFeatureReport.USBPipeControl.GetLength()];
+                                byte[] pipesReport = new byte[OutFeatureReport.TouchModes.GetLength()];
                                 // The byte order must match what the firmware expects for the pipe
                                 // control report. Bytes 12 and 13 are sent as zero.
-                                pipesReport[0] = (byte)OutFeatureReport.USBPipeControl;
+                                pipesReport[0] = (byte)OutFeatureReport.TouchModes;
                                 pipesReport[1] = (byte)this.Settings.MouseMode;
                                 pipesReport[2] = Convert.ToByte(this.Settings.TouchWindowsEnableData);
                                 pipesReport[3] = Convert.ToByte(this.Settings.TouchWindowsEnablePipe);
@@ -130,8 +130,8 @@ namespace MTDiagnosticTool
                         else
                         {
                             //set usb pipe settings here
-                            byte[] pipesReport = new byte[OutFeatureReport.USBPipeControl.GetLength()];
-                            pipesReport[0] = (byte)OutFeatureReport.USBPipeControl;
+                            byte[] pipesReport = new byte[OutFeatureReport.TouchModes.GetLength()];
+                            pipesReport[0] = (byte)OutFeatureReport.TouchModes;
                             pipesReport[1] = (byte)this.Settings.MouseMode;
                             pipesReport[2] = Convert.ToByte(this.Settings.TouchWindowsEnableData);
                             pipesReport[3] = Convert.ToByte(this.Settings.TouchWindowsEnablePipe);
@@ -157,8 +157,8 @@ namespace MTDiagnosticTool
 
                     // This report is sent for every firmware version on this path, not only newer
                     // ones.
-                    byte[] usbDelayReport = new byte[OutFeatureReport.USBStartDelayConfiguration.GetLength()];
-                    usbDelayReport[0] = (byte)OutFeatureReport.USBStartDelayConfiguration;
+                    byte[] usbDelayReport = new byte[OutFeatureReport.CalibrationData.GetLength()];
+                    usbDelayReport[0] = (byte)OutFeatureReport.CalibrationData;
                     usbDelayReport[1] = (byte)this.Settings.UsbBootDelay;
                     usbDelayReport[2] = (byte)this.Settings.NewTouchDelay;
                     // SeparationThreshold is cast to byte before the multiply, so any fraction is
@@ -177,7 +177,7 @@ namespace MTDiagnosticTool
                     // Touch filter settings need firmware 4.0 or later.
                     if (version >= 4.0)
                     {
-                        byte[] tfReport = new byte[OutFeatureReport.TouchFilterSettings.GetLength()];
+                        byte[] tfReport = new byte[OutFeatureReport.CalibrationDataEx.GetLength()];
                         // Bit 0 holds the touch reject enable flag and bit 1 holds the full-screen
                         // max area flag.
                         byte filterSettings =
@@ -186,7 +186,7 @@ namespace MTDiagnosticTool
                         if (this.Settings.TouchRejectMaxAreaFullScreen)
                             filterSettings |= 0x02;
 
-                        tfReport[0] = (byte)OutFeatureReport.TouchFilterSettings;
+                        tfReport[0] = (byte)OutFeatureReport.CalibrationDataEx;
                         tfReport[1] = filterSettings;
                         // 16-bit values are sent little-endian, low byte first. For example, an
                         // area of 1000 (0x03E8) is sent as E8 then 03.
@@ -212,8 +212,8 @@ namespace MTDiagnosticTool
                     // Version 4.2 : Adding Touch Confidence
                     if (version >= 4.2)
                     {
-                        byte[] tcReport = new byte[OutFeatureReport.TouchConfidence.GetLength()];
-                        tcReport[0] = (byte)OutFeatureReport.TouchConfidence;
+                        byte[] tcReport = new byte[OutFeatureReport.ScreenMask.GetLength()];
+                        tcReport[0] = (byte)OutFeatureReport.ScreenMask;
                         tcReport[1] = this.Settings.TouchConfidence;
                         // TOP
                         tcReport[2] = (byte)((int)((this.Settings.TopMask / 100) * 0xFFFF) & 0xff);
@@ -374,8 +374,8 @@ namespace MTDiagnosticTool
                     // buffer variable is reused here for a different report.
                     if (version >= 7.0)
                     {
-                        usbDelayReport = new byte[OutFeatureReport.StylusParams.GetLength()];
-                        usbDelayReport[0] = (byte)OutFeatureReport.StylusParams;
+                        usbDelayReport = new byte[OutFeatureReport.Stylus.GetLength()];
+                        usbDelayReport[0] = (byte)OutFeatureReport.Stylus;
                         usbDelayReport[1] = Convert.ToByte(this.Settings.StylusEnabled);
                         usbDelayReport[2] = Convert.ToByte(this.Settings.EraserEnabled);
                         usbDelayReport[3] = (byte)(this.Settings.StylusMinArea & 0xff);
@@ -464,7 +464,7 @@ namespace MTDiagnosticTool
         {
             // The matrix reset runs off the UI thread. Calibration only starts if the reset
             // reports success.
-            bool result = await TaskEx.Run<bool>(() => { return this.ResetDeviceTransformMatrixAsync(sm); });
+            bool result = await this.ResetTransforms(sm);
 
             if (result)
             {
@@ -476,7 +476,7 @@ namespace MTDiagnosticTool
         {
             // Stylus calibration is blocked while touch rejection is on, because the user is asked
             // to turn it off first.
-            if (await TaskEx.Run<bool>(() => { return this.LoadTouchRejectEnabledStateAsync(); }) == false)
+            if (await this.LoadTouchRejectionDataAsync() == false)
                 this.stylusCalibrationVM.StartCalibrationCommand.Execute(args);
             else
             {

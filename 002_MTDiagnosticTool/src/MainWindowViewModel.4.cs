@@ -646,175 +646,6 @@ namespace MTDiagnosticTool
             }
         }
 
-        /// <summary>
-        /// Reads firmware build options into Settings and returns COMPILER_UNKNOWN_STATE if
-        /// cancelled.
-        /// </summary>
-        private async Task<CompilerState> LoadCompilerOptions()
-        {
-            CompilerState compState = CompilerState.COMPILER_UNKNOWN_STATE;
-
-            byte[] tmp = new byte[2];
-            ushort word = 0;
-
-            bool flipx = false;
-            bool touchFilter = false;
-            bool macAddress = false;
-            bool variableSpeed = false;
-            this.Settings.CompilerErrorRegister = 0;
-            try
-            {
-                if (TelreroUSB.Instance.IsConnected)
-                {
-                    // Retries until the device reports a known state. The only other way out is
-                    // cancelling the token, so there is no timeout.
-                    while ((compState = (CompilerState)Request<byte>(this, OutFeatureReport.REQUEST_COMPILER_OPTIONS, true, 100, 3)) == CompilerState.COMPILER_UNKNOWN_STATE)
-                    {
-                        if (token.IsCancellationRequested)
-                        {
-                            CancellationTokenHelper(null);
-                            return CompilerState.COMPILER_UNKNOWN_STATE;
-                        }
-
-
-                    }
-
-                    if (compState == CompilerState.COMPILER_KNOWN_STATE)
-                    {
-
-                        double rev = Double.Parse(TelreroUSB.Instance.RevisionNumber, CultureInfo.InvariantCulture);
-                        // From 4.2 on, Request fills the Settings fields itself. Older firmware
-                        // returns a raw word where only 1 means enabled and any other value means
-                        // disabled.
-                        if (rev >= 4.2)
-                        {
-                            while ((Request<byte>(this, OutFeatureReport.REQUEST_FLIP_X, true, 100, 3)) == -1)
-                            {
-                                if (token.IsCancellationRequested)
-                                {
-                                    CancellationTokenHelper(null);
-                                    return CompilerState.COMPILER_UNKNOWN_STATE;
-                                }
-                            }
-
-                            // Raised by hand because Request updates Settings without notifying
-                            // the view.
-                            this.OnPropertyChanged("Settings.FlipX");
-                            flipx = this.Settings.FlipX;
-
-                            while ((Request<byte>(this, OutFeatureReport.REQUEST_TOUCH_FILTER, true, 100, 3)) == -1)
-                            {
-                                if (token.IsCancellationRequested)
-                                {
-                                    CancellationTokenHelper(null);
-                                    return CompilerState.COMPILER_UNKNOWN_STATE;
-                                }
-                            }
-
-                            this.OnPropertyChanged("Settings.TouchFilterEnabled");
-                            touchFilter = this.Settings.TouchFilterEnabled;
-                        }
-                        else
-                        {
-                            DeviceRequest(tmp, 0, OutFeatureReport.REQUEST_FLIP_X);
-                            word = BitConverter.ToUInt16(tmp, 0);
-
-                            switch (word)
-                            {
-                                case 1:
-                                    {
-                                        this.Settings.FlipX = true;
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        this.Settings.FlipX = false;
-                                        break;
-                                    }
-                            }
-                            flipx = this.Settings.FlipX;
-
-
-                            DeviceRequest(tmp, 0, OutFeatureReport.REQUEST_TOUCH_FILTER);
-                            word = BitConverter.ToUInt16(tmp, 0);
-
-                            switch (word)
-                            {
-                                case 1:
-                                    {
-                                        this.Settings.TouchFilterEnabled = true;
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        this.Settings.TouchFilterEnabled = false;
-                                        break;
-                                    }
-                            }
-                            touchFilter = this.Settings.TouchFilterEnabled;
-                        }
-
-                        DeviceRequest(tmp, 0, OutFeatureReport.REQUEST_MAC_ADDRESS);
-                        word = BitConverter.ToUInt16(tmp, 0);
-                        switch (word)
-                        {
-                            case 1:
-                                {
-                                    this.Settings.TransformEnabled = true;
-                                    break;
-                                }
-                            default:
-                                {
-                                    this.Settings.TransformEnabled = false;
-                                    break;
-                                }
-                        }
-                        macAddress = this.Settings.TransformEnabled;
-
-                        DeviceRequest(tmp, 0, OutFeatureReport.REQUEST_SPEED);
-                        word = BitConverter.ToUInt16(tmp, 0);
-                        // A zero word leaves VariableSpeedEnabled at its previous value instead of
-                        // clearing it.
-                        if (word > 0)
-                        {
-
-                            switch (word)
-                            {
-                                case 1:
-                                    {
-                                        this.Settings.VariableSpeedEnabled = true;
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        this.Settings.VariableSpeedEnabled = false;
-                                        break;
-                                    }
-                            }
-                            variableSpeed = this.Settings.VariableSpeedEnabled;
-
-
-                        }
-                        // Apply these settings to local objects for use while sim mode.
-                        if (TelreroUSB.Instance.Simulation)
-                        {
-                            TelreroUSB.Instance.FlipX = flipx;
-                            TelreroUSB.Instance.TouchFilterEnabled = touchFilter;
-                            TelreroUSB.Instance.TransformEnabled = macAddress;
-                            TelreroUSB.Instance.VariableSpeedEnabled = variableSpeed;
-                        }
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                compState = CompilerState.COMPILER_UNKNOWN_STATE;
-                throw ex;
-            }
-            return compState;
-        }
-
-
         [MediatorMessageSink("RequestResetMessage")]
         private async void RequestResetMessageSink(bool rtn)
         {
@@ -822,7 +653,7 @@ namespace MTDiagnosticTool
             {
                 try
                 {
-                    TelreroUSB.Instance.RequestReset();
+                    TelreroUSB.Instance.RequestReboot();
                                         
                     // For 7.16 and later, USB traffic and device monitoring stop before the 500 ms
                     // wait and the DFU post-reset, then the device is reconnected from scratch.
@@ -1092,8 +923,8 @@ namespace MTDiagnosticTool
 
         private void ExecuteReadFlashCalibrationCommand(object args)
         {
-            byte[] outReport = new byte[OutFeatureReport.READ_FLASH_CALIBRATION.GetLength()];
-            outReport[0] = (byte)OutFeatureReport.READ_FLASH_CALIBRATION;
+            byte[] outReport = new byte[OutFeatureReport.ReadFlashCalibration.GetLength()];
+            outReport[0] = (byte)OutFeatureReport.ReadFlashCalibration;
 
             if (TelreroUSB.Instance.IsConnected)
             {
@@ -1123,8 +954,8 @@ namespace MTDiagnosticTool
 
         private void ExecuteWriteFlashCalibrationCommand(object args)
         {
-            byte[] outReport = new byte[OutFeatureReport.WRITE_FLASH_CALIBRATION.GetLength()];
-            outReport[0] = (byte)OutFeatureReport.WRITE_FLASH_CALIBRATION;
+            byte[] outReport = new byte[OutFeatureReport.WriteFlashCalibration.GetLength()];
+            outReport[0] = (byte)OutFeatureReport.WriteFlashCalibration;
 
             if (TelreroUSB.Instance.IsConnected)
             {

@@ -408,7 +408,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private async void DefaultSettingsCommandAsync()
         {
-            await DefaultSettingsCommandTaskAsync();
+            await ApplyDefaults();
         }
 
 
@@ -878,9 +878,9 @@ namespace MTDiagnosticTool
             return 6;
         }
 
-        private async void ExecuteSaveSettingsCommand(object args)
+        private void ExecuteSaveSettingsCommand(object args)
         {
-            await ExecuteSaveSettingsCommandTaskAsync(args);
+            OnSaveSettingsViewMessage(args);
         }
                
         #endregion

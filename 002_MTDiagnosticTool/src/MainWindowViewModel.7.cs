@@ -81,7 +81,7 @@ namespace MTDiagnosticTool
         private Task<bool> LoadMaskAndTransforms()
         {
             // goConfidence is false here, so TouchConfidence is left as it is.
-            return this.LoadScreenMaskAndTransforms(false);
+            return this.LoadTransformsAndRegionsMaskAsync();
         }
 
         private void LoadLegacySettings()
@@ -89,14 +89,9 @@ namespace MTDiagnosticTool
             LoadSettingsLegacy();
         }
 
-        private void ResetTransformMatrix()
-        {
-            ResetDeviceTransformMatrix();
-        }
-
         private Task<bool> UpdateTouchRejectSettings()
         {
-            return this.LoadTouchRejectEnabledStateAsync();
+            return this.LoadTouchRejectionDataAsync();
         }
 
         public async Task<bool> LoadSettingsAsync( bool goConfidence )
@@ -118,19 +113,19 @@ namespace MTDiagnosticTool
             // The acknowledge id is set to the block being requested before each retry loop. Each
             // block gets its own id: 3, 4, 7, 9, 11, 12 and then 6.
             this.currentReadAcknowledgeId = 3;
-            AcknowledgeState ackState = AcknowledgeState.Failed;
+            AcknowledgeState ackState = AcknowledgeState.Fail;
             AcknowledgeEventArgs ea = new AcknowledgeEventArgs();
             // The loop ends on IsDone, after RETRYCOUNT tries, or when cancellation is requested.
             // Cancelling leaves ackState short of IsDone, so it shows the same failure popup as
             // running out of retries.
-            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
                 ea = await LoadCalibrationAsync();
                 ackState = ea.State;
             }
             // A failed block stops the whole load. Blocks already read stay in Settings, so the
             // model can be left partly updated.
-            if (ackState != AcknowledgeState.IsDone)
+            if (ackState != AcknowledgeState.Ok)
             {
                 this.SavingSettings = false;
                 this.InfoPopupMessage = string.Format("Load Settings \nCalibration Data Failed. \n{0}",
@@ -153,15 +148,15 @@ namespace MTDiagnosticTool
             this.Settings.FilterDepth = ea.Data[9];
             this.Settings.CompilerOptions = (CompilerState)ea.Data[12];
             this.currentReadAcknowledgeId = 4;
-            ackState = AcknowledgeState.Failed;
+            ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
-            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
                 ea = await LoadCalibrationExAsync();
                 ackState = ea.State;
             }
-            if (ackState != AcknowledgeState.IsDone)
+            if (ackState != AcknowledgeState.Ok)
             {
                 this.SavingSettings = false;
                 this.InfoPopupMessage = string.Format("Load Settings \nCalibration Ex Data Failed. \n{0}",
@@ -188,15 +183,15 @@ namespace MTDiagnosticTool
             this.Settings.IMFrameTime = ea.Data[11] + (ea.Data[12] << 8);
 
             this.currentReadAcknowledgeId = 7;
-            ackState = AcknowledgeState.Failed;
+            ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
-            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadModesAsync();
+                ea = await LoadReport7Async();
                 ackState = ea.State;
             }
-            if (ackState != AcknowledgeState.IsDone)
+            if (ackState != AcknowledgeState.Ok)
             {
                 this.SavingSettings = false;
                 this.InfoPopupMessage = string.Format("Load Settings \nModes Data Failed. \n{0}",
@@ -224,15 +219,15 @@ namespace MTDiagnosticTool
             if (this.Is1033Ready) { this.Settings.HoverThreshold = Convert.ToByte(ea.Data[13]); }
 
             this.currentReadAcknowledgeId = 9;
-            ackState = AcknowledgeState.Failed;
+            ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
-            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+            for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadStylusAsync();
+                ea = await LoadReport9Async();
                 ackState = ea.State;
             }
-            if (ackState != AcknowledgeState.IsDone)
+            if (ackState != AcknowledgeState.Ok)
             {
                 this.SavingSettings = false;
 
@@ -255,15 +250,15 @@ namespace MTDiagnosticTool
             if (this.is751Ready)
             {
                 this.currentReadAcknowledgeId = 11;
-                ackState = AcknowledgeState.Failed;
+                ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
-                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadWaterAsync();
+                    ea = await LoadReport11Async();
                     ackState = ea.State;
                 }
 
-                if (ackState != AcknowledgeState.IsDone)
+                if (ackState != AcknowledgeState.Ok)
                 {
                     this.SavingSettings = false;
                     this.InfoPopupMessage = string.Format("Load Settings \nWater Rejection Data Failed. \n{0}",
@@ -283,15 +278,15 @@ namespace MTDiagnosticTool
             if (this.is741Ready)
             {
                 this.currentReadAcknowledgeId = 12;
-                ackState = AcknowledgeState.Failed;
+                ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
-                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadStylusShadowsAsync();
+                    ea = await LoadReport12Async();
                     ackState = ea.State;
                 }
 
-                if (ackState != AcknowledgeState.IsDone)
+                if (ackState != AcknowledgeState.Ok)
                 {
                     this.SavingSettings = false;
                     this.InfoPopupMessage = string.Format("Load Settings \nStylus Shadows Data Failed. \n{0}",
@@ -314,15 +309,15 @@ namespace MTDiagnosticTool
             if (this.Is401Ready)
             {
                 this.currentReadAcknowledgeId = 6;
-                ackState = AcknowledgeState.Failed;
+                ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
-                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.IsDone && !token.IsCancellationRequested; i++)
+                for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadScreenMaskAsync(goConfidence);
+                    ea = await LoadMaskAndTransformsEx();
                     ackState = ea.State;
                 }
 
-                if (ackState != AcknowledgeState.IsDone)
+                if (ackState != AcknowledgeState.Ok)
                 {
                     this.SavingSettings = false;
                     this.InfoPopupMessage = string.Format("Load Charms \nData Failed. \n{0}", ackState.ToString());
@@ -347,7 +342,7 @@ namespace MTDiagnosticTool
             }
 
             // This step runs only after every earlier block has succeeded.
-            await this.LoadScreenMaskAndTransforms(goConfidence);
+            await this.LoadTransformsAndRegionsMaskAsync();
 
             // The pipes are marked clean only once the whole sequence has completed.
             this.Settings.UsbPipesDirty = false;

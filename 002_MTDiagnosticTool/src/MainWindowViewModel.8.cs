@@ -30,22 +30,22 @@ namespace MTDiagnosticTool
         {
             int retry = 0;
             currentReadAcknowledgeId = 8;
-            AcknowledgeState state = AcknowledgeState.Waiting;
+            AcknowledgeState state = AcknowledgeState.Idle;
             AcknowledgeEventArgs ack = new AcknowledgeEventArgs();
             retry = 0;
             // retry++ is a post-increment, so the body runs at most RETRYCOUNT times. Cancellation
             // only stops new attempts, and leaves state at whatever the last attempt returned.
-            while (retry++ < RETRYCOUNT && state != AcknowledgeState.Success && !token.IsCancellationRequested)
+            while (retry++ < RETRYCOUNT && state != AcknowledgeState.Ok && !token.IsCancellationRequested)
             {
                 // Each attempt returns fresh ack data, so only the last attempt's Data is decoded
                 // below.
-                ack = await LoadTransformsAsync();
+                ack = await LoadScreenMaskAndTransformsEx();
                 state = ack.State;
             }
 
             // This also covers the case where cancellation stopped the loop before any attempt,
             // because state then stays Waiting.
-            if (state != AcknowledgeState.Success)
+            if (state != AcknowledgeState.Ok)
             {
                 SavingSettings = false;
                 InfoPopupMessage = string.Format("Load Settings \nTransforms Data Failed. \n{0}", state.ToString());
@@ -102,16 +102,16 @@ namespace MTDiagnosticTool
             // The region-mask read is matched to id 10. Responses whose Id differs come back
             // without the data buffer attached.
             currentReadAcknowledgeId = 10;
-            state = AcknowledgeState.Waiting;
+            state = AcknowledgeState.Idle;
             ack = new AcknowledgeEventArgs();
             retry = 0;
-            while (retry++ < RETRYCOUNT && state != AcknowledgeState.Success && !token.IsCancellationRequested)
+            while (retry++ < RETRYCOUNT && state != AcknowledgeState.Ok && !token.IsCancellationRequested)
             {
-                ack = await LoadRegionsMaskAsync();
+                ack = await LoadTouchReportEx();
                 state = ack.State;
             }
 
-            if (state != AcknowledgeState.Success)
+            if (state != AcknowledgeState.Ok)
             {
                 SavingSettings = false;
                 InfoPopupMessage = string.Format("Load Settings \nRegions Mask Data Failed. \n{0}", state.ToString());
@@ -155,7 +155,7 @@ namespace MTDiagnosticTool
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
-            byte[] data = new byte[InFeatureReport.Extended.GetLength()];
+            byte[] data = new byte[InFeatureReport.Input.GetLength()];
             // When is650Ready is false nothing is sent, so the wait below normally ends in a
             // Timeout result.
             if (is650Ready)
@@ -174,7 +174,7 @@ namespace MTDiagnosticTool
 
             // The caller's buffer is attached only when the acknowledge is a success for the id
             // currently expected. Any other acknowledge is returned with whatever Data it carried.
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }
@@ -185,7 +185,7 @@ namespace MTDiagnosticTool
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
-            byte[] data = new byte[InFeatureReport.Extended.GetLength()];
+            byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
                 data[0] = 18;
@@ -198,7 +198,7 @@ namespace MTDiagnosticTool
                 return new AcknowledgeEventArgs(18, AcknowledgeState.Timeout, null);
             }
 
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }
@@ -209,7 +209,7 @@ namespace MTDiagnosticTool
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
-            byte[] data = new byte[InFeatureReport.Extended.GetLength()];
+            byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
                 data[0] = 14;
@@ -222,7 +222,7 @@ namespace MTDiagnosticTool
                 return new AcknowledgeEventArgs(14, AcknowledgeState.Timeout, null);
             }
 
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }
@@ -233,7 +233,7 @@ namespace MTDiagnosticTool
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
-            byte[] data = new byte[InFeatureReport.Extended.GetLength()];
+            byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (is741Ready)
             {
                 data[0] = 12;
@@ -248,7 +248,7 @@ namespace MTDiagnosticTool
                 return new AcknowledgeEventArgs(9, AcknowledgeState.Timeout, null);
             }
 
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }
@@ -259,7 +259,7 @@ namespace MTDiagnosticTool
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
-            byte[] data = new byte[InFeatureReport.Extended.GetLength()];
+            byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (is650Ready)
             {
                 data[0] = 9;
@@ -272,7 +272,7 @@ namespace MTDiagnosticTool
                 return new AcknowledgeEventArgs(9, AcknowledgeState.Timeout, null);
             }
 
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }
@@ -285,7 +285,7 @@ namespace MTDiagnosticTool
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
             // Controllers without the 650 feature use the standard-length report. With it, the
             // buffer is replaced by an extended-length one before the extended read.
-            byte[] data = new byte[InFeatureReport.Standard.GetLength()];
+            byte[] data = new byte[InFeatureReport.TouchModes.GetLength()];
             if (Is530Ready)
             {
                 data[0] = 7;
@@ -293,7 +293,7 @@ namespace MTDiagnosticTool
                 {
                     // The new array is the one attached to the result, so the returned Data length
                     // depends on Is650Ready.
-                    data = new byte[InFeatureReport.Extended.GetLength()];
+                    data = new byte[InFeatureReport.Input.GetLength()];
                     data[0] = 7;
                     TelreroUSB.Instance.ReadFeatureReportEx(data);
                 }
@@ -310,7 +310,7 @@ namespace MTDiagnosticTool
                 return new AcknowledgeEventArgs(7, AcknowledgeState.Timeout, null);
             }
 
-            if (readAckEvent.Task.Result.State == AcknowledgeState.Success && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
+            if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
             {
                 readAckEvent.Task.Result.Data = data;
             }

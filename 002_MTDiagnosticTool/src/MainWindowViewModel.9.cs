@@ -12,14 +12,14 @@ namespace MTDiagnosticTool
         /// <summary>
         /// Applies the default settings to the system
         /// </summary>
-        private async void ApplyDefaults()
+        private async Task ApplyDefaults()
         {
             // The settings are saved only if loading was not cancelled, so a cancelled load never
             // overwrites stored settings with partial values.
-            await this.LoadScreenMaskAndTransforms(false);
+            await this.LoadTransformsAndRegionsMaskAsync();
             if (!this.token.IsCancellationRequested)
             {
-                this.SaveSettings("Default settings applied");
+                await this.SaveSettingsAsync("Default settings applied");
                 // The profile name is assigned only when it differs, which avoids a needless
                 // change notification.
                 if (SettingsModel.CurrentProfile != SettingsProfile.Default.GetDescription())
@@ -38,7 +38,7 @@ namespace MTDiagnosticTool
         private async Task<bool> ResetTransforms(SettingsModel sm)
         {
             int count = 0;
-            AcknowledgeState state = AcknowledgeState.Busy;
+            AcknowledgeState state = AcknowledgeState.Idle;
             double revision = 0d;
 
             // The revision string is parsed with the invariant culture so a value such as "5.3"
@@ -51,15 +51,15 @@ namespace MTDiagnosticTool
                 this.currentWriteAcknowledgeId = WriteAcknowledgeId.Transform;
                 // Saving is retried until it succeeds, cancellation is requested or RETRYCOUNT
                 // attempts are used.
-                while (count < RETRYCOUNT && !(state == AcknowledgeState.Successful || this.token.IsCancellationRequested))
+                while (count < RETRYCOUNT && !(state == AcknowledgeState.Ok || this.token.IsCancellationRequested))
                 {
-                    state = await this.SaveTouchTransforms(sm);
+                    state = await this.WriteTouchPositionSettings(sm);
                     count++;
                 }
 
                 // Cancellation also leaves the state other than Successful, so a cancelled reset
                 // shows the failure dialog too.
-                if (state != AcknowledgeState.Successful)
+                if (state != AcknowledgeState.Ok)
                 {
                     this.InfoPopupMessage = string.Format("Reset Transforms \nFailed. \n{0}", state.ToString());
                     this.ShowInfoDialogFromAsync(null);
@@ -83,18 +83,18 @@ namespace MTDiagnosticTool
             // source.
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            byte[] statusReport = new byte[InFeatureReport.CalibrationEx.GetLength()];
+            byte[] statusReport = new byte[InFeatureReport.CalibrationDataEx.GetLength()];
             if (this.Is650Ready)
             {
                 // From the 650 level on, the request goes through the extended read with a
                 // Command-sized buffer; the first byte still selects which report is wanted.
-                statusReport = new byte[InFeatureReport.Command.GetLength()];
-                statusReport[0] = (byte)InFeatureReport.CalibrationEx;
+                statusReport = new byte[InFeatureReport.Input.GetLength()];
+                statusReport[0] = (byte)InFeatureReport.CalibrationDataEx;
                 TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
             }
             else
             {
-                statusReport[0] = (byte)InFeatureReport.CalibrationEx;
+                statusReport[0] = (byte)InFeatureReport.CalibrationDataEx;
                 TelreroUSB.Instance.ReadFeatureReport(statusReport);
             }
 
@@ -104,13 +104,13 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(3, AcknowledgeState.TimedOut, null);
+                return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
             }
 
             // The buffer is attached only when the acknowledgement succeeded and carries the id
             // this view model is currently waiting for, so a late or unrelated acknowledgement
             // never hands back this buffer as its data.
-            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
                  this.readAckEvent.Task.Result.Data = statusReport;
             }
@@ -126,21 +126,21 @@ namespace MTDiagnosticTool
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            byte[] statusReport = new byte[InFeatureReport.MaskEx.GetLength()];
+            byte[] statusReport = new byte[InFeatureReport.ScreenMask.GetLength()];
             // Below the 500 level no read is issued at all, so the wait always runs out and the
             // caller sees TimedOut with id 6.
             if (this.Is500Ready)
             {
-                statusReport[0] = (byte)InFeatureReport.MaskEx;
+                statusReport[0] = (byte)InFeatureReport.ScreenMask;
                 if (this.Is650Ready)
                 {
-                    statusReport = new byte[InFeatureReport.Command.GetLength()];
-                    statusReport[0] = (byte)InFeatureReport.MaskEx;
+                    statusReport = new byte[InFeatureReport.Input.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.ScreenMask;
                     TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
                 }
                 else
                 {
-                    statusReport[0] = (byte)InFeatureReport.MaskEx;
+                    statusReport[0] = (byte)InFeatureReport.ScreenMask;
                     TelreroUSB.Instance.ReadFeatureReport(statusReport);
                 }
             }
@@ -148,9 +148,9 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(6, AcknowledgeState.TimedOut, null);
+                return new AcknowledgeEventArgs(6, AcknowledgeState.Timeout, null);
             }
-            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
                        this.readAckEvent.Task.Result.Data = statusReport;
             }
@@ -165,21 +165,21 @@ namespace MTDiagnosticTool
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            byte[] statusReport = new byte[InFeatureReport.ScreenMaskEx.GetLength()];
-            statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+            byte[] statusReport = new byte[InFeatureReport.TouchTransform.GetLength()];
+            statusReport[0] = (byte)InFeatureReport.TouchTransform;
             // Below the 530 level nothing is sent and the call ends in TimedOut with id 8 after
             // the wait.
             if (this.Is530Ready)
             {
                 if (this.Is650Ready)
                 {
-                    statusReport = new byte[InFeatureReport.Command.GetLength()];
-                    statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+                    statusReport = new byte[InFeatureReport.Input.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.TouchTransform;
                     TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
                 }
                 else
                 {
-                    statusReport[0] = (byte)InFeatureReport.ScreenMaskEx;
+                    statusReport[0] = (byte)InFeatureReport.TouchTransform;
                     TelreroUSB.Instance.ReadFeatureReport(statusReport);
                 }
 
@@ -189,10 +189,10 @@ namespace MTDiagnosticTool
 
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(8, AcknowledgeState.TimedOut, null);
+                return new AcknowledgeEventArgs(8, AcknowledgeState.Timeout, null);
             }
           
-            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
                  this.readAckEvent.Task.Result.Data = statusReport;
             }
@@ -207,18 +207,18 @@ namespace MTDiagnosticTool
         {        
             AcknowledgeEventArgs r = new AcknowledgeEventArgs();
             this.currentReadAcknowledgeId = ReadAcknowledgeId.TouchRejection;
-            AcknowledgeState state = AcknowledgeState.Busy;
+            AcknowledgeState state = AcknowledgeState.Idle;
             int count = 0;
             // Reads are retried up to RETRYCOUNT times and stop early on success or cancellation,
             // so the state after the loop may be Busy, TimedOut or a device failure.
-            while (count < RETRYCOUNT && (state != AcknowledgeState.Successful && !this.token.IsCancellationRequested))
+            while (count < RETRYCOUNT && (state != AcknowledgeState.Ok && !this.token.IsCancellationRequested))
             {
                 r = await this.LoadCalibrationExAsync();
                 state = r.State;
                 count++;
             }
 
-            if (state != AcknowledgeState.Successful)
+            if (state != AcknowledgeState.Ok)
             {
                 this.InfoPopupMessage = string.Format("Load Settings \nTouch Rejection Data Failed. \n{0}", state.ToString());
                 this.ShowInfoDialogFromAsync(null);
@@ -241,21 +241,21 @@ namespace MTDiagnosticTool
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            byte[] statusReport = new byte[InFeatureReport.TouchRejectionEx.GetLength()];
+            byte[] statusReport = new byte[InFeatureReport.CalibrationDataEx.GetLength()];
             // Below the 401 level nothing is sent and the call ends in TimedOut with id 4 after
             // the wait.
             if (this.Is401Ready)
             {
-                statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                statusReport[0] = (byte)InFeatureReport.CalibrationDataEx;
                 if (this.Is650Ready)
                 {
-                    statusReport = new byte[InFeatureReport.Command.GetLength()];
-                    statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                    statusReport = new byte[InFeatureReport.Input.GetLength()];
+                    statusReport[0] = (byte)InFeatureReport.CalibrationDataEx;
                     TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
                 }
                 else
                 {
-                    statusReport[0] = (byte)InFeatureReport.TouchRejectionEx;
+                    statusReport[0] = (byte)InFeatureReport.CalibrationDataEx;
                     TelreroUSB.Instance.ReadFeatureReport(statusReport);
                 }
             }
@@ -263,9 +263,9 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(4, AcknowledgeState.TimedOut, null);
+                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
             }
-            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
                 this.readAckEvent.Task.Result.Data = statusReport;
             }
@@ -282,16 +282,16 @@ namespace MTDiagnosticTool
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             // The touch report is always requested through the extended read, with no
             // firmware-level check.
-            byte[] statusReport = new byte[InFeatureReport.Command.GetLength()];
-            statusReport[0] = (byte)InFeatureReport.TouchReport;
+            byte[] statusReport = new byte[InFeatureReport.Input.GetLength()];
+            statusReport[0] = (byte)InFeatureReport.RegionsMask;
             TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
 
             await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(10, AcknowledgeState.TimedOut, null); 
+                return new AcknowledgeEventArgs(10, AcknowledgeState.Timeout, null); 
             }
-            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Successful && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
                  this.readAckEvent.Task.Result.Data = statusReport;
             }

@@ -186,7 +186,10 @@ namespace Telrero.USBLib
         Disabled = 0,
         USBMirror,
         VirtualButtons,
-        GPIOButtons
+        GPIOButtons,
+        Serial,
+        RS485,
+        RS485Wiegand
     };
 
     /// <summary>
