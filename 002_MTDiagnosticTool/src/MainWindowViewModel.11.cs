@@ -7,7 +7,6 @@ using System.Windows;
 using Telerik.Windows.Controls;
 using WPFLocalizeExtension.Engine;
 using NLog;
-using System.Deployment.Application;
 using SplashScreen;
 using System.Windows.Threading;
 using System.Threading;

@@ -14,7 +14,6 @@ using MTDiagnosticTool.Helpers;
 using System.Timers;
 using System.Xml.XPath;
 using System.Xml.Xsl;
-using MTDiagnosticTool.Utility;
 using Action = System.Action;
 
 namespace MTDiagnosticTool

@@ -72,7 +72,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.totalFailedLeds = value;
-                this.NotifyPropertyChanged(this.totalFailedLedsChangeArgs);
+                this.NotifyPropertyChanged(totalFailedLedsChangeArgs);
             }
         }
 
@@ -88,7 +88,7 @@ namespace MTDiagnosticTool
                 // A new brush is built from the colour's ARGB parts each time the colour is
                 // assigned, and LedFailColorBrush is updated with it.
                 this.LedFailColorBrush = new SolidColorBrush(Color.FromArgb(LedFailColor.A, LedFailColor.R, LedFailColor.G, LedFailColor.B));
-                this.NotifyPropertyChanged(this.ledFailColorChangeArgs);
+                this.NotifyPropertyChanged(ledFailColorChangeArgs);
             }
         }
 
@@ -101,7 +101,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.ledFailColorBrush = value;
-                this.NotifyPropertyChanged(this.ledFailColorBrushChangeArgs);
+                this.NotifyPropertyChanged(ledFailColorBrushChangeArgs);
             }
         }
 
@@ -114,7 +114,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.stencilList = value;
-                this.NotifyPropertyChanged(this.stencilListChangeArgs);
+                this.NotifyPropertyChanged(stencilListChangeArgs);
             }
         }
 
@@ -130,7 +130,7 @@ namespace MTDiagnosticTool
                 // The stencil is loaded before the change is announced, so bindings see the newly
                 // loaded image source.
                 LoadStencil(this.currentStencil);
-                this.NotifyPropertyChanged(this.currentStencilChangeArgs);
+                this.NotifyPropertyChanged(currentStencilChangeArgs);
             }
         }
 
@@ -143,7 +143,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.selectedStencilSource = value;
-                this.NotifyPropertyChanged(this.selectedStencilSourceChangeArgs);
+                this.NotifyPropertyChanged(selectedStencilSourceChangeArgs);
             }
         }
 
@@ -162,7 +162,7 @@ namespace MTDiagnosticTool
                     this.currentScreenRotation = value;
                     Settings.ScreenRotation = this.currentScreenRotation.Orientation;
                 }
-                this.NotifyPropertyChanged(this.currentScreenRotationChangeArgs);
+                this.NotifyPropertyChanged(currentScreenRotationChangeArgs);
             }
         }
 
@@ -175,7 +175,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.screenRotationList = value;
-                this.NotifyPropertyChanged(this.screenRotationListChangeArgs);
+                this.NotifyPropertyChanged(screenRotationListChangeArgs);
             }
         }
 
@@ -188,7 +188,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.drawControl = value;
-                this.NotifyPropertyChanged(this.drawControlChangeArgs);
+                this.NotifyPropertyChanged(drawControlChangeArgs);
             }
         }
 
@@ -209,7 +209,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.inputSerialShowing = value;
-                this.NotifyPropertyChanged(this.inputSerialShowingChangeArgs);
+                this.NotifyPropertyChanged(inputSerialShowingChangeArgs);
             }
         }
 
@@ -222,7 +222,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.cmMode = value;
-                this.NotifyPropertyChanged(this.cmModeChangeArgs);
+                this.NotifyPropertyChanged(cmModeChangeArgs);
             }
         }
 
@@ -235,7 +235,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.thicknessEnabled = value;
-                this.NotifyPropertyChanged(this.thicknessEnabledChangeArgs);
+                this.NotifyPropertyChanged(thicknessEnabledChangeArgs);
                 // Every drawing option change passes all four current options to the draw control
                 // together.
                 this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
@@ -251,7 +251,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.stylusEnabled = value;
-                this.NotifyPropertyChanged(this.stylusEnabledChangeArgs);
+                this.NotifyPropertyChanged(stylusEnabledChangeArgs);
                 this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
             }
         }
@@ -265,7 +265,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.com1VirtualButtons = value;
-                this.NotifyPropertyChanged(this.com1VirtualButtonsChangeArgs);
+                this.NotifyPropertyChanged(com1VirtualButtonsChangeArgs);
             }
         }
 
@@ -278,7 +278,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.com2VirtualButtons = value;
-                this.NotifyPropertyChanged(this.com2VirtualButtonsChangeArgs);
+                this.NotifyPropertyChanged(com2VirtualButtonsChangeArgs);
             }
         }
 
@@ -291,7 +291,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.deviceDetected = value;
-                this.NotifyPropertyChanged(this.deviceDetectedChangeArgs);
+                this.NotifyPropertyChanged(deviceDetectedChangeArgs);
             }
         }
 
@@ -317,7 +317,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.saveSettingsProgress = value;
-                NotifyPropertyChanged(this.saveSettingsProgressChangeArgs);
+                NotifyPropertyChanged(saveSettingsProgressChangeArgs);
             }
         }
 
@@ -330,7 +330,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.saveSettingsProgressTotal = value;
-                NotifyPropertyChanged(this.saveSettingsProgressTotalChangeArgs);
+                NotifyPropertyChanged(saveSettingsProgressTotalChangeArgs);
             }
         }
 
@@ -343,7 +343,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.savingSettings = value;
-                NotifyPropertyChanged(this.savingSettingsChangeArgs);
+                NotifyPropertyChanged(savingSettingsChangeArgs);
             }
         }
 
@@ -356,7 +356,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.currentWorkSpace = value;
-                this.NotifyPropertyChanged(this.currentWorkSpaceChangeArgs);
+                this.NotifyPropertyChanged(currentWorkSpaceChangeArgs);
             }
         }
 
@@ -369,7 +369,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.workerBusy = value;
-                this.NotifyPropertyChanged(this.workerBusyChangeArgs);
+                this.NotifyPropertyChanged(workerBusyChangeArgs);
             }
         }
 
@@ -382,7 +382,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.settingsViewEnabled = value;
-                this.NotifyPropertyChanged(this.settingsViewEnabledChangeArgs);
+                this.NotifyPropertyChanged(settingsViewEnabledChangeArgs);
             }
         }
 
@@ -395,7 +395,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.diagnosticViewEnabled = value;
-                this.NotifyPropertyChanged(this.diagnosticViewEnabledChangeArgs);
+                this.NotifyPropertyChanged(diagnosticViewEnabledChangeArgs);
             }
         }
 
@@ -408,7 +408,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.isCalibrating = value;
-                this.NotifyPropertyChanged(this.isCalibratingChangeArgs);
+                this.NotifyPropertyChanged(isCalibratingChangeArgs);
             }
         }
 
@@ -421,7 +421,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.testViewEnabled = value;
-                NotifyPropertyChanged(this.testViewEnabledChangeArgs);
+                NotifyPropertyChanged(testViewEnabledChangeArgs);
             }
         }
 
@@ -434,7 +434,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.upgradeViewEnabled = value;
-                NotifyPropertyChanged(this.upgradeViewEnabledChangeArgs);
+                NotifyPropertyChanged(upgradeViewEnabledChangeArgs);
             }
         }
 
@@ -447,7 +447,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.wizardViewEnabled = value;
-                NotifyPropertyChanged(this.wizardViewEnabledChangeArgs);
+                NotifyPropertyChanged(wizardViewEnabledChangeArgs);
             }
         }
 
@@ -460,7 +460,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.powerState = value;
-                NotifyPropertyChanged(this.powerStateChangeArgs);
+                NotifyPropertyChanged(powerStateChangeArgs);
             }
         }
 
@@ -477,9 +477,9 @@ namespace MTDiagnosticTool
                 // is selected.
                 if(selectedSettingsTab == 5)
                 {
-                    Settings.GetPowerMode();
+                    PowerState = Settings.GetPowerMode();
                 }
-                NotifyPropertyChanged(this.selectedSettingsTabChangeArgs);
+                NotifyPropertyChanged(selectedSettingsTabChangeArgs);
             }
         }
 
@@ -492,7 +492,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.windowFullscreen = value;
-                NotifyPropertyChanged(this.windowFullscreenChangeArgs);
+                NotifyPropertyChanged(windowFullscreenChangeArgs);
             }
         }
 
@@ -524,7 +524,7 @@ namespace MTDiagnosticTool
                     // the cached value instead of the newly saved one.
                     ConfigurationManager.RefreshSection("appSettings");
                     TelreroUSB.Instance.AdminUsb = adminUsb;
-                    NotifyPropertyChanged(this.adminUsbChangeArgs);
+                    NotifyPropertyChanged(adminUsbChangeArgs);
                 }
             }
         }
@@ -542,7 +542,7 @@ namespace MTDiagnosticTool
                 if(value != this.logData)
                 {
                     this.logData = value;
-                    NotifyPropertyChanged(this.logDataChangeArgs);
+                    NotifyPropertyChanged(logDataChangeArgs);
                     TelreroUSB.Instance.LogOn = this.LogData;
                 }
             }
@@ -557,7 +557,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.calibrationStatus = value;
-                NotifyPropertyChanged(this.calibrationStatusChangeArgs);
+                NotifyPropertyChanged(calibrationStatusChangeArgs);
             }
         }
 
@@ -570,7 +570,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is401Ready = value;
-                NotifyPropertyChanged(this.is401ReadyChangeArgs);
+                NotifyPropertyChanged(is401ReadyChangeArgs);
             }
         }
 
@@ -583,7 +583,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is500Ready = value;
-                NotifyPropertyChanged(this.is500ReadyChangeArgs);
+                NotifyPropertyChanged(is500ReadyChangeArgs);
             }
         }
 
@@ -596,7 +596,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is530Ready = value;
-                NotifyPropertyChanged(this.is530ReadyChangeArgs);
+                NotifyPropertyChanged(is530ReadyChangeArgs);
             }
         }
 
@@ -609,7 +609,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is650Ready = value;
-                NotifyPropertyChanged(this.is650ReadyChangeArgs);
+                NotifyPropertyChanged(is650ReadyChangeArgs);
             }
         }
 
@@ -622,7 +622,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is720Ready = value;
-                NotifyPropertyChanged(this.is720ReadyChangeArgs);
+                NotifyPropertyChanged(is720ReadyChangeArgs);
             }
         }
 
@@ -635,7 +635,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is741Ready = value;
-                NotifyPropertyChanged(this.is741ReadyChangeArgs);
+                NotifyPropertyChanged(is741ReadyChangeArgs);
             }
         }
 
@@ -648,7 +648,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is743Ready = value;
-                NotifyPropertyChanged(this.is743ReadyChangeArgs);
+                NotifyPropertyChanged(is743ReadyChangeArgs);
             }
         }
 
@@ -661,7 +661,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is751Ready = value;
-                NotifyPropertyChanged(this.is751ReadyChangeArgs);
+                NotifyPropertyChanged(is751ReadyChangeArgs);
             }
         }
 
@@ -674,7 +674,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is994Ready = value;
-                NotifyPropertyChanged(this.is994ReadyChangeArgs);
+                NotifyPropertyChanged(is994ReadyChangeArgs);
             }
         }
 
@@ -687,7 +687,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is1033Ready = value;
-                NotifyPropertyChanged(this.is1033ReadyChangeArgs);
+                NotifyPropertyChanged(is1033ReadyChangeArgs);
             }
         }
 
@@ -700,7 +700,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.is1040Ready = value;
-                NotifyPropertyChanged(this.is1040ReadyChangeArgs);
+                NotifyPropertyChanged(is1040ReadyChangeArgs);
             }
         }
 
@@ -713,7 +713,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.settings = value;
-                NotifyPropertyChanged(this.settingsChangeArgs);
+                NotifyPropertyChanged(settingsChangeArgs);
             }
         }
 
@@ -726,7 +726,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.testInProgress = value;
-                NotifyPropertyChanged(this.testInProgressChangeArgs);
+                NotifyPropertyChanged(testInProgressChangeArgs);
             }
         }
 
@@ -739,7 +739,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.serialNumber = value;
-                NotifyPropertyChanged(this.serialNumberChangeArgs);
+                NotifyPropertyChanged(serialNumberChangeArgs);
             }
         }
 
@@ -752,7 +752,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.infoPopupMessage = value;
-                NotifyPropertyChanged(this.infoPopupMessageChangeArgs);
+                NotifyPropertyChanged(infoPopupMessageChangeArgs);
             }
         }
 
@@ -765,7 +765,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.cmName = value; 
-                NotifyPropertyChanged(this.cmNameChangeArgs);
+                NotifyPropertyChanged(cmNameChangeArgs);
             }
         }
 
@@ -778,7 +778,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.cmSerial = value;
-                NotifyPropertyChanged(this.cmSerialChangeArgs);
+                NotifyPropertyChanged(cmSerialChangeArgs);
             }
         }
 
@@ -792,7 +792,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.deviceRev = value;
-                NotifyPropertyChanged(this.deviceRevChangeArgs);
+                NotifyPropertyChanged(deviceRevChangeArgs);
             }
         }
 
@@ -806,7 +806,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.deviceSerial = value;
-                NotifyPropertyChanged(this.deviceSerialChangeArgs);
+                NotifyPropertyChanged(deviceSerialChangeArgs);
             }
         }
 
@@ -819,7 +819,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.deviceName = value;
-                NotifyPropertyChanged(this.deviceNameChangeArgs);
+                NotifyPropertyChanged(deviceNameChangeArgs);
             }
         }
 
@@ -832,7 +832,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.upgradeVM = value;
-                NotifyPropertyChanged(this.upgradeChangeArgs);
+                NotifyPropertyChanged(upgradeChangeArgs);
             }
         }
 
@@ -880,7 +880,7 @@ namespace MTDiagnosticTool
                     {
                         DiagnosticViewEnabled = false;
                     }
-                    NotifyPropertyChanged(this.configurationViewModeChangeArgs);
+                    NotifyPropertyChanged(configurationViewModeChangeArgs);
                 }
             }
         }
@@ -910,7 +910,7 @@ namespace MTDiagnosticTool
 
 
                     ConfigurationManager.RefreshSection("appSettings");
-                    NotifyPropertyChanged(this.drawColorModeChangeArgs);
+                    NotifyPropertyChanged(drawColorModeChangeArgs);
                     this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
                 }
             }
@@ -940,7 +940,7 @@ namespace MTDiagnosticTool
 
 
                     ConfigurationManager.RefreshSection("appSettings");
-                    NotifyPropertyChanged(this.drawModeChangeArgs);
+                    NotifyPropertyChanged(drawModeChangeArgs);
                     this.AlertDrawControl(thicknessEnabled, stylusEnabled, drawColorMode, drawMode);
                 }
             }
@@ -999,7 +999,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.setStatus = value;
-                NotifyPropertyChanged(this.setStatusChangeArgs);
+                NotifyPropertyChanged(setStatusChangeArgs);
             }
         }
 
@@ -1015,7 +1015,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.getStatus = value;
-                NotifyPropertyChanged(this.getStatusChangeArgs);
+                NotifyPropertyChanged(getStatusChangeArgs);
             }
         }
 
@@ -1028,7 +1028,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.tests = value;
-                NotifyPropertyChanged(this.testsChangeArgs);
+                NotifyPropertyChanged(testsChangeArgs);
             }
         }
 
@@ -1048,7 +1048,7 @@ namespace MTDiagnosticTool
                 // tab, and command states are re-queried.
                 if (TelreroDFU.Instance.Device.Busy)
                 {
-                    this.NotifyPropertyChanged(this.currentTabitemChangeArgs);
+                    this.NotifyPropertyChanged(currentTabitemChangeArgs);
                     CommandManager.InvalidateRequerySuggested();
                     return;
                 }
@@ -1058,7 +1058,7 @@ namespace MTDiagnosticTool
                 // must match the enum values.
                 ViewMode = (OperatingMode)currentTabitem;
                 SetActiveTab(ViewMode);
-                NotifyPropertyChanged(this.currentTabitemChangeArgs);
+                NotifyPropertyChanged(currentTabitemChangeArgs);
             }
         }
 
@@ -1074,7 +1074,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.completedTests = value;
-                NotifyPropertyChanged(this.completedTestsChangeArgs);
+                NotifyPropertyChanged(completedTestsChangeArgs);
             }
         }
 
@@ -1090,7 +1090,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.viewMode = value;
-                NotifyPropertyChanged(this.viewModeChangeArgs);
+                NotifyPropertyChanged(viewModeChangeArgs);
             }
         }
 
@@ -1119,7 +1119,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.ledIds = value;
-                NotifyPropertyChanged(this.ledIdsChangeArgs);
+                NotifyPropertyChanged(ledIdsChangeArgs);
             }
         }
 
@@ -1132,7 +1132,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.setupConfiguration = value;
-                NotifyPropertyChanged(this.setupConfigurationChangeArgs);
+                NotifyPropertyChanged(setupConfigurationChangeArgs);
             }
         }
 
@@ -1145,7 +1145,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.sensorBars = value;
-                NotifyPropertyChanged(this.sensorBarsChangeArgs);
+                NotifyPropertyChanged(sensorBarsChangeArgs);
             }
         }
 
@@ -1158,7 +1158,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.ledBars = value;
-                NotifyPropertyChanged(this.ledBarsChangeArgs);
+                NotifyPropertyChanged(ledBarsChangeArgs);
             }
         }
 
@@ -1172,7 +1172,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.selectedCamera = value;
-                NotifyPropertyChanged(this.selectedCameraChangeArgs);
+                NotifyPropertyChanged(selectedCameraChangeArgs);
                 // IsaCameraSelected is derived from the selection, so it must be re-announced
                 // here.
                 NotifyPropertyChanged(isACameraSelectedChangeArgs);
@@ -1198,7 +1198,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.cameraConfiguration = value;
-                NotifyPropertyChanged(this.cameraConfigurationChangeArgs);
+                NotifyPropertyChanged(cameraConfigurationChangeArgs);
             }
         }
 
@@ -1212,7 +1212,7 @@ namespace MTDiagnosticTool
             set
             {
                 this.profileList = value;
-                NotifyPropertyChanged(this.profileListChangeArgs);
+                NotifyPropertyChanged(profileListChangeArgs);
             }
         }
         #endregion
