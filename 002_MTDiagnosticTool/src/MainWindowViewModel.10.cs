@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Globalization;
-using System.Runtime.Remoting.Contexts;
 using System.Windows.Controls;
 
 using Cinch;
@@ -20,7 +19,6 @@ using MEFedMVVM.ViewModelLocator;
 using Telrero.USBLib;
 
 using Telrero;
-using Telrero.Transform;
 using Telerik.Windows.Controls.Charting;
 using MahApps.Metro;
 

@@ -5,9 +5,7 @@ using System.ComponentModel.Composition;
 using System.Windows;
 
 using Telerik.Windows.Controls;
-using WPFLocalizeExtension.Engine;
 using NLog;
-using SplashScreen;
 using System.Windows.Threading;
 using System.Threading;
 using Microsoft.Win32;

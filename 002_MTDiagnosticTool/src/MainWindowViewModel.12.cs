@@ -12,7 +12,6 @@ namespace MTDiagnosticTool
     using Telrero.DFULib;
     using Telrero.USBLib;
     using Cinch;
-    using Hardcodet.Wpf.TaskbarNotification;
     using MEFedMVVM.ViewModelLocator;
     using Microsoft.Win32;
     using NLog;

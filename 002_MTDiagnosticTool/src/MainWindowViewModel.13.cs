@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.ComponentModel.Composition;
-using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
 using System.Security.Principal;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using Microsoft.Win32;
 using MahApps.Metro.Controls.Dialogs;
-using Microsoft.Threading.Tasks;
 
 using NLog;
 

@@ -1,7 +1,6 @@
 using Telrero.DFULib;
 using Telrero.USBLib;
 using Cinch;
-using Hardcodet.Wpf.TaskbarNotification;
 using MahApps.Metro;
 using MEFedMVVM.ViewModelLocator;
 using NLog;
@@ -25,6 +24,8 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 
 namespace MTDiagnosticTool
@@ -189,6 +190,123 @@ namespace MTDiagnosticTool
 
         //Draw
         private List<string> ledIds = new List<string>();
+
+        //Services
+        private IMessageBoxService messageBoxService;
+        private IUIVisualizerService uiVisualizerService;
+        private ISaveFileService saveFileService;
+        private IOpenFileService openFileService;
+        private IViewAwareStatus viewAwareStatusService;
+        private Dispatcher dispatcher;
+        private Version appVersion;
+
+        //Child view models and views
+        private UpgradeViewModel upgradeVM;
+        private TestVersionViewModel testVersionVM;
+        private TestConfigurationViewModel testConfigurationVM;
+        private TestVisibilityViewModel testVisibilityVM;
+        private TestTapViewModel testTapVM;
+        private TestDrawViewModel testDrawVM;
+        private TouchCalibrationViewModel touchCalibrationVM;
+        private StylusCalibrationViewModel stylusCalibrationVM;
+        private DrawControl drawControl;
+        private DrawControl mainDrawControl;
+        private Thickness cameraPadding = new Thickness(0);
+        private FrameworkElement led2VControl = new FrameworkElement();
+        private ObservableCollection<WorkspaceData> views = new ObservableCollection<WorkspaceData>();
+        private WorkspaceData currentWorkSpace;
+        private int currentPage;
+        private int currentTabitem;
+        private int selectedSettingsTab;
+        private ScreenRotationMode currentScreenRotation;
+        private List<ScreenRotationMode> screenRotationList;
+        private List<Stencil> stencilList = new List<Stencil>();
+        private Stencil currentStencil;
+        private BitmapSource selectedStencilSource;
+        private bool stencilIsChecked;
+
+        //Device requests: a read or write waits for the acknowledgement with the expected id
+        private const int RETRYCOUNT = 3;
+        private const int TIMEOUT = 1000;
+        private CancellationToken token;
+        private TaskCompletionSource<AcknowledgeEventArgs> readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+        private TaskCompletionSource<AcknowledgeEventArgs> writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+        private int currentReadAcknowledgeId;
+        private int currentWriteAcknowledgeId;
+        private bool usbBusy;
+        private bool requestToSaveSettings;
+        private bool requestToResetSettings;
+        private bool receivedSetupCommand;
+        private string lastLoadSettingsDirectory;
+        private string lastSaveSettingsDirectory;
+
+        //Firmware features, by revision
+        private bool is401Ready;
+        private bool is500Ready;
+        private bool is530Ready;
+        private bool is650Ready;
+        private bool is720Ready;
+        private bool is733Ready;
+        private bool is741Ready;
+        private bool is743Ready;
+        private bool is751Ready;
+        private bool is994Ready;
+        private bool is1033Ready;
+
+        //Device state
+        private string serialNumber;
+        private bool deviceDetected;
+        private DevicePowerMode powerState;
+        private SensorBarStatus calibrationStatus;
+        private bool isCalibrating;
+        private Telrero.USBLib.Configuration setupConfiguration = new Telrero.USBLib.Configuration();
+        private List<Camera> cameraConfiguration;
+        private CameraViewModel selectedCamera;
+        private int totalFailedLeds;
+        private int completedTests;
+        private bool testInProgress;
+        private bool logData;
+        private bool adminUsb;
+        private bool cmMode;
+        private bool windowFullscreen;
+        private bool inputSerialShowing;
+        private string infoPopupMessage;
+        private bool savingSettings;
+        private byte saveSettingsProgress;
+        private int saveSettingsErrors;
+        private int saveSettingsCount;
+        private bool autoSaveSettingsIsRunning;
+
+        //Draw
+        private bool thicknessEnabled;
+        private bool stylusEnabled;
+        private DrawColorMode drawColorMode;
+        private DrawMode drawMode;
+
+        //Aux ports
+        private Telrero.USBLib.Parity com1Parity;
+        private Telrero.USBLib.Parity com2Parity;
+        private bool com1UsbMirrorTouchIsChecked;
+        private bool com1UsbMirrorShapeIsChecked;
+        private bool com1UsbMirrorSSIsChecked;
+        private byte com1UsbMirrorMask;
+        private bool com2UsbMirrorTouchIsChecked;
+        private bool com2UsbMirrorShapeIsChecked;
+        private bool com2UsbMirrorSSIsChecked;
+        private byte com2UsbMirrorMask;
+
+        //Panels
+        private bool stylusPipeIsOpen;
+        private bool stylusIsOpen;
+        private bool mouseIsOpen;
+        private bool shadowIsOpen;
+        private bool deadbandIsOpen;
+        private bool motionFiltersIsOpen;
+        private bool newTouchDelayIsOpen;
+        private bool usbBootDelayIsOpen;
+        private bool operatingSystemIsOpen;
+        private bool multiTouchIsOpen;
+        private bool screenOrientationIsOpen;
 
         #region Properties
         /// <summary>

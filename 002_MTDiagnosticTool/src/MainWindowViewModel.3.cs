@@ -1217,6 +1217,838 @@ namespace MTDiagnosticTool
         }
         #endregion
 
+        #region Settings panels, regions and COM1
+        public ObservableCollection<WorkspaceData> Views
+        {
+            get
+            {
+                return this.views;
+            }
+            set
+            {
+                this.views = value;
+                NotifyPropertyChanged(viewsChangeArgs);
+            }
+        }
+
+        public int CurrentPage
+        {
+            get
+            {
+                return this.currentPage;
+            }
+            set
+            {
+                this.currentPage = value;
+                NotifyPropertyChanged(currentPageChangeArgs);
+            }
+        }
+
+        public bool IsHomePage
+        {
+            get
+            {
+                return this.isHomePage;
+            }
+            set
+            {
+                this.isHomePage = value;
+                NotifyPropertyChanged(isHomePageChangeArgs);
+            }
+        }
+
+        public bool StylusPipeIsOpen
+        {
+            get
+            {
+                return this.stylusPipeIsOpen;
+            }
+            set
+            {
+                this.stylusPipeIsOpen = value;
+                NotifyPropertyChanged(stylusPipeIsOpenChangeArgs);
+            }
+        }
+
+        public bool StylusIsOpen
+        {
+            get
+            {
+                return this.stylusIsOpen;
+            }
+            set
+            {
+                this.stylusIsOpen = value;
+                NotifyPropertyChanged(stylusIsOpenChangeArgs);
+            }
+        }
+
+        public bool MouseIsOpen
+        {
+            get
+            {
+                return this.mouseIsOpen;
+            }
+            set
+            {
+                this.mouseIsOpen = value;
+                NotifyPropertyChanged(mouseIsOpenChangeArgs);
+            }
+        }
+
+        public bool ShadowIsOpen
+        {
+            get
+            {
+                return this.shadowIsOpen;
+            }
+            set
+            {
+                this.shadowIsOpen = value;
+                NotifyPropertyChanged(shadowIsOpenChangeArgs);
+            }
+        }
+
+        public bool DeadbandIsOpen
+        {
+            get
+            {
+                return this.deadbandIsOpen;
+            }
+            set
+            {
+                this.deadbandIsOpen = value;
+                NotifyPropertyChanged(deadbandIsOpenChangeArgs);
+            }
+        }
+
+        public bool MotionFiltersIsOpen
+        {
+            get
+            {
+                return this.motionFiltersIsOpen;
+            }
+            set
+            {
+                this.motionFiltersIsOpen = value;
+                NotifyPropertyChanged(motionFiltersIsOpenChangeArgs);
+            }
+        }
+
+        public bool NewTouchDelayIsOpen
+        {
+            get
+            {
+                return this.newTouchDelayIsOpen;
+            }
+            set
+            {
+                this.newTouchDelayIsOpen = value;
+                NotifyPropertyChanged(newTouchDelayIsOpenChangeArgs);
+            }
+        }
+
+        public bool USBBootDelayIsOpen
+        {
+            get
+            {
+                return this.usbBootDelayIsOpen;
+            }
+            set
+            {
+                this.usbBootDelayIsOpen = value;
+                NotifyPropertyChanged(usbBootDelayIsOpenChangeArgs);
+            }
+        }
+
+        public bool OperatingSystemIsOpen
+        {
+            get
+            {
+                return this.operatingSystemIsOpen;
+            }
+            set
+            {
+                this.operatingSystemIsOpen = value;
+                NotifyPropertyChanged(operatingSystemIsOpenChangeArgs);
+            }
+        }
+
+        public bool MultiTouchIsOpen
+        {
+            get
+            {
+                return this.multiTouchIsOpen;
+            }
+            set
+            {
+                this.multiTouchIsOpen = value;
+                NotifyPropertyChanged(multiTouchIsOpenChangeArgs);
+            }
+        }
+
+        public bool ScreenOrientationIsOpen
+        {
+            get
+            {
+                return this.screenOrientationIsOpen;
+            }
+            set
+            {
+                this.screenOrientationIsOpen = value;
+                NotifyPropertyChanged(screenOrientationIsOpenChangeArgs);
+            }
+        }
+
+        public string ScreenOrientationDescription
+        {
+            get
+            {
+                return Settings.ScreenRotation.GetDescription();
+            }
+        }
+
+        public string SaveSettingButtonText
+        {
+            get
+            {
+                return this.saveSettingButtonText;
+            }
+            set
+            {
+                this.saveSettingButtonText = value;
+                NotifyPropertyChanged(saveSettingButtonTextChangeArgs);
+            }
+        }
+
+        public int SaveSettingsSpeed
+        {
+            get
+            {
+                return this.saveSettingsSpeed;
+            }
+            set
+            {
+                this.saveSettingsSpeed = value;
+                NotifyPropertyChanged(saveSettingsSpeedChangeArgs);
+            }
+        }
+
+        public int SaveSettingsErrors
+        {
+            get
+            {
+                return this.saveSettingsErrors;
+            }
+            set
+            {
+                this.saveSettingsErrors = value;
+                NotifyPropertyChanged(saveSettingsErrorsChangeArgs);
+            }
+        }
+
+        public int SaveSettingsCount
+        {
+            get
+            {
+                return this.saveSettingsCount;
+            }
+            set
+            {
+                this.saveSettingsCount = value;
+                NotifyPropertyChanged(saveSettingsCountChangeArgs);
+            }
+        }
+
+        public bool AutoSaveSettingsIsRunning
+        {
+            get
+            {
+                return this.autoSaveSettingsIsRunning;
+            }
+            set
+            {
+                this.autoSaveSettingsIsRunning = value;
+                NotifyPropertyChanged(autoSaveSettingsIsRunningChangeArgs);
+            }
+        }
+
+        /// <summary>
+        /// Starting the auto-save saves the settings to the device every SaveSettingsSpeed
+        /// milliseconds until it is stopped; SaveSettingsCount counts the saves.
+        /// </summary>
+        public bool AutoSaveSettings
+        {
+            get
+            {
+                return this.autoSaveTimer.IsEnabled;
+            }
+            set
+            {
+                this.autoSaveTimer.Tick -= OnAutoSaveTimerTick;
+                this.autoSaveTimer.Stop();
+                if (value)
+                {
+                    this.SaveSettingsCount = 0;
+                    this.SaveSettingsErrors = 0;
+                    this.autoSaveTimer.Interval = TimeSpan.FromMilliseconds(this.SaveSettingsSpeed);
+                    this.autoSaveTimer.Tick += OnAutoSaveTimerTick;
+                    this.autoSaveTimer.Start();
+                }
+                this.AutoSaveSettingsIsRunning = value;
+                this.SaveSettingButtonText = value ? "STOP" : "START";
+                NotifyPropertyChanged(autoSaveSettingsChangeArgs);
+            }
+        }
+
+        public bool RegionEnabled1
+        {
+            get
+            {
+                return Settings.RegionEnabled[0];
+            }
+            set
+            {
+                Settings.RegionEnabled[0] = value;
+                NotifyPropertyChanged(regionEnabled1ChangeArgs);
+            }
+        }
+
+        public double RegionMaskTop1
+        {
+            get
+            {
+                return Settings.RegionMask1[0];
+            }
+            set
+            {
+                Settings.RegionMask1[0] = value;
+                NotifyPropertyChanged(regionMaskTop1ChangeArgs);
+            }
+        }
+
+        public double RegionMaskBottom1
+        {
+            get
+            {
+                return Settings.RegionMask1[1];
+            }
+            set
+            {
+                Settings.RegionMask1[1] = value;
+                NotifyPropertyChanged(regionMaskBottom1ChangeArgs);
+            }
+        }
+
+        public double RegionMaskLeft1
+        {
+            get
+            {
+                return Settings.RegionMask1[2];
+            }
+            set
+            {
+                Settings.RegionMask1[2] = value;
+                NotifyPropertyChanged(regionMaskLeft1ChangeArgs);
+            }
+        }
+
+        public double RegionMaskRight1
+        {
+            get
+            {
+                return Settings.RegionMask1[3];
+            }
+            set
+            {
+                Settings.RegionMask1[3] = value;
+                NotifyPropertyChanged(regionMaskRight1ChangeArgs);
+            }
+        }
+
+        public double RegionRectLeft1
+        {
+            get
+            {
+                return this.regionRectLeft1;
+            }
+            set
+            {
+                this.regionRectLeft1 = value;
+                NotifyPropertyChanged(regionRectLeft1ChangeArgs);
+            }
+        }
+
+        public double RegionRectTop1
+        {
+            get
+            {
+                return this.regionRectTop1;
+            }
+            set
+            {
+                this.regionRectTop1 = value;
+                NotifyPropertyChanged(regionRectTop1ChangeArgs);
+            }
+        }
+
+        public double RegionRectWidth1
+        {
+            get
+            {
+                return this.regionRectWidth1;
+            }
+            set
+            {
+                this.regionRectWidth1 = value;
+                NotifyPropertyChanged(regionRectWidth1ChangeArgs);
+            }
+        }
+
+        public double RegionRectHeight1
+        {
+            get
+            {
+                return this.regionRectHeight1;
+            }
+            set
+            {
+                this.regionRectHeight1 = value;
+                NotifyPropertyChanged(regionRectHeight1ChangeArgs);
+            }
+        }
+
+        public bool RegionEnabled2
+        {
+            get
+            {
+                return Settings.RegionEnabled[1];
+            }
+            set
+            {
+                Settings.RegionEnabled[1] = value;
+                NotifyPropertyChanged(regionEnabled2ChangeArgs);
+            }
+        }
+
+        public double RegionMaskTop2
+        {
+            get
+            {
+                return Settings.RegionMask2[0];
+            }
+            set
+            {
+                Settings.RegionMask2[0] = value;
+                NotifyPropertyChanged(regionMaskTop2ChangeArgs);
+            }
+        }
+
+        public double RegionMaskBottom2
+        {
+            get
+            {
+                return Settings.RegionMask2[1];
+            }
+            set
+            {
+                Settings.RegionMask2[1] = value;
+                NotifyPropertyChanged(regionMaskBottom2ChangeArgs);
+            }
+        }
+
+        public double RegionMaskLeft2
+        {
+            get
+            {
+                return Settings.RegionMask2[2];
+            }
+            set
+            {
+                Settings.RegionMask2[2] = value;
+                NotifyPropertyChanged(regionMaskLeft2ChangeArgs);
+            }
+        }
+
+        public double RegionMaskRight2
+        {
+            get
+            {
+                return Settings.RegionMask2[3];
+            }
+            set
+            {
+                Settings.RegionMask2[3] = value;
+                NotifyPropertyChanged(regionMaskRight2ChangeArgs);
+            }
+        }
+
+        public double RegionRectLeft2
+        {
+            get
+            {
+                return this.regionRectLeft2;
+            }
+            set
+            {
+                this.regionRectLeft2 = value;
+                NotifyPropertyChanged(regionRectLeft2ChangeArgs);
+            }
+        }
+
+        public double RegionRectTop2
+        {
+            get
+            {
+                return this.regionRectTop2;
+            }
+            set
+            {
+                this.regionRectTop2 = value;
+                NotifyPropertyChanged(regionRectTop2ChangeArgs);
+            }
+        }
+
+        public double RegionRectWidth2
+        {
+            get
+            {
+                return this.regionRectWidth2;
+            }
+            set
+            {
+                this.regionRectWidth2 = value;
+                NotifyPropertyChanged(regionRectWidth2ChangeArgs);
+            }
+        }
+
+        public double RegionRectHeight2
+        {
+            get
+            {
+                return this.regionRectHeight2;
+            }
+            set
+            {
+                this.regionRectHeight2 = value;
+                NotifyPropertyChanged(regionRectHeight2ChangeArgs);
+            }
+        }
+
+        public bool RegionEnabled3
+        {
+            get
+            {
+                return Settings.RegionEnabled[2];
+            }
+            set
+            {
+                Settings.RegionEnabled[2] = value;
+                NotifyPropertyChanged(regionEnabled3ChangeArgs);
+            }
+        }
+
+        public double RegionMaskTop3
+        {
+            get
+            {
+                return Settings.RegionMask3[0];
+            }
+            set
+            {
+                Settings.RegionMask3[0] = value;
+                NotifyPropertyChanged(regionMaskTop3ChangeArgs);
+            }
+        }
+
+        public double RegionMaskBottom3
+        {
+            get
+            {
+                return Settings.RegionMask3[1];
+            }
+            set
+            {
+                Settings.RegionMask3[1] = value;
+                NotifyPropertyChanged(regionMaskBottom3ChangeArgs);
+            }
+        }
+
+        public double RegionMaskLeft3
+        {
+            get
+            {
+                return Settings.RegionMask3[2];
+            }
+            set
+            {
+                Settings.RegionMask3[2] = value;
+                NotifyPropertyChanged(regionMaskLeft3ChangeArgs);
+            }
+        }
+
+        public double RegionMaskRight3
+        {
+            get
+            {
+                return Settings.RegionMask3[3];
+            }
+            set
+            {
+                Settings.RegionMask3[3] = value;
+                NotifyPropertyChanged(regionMaskRight3ChangeArgs);
+            }
+        }
+
+        public double RegionRectLeft3
+        {
+            get
+            {
+                return this.regionRectLeft3;
+            }
+            set
+            {
+                this.regionRectLeft3 = value;
+                NotifyPropertyChanged(regionRectLeft3ChangeArgs);
+            }
+        }
+
+        public double RegionRectTop3
+        {
+            get
+            {
+                return this.regionRectTop3;
+            }
+            set
+            {
+                this.regionRectTop3 = value;
+                NotifyPropertyChanged(regionRectTop3ChangeArgs);
+            }
+        }
+
+        public double RegionRectWidth3
+        {
+            get
+            {
+                return this.regionRectWidth3;
+            }
+            set
+            {
+                this.regionRectWidth3 = value;
+                NotifyPropertyChanged(regionRectWidth3ChangeArgs);
+            }
+        }
+
+        public double RegionRectHeight3
+        {
+            get
+            {
+                return this.regionRectHeight3;
+            }
+            set
+            {
+                this.regionRectHeight3 = value;
+                NotifyPropertyChanged(regionRectHeight3ChangeArgs);
+            }
+        }
+
+        public bool RegionEnabled4
+        {
+            get
+            {
+                return Settings.RegionEnabled[3];
+            }
+            set
+            {
+                Settings.RegionEnabled[3] = value;
+                NotifyPropertyChanged(regionEnabled4ChangeArgs);
+            }
+        }
+
+        public double RegionMaskTop4
+        {
+            get
+            {
+                return Settings.RegionMask4[0];
+            }
+            set
+            {
+                Settings.RegionMask4[0] = value;
+                NotifyPropertyChanged(regionMaskTop4ChangeArgs);
+            }
+        }
+
+        public double RegionMaskBottom4
+        {
+            get
+            {
+                return Settings.RegionMask4[1];
+            }
+            set
+            {
+                Settings.RegionMask4[1] = value;
+                NotifyPropertyChanged(regionMaskBottom4ChangeArgs);
+            }
+        }
+
+        public double RegionMaskLeft4
+        {
+            get
+            {
+                return Settings.RegionMask4[2];
+            }
+            set
+            {
+                Settings.RegionMask4[2] = value;
+                NotifyPropertyChanged(regionMaskLeft4ChangeArgs);
+            }
+        }
+
+        public double RegionMaskRight4
+        {
+            get
+            {
+                return Settings.RegionMask4[3];
+            }
+            set
+            {
+                Settings.RegionMask4[3] = value;
+                NotifyPropertyChanged(regionMaskRight4ChangeArgs);
+            }
+        }
+
+        public double RegionRectLeft4
+        {
+            get
+            {
+                return this.regionRectLeft4;
+            }
+            set
+            {
+                this.regionRectLeft4 = value;
+                NotifyPropertyChanged(regionRectLeft4ChangeArgs);
+            }
+        }
+
+        public double RegionRectTop4
+        {
+            get
+            {
+                return this.regionRectTop4;
+            }
+            set
+            {
+                this.regionRectTop4 = value;
+                NotifyPropertyChanged(regionRectTop4ChangeArgs);
+            }
+        }
+
+        public double RegionRectWidth4
+        {
+            get
+            {
+                return this.regionRectWidth4;
+            }
+            set
+            {
+                this.regionRectWidth4 = value;
+                NotifyPropertyChanged(regionRectWidth4ChangeArgs);
+            }
+        }
+
+        public double RegionRectHeight4
+        {
+            get
+            {
+                return this.regionRectHeight4;
+            }
+            set
+            {
+                this.regionRectHeight4 = value;
+                NotifyPropertyChanged(regionRectHeight4ChangeArgs);
+            }
+        }
+
+        public ObservableCollection<uint> Com1BaudRates
+        {
+            get
+            {
+                return this.com1BaudRates;
+            }
+            set
+            {
+                this.com1BaudRates = value;
+                NotifyPropertyChanged(com1BaudRatesChangeArgs);
+            }
+        }
+
+        public byte Com1DataBits
+        {
+            get
+            {
+                return this.com1DataBits;
+            }
+            set
+            {
+                this.com1DataBits = value;
+                NotifyPropertyChanged(com1DataBitsChangeArgs);
+            }
+        }
+
+        public byte Com1StopBits
+        {
+            get
+            {
+                return this.com1StopBits;
+            }
+            set
+            {
+                this.com1StopBits = value;
+                NotifyPropertyChanged(com1StopBitsChangeArgs);
+            }
+        }
+
+        public uint Com1BaudRate
+        {
+            get
+            {
+                return this.com1BaudRate;
+            }
+            set
+            {
+                this.com1BaudRate = value;
+                NotifyPropertyChanged(com1BaudRateChangeArgs);
+            }
+        }
+
+        public Telrero.USBLib.Parity Com1Parity
+        {
+            get
+            {
+                return this.com1Parity;
+            }
+            set
+            {
+                this.com1Parity = value;
+                NotifyPropertyChanged(com1ParityChangeArgs);
+            }
+        }
+
+        public bool Com1UsbMirrorTouchIsChecked
+        {
+            get
+            {
+                return this.com1UsbMirrorTouchIsChecked;
+            }
+            set
+            {
+                this.com1UsbMirrorTouchIsChecked = value;
+                NotifyPropertyChanged(com1UsbMirrorTouchIsCheckedChangeArgs);
+            }
+        }
+
+        #endregion
+
         #region Private Methods
 
         /// <summary>

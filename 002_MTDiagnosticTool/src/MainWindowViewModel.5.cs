@@ -16,9 +16,7 @@ using Microsoft.Win32;
 using Telrero.USBLib;
 using Telrero.DFULib;
 using Cinch;
-using MTDiagnosticTool.Tests;
 using Telerik.Windows.Data;
-using Telrero.Tools;
 
 namespace MTDiagnosticTool
 {

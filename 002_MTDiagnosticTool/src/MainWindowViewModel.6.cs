@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Dynamic;
-using System.Runtime.Remoting.Channels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -18,10 +17,7 @@ using System.Windows.Interop;
 using Telrero.USBLib;
 using NLog;
 
-using MTDiagnosticTool.Views;
-using MTDiagnosticTool.Models;
 using MTDiagnosticTool.Helpers;
-using MTDiagnosticTool.Services;
 
 
 #endregion
@@ -69,6 +65,7 @@ namespace MTDiagnosticTool
         private static PropertyChangedEventArgs multiTouchIsOpenChangeArgs = ObservableHelper.CreateArgs<MainWindowViewModel>(x => x.MultiTouchIsOpen);
 		private static PropertyChangedEventArgs screenOrientationIsOpenChangeArgs = ObservableHelper.CreateArgs<MainWindowViewModel>(x => x.ScreenOrientationIsOpen);
 		private static PropertyChangedEventArgs screenOrientationDescriptionChangeArgs = ObservableHelper.CreateArgs<MainWindowViewModel>(x => x.ScreenOrientationDescription);
+		private static PropertyChangedEventArgs viewsChangeArgs = ObservableHelper.CreateArgs<MainWindowViewModel>(x => x.Views);
 
 
 		/// <summary>
