@@ -452,12 +452,12 @@ namespace MTDiagnosticTool
             // The touch calibration view model is built on a worker thread. Until that finishes,
             // touchCalibrationVM may still be null for its callers.
             await System.Threading.Tasks.TaskEx.Run(
-                () => { this.touchCalibrationVM = new TouchScreenViewModel(this.messageBoxService, this.uiVisualizerService); });
+                () => { this.touchCalibrationVM = new TouchCalibrationViewModel(this.uiVisualizerService, this.messageBoxService, Settings.ScreenCalibrationMargin, false); });
         }
 
         private async void RunBackgroundWork()
         {
-            await System.Threading.Tasks.TaskEx.Run(new Action(this.BackgroundWork));
+            await System.Threading.Tasks.TaskEx.Run(new Action(this.ConnectToTelreroUSB));
         }
 
         private async void ResetTransformMatrixAsync(SettingsModel sm)

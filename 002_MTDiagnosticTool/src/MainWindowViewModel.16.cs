@@ -42,12 +42,12 @@ namespace MTDiagnosticTool
                     window, "Serial Number", "Enter serial number in the box.", null);
                 InputSerialShowing = false;
 
-                if ((stringValue != null) && (ConfigSettings.UsbSerialNumber != null))
+                if ((stringValue != null) && (TelreroUSB.Instance.SerialNumberString != null))
                 {
                     // Byte 0 holds the report ID and the UTF-16 text starts at byte 1; unused
                     // bytes stay zero.
-                    byte[] buffer = new byte[(int)OutFeatureReport.FEATURE_REPORT_SIZE.GetLength()];
-                    buffer[0] = ReportId.Cmd_WriteSerialNumber;
+                    byte[] buffer = new byte[(int)OutFeatureReport.Serial.GetLength()];
+                    buffer[0] = (byte)OutFeatureReport.Serial;
                     byte[] stringBytes = Encoding.Unicode.GetBytes(stringValue);
                     byte[] stringToCopy = stringBytes;
 

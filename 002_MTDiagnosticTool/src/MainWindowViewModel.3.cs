@@ -876,7 +876,7 @@ namespace MTDiagnosticTool
                     {
                         DiagnosticViewEnabled = true;
                     }
-                    if (this.configurationViewMode == MTDiagnosticTool.ConfigurationViewMode.Walkup)
+                    if (this.configurationViewMode == MTDiagnosticTool.ConfigurationViewMode.Beginner)
                     {
                         DiagnosticViewEnabled = false;
                     }
@@ -2269,6 +2269,194 @@ namespace MTDiagnosticTool
                 ConnectDevice();
             }
         }
+
+        #region Device events
+
+        private void DeviceRemoved(object sender, EventArgs e)
+        {
+            // Pending reads and writes stop, the views are reset and the connect timer looks for
+            // the device again.
+            this.tokenSource.Cancel();
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                this.DeviceDetected = false;
+                this.DeviceName = "Device not found";
+                this.DeviceRev = "Device not found";
+                this.DeviceSerial = "";
+                ShowTaskbarIconNotification(false);
+                InitVars();
+                this.timer.Start();
+            });
+        }
+
+        private void TouchDown(object sender, TelreroTouchEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                this.activeTouches[e.Touch.Id] = e.Touch;
+                this.firstTouches[e.Touch.Id] = e.Touch;
+                if (this.drawControl != null)
+                {
+                    this.drawControl.DrawPoint(e.Touch, this.DrawMode != DrawMode.Windowed, this.StylusEnabled, this.DrawColorMode);
+                }
+            });
+        }
+
+        private void TouchMove(object sender, TelreroTouchEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                Telrero.USBLib.Touch last;
+                if (this.activeTouches.TryGetValue(e.Touch.Id, out last) && this.drawControl != null)
+                {
+                    this.drawControl.Draw(last, e.Touch);
+                }
+                this.activeTouches[e.Touch.Id] = e.Touch;
+            });
+        }
+
+        private void TouchUp(object sender, TelreroTouchEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                this.activeTouches.Remove(e.Touch.Id);
+                this.firstTouches.Remove(e.Touch.Id);
+                if (this.drawControl != null)
+                {
+                    this.drawControl.ClearHover(e.Touch);
+                }
+            });
+        }
+
+        private void ShapeMove(object sender, TelreroShapeEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                if (ShapeMoveEvent != null)
+                {
+                    ShapeMoveEvent(this, e);
+                }
+            });
+        }
+
+        private void ShapeUp(object sender, TelreroShapeEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                if (ShapeUpEvent != null)
+                {
+                    ShapeUpEvent(this, e);
+                }
+            });
+        }
+
+        private void PhysicalSizeChanged(object sender, PhysicalSizeChangedEventArgs e)
+        {
+            Settings.ScreenWidth = e.Width;
+            Settings.ScreenHeight = e.Height;
+        }
+
+        /// <summary>
+        /// A requested setup has arrived: the diagnostic grid is built for it and the tests
+        /// waiting for it are told.
+        /// </summary>
+        private void SetupDataChanged(object sender, SetupChangedEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                this.SetupConfiguration = e.Configuration;
+                ChangeSetup(Settings.LEDOrientation);
+                Mediator.Instance.NotifyColleagues<bool>("SetupCompleteMessage", true);
+            });
+        }
+
+        private void SensorRevChanged(object sender, SetupChangedEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                foreach (SensorBar bar in e.Configuration.SensorBars)
+                {
+                    SensorBarViewModel barVM;
+                    if (this.sensorBars.TryGetValue(bar.Id, out barVM))
+                    {
+                        barVM.RevisionNumber = bar.RevisionNumber;
+                    }
+                }
+            });
+        }
+
+        private void SensorStatusChanged(object sender, SetupChangedEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                foreach (SensorBar bar in e.Configuration.SensorBars)
+                {
+                    SensorBarViewModel barVM;
+                    if (this.sensorBars.TryGetValue(bar.Id, out barVM))
+                    {
+                        barVM.Status = (SensorBarStatus)bar.Status;
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// The LED readings of one camera: camera ids run across the sensor bars, so camera c is
+        /// camera c % CamerasPerSensorBar of bar c / CamerasPerSensorBar.
+        /// </summary>
+        private void CameraDataChanged(object sender, CameraSetupChangedEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                int perBar = Math.Max(1, SetupConfiguration.CamerasPerSensorBar);
+                SensorBarViewModel barVM;
+                if (!this.sensorBars.TryGetValue(e.Camera.Id / perBar, out barVM) || e.Camera.Id % perBar >= barVM.Cameras.Count)
+                {
+                    return;
+                }
+                CameraViewModel cam = barVM.Cameras[e.Camera.Id % perBar];
+                cam.Id = e.Camera.Id;
+                cam.Status = CameraStatus.OK;
+                cam.Leds = e.Camera.Leds;
+                this.cameras[e.Camera.Id] = cam;
+                if (cam.IsSelected)
+                {
+                    CameraSelectedMessageSink(cam);
+                }
+            });
+        }
+
+        private void CalibrationStatusChanged(object sender, CalibrationStatusEventArgs e)
+        {
+            this.dispatcher.InvokeIfRequired(() =>
+            {
+                this.IsCalibrating = e.Status;
+                this.CalibrationStatus = e.Status ? SensorBarStatus.CalibrationStart : SensorBarStatus.CalibrationDone;
+            });
+        }
+
+        private void RunWorkerCompleted(object sender, WorkerBusyEventArgs e)
+        {
+            this.workerBusy = e.Busy;
+        }
+
+        /// <summary>
+        /// Completes the read that a Load method is waiting for; the Load method checks the id.
+        /// </summary>
+        private void OnReadAcknowledge(object sender, AcknowledgeEventArgs e)
+        {
+            this.readAckEvent.TrySetResult(e);
+        }
+
+        /// <summary>
+        /// Completes the write that a Save or Write method is waiting for.
+        /// </summary>
+        private void OnWriteAcknowledge(object sender, AcknowledgeEventArgs e)
+        {
+            this.writeAckEvent.TrySetResult(e);
+        }
+
+        #endregion
 
         #endregion
     }

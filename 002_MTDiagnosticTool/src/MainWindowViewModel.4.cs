@@ -159,7 +159,7 @@ namespace MTDiagnosticTool
 
             await LoadCompilerOptions();
             await LoadTouchBoundaryAsync(null);
-            await RequestSetupAsync(null);
+            await RequestSetupAsync();
 
         }
 
@@ -346,7 +346,7 @@ namespace MTDiagnosticTool
 
             this.deviceGrid.RenderTransformOrigin = new Point(0.5,0.5);
             // Right orientation mirrors the whole layout horizontally.
-            this.deviceGrid.RenderTransform = orientation == LEDOrientation.Right ?
+            this.deviceGrid.RenderTransform = orientation == LEDOrientation.CounterClockwise ?
                 new ScaleTransform(-1, 1)
                 : new ScaleTransform(1, 1);
 
@@ -496,7 +496,7 @@ namespace MTDiagnosticTool
             LedBarViewModel modelBottomLeft = new LedBarViewModel();
             modelBottomLeft.Id = SetupConfiguration.Rows;
             modelBottomLeft.Alignment = Telrero.USBLib.Alignment.Bottom;
-            modelBottomLeft.Orientation = Telrero.USBLib.Orientation.Left;
+            modelBottomLeft.Orientation = Telrero.USBLib.Orientation.Corner;
             modelBottomLeft.LedRange = Enumerable.Range(baseOffset, SetupConfiguration.CornerLeds);
 
             LedBarCorner cornerLeftBar = new LedBarCorner();
@@ -522,7 +522,7 @@ namespace MTDiagnosticTool
             LedBarViewModel modelBottomRight = new LedBarViewModel();
             modelBottomRight.Id = SetupConfiguration.Rows + 1 + SetupConfiguration.Columns;
             modelBottomRight.Alignment = Telrero.USBLib.Alignment.Bottom;
-            modelBottomRight.Orientation = Telrero.USBLib.Orientation.Left;
+            modelBottomRight.Orientation = Telrero.USBLib.Orientation.Corner;
             modelBottomRight.LedRange = Enumerable.Range(baseOffset, SetupConfiguration.CornerLeds);
 
 
@@ -550,7 +550,7 @@ namespace MTDiagnosticTool
             // The drawing surface sits inside the grid that is already mirrored for Right
             // orientation. The same mirror applied again cancels it, so touches are drawn in
             // screen orientation.
-            this.drawControl.RenderTransform = (orientation == LEDOrientation.Right) ?
+            this.drawControl.RenderTransform = (orientation == LEDOrientation.CounterClockwise) ?
                 new ScaleTransform(-1, 1)
                 : new ScaleTransform(1, 1);
 
@@ -591,7 +591,7 @@ namespace MTDiagnosticTool
             this.LogData = false;
 
             this.IsCalibrating = false;
-            this.CalibrationStatus = SensorBarStatus.Uncalibrated;
+            this.CalibrationStatus = SensorBarStatus.Unconfigured;
 
 
             this.deviceGrid.Children.Clear();
@@ -831,7 +831,7 @@ namespace MTDiagnosticTool
 
                         // Indecisive LEDs count as failures; TotalFailedLeds is reset to 0 at the
                         // top for each selection.
-                        if (cam.Leds[ledIndex].Status == LEDVisibilityStatus.ThresholdIndicisive)
+                        if (cam.Leds[ledIndex].Status == LEDVisibilityStatus.Neutral)
                         {
                             TotalFailedLeds++;
                         }

@@ -6,6 +6,11 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Xml;
+using System.Collections.ObjectModel;
+using System.Threading.Tasks;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Imaging;
+using MahApps.Metro.Controls.Dialogs;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Configuration;
@@ -373,7 +378,7 @@ namespace MTDiagnosticTool
             // With InAngle orientation the control is flipped horizontally around its centre
             // (scale -1 on X). Every other orientation keeps scale 1, so stylus feedback shows on
             // the matching side.
-            drawControl.RenderTransform = (this.Settings.LEDOrientation == Orientation.InAngle)
+            drawControl.RenderTransform = (this.Settings.LEDOrientation == LEDOrientation.CounterClockwise)
                                            ? new ScaleTransform(-1, 1)
                                            : new ScaleTransform(1, 1);
 
@@ -836,7 +841,7 @@ namespace MTDiagnosticTool
         {
             // Saving is blocked while USB or the worker is busy, or while the device is in
             // Shutdown.
-            return !this.usbBusy && this.PowerState != DevicePowerMode.Shutdown && !this.workerBusy;
+            return !this.usbBusy && this.PowerState != DevicePowerMode.Sleep && !this.workerBusy;
         }
 
         /// <summary>
@@ -881,6 +886,552 @@ namespace MTDiagnosticTool
             OnSaveSettingsViewMessage(args);
         }
                
+        #endregion
+
+
+        #region Commands wired in the constructor
+
+        public SimpleCommand<object, EventToCommandArgs> MouseDownCommand { get; private set; }
+        public SimpleCommand<object, EventToCommandArgs> WizardPopupHideCommand { get; private set; }
+        public SimpleCommand<object, object> AdvancedChangePageCommand { get; private set; }
+
+        private void ExecuteLoadSettingsCommand(object args)
+        {
+            double revision;
+            if (!TelreroUSB.Instance.IsConnected)
+            {
+                return;
+            }
+            if (double.TryParse(TelreroUSB.Instance.RevisionNumber, NumberStyles.Any, CultureInfo.InvariantCulture, out revision) && revision >= 7.16)
+            {
+                LoadSettings().ContinueWith(LoadSettingsCompleted, TaskScheduler.FromCurrentSynchronizationContext());
+                return;
+            }
+            LoadSettingsLegacyAsync();
+        }
+
+        /// <summary>
+        /// Sets the power mode given as the parameter (a DevicePowerMode or its name), or else
+        /// PowerState, with the SetPowerMode report: byte 0 the report id, byte 1 the mode.
+        /// </summary>
+        private void ExecuteSetPowerCommand(object args)
+        {
+            DevicePowerMode mode = this.PowerState;
+            if (args is DevicePowerMode)
+            {
+                mode = (DevicePowerMode)args;
+            }
+            else if (args is string && Enum.IsDefined(typeof(DevicePowerMode), args))
+            {
+                mode = (DevicePowerMode)Enum.Parse(typeof(DevicePowerMode), (string)args);
+            }
+            byte[] report = new byte[OutFeatureReport.SetPowerMode.GetLength()];
+            report[0] = (byte)OutFeatureReport.SetPowerMode;
+            report[1] = (byte)mode;
+            if (TelreroUSB.Instance.SetPowerMode(report))
+            {
+                this.PowerState = mode;
+            }
+        }
+
+        /// <summary>
+        /// A click on the window closes the open settings panels.
+        /// </summary>
+        private void ExecuteMouseDownCommand(EventToCommandArgs args)
+        {
+            ExecuteEnableFlyoutCommand(new EventToCommandArgs(this, null, null, null));
+        }
+
+        /// <summary>
+        /// The wizard may have written settings, so they are read back when it hides.
+        /// </summary>
+        private void ExecuteWizardPopupHideCommand(EventToCommandArgs args)
+        {
+            LoadSettingsCommand.Execute(null);
+        }
+
+        /// <summary>
+        /// Opens the panel named by the parameter (StylusPipe, Stylus, Mouse, ...) and closes the
+        /// others; no name closes them all.
+        /// </summary>
+        private void ExecuteEnableFlyoutCommand(EventToCommandArgs args)
+        {
+            string name = args.CommandParameter as string;
+            StylusPipeIsOpen = name == "StylusPipe";
+            StylusIsOpen = name == "Stylus";
+            MouseIsOpen = name == "Mouse";
+            ShadowIsOpen = name == "Shadow";
+            DeadbandIsOpen = name == "Deadband";
+            MotionFiltersIsOpen = name == "MotionFilters";
+            NewTouchDelayIsOpen = name == "NewTouchDelay";
+            USBBootDelayIsOpen = name == "USBBootDelay";
+            OperatingSystemIsOpen = name == "OperatingSystem";
+            MultiTouchIsOpen = name == "MultiTouch";
+            ScreenOrientationIsOpen = name == "ScreenOrientation";
+        }
+
+        private void ExecutePrintCommand(object args)
+        {
+            Visual visual = args as Visual ?? ViewAwareStatusService.View as Visual;
+            PrintDialog printDialog = new PrintDialog();
+            if (visual != null && printDialog.ShowDialog() == true)
+            {
+                printDialog.PrintVisual(visual, "Test Report");
+            }
+        }
+
+        private bool CanExecuteAddCom1VirtualButton(object args)
+        {
+            return Com1VirtualButtons.Count < 4;
+        }
+
+        /// <summary>
+        /// Port 2 holds two buttons as GPIO buttons and four as virtual buttons.
+        /// </summary>
+        private bool CanExecuteAddCom2VirtualButton(object args)
+        {
+            return Com2VirtualButtons.Count < (Settings.AuxPortFunction == AuxPortFunction.GPIOButtons ? 2 : 4);
+        }
+
+        private void ExecuteAddCom1VirtualButton(object args)
+        {
+            AddVirtualButton(Com1VirtualButtons);
+        }
+
+        private void ExecuteAddCom2VirtualButton(object args)
+        {
+            AddVirtualButton(Com2VirtualButtons);
+        }
+
+        /// <summary>
+        /// Adds a button with the lowest id from 0 to 3 not yet in use.
+        /// </summary>
+        private void AddVirtualButton(ObservableCollection<VirtualButtonViewModel> buttons)
+        {
+            int id = Enumerable.Range(0, 4).FirstOrDefault(i => !buttons.Any(b => b.Id == i));
+            buttons.Add(new VirtualButtonViewModel(id));
+        }
+
+        private void ExecuteRemoveCom1VirtualButton(object args)
+        {
+            RemoveVirtualButton(Com1VirtualButtons, args as VirtualButtonViewModel);
+        }
+
+        private void ExecuteRemoveCom2VirtualButton(object args)
+        {
+            RemoveVirtualButton(Com2VirtualButtons, args as VirtualButtonViewModel);
+        }
+
+        /// <summary>
+        /// Removes the given button, or the last one when none is given.
+        /// </summary>
+        private void RemoveVirtualButton(ObservableCollection<VirtualButtonViewModel> buttons, VirtualButtonViewModel button)
+        {
+            if (button == null && buttons.Count > 0)
+            {
+                button = buttons[buttons.Count - 1];
+            }
+            buttons.Remove(button);
+        }
+
+        private void ExecuteAuxPortFunctionChanged(EventToCommandArgs args)
+        {
+            if (args.CommandParameter is AuxPortFunction)
+            {
+                Settings.AuxPortFunction = (AuxPortFunction)args.CommandParameter;
+            }
+        }
+
+        private void ExecuteComPortFunctionChanged(EventToCommandArgs args)
+        {
+            if (args.CommandParameter is AuxPortFunction)
+            {
+                Settings.ComPortFunction = (AuxPortFunction)args.CommandParameter;
+            }
+        }
+
+        /// <summary>
+        /// Cancels the loads and saves in progress; the next connection makes a new token.
+        /// </summary>
+        private void ExecuteCancelTasksCommand(object args)
+        {
+            this.tokenSource.Cancel();
+        }
+
+        private async void ExecuteDialogAsyncCloseCommand(object args)
+        {
+            MainWindow window = ViewAwareStatusService.View as MainWindow;
+            BaseMetroDialog dialog = window == null ? null : window.Resources["CustomDialogTest"] as BaseMetroDialog;
+            if (dialog != null)
+            {
+                await window.HideMetroDialogAsync(dialog);
+            }
+            this.InputSerialShowing = false;
+        }
+
+        /// <summary>
+        /// Writes the touch calibration (transform mode, matrix, gains and offsets) to an XML file
+        /// under the names the configuration files use.
+        /// </summary>
+        private void ExecuteExportCalibrationCommand(object args)
+        {
+            saveFileService.Filter = "Calibration files (*.xml)|*.xml";
+            saveFileService.FileName = "calibration.xml";
+            if (saveFileService.ShowDialog(null) != true)
+            {
+                return;
+            }
+            XmlWriterSettings writerSettings = new XmlWriterSettings();
+            writerSettings.Indent = true;
+            using (XmlWriter xmlWriter = XmlWriter.Create(saveFileService.FileName, writerSettings))
+            {
+                xmlWriter.WriteStartElement("Calibration");
+                xmlWriter.WriteElementString("SelectedTouchTransformMode", Settings.SelectedTouchTransformMode.ToString());
+                xmlWriter.WriteElementString("TouchMacTransformEnable", Settings.TouchMacTransformEnable.ToString());
+                xmlWriter.WriteElementString("ScreenRotation", Settings.ScreenRotation.ToString());
+                xmlWriter.WriteElementString("M11", Settings.M11.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M12", Settings.M12.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M13", Settings.M13.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M21", Settings.M21.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M22", Settings.M22.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M23", Settings.M23.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M31", Settings.M31.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M32", Settings.M32.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("M33", Settings.M33.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchPositionGainX", Settings.TouchPositionGainX.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchPositionGainY", Settings.TouchPositionGainY.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchPositionOffsetX", Settings.TouchPositionOffsetX.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchPositionOffsetY", Settings.TouchPositionOffsetY.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteEndElement();
+            }
+        }
+
+        /// <summary>
+        /// Reads a file written by ExportCalibrationCommand into the settings and writes the
+        /// transforms to the device.
+        /// </summary>
+        private async void ExecuteImportCalibrationCommand(object args)
+        {
+            openFileService.Filter = "Calibration files (*.xml)|*.xml";
+            if (openFileService.ShowDialog(null) != true)
+            {
+                return;
+            }
+            XmlDocument document = new XmlDocument();
+            document.Load(openFileService.FileName);
+            XMLConfigReader.Instance.LoadSettingsXmlNode(Settings, document.DocumentElement);
+            Settings.UpdateTransformScreen();
+            await ResetTransforms(Settings.Clone());
+        }
+
+        private void ExecuteClearDrawControlCommand(object args)
+        {
+            if (this.drawControl != null)
+            {
+                this.drawControl.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Shows the first stencil of the Templates folder when none is chosen yet.
+        /// </summary>
+        private void ExecuteShowStencilPopupCommand(object args)
+        {
+            if (this.CurrentStencil == null && this.stencilList.Count > 0)
+            {
+                this.CurrentStencil = this.stencilList[0];
+            }
+            this.StencilIsChecked = this.CurrentStencil != null;
+        }
+
+        private void ExecuteTouchWindowsEnableDataToggleCommand(object args)
+        {
+            Settings.TouchWindowsEnableData = !Settings.TouchWindowsEnableData;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteTouchWindowsEnablePipeToggleCommand(object args)
+        {
+            Settings.TouchWindowsEnablePipe = !Settings.TouchWindowsEnablePipe;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteTouchTelreroEnableDataToggleCommand(object args)
+        {
+            Settings.TouchTelreroEnableData = !Settings.TouchTelreroEnableData;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteTouchTelreroEnablePipeToggleCommand(object args)
+        {
+            Settings.TouchTelreroEnablePipe = !Settings.TouchTelreroEnablePipe;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteMouseEnableDataToggleCommand(object args)
+        {
+            Settings.MouseEnableData = !Settings.MouseEnableData;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteMouseEnablePipeToggleCommand(object args)
+        {
+            Settings.MouseEnablePipe = !Settings.MouseEnablePipe;
+            Settings.UsbPipesDirty = true;
+        }
+
+        private void ExecuteMouseRightClickToggleCommand(object args)
+        {
+            Settings.MouseRightClickEnable = !Settings.MouseRightClickEnable;
+        }
+
+        private void ExecuteTouchMacTransformEnableToggleCommand(object args)
+        {
+            Settings.TouchMacTransformEnable = !Settings.TouchMacTransformEnable;
+        }
+
+        /// <summary>
+        /// Back to the identity transform with unit gain and no offset, written to the device.
+        /// </summary>
+        private void ExecuteResetTouchTransformCommand(object args)
+        {
+            Settings.M11 = Settings.M22 = Settings.M33 = 1;
+            Settings.M12 = Settings.M13 = Settings.M21 = Settings.M23 = Settings.M31 = Settings.M32 = 0;
+            Settings.TouchPositionGainX = Settings.TouchPositionGainY = 1;
+            Settings.TouchPositionOffsetX = Settings.TouchPositionOffsetY = 0;
+            Settings.UpdateTransformScreen();
+            ResetTransformMatrix();
+        }
+
+        private void ExecuteCalibrateTouchesCommand(object args)
+        {
+            ResetTransformMatrixAsync(Settings.Clone());
+        }
+
+        private void ExecuteCalibrateStylusCommand(object args)
+        {
+            OnResetStylusCommand(args);
+        }
+
+        private void ExecuteResetRegionsMaskCommand(object args)
+        {
+            RegionEnabled1 = RegionEnabled2 = RegionEnabled3 = RegionEnabled4 = false;
+            RegionMaskTop1 = RegionMaskBottom1 = RegionMaskLeft1 = RegionMaskRight1 = 0;
+            RegionMaskTop2 = RegionMaskBottom2 = RegionMaskLeft2 = RegionMaskRight2 = 0;
+            RegionMaskTop3 = RegionMaskBottom3 = RegionMaskLeft3 = RegionMaskRight3 = 0;
+            RegionMaskTop4 = RegionMaskBottom4 = RegionMaskLeft4 = RegionMaskRight4 = 0;
+        }
+
+        private void ExecuteInputSerialCommand(object args)
+        {
+            DisplayInputSerialBox();
+        }
+
+        private async void ExecuteInputCMNameCommand(object args)
+        {
+            MainWindow window = ViewAwareStatusService.View as MainWindow;
+            if (window == null)
+            {
+                return;
+            }
+            string name = await window.ShowInputAsync("Name", "Enter the name in the box.", null);
+            if (name != null)
+            {
+                CMName = name;
+            }
+        }
+
+        private void ExecuteLEDViewFiredCommand(EventToCommandArgs args)
+        {
+            ShowLedDataCommand.Execute(args.CommandParameter);
+        }
+
+        /// <summary>
+        /// The grips of the region rectangles: the parameter is the region (1 to 4), the event a
+        /// drag of the grip, which moves the rectangle inside the screen rectangle.
+        /// </summary>
+        private void ExecuteTLGripMovedCommand(EventToCommandArgs args)
+        {
+            DragDeltaEventArgs drag = args.EventArgs as DragDeltaEventArgs;
+            if (drag == null)
+            {
+                return;
+            }
+            switch (Convert.ToInt32(args.CommandParameter))
+            {
+                case 1:
+                    RegionRectLeft1 += drag.HorizontalChange;
+                    RegionRectTop1 += drag.VerticalChange;
+                    break;
+                case 2:
+                    RegionRectLeft2 += drag.HorizontalChange;
+                    RegionRectTop2 += drag.VerticalChange;
+                    break;
+                case 3:
+                    RegionRectLeft3 += drag.HorizontalChange;
+                    RegionRectTop3 += drag.VerticalChange;
+                    break;
+                case 4:
+                    RegionRectLeft4 += drag.HorizontalChange;
+                    RegionRectTop4 += drag.VerticalChange;
+                    break;
+            }
+        }
+
+        private void ExecuteTLGripDownCommand(EventToCommandArgs args)
+        {
+            ExecuteTLGripMovedCommand(args);
+        }
+
+        /// <summary>
+        /// When a grip is let go, the region's masks take the rectangle's edges as percentages of
+        /// the screen rectangle.
+        /// </summary>
+        private void ExecuteTLGripUpCommand(EventToCommandArgs args)
+        {
+            ExecuteTLGripMovedCommand(args);
+            double w = regionsScreenRectRight - regionsScreenRectLeft;
+            double h = regionsScreenRectBottom - regionsScreenRectTop;
+            switch (Convert.ToInt32(args.CommandParameter))
+            {
+                case 1:
+                    RegionMaskTop1 = (RegionRectTop1 - regionsScreenRectTop) * 100 / h;
+                    RegionMaskLeft1 = (RegionRectLeft1 - regionsScreenRectLeft) * 100 / w;
+                    RegionMaskBottom1 = (regionsScreenRectBottom - RegionRectTop1 - RegionRectHeight1) * 100 / h;
+                    RegionMaskRight1 = (regionsScreenRectRight - RegionRectLeft1 - RegionRectWidth1) * 100 / w;
+                    break;
+                case 2:
+                    RegionMaskTop2 = (RegionRectTop2 - regionsScreenRectTop) * 100 / h;
+                    RegionMaskLeft2 = (RegionRectLeft2 - regionsScreenRectLeft) * 100 / w;
+                    RegionMaskBottom2 = (regionsScreenRectBottom - RegionRectTop2 - RegionRectHeight2) * 100 / h;
+                    RegionMaskRight2 = (regionsScreenRectRight - RegionRectLeft2 - RegionRectWidth2) * 100 / w;
+                    break;
+                case 3:
+                    RegionMaskTop3 = (RegionRectTop3 - regionsScreenRectTop) * 100 / h;
+                    RegionMaskLeft3 = (RegionRectLeft3 - regionsScreenRectLeft) * 100 / w;
+                    RegionMaskBottom3 = (regionsScreenRectBottom - RegionRectTop3 - RegionRectHeight3) * 100 / h;
+                    RegionMaskRight3 = (regionsScreenRectRight - RegionRectLeft3 - RegionRectWidth3) * 100 / w;
+                    break;
+                case 4:
+                    RegionMaskTop4 = (RegionRectTop4 - regionsScreenRectTop) * 100 / h;
+                    RegionMaskLeft4 = (RegionRectLeft4 - regionsScreenRectLeft) * 100 / w;
+                    RegionMaskBottom4 = (regionsScreenRectBottom - RegionRectTop4 - RegionRectHeight4) * 100 / h;
+                    RegionMaskRight4 = (regionsScreenRectRight - RegionRectLeft4 - RegionRectWidth4) * 100 / w;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Shows the settings tab given as the parameter (a WorkspaceData of Views).
+        /// </summary>
+        private void ExecuteAdvancedChangePageCommand(object args)
+        {
+            WorkspaceData page = args as WorkspaceData;
+            if (page != null && this.Views.Contains(page))
+            {
+                CurrentWorkSpace = page;
+                CurrentPage = this.Views.IndexOf(page);
+            }
+        }
+
+        private void ExecuteCloseSaveSettingsCommand(object args)
+        {
+            AutoSaveSettings = false;
+            CloseActivePopUpCommand.Execute(true);
+        }
+
+        private void OnAutoSaveTimerTick(object sender, EventArgs e)
+        {
+            if (this.usbBusy)
+            {
+                SaveSettingsErrors++;
+                return;
+            }
+            SaveSettingsCount++;
+            ExecuteSaveSettingsCommand(null);
+        }
+
+        private void ExecuteTaskbarIconClosePopupCommand(object args)
+        {
+            CloseActivePopUpCommand.Execute(true);
+        }
+
+        /// <summary>
+        /// Applies the chosen profile of the device's configuration file and saves it to the
+        /// device.
+        /// </summary>
+        private void ExecuteTaskbarIconProfileSelectedCommand(object args)
+        {
+            string profile = args as string;
+            if (profile == null || !TelreroUSB.Instance.IsConnected)
+            {
+                return;
+            }
+            SettingsModel.CurrentProfile = profile;
+            SettingsModel fileSettings = XMLConfigReader.Instance.CreateSettingsFromFile(
+                XMLConfigReader.Instance.GetConfigurationFile(TelreroUSB.Instance.MediaName, TelreroUSB.Instance.MajorRevision, TelreroUSB.Instance.MinorRevision));
+            if (fileSettings != null)
+            {
+                this.Settings = fileSettings;
+                ExecuteSaveSettingsCommand(String.Format("{0} Profile settings applied", profile));
+            }
+        }
+
+        /// <summary>
+        /// Asks the device for the shape detection report selected by the parameter.
+        /// </summary>
+        private void ExecuteGetShape(EventToCommandArgs args)
+        {
+            byte[] report = new byte[OutFeatureReport.ShapeDetect.GetLength()];
+            report[0] = (byte)OutFeatureReport.ShapeDetect;
+            report[1] = Convert.ToByte(args.CommandParameter ?? 0);
+            if (TelreroUSB.Instance.IsConnected)
+            {
+                TelreroUSB.Instance.ReadFeatureReportEx(report);
+            }
+        }
+
+        /// <summary>
+        /// Hands the draw options to the drawing surface, when there is one.
+        /// </summary>
+        private void AlertDrawControl(bool thickness, bool stylus, DrawColorMode colorMode, DrawMode mode)
+        {
+            if (this.drawControl != null)
+            {
+                this.drawControl.ThicknessEnabled = thickness;
+                this.drawControl.StylusEnabled = stylus;
+                this.drawControl.DrawColorMode = colorMode;
+                this.drawControl.DrawMode = mode;
+            }
+        }
+
+        private void LoadStencil(Stencil stencil)
+        {
+            // The image path is the plain concatenation of FilePath and FileName, so FilePath must
+            // end with a separator.
+            BitmapFrame bi = BitmapFrame.Create(new Uri(stencil.FilePath + stencil.FileName));
+            bi.Freeze();
+            SelectedStencilSource = bi;
+        }
+
+        /// <summary>
+        /// Tells the user about a device arriving or leaving, and the log state; there is no
+        /// taskbar icon, so the notice goes to the log.
+        /// </summary>
+        private void ShowTaskbarIconNotification(bool state)
+        {
+            logger.Info(String.Format("{0}: {1}, logging {2}", DeviceName, state ? "connected" : "removed", LogData ? "on" : "off"));
+        }
+
+        /// <summary>
+        /// The settings tabs a device without known features offers; ConnectDevice rebuilds them
+        /// for the connected firmware.
+        /// </summary>
+        private void CreateAdvancedConfigPages()
+        {
+            ReloadViewsMenuItems();
+        }
+
         #endregion
 
         #region LoadSettingsLegacy

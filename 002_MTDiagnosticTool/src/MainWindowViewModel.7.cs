@@ -86,7 +86,7 @@ namespace MTDiagnosticTool
 
         private void LoadLegacySettings()
         {
-            LoadSettingsLegacy();
+            LoadSettingsLegacyAsync();
         }
 
         private Task<bool> UpdateTouchRejectSettings()

@@ -299,12 +299,121 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
+        /// Steps of the legacy save, as SaveSettingsProgress shows them.
+        /// </summary>
+        private enum ESaveSettingsResult
+        {
+            USBPipes = 1,
+            Filters,
+            Confidence,
+            TouchTransform,
+            StylusEraser
+        }
+
+        /// <summary>
+        /// Ids the device acknowledges a read with: the number of the report read.
+        /// </summary>
+        private static class ReadAcknowledgeId
+        {
+            public const int TouchRejection = (int)InFeatureReport.CalibrationDataEx;
+        }
+
+        /// <summary>
+        /// Ids the device acknowledges a write with: the number of the report written.
+        /// </summary>
+        private static class WriteAcknowledgeId
+        {
+            public const int Transform = (int)OutFeatureReport.TouchTransform;
+            public const int ScreenMasks = (int)OutFeatureReport.ScreenMask;
+        }
+
+        /// <summary>
+        /// Reads report 3 (boot delay, new touch delay, shadow and filter values, compiler
+        /// options in byte 12), as LoadCalibrationExAsync reads report 4.
+        /// </summary>
+        private async Task<AcknowledgeEventArgs> LoadCalibrationAsync()
+        {
+            this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
+            Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
+            byte[] statusReport = new byte[InFeatureReport.CalibrationData.GetLength()];
+            statusReport[0] = (byte)InFeatureReport.CalibrationData;
+            if (this.Is650Ready)
+            {
+                statusReport = new byte[InFeatureReport.Input.GetLength()];
+                statusReport[0] = (byte)InFeatureReport.CalibrationData;
+                TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
+            }
+            else
+            {
+                TelreroUSB.Instance.ReadFeatureReport(statusReport);
+            }
+
+            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            if (t.Status != TaskStatus.RanToCompletion)
+            {
+                return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
+            }
+            if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
+            {
+                this.readAckEvent.Task.Result.Data = statusReport;
+            }
+            return this.readAckEvent.Task.Result;
+        }
+
+        /// <summary>
+        /// Reads the device's settings, which end in its touch boundary: the screen masks,
+        /// transforms and touch regions.
+        /// </summary>
+        private async Task<bool> LoadTouchBoundaryAsync(object args)
+        {
+            return await this.LoadSettingsAsync(true);
+        }
+
+        /// <summary>
+        /// Firmware before 7.16 is read block by block in the same way.
+        /// </summary>
+        private Task<bool> LoadSettingsLegacyTaskAsync()
+        {
+            return this.LoadSettingsAsync(true);
+        }
+
+        /// <summary>
+        /// Reads the screen masks (report 6) of legacy firmware into the settings, the touch
+        /// confidence too when goConfidence is set.
+        /// </summary>
+        private async void LoadLegacyScreenMask(bool goConfidence)
+        {
+            this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
+            AcknowledgeEventArgs ea = await this.LoadMaskAndTransformsEx();
+            if (ea.State != AcknowledgeState.Ok || ea.Data == null)
+            {
+                return;
+            }
+            if (goConfidence)
+            {
+                this.Settings.TouchConfidence = ea.Data[1];
+            }
+            this.Settings.TopMask = Utility.DataToScreenMask(ea.Data[2], ea.Data[3]);
+            this.Settings.BottomMask = Utility.DataToScreenMask(ea.Data[4], ea.Data[5]);
+            this.Settings.LeftMask = Utility.DataToScreenMask(ea.Data[6], ea.Data[7]);
+            this.Settings.RightMask = Utility.DataToScreenMask(ea.Data[8], ea.Data[9]);
+        }
+
+        /// <summary>
+        /// Reads the transforms and touch regions of legacy firmware into the settings.
+        /// </summary>
+        private async void LoadLegacyTransforms()
+        {
+            await this.LoadTransformsAndRegionsMaskAsync();
+        }
+
+        /// <summary>
         /// Repeats the setup request until it succeeds, is cancelled or the retries run out.
         /// </summary>
         /// <returns>
         /// True if the setup request was successful, otherwise false.
         /// </returns>
-        private async Task<bool> RequestSetupAsync()
+        public async Task<bool> RequestSetupAsync()
         {
             bool success = false;
             int count = 0;
