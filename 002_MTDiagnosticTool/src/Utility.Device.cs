@@ -18,9 +18,12 @@ namespace MTDiagnosticTool
         /// Waits for task, but no longer than millisecondsTimeout; the caller checks the task's
         /// status afterwards.
         /// </summary>
-        public static Task TimeoutAfter(Task task, int millisecondsTimeout)
+        public static async Task TimeoutAfter(Task task, int millisecondsTimeout)
         {
-            return Telrero.DFULib.UpgradeDevice.TimeoutAfter(task, millisecondsTimeout);
+            if (task == await Task.WhenAny(task, Task.Delay(millisecondsTimeout)))
+            {
+                await task;
+            }
         }
 
         /// <summary>
