@@ -1,12 +1,15 @@
 using System;
 using System.Threading;
+using System.Windows.Threading;
+using Telrero.DFULib;
 using Telrero.USBLib;
 
 namespace UsbLibExample
 {
     /// <summary>
     /// Opens the controller (the simulated one of stubs/HidLibrary here), prints its identity, requests the setup and
-    /// prints the sensor-bar layout, then reads one configuration report and writes it back.
+    /// prints the sensor-bar layout, then reads one configuration report and writes it back. Given a .dfu file, it then
+    /// upgrades the controller's firmware from it through Telrero.DFULib (on the DFU stand-ins of stubs/native here).
     /// </summary>
     public static class Program
     {
@@ -48,6 +51,49 @@ namespace UsbLibExample
             Console.WriteLine("Write it back: {0}", usb.WriteFeatureReport(report) ? "ok" : "failed");
 
             usb.CloseDevice();
+            return args.Length > 0 ? Upgrade(args[0]) : 0;
+        }
+
+        /// <summary>
+        /// Detaches the controller into its firmware loader, then erases, downloads, verifies and returns, as the
+        /// upgrade engine's timer drives it on this thread's dispatcher.
+        /// </summary>
+        private static int Upgrade(string fileName)
+        {
+            TelreroUSB.Instance.OpenDevice();
+            UpgradeDevice device = TelreroDFU.Instance.Device;
+            TelreroDFU.Instance.DeviceConnected();
+            Console.WriteLine("Upgrade of:   {0} ({1}), firmware{2}", device.DeviceName, device.DeviceModeString, device.VersionNumberAppString);
+            bool opened = device.ExecuteOpenFileCommand(fileName);
+            Console.WriteLine("File:         {0}: {1}, firmware{2}", fileName, device.FileStatusString, device.FileVersionString);
+            if (!opened || !device.CanExecuteStartUpgradeCommand())
+            {
+                return 1;
+            }
+
+            string shown = null;
+            device.UpgradeStatusChanged += (sender, e) =>
+            {
+                if (e.Device.StatusString != shown)
+                {
+                    shown = e.Device.StatusString;
+                    Console.WriteLine("  {0}", shown);
+                }
+            };
+            device.ExecuteStartUpgradeCommand(-1);
+            DateTime deadline = DateTime.Now.AddMinutes(2);
+            var frame = new DispatcherFrame();
+            var check = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            check.Tick += (sender, e) => frame.Continue = !device.UpgradeAborted && device.StatusString != "Device Successfully Upgraded" && DateTime.Now < deadline;
+            check.Start();
+            Dispatcher.PushFrame(frame);
+            check.Stop();
+
+            if (device.UpgradeAborted || !device.FindDeviceDfu())
+            {
+                return 1;
+            }
+            Console.WriteLine("Firmware now:{0}", device.VersionNumberAppString);
             return 0;
         }
     }
