@@ -152,8 +152,8 @@ namespace Telrero.USBLib.Tests
             var status = new ManualResetEvent(false);
             usb.SetupChanged += (s, e) => events.Add("setup");
             usb.RevisionNumberChanged += (s, e) => events.Add("revision");
-            usb.CalibrationStatusChanged += (s, e) => events.Add("calibrating " + e.Status);
-            usb.SensorStatusChanged += (s, e) => { events.Add("status"); status.Set(); };
+            usb.CalibrationStatusChanged += (s, e) => { events.Add("calibrating " + e.Status); status.Set(); };
+            usb.SensorStatusChanged += (s, e) => events.Add("status");
 
             usb.RequestSetup();
 
