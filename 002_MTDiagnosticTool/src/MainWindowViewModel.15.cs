@@ -9,6 +9,7 @@ namespace MTDiagnosticTool
     using Telrero.DFULib;
     using Telrero.USBLib;
     using Cinch;
+    using MTDiagnosticTool.Views;
     using MahApps.Metro.Controls;
     using MahApps.Metro.Controls.Dialogs;
     using MEFedMVVM.ViewModelLocator;

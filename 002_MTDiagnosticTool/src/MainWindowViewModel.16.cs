@@ -11,6 +11,7 @@ using MEFedMVVM.ViewModelLocator;
 using MahApps.Metro.Controls.Dialogs;
 using Telerik.Windows.Controls;
 using MTDiagnosticTool.Helpers;
+using MTDiagnosticTool.Views;
 using System.Timers;
 using System.Xml.XPath;
 using System.Xml.Xsl;

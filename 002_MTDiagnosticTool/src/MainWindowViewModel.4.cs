@@ -14,6 +14,7 @@ using Telrero;
 using Telrero.USBLib;
 using Telrero.DFULib;
 using Cinch;
+using MTDiagnosticTool.Views;
 using MEFedMVVM.ViewModelLocator;
 using MahApps.Metro.Controls.Dialogs;
 using System.Globalization;

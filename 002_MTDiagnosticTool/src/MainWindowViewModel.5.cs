@@ -21,7 +21,7 @@ using Microsoft.Win32;
 using Telrero.USBLib;
 using Telrero.DFULib;
 using Cinch;
-using Telerik.Windows.Data;
+using MTDiagnosticTool.Views;
 
 namespace MTDiagnosticTool
 {
