@@ -111,7 +111,7 @@ namespace MTDiagnosticTool
         /// A camera stays NotInitialized until Status is set. Selection is ignored while in that
         /// state.
         /// </summary>
-        private CameraStatus status = CameraStatus.NotInitialized;
+        private CameraStatus status = CameraStatus.UNKNOWN;
         #endregion
 
        
@@ -125,7 +125,7 @@ namespace MTDiagnosticTool
         private void ExecuteSelectedCameraEventToVMFiredCommand(EventToCommandArgs args)
         {
             // Uninitialised cameras cannot be selected, and for them no message is sent.
-            if (Status != CameraStatus.NotInitialized)
+            if (Status != CameraStatus.UNKNOWN)
             {
                 IsSelected = !isSelected;
                 // "CameraSelectedMessageEx" is always sent. "CameraSelectedMessage" is sent only

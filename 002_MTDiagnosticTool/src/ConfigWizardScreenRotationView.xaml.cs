@@ -6,7 +6,6 @@ using NLog;
 using System.Windows.Threading;
 using System.Diagnostics.Contracts;
 using Telrero.USBLib;
-using Telrero.DFULib;
 using MTDiagnosticTool;
 
 namespace MTDiagnosticTool

@@ -322,7 +322,7 @@ namespace MTDiagnosticTool
         {
             // Group 0
             pageHome = new ConfigWizardHomeViewModel();
-            pageHome.Id = 0f;
+            pageHome.Id = 0;
             pageHome.Name = "Wizard Home";
 
             configWizardGroup0Pages = new ObservableCollection<IPage>();
@@ -330,25 +330,25 @@ namespace MTDiagnosticTool
 
             // Group 1
             pageOS = new OSViewModel();
-            pageOS.Id = 1f;
+            pageOS.Id = 1;
             pageOS.Name = "Operating System";
 
             pageScreenRotation = new ScreenRotationViewModel();
-            pageScreenRotation.Id = 2f;
+            pageScreenRotation.Id = 2;
             pageScreenRotation.Name = "Screen Rotation";
 
             pageTouchSupport = new MultiTouchSupportViewModel();
-            pageTouchSupport.Id = 3f;
+            pageTouchSupport.Id = 3;
             pageTouchSupport.Name = "Multi Touch";
 
             pageUSBBootDelay = new USBBootDelayViewModel();
-            pageUSBBootDelay.Id = 4f;
+            pageUSBBootDelay.Id = 4;
             pageUSBBootDelay.Name = "USB Boot Delay";
 
             // These assignments set the wizard's own Name and Id, because it serves as the final
             // page of group 1.
             Name = "Done";
-            Id = 5f;
+            Id = 5;
 
             configWizardGroup1Pages = new ObservableCollection<IPage>();
             configWizardGroup1Pages.Add(pageOS);
@@ -359,24 +359,24 @@ namespace MTDiagnosticTool
 
             // Group 2
             pageNewTouchDelay = new NewTouchDelayViewModel();
-            pageNewTouchDelay.Id = 1f;
+            pageNewTouchDelay.Id = 1;
             pageNewTouchDelay.Name = "New Touch Delay";
 
             pageMotion = new MotionViewModel();
-            pageMotion.Id = 2f;
+            pageMotion.Id = 2;
             pageMotion.Name = "Motion Filters";
 
             pageDeadBand = new DeadBandViewModel();
-            pageDeadBand.Id = 3f;
+            pageDeadBand.Id = 3;
             pageDeadBand.Name = "Deadband";
 
             pageShadow = new ShadowViewModel();
-            pageShadow.Id = 4f;
+            pageShadow.Id = 4;
             pageShadow.Name = "Shadow";
 
             // The Id of this shared page is overwritten for each group. Only the last value, 2,
             // remains after CreatePages returns.
-            Id = 5f;
+            Id = 5;
 
             configWizardGroup2Pages = new ObservableCollection<IPage>();
             configWizardGroup2Pages.Add(pageNewTouchDelay);
@@ -387,18 +387,18 @@ namespace MTDiagnosticTool
 
             // Group 3
             pageTouchReject = new TouchRejectViewModel();
-            pageTouchReject.Id = 1f;
+            pageTouchReject.Id = 1;
             pageTouchReject.Name = "Touch Reject";
 
             pageStylus = new StylusViewModel();
-            pageStylus.Id = 2f;
+            pageStylus.Id = 2;
             pageStylus.Name = "Stylus";
 
             pageMouseOptions = new MouseOptionsViewModel();
-            pageMouseOptions.Id = 3f;
+            pageMouseOptions.Id = 3;
             pageMouseOptions.Name = "Mouse Options";
 
-            Id = 4f;
+            Id = 4;
 
             configWizardGroup3Pages = new ObservableCollection<IPage>();
             configWizardGroup3Pages.Add(pageTouchReject);
@@ -413,12 +413,12 @@ namespace MTDiagnosticTool
             configWizardGroup4Pages = new ObservableCollection<IPage>();
 
             pageCalibration = new CalibrationViewModel(uiVisualizerService, messageBoxService);
-            pageCalibration.Id = 1f;
+            pageCalibration.Id = 1;
             pageCalibration.Name = "Calibration";
 
             configWizardGroup4Pages.Add(pageCalibration);
 
-            Id = 2f;
+            Id = 2;
 
             configWizardGroup4Pages.Add(this);
 
@@ -620,7 +620,7 @@ namespace MTDiagnosticTool
             // ScreenRotation is used directly as an index into the list, so it must fall within
             // the list's range.
             pageScreenRotation.CurrentScreenRotation =
-                pageScreenRotation.ScreenRotationList[Settings.ScreenRotation];
+                pageScreenRotation.ScreenRotationList[(int)Settings.ScreenRotation];
 
             // Resolve UsbPipesDirty
             pageTouchSupport.ResolveUsbPipesDirty(this.Settings);
@@ -697,9 +697,9 @@ namespace MTDiagnosticTool
 
                 // The buffer length comes from the report type. Byte 0 holds the report id, and
                 // the three setting bytes are placed at the offsets named by DeviceSetting.
-                byte[] tempData = new byte[OutFeatureReport.DeviceSettings.GetLength()];
+                byte[] tempData = new byte[OutFeatureReport.TouchTransform.GetLength()];
 
-                tempData[0] = (byte)OutFeatureReport.DeviceSettings;
+                tempData[0] = (byte)OutFeatureReport.TouchTransform;
                 tempData[(int)DeviceSetting.TouchTransformEnableData] = Convert.ToByte(pageCalibration.SelectedTouchTransformMode);
                 tempData[(int)DeviceSetting.TouchMacTransformEnableData] = Convert.ToByte(pageOS.TouchMacTransformEnable);
                 tempData[(int)DeviceSetting.ScreenRotation] = (byte)pageScreenRotation.ScreenRotation;

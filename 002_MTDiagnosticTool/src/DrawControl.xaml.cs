@@ -268,10 +268,10 @@ namespace MTDiagnosticTool
             // Converts the reported width from millimetres to pixels using the ratio of pixel
             // width to screen width. With 1920 pixels over 480 mm, a width of 5 gives 20 pixels.
             double w1 = MillimetersToPixels(p1.Width);
-            // Only film touches or eraser input take the measured width, and only in line mode;
+            // Only finger touches or eraser input take the measured width, and only in line mode;
             // everything else uses the configured pen thickness.
-            pen.Thickness = (lineMode && (p1.Type == TouchType.FILM || p1.Mode == StylusMode.ERASER)) ? w1 : penThickness;
-            pen.Brush = (byte)mode == (byte)DrawColorMode.BlackAndWhite ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Thickness = (lineMode && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
+            pen.Brush = (byte)mode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
 
             // Start and end are the same point, so the renderer draws a single round-capped dot
             // whose size is the pen thickness.
@@ -349,14 +349,14 @@ namespace MTDiagnosticTool
 
             double w1 = MillimetersToPixels(p1.Width);
 
-            pen.Thickness = (ThicknessEnabled && (p1.Type == TouchType.FILM || p1.Mode == StylusMode.ERASER)) ? w1 : penThickness;
+            pen.Thickness = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
 
             // Start and end widths are computed separately so the segment can taper from the first
             // sample's contact size to the second's.
-            double start = (ThicknessEnabled && (p1.Type == TouchType.FILM || p1.Mode == StylusMode.ERASER)) ? w1 : penThickness;
-            double end = (ThicknessEnabled && (p1.Type == TouchType.FILM || p1.Mode == StylusMode.ERASER)) ? MillimetersToPixels(p2.Width) : penThickness;
+            double start = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
+            double end = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? MillimetersToPixels(p2.Width) : penThickness;
 
-            pen.Brush = (byte)this.DrawColorMode == (byte)DrawColorMode.BlackAndWhite ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Brush = (byte)this.DrawColorMode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
 
             DrawSurface.DrawLine(new Point(x1, y1), new Point(x2, y2), pen, p2.Type, p2.Mode, StylusEnabled, start, end);
         }

@@ -110,4 +110,15 @@ namespace MTDiagnosticTool
         Advanced = 1,
         Expert = 2
     }
+
+    /// <summary>
+    /// Byte offsets of the device settings in the touch transform feature report; byte 0 holds
+    /// the report id.
+    /// </summary>
+    public enum DeviceSetting : int
+    {
+        TouchTransformEnableData = 1,
+        TouchMacTransformEnableData = 2,
+        ScreenRotation = 3
+    }
 }

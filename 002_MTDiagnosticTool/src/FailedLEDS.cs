@@ -45,8 +45,8 @@ namespace MTDiagnosticTool
                 return err;
             }
             
-            // BadHiThreshold is checked before BadLoThreshold; a value inside the band leaves errorValue at 0,
-            // giving "00%".
+            // The high threshold is checked before the low one; a value inside the band leaves
+            // errorValue at 0, giving "00%".
             if (led.Value >= led.Max)
             {
                 if (led.Max == 0)

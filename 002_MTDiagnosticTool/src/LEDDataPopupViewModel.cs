@@ -385,7 +385,7 @@ namespace MTDiagnosticTool
                             // Only an enabled camera with a matching Id becomes cameraData. If
                             // none matches, cameraData stays null, the first LED access below
                             // throws, and the catch leaves the LED bars cleared or half filled.
-                            if (camera.Id.Equals(cameraTemp.Id) && cameraTemp.Status == CameraStatus.Enabled)
+                            if (camera.Id.Equals(cameraTemp.Id) && cameraTemp.Status == CameraStatus.OK)
                             {
                                 cameraData = cameraTemp;
                                 cameraData.IsSelected = true;
@@ -431,7 +431,7 @@ namespace MTDiagnosticTool
                                     }
                                     // Status is read after Min and Max have been updated, so the
                                     // count matches the limits shown in the chart.
-                                    if (cameraData.Leds[ledIndex].Status == LEDVisibilityStatus.Fail)
+                                    if (cameraData.Leds[ledIndex].Status == LEDVisibilityStatus.Bad)
                                     {
                                         TotalFailedLeds = TotalFailedLeds + 1;
                                     }

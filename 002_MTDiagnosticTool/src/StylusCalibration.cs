@@ -198,7 +198,7 @@ namespace MTDiagnosticTool
 		{
 			stylusSizeMM = touchWidthValueMax;
 
-			if (mode == StylusMode.STYLUS)
+			if (mode == StylusMode.Draw)
 			{
 				stylusSizeMin = 0;
 				stylusSizeMax = stylusSizeMM * STYLUS_RANGE_MULTIPLIER_MAX;

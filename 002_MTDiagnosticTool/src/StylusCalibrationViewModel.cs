@@ -519,7 +519,7 @@ namespace MTDiagnosticTool
 			// event.
 			if (calibration.Done && view != null)
 			{
-				view.DrawStylusSample(StylusSizeMM, StylusSizeMin, StylusSizeMax, this.mode == StylusMode.Eraser);
+				view.DrawStylusSample(StylusSizeMM, StylusSizeMin, StylusSizeMax, this.mode == StylusMode.Erase);
 	     		closing = true;
 	     		closeDelay = CLOSEDELAY;  // Delay window close a few seconds
 			}
@@ -536,7 +536,7 @@ namespace MTDiagnosticTool
 
 			if (calibration.Done && view != null)
 			{
-				view.DrawStylusSample(StylusSizeMM, StylusSizeMin, StylusSizeMax, mode == StylusMode.Eraser);
+				view.DrawStylusSample(StylusSizeMM, StylusSizeMin, StylusSizeMax, mode == StylusMode.Erase);
 			
 	     		closing = true;
 	     		closeDelay = CLOSEDELAY;  // Delay window close a few seconds
@@ -583,7 +583,7 @@ namespace MTDiagnosticTool
 				}
 				else if (str == "StylusErase")
 				{
-					Mode = StylusMode.Eraser;
+					Mode = StylusMode.Erase;
 					this.Name = "Eraser Calibration";
 					this.SizeName = "Eraser Size:   ";
 				}

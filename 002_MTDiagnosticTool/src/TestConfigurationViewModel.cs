@@ -36,7 +36,7 @@ namespace MTDiagnosticTool
         private TestStatus status;
         private string message;
         /// <summary>
-        /// Tests start selected unless the constructor receives TestState.NotTested.
+        /// Tests start selected unless the constructor receives TestState.Inactive.
         /// </summary>
         private bool isChecked = true;
         private string name = "Test";
@@ -59,7 +59,7 @@ namespace MTDiagnosticTool
             this.Id = id;
             this.State = ts;
             // A test that is not to be run starts unticked, so a batch run skips it.
-            if (ts == TestState.NotTested)
+            if (ts == TestState.Inactive)
                 IsChecked = false;
 
             // This view model stays subscribed for its lifetime. Every reset completion reaches

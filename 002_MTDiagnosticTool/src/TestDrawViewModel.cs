@@ -7,7 +7,6 @@ using System.ComponentModel.Composition;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Input;
-using Telrero.DFULib;
 using Telrero.USBLib;
 using Cinch;
 using MEFedMVVM.ViewModelLocator;
@@ -61,7 +60,7 @@ namespace MTDiagnosticTool {
             Name = "Draw Test";
             State = ts;
 
-            if (ts == TestState.PreSort)
+            if (ts == TestState.Inactive)
                 IsChecked = false;
 
             // Shows the full countdown before the first run begins. InitVars resets the countdown

@@ -102,7 +102,7 @@ namespace MTDiagnosticTool
 
             this.State = ts;
 
-            if (ts == TestState.Disabled)
+            if (ts == TestState.Inactive)
             {
                 this.IsChecked = false;
             }

@@ -47,7 +47,7 @@ namespace MTDiagnosticTool
             this.Name = "Version Test";
             this.Id = id;
             this.State = ts;
-            if (ts == TestState.NotTested)
+            if (ts == TestState.Inactive)
                 IsChecked = false;
         }
 

@@ -84,7 +84,7 @@ namespace MTDiagnosticTool
             this.StartTestCommand = new SimpleCommand<object, object>(ExecuteStartTestCommand);            
             Name = "Led Visibility Test";
             State = ts;
-            if (ts == TestState.Unchecked)
+            if (ts == TestState.Inactive)
             {
                 IsChecked = false;
             }
@@ -384,9 +384,9 @@ namespace MTDiagnosticTool
                 {
                     foreach (KeyValuePair<int, Led> kvp2 in cam.Leds)
                     {
-                        // An LED counts as failed only when its status is Excluded. Every LED,
+                        // An LED counts as failed only when its status is Bad. Every LED,
                         // failed or not, still goes to UpdateFailedLedsMatrix.
-                        if (kvp2.Value.Status == LEDVisibilityStatus.Excluded)
+                        if (kvp2.Value.Status == LEDVisibilityStatus.Bad)
                         {
                             pass = false;
                             camerasFailed.Add(kvp2.Value.Id);
@@ -415,7 +415,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private void OnFailedLed(int barId, int camId, int ledId, int val, int min, int max, bool visibility, string msg = "")
         {
-            Led failedLed = new Led(ledId, val, visibility, LEDVisibilityStatus.Unknown);
+            Led failedLed = new Led(ledId, val, visibility, LEDVisibilityStatus.Neutral);
             failedLed.Min = min;
             failedLed.Max = max;
             // Camera ids are taken as global across bars: with 4 cameras per bar, camera 6 on bar

@@ -237,11 +237,11 @@ namespace MTDiagnosticTool
                         {
                             // Id, Value and Visible are required. A missing one gives a null
                             // attribute and throws. Visible must be "True" or "False", in any
-                            // case. Every LED starts in the Off state.
+                            // case. Every LED starts in the Neutral state.
                             Led led = new Led(Convert.ToInt32(ledNode.Attributes["Id"].Value),
                                              Convert.ToInt32(ledNode.Attributes["Value"].Value),
                                              Convert.ToBoolean(ledNode.Attributes["Visible"].Value),
-                                             LEDVisibilityStatus.Off);
+                                             LEDVisibilityStatus.Neutral);
                             if (ledNode.Attributes["Max"] != null)
                             {
                                 led.Max = Convert.ToInt32(ledNode.Attributes["Max"].Value);
@@ -356,7 +356,7 @@ namespace MTDiagnosticTool
                             Led led = new Led(Convert.ToInt32(ledNode.Attributes["Id"].Value),
                                              Convert.ToInt32(ledNode.Attributes["Value"].Value),
                                              Convert.ToBoolean(ledNode.Attributes["Visible"].Value),
-                                             LEDVisibilityStatus.Off);
+                                             LEDVisibilityStatus.Neutral);
                             if (ledNode.Attributes["Max"] != null)
                             {
                                 led.Max = Convert.ToInt32(ledNode.Attributes["Max"].Value);

@@ -1,0 +1,52 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Cinch;
+
+namespace MTDiagnosticTool
+{
+    /// <summary>
+    /// Interaction logic for ConfigWizardDeadBandView.xaml
+    /// </summary>
+    [ViewnameToViewLookupKeyMetadataAttribute("ConfigWizardDeadBandView", typeof(ConfigWizardDeadBandView))]
+    public partial class ConfigWizardDeadBandView : UserControl, IWorkSpaceAware
+    {
+        //WorkSpaceAware UI Pattern Injected UI ViewModel Property
+        public static readonly DependencyProperty WorkSpaceContextualDataProperty =
+            DependencyProperty.Register(
+            "WorkSpaceContextualData",
+            typeof(Object),
+            typeof(ConfigWizardDeadBandView), new FrameworkPropertyMetadata(null));
+
+        /// <summary>
+        /// InitializeComponent loads the XAML, so named elements and bindings exist only after this
+        /// call returns.
+        /// </summary>
+        public ConfigWizardDeadBandView()
+        {
+            InitializeComponent();
+        }
+
+        #region Finalizer
+        /// <summary>
+        /// The finalizer runs on the finalizer thread, while DataContext belongs to the UI thread,
+        /// so the work is marshalled there. A null DataContext is skipped. Any other DataContext
+        /// must implement ICinchDisposable, or the cast throws.
+        /// </summary>
+        ~ConfigWizardDeadBandView()
+        {
+            // Freeing, cleaning, managed and unmanaged resources
+            this.Dispatcher.InvokeIfRequired(() => { if (DataContext != null) { ((ICinchDisposable)DataContext).Dispose(); } });
+        }
+        #endregion
+
+        /// <summary>
+        /// The getter casts the stored value, so only a WorkspaceData or null may be stored here.
+        /// </summary>
+        public WorkspaceData WorkSpaceContextualData
+        {
+            get { return (WorkspaceData)GetValue(WorkSpaceContextualDataProperty); }
+            set { SetValue(WorkSpaceContextualDataProperty, value); }
+        }
+    }
+}
