@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telrero.USBLib;
-using DFU = Telrero.DFULib;
 
 
 namespace MTDiagnosticTool
