@@ -346,7 +346,7 @@ namespace MTDiagnosticTool
             this.sensorBars.Clear();
 
             this.deviceGrid.RenderTransformOrigin = new Point(0.5,0.5);
-            // Right orientation mirrors the whole layout horizontally.
+            // Counter-clockwise orientation mirrors the whole layout horizontally.
             this.deviceGrid.RenderTransform = orientation == LEDOrientation.CounterClockwise ?
                 new ScaleTransform(-1, 1)
                 : new ScaleTransform(1, 1);

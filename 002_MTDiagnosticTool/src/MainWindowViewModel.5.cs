@@ -375,7 +375,7 @@ namespace MTDiagnosticTool
             // will be drawn in the correct position on the drawing canvas.
             drawControl.RenderTransformOrigin = new Point(0.5, 0.5);
 
-            // With InAngle orientation the control is flipped horizontally around its centre
+            // With counter-clockwise orientation the control is flipped horizontally around its centre
             // (scale -1 on X). Every other orientation keeps scale 1, so stylus feedback shows on
             // the matching side.
             drawControl.RenderTransform = (this.Settings.LEDOrientation == LEDOrientation.CounterClockwise)
