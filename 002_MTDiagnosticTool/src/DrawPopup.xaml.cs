@@ -1,0 +1,44 @@
+namespace MTDiagnosticTool
+{
+    using System.Windows;
+
+    using Cinch;
+
+    /// <summary>
+    /// Interaction logic for DrawPopup.xaml: draws the touches over the whole screen. While it is
+    /// open its own DrawControl is the main window view model's DrawControl, so the touch
+    /// handlers draw here; the view model builds a new one when the popup closes.
+    /// </summary>
+    [PopupNameToViewLookupKeyMetadataAttribute("DrawPopup", typeof(DrawPopup))]
+    public partial class DrawPopup : Window
+    {
+        public DrawPopup()
+        {
+            InitializeComponent();
+            Loaded += DrawPopup_Loaded;
+        }
+
+        private void DrawPopup_Loaded(object sender, RoutedEventArgs e)
+        {
+            MainWindowViewModel vm = DataContext as MainWindowViewModel;
+            if (vm == null)
+            {
+                return;
+            }
+            DrawControl drawControl = new DrawControl(vm)
+            {
+                ThicknessEnabled = vm.ThicknessEnabled,
+                StylusEnabled = vm.StylusEnabled,
+                DrawColorMode = vm.DrawColorMode,
+                DrawMode = vm.DrawMode
+            };
+            LayoutRoot.Children.Add(drawControl);
+            vm.DrawControl = drawControl;
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
