@@ -111,9 +111,17 @@ namespace MTDiagnosticTool
         }
         #endregion
         #region Private Methods
+        /// <summary>
+        /// The camera chosen in the bar's view (the command parameter) is selected as a click on
+        /// it would: through its own command, which tells the colleagues.
+        /// </summary>
         private void ExecuteCameraSelectCommand(Object args)
         {
-
+            CameraViewModel camera = args as CameraViewModel;
+            if (camera != null && camera.SelectedCameraEventToVMFiredCommand.CanExecute(null))
+            {
+                camera.SelectedCameraEventToVMFiredCommand.Execute(null);
+            }
         }
         #endregion
         #region Methods

@@ -33,6 +33,7 @@ namespace MTDiagnosticTool
         bool isChecked = true;
         string name = "Calibration";
         string failMessage = "";
+        string completeMessage;
         TestStatus status;
         string message;
         /// <summary>
@@ -68,6 +69,9 @@ namespace MTDiagnosticTool
         {
             this.uiVisualizerService = uiVisualizerService;
             this.messageBoxService = messageBoxService;
+            // The wizard's calibration page waits for its own message; the main window for the
+            // plain one.
+            this.completeMessage = wizard ? "WizardTouchCalibrationCompleteMessage" : "TouchCalibrationCompleteMessage";
 
             this.screenRotation = ScreenOrientation.Landscape;
 
@@ -204,7 +208,7 @@ namespace MTDiagnosticTool
                 {
                     if (this.IsNotLandscapeOrientation)
                     {
-                        Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>("TouchCalibrationCompleteMessage", this);
+                        Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>(completeMessage, this);
                     }
 
                     CloseActivePopUpCommand.Execute(true);
@@ -252,7 +256,7 @@ namespace MTDiagnosticTool
         void CloseMeUp()
         {
             Status = TestStatus.Passed;
-            Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>("TouchCalibrationCompleteMessage", this);
+            Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>(completeMessage, this);
             CloseActivePopUpCommand.Execute(true);
         }
 
@@ -380,7 +384,7 @@ namespace MTDiagnosticTool
 
             if (this.IsNotLandscapeOrientation)
             {
-                Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>("TouchCalibrationCompleteMessage", this);
+                Mediator.Instance.NotifyColleagues<TouchCalibrationViewModel>(completeMessage, this);
             }
 
             CloseActivePopUpCommand.Execute(true);
