@@ -729,6 +729,8 @@ namespace MTDiagnosticTool
 
         private async void BeginUpgradeAsync()
         {
+            // The settings read at connection are the ones CheckRequestToSaveSettings writes back.
+            this.savedSettings = Settings.Clone();
             TelreroDFU.Instance.Begin();
             TelreroDFU.Instance.Device.Reset();
         }

@@ -956,7 +956,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private void ExecuteEnableFlyoutCommand(EventToCommandArgs args)
         {
-            string name = args.CommandParameter as string;
+            string name = args == null ? null : args.CommandParameter as string;
             StylusPipeIsOpen = name == "StylusPipe";
             StylusIsOpen = name == "Stylus";
             MouseIsOpen = name == "Mouse";
@@ -1034,20 +1034,55 @@ namespace MTDiagnosticTool
             buttons.Remove(button);
         }
 
+        /// <summary>
+        /// Port 2 took another function: buttons loaded for a function without buttons are
+        /// dropped, so they are not sent with the next save.
+        /// </summary>
         private void ExecuteAuxPortFunctionChanged(EventToCommandArgs args)
         {
-            if (args.CommandParameter is AuxPortFunction)
+            AuxPortFunction? function = SelectedPortFunction(args);
+            if (function.HasValue)
             {
-                Settings.AuxPortFunction = (AuxPortFunction)args.CommandParameter;
+                Settings.AuxPortFunction = function.Value;
+                if (function.Value != AuxPortFunction.VirtualButtons && function.Value != AuxPortFunction.GPIOButtons)
+                {
+                    Com2VirtualButtons.Clear();
+                }
             }
         }
 
         private void ExecuteComPortFunctionChanged(EventToCommandArgs args)
         {
+            AuxPortFunction? function = SelectedPortFunction(args);
+            if (function.HasValue)
+            {
+                Settings.ComPortFunction = function.Value;
+                if (function.Value != AuxPortFunction.VirtualButtons)
+                {
+                    Com1VirtualButtons.Clear();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The function chosen: the command parameter, or the item the selection change added.
+        /// </summary>
+        private static AuxPortFunction? SelectedPortFunction(EventToCommandArgs args)
+        {
+            if (args == null)
+            {
+                return null;
+            }
             if (args.CommandParameter is AuxPortFunction)
             {
-                Settings.ComPortFunction = (AuxPortFunction)args.CommandParameter;
+                return (AuxPortFunction)args.CommandParameter;
             }
+            SelectionChangedEventArgs selection = args.EventArgs as SelectionChangedEventArgs;
+            if (selection != null && selection.AddedItems.Count > 0 && selection.AddedItems[0] is AuxPortFunction)
+            {
+                return (AuxPortFunction)selection.AddedItems[0];
+            }
+            return null;
         }
 
         /// <summary>
@@ -1243,7 +1278,7 @@ namespace MTDiagnosticTool
 
         private void ExecuteLEDViewFiredCommand(EventToCommandArgs args)
         {
-            ShowLedDataCommand.Execute(args.CommandParameter);
+            ShowLedDataCommand.Execute(args == null ? null : args.CommandParameter);
         }
 
         /// <summary>
@@ -1252,7 +1287,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private void ExecuteTLGripMovedCommand(EventToCommandArgs args)
         {
-            DragDeltaEventArgs drag = args.EventArgs as DragDeltaEventArgs;
+            DragDeltaEventArgs drag = args == null ? null : args.EventArgs as DragDeltaEventArgs;
             if (drag == null)
             {
                 return;
@@ -1292,7 +1327,7 @@ namespace MTDiagnosticTool
             ExecuteTLGripMovedCommand(args);
             double w = regionsScreenRectRight - regionsScreenRectLeft;
             double h = regionsScreenRectBottom - regionsScreenRectTop;
-            switch (Convert.ToInt32(args.CommandParameter))
+            switch (args == null ? 0 : Convert.ToInt32(args.CommandParameter))
             {
                 case 1:
                     RegionMaskTop1 = (RegionRectTop1 - regionsScreenRectTop) * 100 / h;
@@ -1384,7 +1419,7 @@ namespace MTDiagnosticTool
         {
             byte[] report = new byte[OutFeatureReport.ShapeDetect.GetLength()];
             report[0] = (byte)OutFeatureReport.ShapeDetect;
-            report[1] = Convert.ToByte(args.CommandParameter ?? 0);
+            report[1] = args == null ? (byte)0 : Convert.ToByte(args.CommandParameter ?? 0);
             if (TelreroUSB.Instance.IsConnected)
             {
                 TelreroUSB.Instance.ReadFeatureReportEx(report);
