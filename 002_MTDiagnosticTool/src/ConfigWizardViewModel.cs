@@ -536,8 +536,8 @@ namespace MTDiagnosticTool
             Settings.TouchWindowsEnableData = pageTouchSupport.TouchWindowsEnableData;
             Settings.TouchWindowsEnablePipe = pageTouchSupport.TouchWindowsEnablePipe;
 
-            Settings.TouchWindowsEnableData = pageTouchSupport.TouchTelreroEnableData;
-            Settings.TouchWindowsEnablePipe = pageTouchSupport.TouchTelreroEnablePipe;
+            Settings.TouchTelreroEnableData = pageTouchSupport.TouchTelreroEnableData;
+            Settings.TouchTelreroEnablePipe = pageTouchSupport.TouchTelreroEnablePipe;
 
             Settings.MouseEnableData = pageTouchSupport.MouseEnableData;
             Settings.MouseEnablePipe = pageTouchSupport.MouseEnablePipe;

@@ -156,8 +156,8 @@ namespace MTDiagnosticTool
 			// if any one property change
 			if (TouchWindowsEnableData != settings.TouchWindowsEnableData
 				|| TouchWindowsEnablePipe != settings.TouchWindowsEnablePipe
-				|| TouchTelreroEnableData != settings.TouchWindowsEnableData
-				|| TouchTelreroEnablePipe != settings.TouchWindowsEnablePipe
+				|| TouchTelreroEnableData != settings.TouchTelreroEnableData
+				|| TouchTelreroEnablePipe != settings.TouchTelreroEnablePipe
 				|| MouseEnableData != settings.MouseEnableData
 				|| MouseEnablePipe != settings.MouseEnablePipe) {
 				// This writes the field directly, so no UsbPipesDirty change is raised from here.

@@ -1,0 +1,35 @@
+using System.Linq;
+using Cinch;
+using MTDiagnosticTool;
+using Xunit;
+
+namespace MTDiagnosticTool.Tests
+{
+    public class ConfigWizardTests
+    {
+        /// <summary>
+        /// Configuration wizard: the settings handed to the wizard take the values edited on its
+        /// pages when Finish is pressed, and go to the main window to be saved.
+        /// </summary>
+        [Fact]
+        public void FinishWritesThePagesIntoTheSettingsAndAsksToSaveThem()
+        {
+            SettingsModel settings = new SettingsModel();
+            SettingsModel saved = null;
+            Mediator.Instance.RegisterHandler<SettingsModel>("SaveWizardConfigurationDataMessage", s => saved = s);
+            ConfigWizardViewModel wizard = new ConfigWizardViewModel(null, null);
+            Mediator.Instance.NotifyColleagues<SettingsModel>("UpdateWizardConfigurationDataMessage", settings);
+
+            wizard.Group1Command.Execute(null);
+            MultiTouchSupportViewModel pipes = wizard.ConfigWizardPages.OfType<MultiTouchSupportViewModel>().Single();
+            pipes.TouchTelreroEnableData = !settings.TouchTelreroEnableData;
+            pipes.TouchWindowsEnableData = settings.TouchWindowsEnableData;
+            wizard.FinishPageCommand.Execute(null);
+
+            Assert.Same(settings, saved);
+            Assert.Equal(pipes.TouchTelreroEnableData, settings.TouchTelreroEnableData);
+            Assert.Equal(pipes.TouchWindowsEnableData, settings.TouchWindowsEnableData);
+            Assert.True(settings.UsbPipesDirty);
+        }
+    }
+}
