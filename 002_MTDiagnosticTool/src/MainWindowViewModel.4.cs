@@ -896,6 +896,11 @@ namespace MTDiagnosticTool
         [MediatorMessageSink("SaveWizardConfigurationDataMessage")]
         private void SaveWizardConfigurationDataMessageSink(SettingsModel sM)
         {
+            // The wizard's settings are the ones saved.
+            if (sM != null)
+            {
+                this.Settings = sM;
+            }
             ExecuteSaveSettingsCommand("");
         }
 

@@ -904,7 +904,7 @@ namespace MTDiagnosticTool
             }
             if (double.TryParse(TelreroUSB.Instance.RevisionNumber, NumberStyles.Any, CultureInfo.InvariantCulture, out revision) && revision >= 7.16)
             {
-                LoadSettings().ContinueWith(LoadSettingsCompleted, TaskScheduler.FromCurrentSynchronizationContext());
+                LoadSettings().ContinueWith(LoadSettingsCompleted);
                 return;
             }
             LoadSettingsLegacyAsync();
