@@ -113,6 +113,17 @@ namespace MTDiagnosticTool
             }
         }
 
+        /// <summary>
+        /// Leaving the path: the space around the zones is segment -1.
+        /// </summary>
+        private void Outside_MouseEnter(object sender, MouseEventArgs e)
+        {
+            if (ViewModel != null)
+            {
+                Fire(ViewModel.EnterVMFiredCommand, sender, e);
+            }
+        }
+
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (ViewModel != null)
