@@ -154,8 +154,6 @@ namespace MTDiagnosticTool
             
             // Attempt to load XML configuration file
             string configFile = XMLConfigReader.Instance.GetConfigurationFile(TelreroUSB.Instance.MediaName.Trim(), TelreroUSB.Instance.MajorRevision, TelreroUSB.Instance.MinorRevision, "_config");
-            // The file path is only checked for existence here. Its contents are not read by this
-            // test.
             if (String.IsNullOrEmpty(configFile))
             {
                 this.Status = TestStatus.Failed;
@@ -163,6 +161,8 @@ namespace MTDiagnosticTool
                 Mediator.Instance.NotifyColleagues<ITest>("TestCompleteMessage", this);
                 return;
             }
+            // The expected revisions are the ones the configuration file names.
+            devicesettings = XMLConfigReader.Instance.CreateSettingsFromFile(configFile) ?? devicesettings;
 
             Status = TestStatus.Running;
 

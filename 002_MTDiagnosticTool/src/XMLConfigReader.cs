@@ -431,6 +431,10 @@ namespace MTDiagnosticTool
             {
                 return null;
             }
+            finally
+            {
+                xmlReader.Close();
+            }
             return dSettings;
         }
 

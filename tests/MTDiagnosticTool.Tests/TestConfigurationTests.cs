@@ -19,7 +19,7 @@ namespace MTDiagnosticTool.Tests
             versionFolder = Path.Combine(Path.GetDirectoryName(typeof(XMLConfigReader).Assembly.Location), "Media", "7.16");
             Directory.CreateDirectory(versionFolder);
             File.WriteAllText(Path.Combine(versionFolder, "Frame42_config.xml"),
-                "<Configuration><UsbBootDelay>5</UsbBootDelay><TouchConfidence>20</TouchConfidence></Configuration>");
+                "<Configuration><VersionNumber>7.16</VersionNumber><UsbBootDelay>5</UsbBootDelay><TouchConfidence>20</TouchConfidence></Configuration>");
             HidDevices.Controller = new SimulatedController { MediaName = "Frame42" };
             Assert.True(TelreroUSB.Instance.OpenDevice());
         }
@@ -48,6 +48,23 @@ namespace MTDiagnosticTool.Tests
             Assert.Equal(TestStatus.Failed, test.Status);
             Assert.Equal("Configuration parameter warning!", test.Message);
             Assert.Equal(2, completed);
+        }
+
+        /// <summary>
+        /// Version test: the device passes when its revision is the one its media configuration
+        /// names, and fails when the file names another.
+        /// </summary>
+        [Fact]
+        public void DeviceRevisionIsComparedWithTheMediaConfiguration()
+        {
+            TestVersionViewModel test = new TestVersionViewModel(0, TestState.Active);
+            test.StartTestCommand.Execute(null);
+            Assert.Equal(TestStatus.Passed, test.Status);
+
+            File.WriteAllText(Path.Combine(versionFolder, "Frame42_config.xml"), "<Configuration><VersionNumber>7.20</VersionNumber></Configuration>");
+            test.StartTestCommand.Execute(null);
+            Assert.Equal(TestStatus.Failed, test.Status);
+            Assert.Equal("Version number does not match Rev 7.20", test.Message);
         }
     }
 }
