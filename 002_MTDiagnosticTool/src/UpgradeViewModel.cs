@@ -18,6 +18,9 @@ namespace MTDiagnosticTool
         private IOpenFileService openFileService;
 
         static PropertyChangedEventArgs deviceModeStringChangeArgs = ObservableHelper.CreateArgs<UpgradeViewModel>(x => x.DeviceModeString);
+        static PropertyChangedEventArgs fileNameChangeArgs = ObservableHelper.CreateArgs<UpgradeViewModel>(x => x.FileName);
+        static PropertyChangedEventArgs statusStringChangeArgs = ObservableHelper.CreateArgs<UpgradeViewModel>(x => x.StatusString);
+        static PropertyChangedEventArgs progressPercentChangeArgs = ObservableHelper.CreateArgs<UpgradeViewModel>(x => x.ProgressPercent);
         #endregion
 
         #region Constructor
@@ -29,6 +32,10 @@ namespace MTDiagnosticTool
 
             OpenFileCommand = new SimpleCommand<object, object>(ExecuteOpenFileCommand);
             UpgradeCommand = new SimpleCommand<object, object>(ExecuteUpgradeCommand);
+
+            // The engine tells of its status and progress by events, not by property changes.
+            TelreroDFU.Instance.Device.UpgradeStatusChanged += OnDeviceStatusChanged;
+            TelreroDFU.Instance.Device.DeviceStatusChanged += OnDeviceStatusChanged;
         }
         #endregion
 
@@ -42,6 +49,21 @@ namespace MTDiagnosticTool
         public string DeviceModeString
         {
             get { return TelreroDFU.Instance.Device.DeviceModeString; }
+        }
+
+        public string FileName
+        {
+            get { return TelreroDFU.Instance.Device.FileName; }
+        }
+
+        public string StatusString
+        {
+            get { return TelreroDFU.Instance.Device.StatusString; }
+        }
+
+        public byte ProgressPercent
+        {
+            get { return TelreroDFU.Instance.Device.ProgressPercent; }
         }
         #endregion
 
@@ -60,6 +82,14 @@ namespace MTDiagnosticTool
             Mediator.Instance.NotifyColleagues<bool>("UpgradeStartedMessage", true);
             device.ExecuteStartUpgradeCommand(0);
             NotifyPropertyChanged(deviceModeStringChangeArgs);
+        }
+
+        private void OnDeviceStatusChanged(object sender, EventArgs e)
+        {
+            NotifyPropertyChanged(deviceModeStringChangeArgs);
+            NotifyPropertyChanged(fileNameChangeArgs);
+            NotifyPropertyChanged(statusStringChangeArgs);
+            NotifyPropertyChanged(progressPercentChangeArgs);
         }
 
         private void ExecuteOpenFileCommand(object args)
