@@ -259,21 +259,20 @@ namespace MTDiagnosticTool
                                         touchPositionGainXChangeArgs = ObservableHelper.CreateArgs<CalibrationViewModel>(x => x.TouchPositionGainX),
                                         touchPositionGainYChangeArgs = ObservableHelper.CreateArgs<CalibrationViewModel>(x => x.TouchPositionGainY);
         /// <summary>
-        /// These setters are empty, so ResetTouchGainOffsetTransform does not change the values.
         /// Displayed offset X is the raw offset times 100, e.g. 0.02 shows as 2.
         /// </summary>
-        public double TouchPositionOffsetX { get { return touchPositionOffsetX * GAIN_MULTIPLIER; } set { } }
-        public double TouchPositionOffsetY { get { return touchPositionOffsetY * GAIN_MULTIPLIER; } set { } }
+        public double TouchPositionOffsetX { get { return touchPositionOffsetX * GAIN_MULTIPLIER; } set { touchPositionOffsetX = value / GAIN_MULTIPLIER; NotifyPropertyChanged(touchPositionOffsetXChangeArgs); NotifyPropertyChanged(touchPositionOffsetXExChangeArgs); } }
+        public double TouchPositionOffsetY { get { return touchPositionOffsetY * GAIN_MULTIPLIER; } set { touchPositionOffsetY = value / GAIN_MULTIPLIER; NotifyPropertyChanged(touchPositionOffsetYChangeArgs); NotifyPropertyChanged(touchPositionOffsetYExChangeArgs); } }
         
         /// <summary>
         /// This is the offset as an integer scaled by 10000 and truncated toward zero, e.g. 0.02
         /// gives 200.
         /// </summary>
-        public int TouchPositionOffsetXEx { get { return (int)(touchPositionOffsetX * OFFSET_MULTIPLIER); } set { } }
-        public int TouchPositionOffsetYEx { get { return (int)(touchPositionOffsetY * OFFSET_MULTIPLIER); } set { } }
+        public int TouchPositionOffsetXEx { get { return (int)(touchPositionOffsetX * OFFSET_MULTIPLIER); } set { touchPositionOffsetX = value / OFFSET_MULTIPLIER; NotifyPropertyChanged(touchPositionOffsetXExChangeArgs); NotifyPropertyChanged(touchPositionOffsetXChangeArgs); } }
+        public int TouchPositionOffsetYEx { get { return (int)(touchPositionOffsetY * OFFSET_MULTIPLIER); } set { touchPositionOffsetY = value / OFFSET_MULTIPLIER; NotifyPropertyChanged(touchPositionOffsetYExChangeArgs); NotifyPropertyChanged(touchPositionOffsetYChangeArgs); } }
         
-        public double TouchPositionGainX {get {return touchPositionGainX;} set{}}
-        public double TouchPositionGainY {get {return touchPositionGainY; } set {}}
+        public double TouchPositionGainX {get {return touchPositionGainX;} set { touchPositionGainX = value; NotifyPropertyChanged(touchPositionGainXChangeArgs); } }
+        public double TouchPositionGainY {get {return touchPositionGainY; } set { touchPositionGainY = value; NotifyPropertyChanged(touchPositionGainYChangeArgs); } }
 
 
         #endregion
