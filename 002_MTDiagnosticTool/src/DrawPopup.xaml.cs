@@ -7,7 +7,8 @@ namespace MTDiagnosticTool
     /// <summary>
     /// Interaction logic for DrawPopup.xaml: draws the touches over the whole screen. While it is
     /// open its own DrawControl is the main window view model's DrawControl, so the touch
-    /// handlers draw here; the view model builds a new one when the popup closes.
+    /// handlers draw here; when it closes the main view's control is handed back, or the view model
+    /// builds a new one (full-screen draw).
     /// </summary>
     [PopupNameToViewLookupKeyMetadataAttribute("DrawPopup", typeof(DrawPopup))]
     public partial class DrawPopup : Window
@@ -33,7 +34,18 @@ namespace MTDiagnosticTool
                 DrawMode = vm.DrawMode
             };
             LayoutRoot.Children.Add(drawControl);
+            DrawControl previous = vm.DrawControl;
             vm.DrawControl = drawControl;
+
+            // Closed as a dialog (View > Draw) the main view's control takes the touches again; the
+            // full-screen draw has the view model build a new one instead.
+            Closed += (s, args) =>
+            {
+                if (vm.DrawControl == drawControl)
+                {
+                    vm.DrawControl = previous;
+                }
+            };
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)

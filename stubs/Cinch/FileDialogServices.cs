@@ -1,4 +1,5 @@
 // Stand-in for Cinch's IOpenFileService and ISaveFileService: the standard Win32 file dialogs.
+// The owner (every caller passes null) is typed object, so the interfaces load without WPF.
 using System.Windows;
 using Microsoft.Win32;
 
@@ -12,7 +13,7 @@ namespace Cinch
 
         string InitialDirectory { get; set; }
 
-        bool? ShowDialog(Window owner);
+        bool? ShowDialog(object owner);
     }
 
     public interface ISaveFileService
@@ -23,7 +24,7 @@ namespace Cinch
 
         string InitialDirectory { get; set; }
 
-        bool? ShowDialog(Window owner);
+        bool? ShowDialog(object owner);
     }
 
     public class WPFOpenFileService : IOpenFileService
@@ -34,10 +35,10 @@ namespace Cinch
 
         public string InitialDirectory { get; set; }
 
-        public bool? ShowDialog(Window owner)
+        public bool? ShowDialog(object owner)
         {
             var dialog = new OpenFileDialog { FileName = FileName, Filter = Filter, InitialDirectory = InitialDirectory };
-            bool? result = dialog.ShowDialog(owner);
+            bool? result = dialog.ShowDialog(owner as Window);
             FileName = dialog.FileName;
             return result;
         }
@@ -51,10 +52,10 @@ namespace Cinch
 
         public string InitialDirectory { get; set; }
 
-        public bool? ShowDialog(Window owner)
+        public bool? ShowDialog(object owner)
         {
             var dialog = new SaveFileDialog { FileName = FileName, Filter = Filter, InitialDirectory = InitialDirectory, OverwritePrompt = true };
-            bool? result = dialog.ShowDialog(owner);
+            bool? result = dialog.ShowDialog(owner as Window);
             FileName = dialog.FileName;
             return result;
         }
