@@ -433,6 +433,7 @@ namespace MTDiagnosticTool
                     // Listeners are told that the save finished and are sent the current settings.
                     Mediator.Instance.NotifyColleagues("RequestResetCompleteMessage", this.Settings);
                     this.requestToSaveSettings = false;
+                    this.requestToResetSettings = false;
                 }
                 else
                 {

@@ -2426,12 +2426,20 @@ namespace MTDiagnosticTool
             });
         }
 
+        /// <summary>
+        /// Before a setup the report only tells whether any bar calibrates; after it, the
+        /// configuration holds each bar's state, and a bar from configured to the end of its
+        /// optimisation still calibrates, as TelreroUSB counts them before a setup. IsCalibrating
+        /// is set on the reporting thread, so a load or save waiting on the UI thread sees it.
+        /// </summary>
         private void CalibrationStatusChanged(object sender, CalibrationStatusEventArgs e)
         {
+            bool calibrating = e.Configuration == null ? e.Status : e.Configuration.SensorBars.Any(
+                b => b.Status >= (byte)SensorBarStatus.Configured && b.Status <= (byte)SensorBarStatus.CalibrationPost);
+            this.IsCalibrating = calibrating;
             this.dispatcher.InvokeIfRequired(() =>
             {
-                this.IsCalibrating = e.Status;
-                this.CalibrationStatus = e.Status ? SensorBarStatus.CalibrationStart : SensorBarStatus.CalibrationDone;
+                this.CalibrationStatus = calibrating ? SensorBarStatus.CalibrationStart : SensorBarStatus.CalibrationDone;
             });
         }
 

@@ -162,6 +162,13 @@ namespace MTDiagnosticTool
             await LoadTouchBoundaryAsync(null);
             await RequestSetupAsync();
 
+            // A reset asked for by RequestResetMessage ends here: its colleagues get the settings
+            // read after it, on the UI thread, as the saves of older firmware send them.
+            if (requestToResetSettings)
+            {
+                requestToResetSettings = false;
+                this.dispatcher.InvokeIfRequired(() => Mediator.Instance.NotifyColleagues<SettingsModel>("RequestResetCompleteMessage", Settings));
+            }
         }
 
         private void CheckRequestToSaveSettings(Object obj = null)
@@ -171,6 +178,9 @@ namespace MTDiagnosticTool
             {
                 SavingSettings = true;
                 Settings = savedSettings.Clone();
+                // An earlier save left the event set; cleared here, the wait below lasts until
+                // this save has ended.
+                this.savingSettingsEvent.Reset();
                 this.ExecuteSaveSettingsCommand("");
                 this.savingSettingsEvent.WaitOne();     
             }
@@ -596,12 +606,16 @@ namespace MTDiagnosticTool
 
 
             this.deviceGrid.Children.Clear();
-            foreach (var t in this.Tests)
+            // A reset asked for by a running test reconnects the device; that test goes on.
+            if (!this.requestToResetSettings)
             {
-                t.Status = TestStatus.Idle;
-                t.Message = "Waiting";
+                foreach (var t in this.Tests)
+                {
+                    t.Status = TestStatus.Idle;
+                    t.Message = "Waiting";
+                }
+                TestInProgress = false;
             }
-            TestInProgress = false;
 
             // Clears the shared configuration's sensor bars. CameraSelectedMessageSink recreates
             // the configuration when it finds this list empty.
@@ -651,6 +665,9 @@ namespace MTDiagnosticTool
             {
                 try
                 {
+                    // Kept until the settings read after the reset are handed on, so the tests
+                    // waiting for them stay as they are and no save popup shows.
+                    requestToResetSettings = true;
                     TelreroUSB.Instance.RequestReboot();
                                         
                     // For 7.16 and later, USB traffic and device monitoring stop before the 500 ms

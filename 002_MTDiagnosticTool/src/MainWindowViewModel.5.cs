@@ -459,16 +459,7 @@ namespace MTDiagnosticTool
                 // Legacy mode does not use the worker queue.
                 else
                 {
-                    this.LoadLegacyScreenMask(false);
-                    // The legacy device gets a 100 ms pause after each step before the next one is
-                    // sent. This blocks the calling thread for those pauses.
-                    Thread.Sleep(100);
-
-                    this.LoadLegacyTransforms();
-                    Thread.Sleep(100);
-
-                    // loaded default settings will then update the device.
-                    this.ExecuteSaveSettingsCommand("Default Settings Applied");
+                    this.DefaultSettingsLegacyAsync();
                 }
             }
         }
@@ -1124,15 +1115,15 @@ namespace MTDiagnosticTool
                 xmlWriter.WriteElementString("SelectedTouchTransformMode", Settings.SelectedTouchTransformMode.ToString());
                 xmlWriter.WriteElementString("TouchMacTransformEnable", Settings.TouchMacTransformEnable.ToString());
                 xmlWriter.WriteElementString("ScreenRotation", Settings.ScreenRotation.ToString());
-                xmlWriter.WriteElementString("M11", Settings.M11.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M12", Settings.M12.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M13", Settings.M13.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M21", Settings.M21.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M22", Settings.M22.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M23", Settings.M23.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M31", Settings.M31.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M32", Settings.M32.ToString(CultureInfo.InvariantCulture));
-                xmlWriter.WriteElementString("M33", Settings.M33.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM11", Settings.M11.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM12", Settings.M12.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM13", Settings.M13.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM21", Settings.M21.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM22", Settings.M22.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM23", Settings.M23.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM31", Settings.M31.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM32", Settings.M32.ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteElementString("TouchTransformM33", Settings.M33.ToString(CultureInfo.InvariantCulture));
                 xmlWriter.WriteElementString("TouchPositionGainX", Settings.TouchPositionGainX.ToString(CultureInfo.InvariantCulture));
                 xmlWriter.WriteElementString("TouchPositionGainY", Settings.TouchPositionGainY.ToString(CultureInfo.InvariantCulture));
                 xmlWriter.WriteElementString("TouchPositionOffsetX", Settings.TouchPositionOffsetX.ToString(CultureInfo.InvariantCulture));
@@ -1230,16 +1221,29 @@ namespace MTDiagnosticTool
         /// </summary>
         private void ExecuteResetTouchTransformCommand(object args)
         {
+            ResetTouchTransformSettings();
+            ResetTransformMatrix();
+        }
+
+        /// <summary>
+        /// The identity transform with unit gain and no offset, in the settings.
+        /// </summary>
+        private void ResetTouchTransformSettings()
+        {
             Settings.M11 = Settings.M22 = Settings.M33 = 1;
             Settings.M12 = Settings.M13 = Settings.M21 = Settings.M23 = Settings.M31 = Settings.M32 = 0;
             Settings.TouchPositionGainX = Settings.TouchPositionGainY = 1;
             Settings.TouchPositionOffsetX = Settings.TouchPositionOffsetY = 0;
             Settings.UpdateTransformScreen();
-            ResetTransformMatrix();
         }
 
+        /// <summary>
+        /// The touches are read through no transform, as the wizard's calibration page does it:
+        /// the settings and the device take the identity before the calibration starts.
+        /// </summary>
         private void ExecuteCalibrateTouchesCommand(object args)
         {
+            ResetTouchTransformSettings();
             ResetTransformMatrixAsync(Settings.Clone());
         }
 

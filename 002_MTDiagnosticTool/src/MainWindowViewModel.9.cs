@@ -381,7 +381,7 @@ namespace MTDiagnosticTool
         /// Reads the screen masks (report 6) of legacy firmware into the settings, the touch
         /// confidence too when goConfidence is set.
         /// </summary>
-        private async void LoadLegacyScreenMask(bool goConfidence)
+        private async Task LoadLegacyScreenMask(bool goConfidence)
         {
             this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
             AcknowledgeEventArgs ea = await this.LoadMaskAndTransformsEx();
@@ -402,9 +402,22 @@ namespace MTDiagnosticTool
         /// <summary>
         /// Reads the transforms and touch regions of legacy firmware into the settings.
         /// </summary>
-        private async void LoadLegacyTransforms()
+        private async Task LoadLegacyTransforms()
         {
             await this.LoadTransformsAndRegionsMaskAsync();
+        }
+
+        /// <summary>
+        /// Legacy defaults keep the device's screen masks and transforms: both are read into the
+        /// new settings, one after the other, before these are written to the device.
+        /// </summary>
+        private async void DefaultSettingsLegacyAsync()
+        {
+            await this.LoadLegacyScreenMask(false);
+            await this.LoadLegacyTransforms();
+
+            // loaded default settings will then update the device.
+            this.ExecuteSaveSettingsCommand("Default Settings Applied");
         }
 
         /// <summary>
