@@ -934,11 +934,15 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// The wizard may have written settings, so they are read back when it hides.
+        /// The wizard may have written settings, so they are read back when it hides, unless
+        /// its save is still writing them.
         /// </summary>
         private void ExecuteWizardPopupHideCommand(EventToCommandArgs args)
         {
-            LoadSettingsCommand.Execute(null);
+            if (LoadSettingsCommand.CanExecute(null))
+            {
+                LoadSettingsCommand.Execute(null);
+            }
         }
 
         /// <summary>
