@@ -934,14 +934,14 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// The wizard may have written settings, so they are read back when it hides, unless
-        /// its save is still writing them.
+        /// When the wizard hides, its pages hand their values to the settings it was given in
+        /// Advanced mode, so the settings views show them and a save writes them.
         /// </summary>
         private void ExecuteWizardPopupHideCommand(EventToCommandArgs args)
         {
-            if (LoadSettingsCommand.CanExecute(null))
+            if (this.ConfigurationViewMode == ConfigurationViewMode.Advanced)
             {
-                LoadSettingsCommand.Execute(null);
+                Mediator.Instance.NotifyColleagues<SettingsModel>("UpdateSettingsConfigurationDataMessage", this.Settings);
             }
         }
 
