@@ -473,9 +473,9 @@ namespace MTDiagnosticTool
             set
             {
                 this.selectedSettingsTab = value;
-                // Tab index 5 of the settings view triggers a fresh power-mode read each time it
-                // is selected.
-                if(selectedSettingsTab == 5)
+                // The Power Options tab of the settings view triggers a fresh power-mode read each
+                // time it is selected; its index depends on the pages the revision enables.
+                if(this.Views.ElementAtOrDefault(selectedSettingsTab)?.ViewLookupKey == "ConfigPowerOptionsView")
                 {
                     PowerState = Settings.GetPowerMode();
                 }

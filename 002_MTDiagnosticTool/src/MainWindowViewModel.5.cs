@@ -1163,7 +1163,8 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Shows the first stencil of the Templates folder when none is chosen yet.
+        /// Shows or hides the stencil; the first stencil of the Templates folder is shown when none
+        /// is chosen yet.
         /// </summary>
         private void ExecuteShowStencilPopupCommand(object args)
         {
@@ -1171,7 +1172,7 @@ namespace MTDiagnosticTool
             {
                 this.CurrentStencil = this.stencilList[0];
             }
-            this.StencilIsChecked = this.CurrentStencil != null;
+            this.StencilIsChecked = !this.StencilIsChecked && this.CurrentStencil != null;
         }
 
         private void ExecuteTouchWindowsEnableDataToggleCommand(object args)
