@@ -338,9 +338,8 @@ namespace MTDiagnosticTool
             if (this.LEDDataFromXMLFile == true)
                 this.LedDataType = "File: ";
 
-            // Get camera model and select it
-            SensorBarViewModel sensorBarModel = SensorBarsVM.ElementAt(0);
-            CameraViewModel camera = sensorBarModel.Cameras[0];
+            // Get the model of the selected camera (the first camera when none is selected) and select it
+            CameraViewModel camera = SensorBarsVM.SelectMany(x => x.Cameras).First(x => this.SelectedCamera == null || x.Id == this.SelectedCamera.Id);
             camera.IsSelected = true;
             this.CameraSelectedMessageSink(camera); 
 
@@ -452,6 +451,7 @@ namespace MTDiagnosticTool
 
         private void ExecuteShowLedDataChartCommand(object args)
         {
+            this.InitialSelectedCamera();
             // The returned result is not used; the popup is shown with this view model as its data
             // context.
             bool? done = uiVisualizerService.Show("LedDataPopup", this, false, null);

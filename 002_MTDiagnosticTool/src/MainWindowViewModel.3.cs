@@ -2299,6 +2299,10 @@ namespace MTDiagnosticTool
                 {
                     this.drawControl.DrawPoint(e.Touch, this.DrawMode != DrawMode.Windowed, this.StylusEnabled, this.DrawColorMode);
                 }
+                if (this.stylusCalibrationVM.IsShowing)
+                {
+                    this.stylusCalibrationVM.StylusDown(e.Touch);
+                }
             });
         }
 
@@ -2310,6 +2314,10 @@ namespace MTDiagnosticTool
                 if (this.activeTouches.TryGetValue(e.Touch.Id, out last) && this.drawControl != null)
                 {
                     this.drawControl.Draw(last, e.Touch);
+                }
+                if (this.stylusCalibrationVM.IsShowing)
+                {
+                    this.stylusCalibrationVM.StylusMove(e.Touch, last ?? e.Touch, this.DrawMode != DrawMode.Windowed, this.StylusEnabled, this.DrawColorMode);
                 }
                 this.activeTouches[e.Touch.Id] = e.Touch;
             });
@@ -2324,6 +2332,10 @@ namespace MTDiagnosticTool
                 if (this.drawControl != null)
                 {
                     this.drawControl.ClearHover(e.Touch);
+                }
+                if (this.stylusCalibrationVM.IsShowing)
+                {
+                    this.stylusCalibrationVM.StylusUp(e.Touch);
                 }
             });
         }

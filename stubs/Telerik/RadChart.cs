@@ -1,5 +1,7 @@
 // Stand-in for Telerik's RadChart: a plain control (a renderer is not rebuilt) that keeps the
-// zoom selection of its chart area.
+// items it is given and the zoom selection of its chart area.
+using System.Collections;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using Telerik.Windows.Controls.Charting;
@@ -16,6 +18,18 @@ namespace Telerik.Windows.Controls
         }
 
         public ChartDefaultView DefaultView { get; private set; }
+
+        public static readonly DependencyProperty ItemsSourceProperty =
+            DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(RadChart));
+
+        /// <summary>
+        /// The values the chart shows.
+        /// </summary>
+        public IEnumerable ItemsSource
+        {
+            get { return (IEnumerable)GetValue(ItemsSourceProperty); }
+            set { SetValue(ItemsSourceProperty, value); }
+        }
     }
 }
 
