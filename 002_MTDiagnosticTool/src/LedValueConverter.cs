@@ -53,8 +53,8 @@ namespace MTDiagnosticTool
                 return new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 128, 128, 128));
             }
 
-            // The brush starts in the fail colour. Every branch below either returns early or
-            // replaces it with green only when its check passes.
+            // The brush starts in the fail colour. A missing camera returns early; a hidden LED
+            // gets blue and a good one green.
             SolidColorBrush brush = new SolidColorBrush();
 
             //if statements dependent on whether the LED should be using LED group visibilty settings or the camera setting configuration.
@@ -62,126 +62,30 @@ namespace MTDiagnosticTool
                 brush.Color = mainWindowVM.LedFailColor;
             else
                 brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
-            // In group mode the saved setup is not consulted. The LED's group flag and its own
-            // visibility flag decide the colour.
-            if (mainWindowVM.Settings.VisibilityUsage == VisibilityUsage.Group)
+            // The saved setup's camera with the same id decides, as SettingsModel.GetLedStatus
+            // tells; in per-camera mode a camera missing from it shows a dark grey instead of any
+            // pass/fail colour.
+            Camera cam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(selectedCam.Id);
+            if (mainWindowVM.Settings.VisibilityUsage != VisibilityUsage.Group && cam == null)
             {
-                if (!LEDToCheck.GroupVisibility)
-                {
-                    if ((string)parameter == "Border")
-                        brush.Color = mainWindowVM.LedFailColor;
-                    else
-                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
-                    return brush;
-                }
-                else
-                {
-                    if (!LEDToCheck.Visibility)
-                    {
-                        // Visible to the group but not to the LED itself shows blue, not fail.
-                        if ((string)parameter == "Border")
-                            brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
-                        else
-                            brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
-
-                        return brush;
-                    }
-                    else
-                    {
-                        if ((string)parameter == "Border")
-                            brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
-                        else
-                            brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
-
-                        return brush;
-                    }
-                }
+                brush.Color = System.Windows.Media.Color.FromArgb(255, 100, 100, 100);
+                return brush;
             }
-            else
+            switch (mainWindowVM.Settings.GetLedStatus(LEDToCheck, cam))
             {
-                SettingsModel SelectedSettings = mainWindowVM.Settings;
-
-                // Per-camera mode compares the live LED against the saved setup's camera with the
-                // same id.
-                Camera cam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(selectedCam.Id);
-
-                if (cam == null)
-                {
-                    // The selected camera is missing from the saved setup, so a dark grey is shown
-                    // instead of any pass/fail colour.
-                    brush.Color = System.Windows.Media.Color.FromArgb(255, 100, 100, 100);
-                    return brush;
-                }
-
-                // Cam.Leds is indexed by the LED's Id, so that entry must exist in the saved
-                // camera.
-                if (cam.Leds[LEDToCheck.Id].Visibility != LEDToCheck.Visibility)
-                {
-                    if ((string)parameter == "Border")
-                        brush.Color = mainWindowVM.LedFailColor;
-                    else
-                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
-                    return brush;
-                }
-
-                // Both the setup and the reading agree the LED is hidden, which shows blue.
-                if (!cam.Leds[LEDToCheck.Id].Visibility)
-                {
+                case LEDVisibilityStatus.Skipped:
+                    // A hidden LED shows blue, not fail.
                     if ((string)parameter == "Border")
                         brush.Color = System.Windows.Media.Color.FromArgb(255, 80, 200, 255);
                     else
                         brush.Color = System.Windows.Media.Color.FromArgb(100, 80, 200, 255);
-
-                    return brush;
-                }
-                else
-                {
-                    if (!LEDToCheck.Visibility)
-                    {
-                        if ((string)parameter == "Border")
-                            brush.Color = mainWindowVM.LedFailColor;
-                        else
-                            brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
-                        return brush;
-                    }
+                    break;
+                case LEDVisibilityStatus.Good:
+                    if ((string)parameter == "Border")
+                        brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
                     else
-                    {
-                        // Range mode accepts readings between the saved Min and Max, inclusive.
-                        if (mainWindowVM.Settings.UseLEDRangeValues)
-                        {
-                            // These are nested checks, so a reading outside either bound keeps the
-                            // fail colour.
-                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Max.Value)
-                            {
-                                if (LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Min.Value)
-                                {
-                                    if ((string)parameter == "Border")
-                                        brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
-                                    else
-                                        brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            // Ratio mode needs all four bounds to hold. The reading must lie
-                            // between the saved value times LedThresholdMin and times
-                            // LedThresholdMax, and also between the absolute caps. Example: a
-                            // saved value of 1000 with ratios 0.8 and 1.2 accepts 800 to 1200,
-                            // provided the caps allow it.
-                            if (LEDToCheck.Value <= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMax &&
-                                LEDToCheck.Value <= SelectedSettings.LedThresholdMaxCap &&
-                                LEDToCheck.Value >= SelectedSettings.LedThresholdMinCap &&
-                                LEDToCheck.Value >= cam.Leds[LEDToCheck.Id].Value * SelectedSettings.LedThresholdMin)
-                            {
-                                if ((string)parameter == "Border")
-                                    brush.Color = System.Windows.Media.Color.FromArgb(255, 75, 205, 0);
-                                else
-                                    brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
-                            }
-                        }
-                    }
-                }
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, 75, 205, 0);
+                    break;
             }
 
             return brush;

@@ -2366,6 +2366,11 @@ namespace MTDiagnosticTool
             {
                 this.SetupConfiguration = e.Configuration;
                 ChangeSetup(Settings.LEDOrientation);
+                foreach (ITest test in this.Tests)
+                {
+                    test.SensorBars = this.sensorBars;
+                }
+                this.testVersionVM.UpdateSetupConfiguration(e.Configuration);
                 Mediator.Instance.NotifyColleagues<bool>("SetupCompleteMessage", true);
             });
         }

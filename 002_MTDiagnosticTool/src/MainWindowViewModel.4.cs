@@ -827,6 +827,7 @@ namespace MTDiagnosticTool
 
                 foreach (int ledIndex in ledbar.LedRange)
                 {
+                    cam.Leds[ledIndex].Status = Settings.GetLedStatus(cam.Leds[ledIndex], configFileCam);
                     if (configFileCam != null)
                     {
                         if (Settings.UseLEDRangeValues == true)
@@ -849,9 +850,9 @@ namespace MTDiagnosticTool
                             cam.Leds[ledIndex].Min = (int)(configFileCam.Leds[ledIndex].Value * (Settings.LedThresholdMin));
                         }
 
-                        // Indecisive LEDs count as failures; TotalFailedLeds is reset to 0 at the
-                        // top for each selection.
-                        if (cam.Leds[ledIndex].Status == LEDVisibilityStatus.Neutral)
+                        // LEDs the bars show in the fail colour count as failures; TotalFailedLeds
+                        // is reset to 0 at the top for each selection.
+                        if (cam.Leds[ledIndex].Status == LEDVisibilityStatus.Bad)
                         {
                             TotalFailedLeds++;
                         }

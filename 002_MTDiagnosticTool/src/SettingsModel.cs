@@ -771,6 +771,38 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
+        /// The status the LED bars show for an LED: in group mode from its group and own
+        /// visibility flags; otherwise against the same LED of the setup camera: Bad where their
+        /// visibility differs, Skipped where both are hidden, else Good inside the saved Min to Max
+        /// (range values) or between the saved value times the thresholds and within the caps. A
+        /// reading of 32767, or a camera missing from the setup, stays Neutral.
+        /// </summary>
+        public LEDVisibilityStatus GetLedStatus(Led led, Camera setupCamera)
+        {
+            if (led.Value == 32767 || (VisibilityUsage != VisibilityUsage.Group && setupCamera == null))
+            {
+                return LEDVisibilityStatus.Neutral;
+            }
+            if (VisibilityUsage == VisibilityUsage.Group)
+            {
+                return !led.GroupVisibility ? LEDVisibilityStatus.Bad : led.Visibility ? LEDVisibilityStatus.Good : LEDVisibilityStatus.Skipped;
+            }
+            Led saved = setupCamera.Leds[led.Id];
+            if (saved.Visibility != led.Visibility)
+            {
+                return LEDVisibilityStatus.Bad;
+            }
+            if (!saved.Visibility)
+            {
+                return LEDVisibilityStatus.Skipped;
+            }
+            bool inBand = UseLEDRangeValues ? led.Value <= saved.Max && led.Value >= saved.Min
+                : led.Value <= saved.Value * LedThresholdMax && led.Value <= LedThresholdMaxCap
+                    && led.Value >= LedThresholdMinCap && led.Value >= saved.Value * LedThresholdMin;
+            return inBand ? LEDVisibilityStatus.Good : LEDVisibilityStatus.Bad;
+        }
+
+        /// <summary>
         /// Sets the matrix from the four calibration points (left-top, right-top, right-bottom,
         /// left-bottom, as fractions of the screen) and the margin points from them.
         /// </summary>
