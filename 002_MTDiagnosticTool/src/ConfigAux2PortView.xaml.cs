@@ -36,7 +36,7 @@ namespace MTDiagnosticTool
         {
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
         #endregion

@@ -34,7 +34,7 @@ namespace MTDiagnosticTool
         {
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
         #endregion

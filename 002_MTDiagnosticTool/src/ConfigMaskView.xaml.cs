@@ -166,7 +166,7 @@ namespace MTDiagnosticTool
         {
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
 

@@ -464,6 +464,17 @@ namespace MTDiagnosticTool
             }
         }
 
+        /// <summary>
+        /// The modes Device > Power offers to set.
+        /// </summary>
+        public IEnumerable<PowerMode> PowerModes
+        {
+            get
+            {
+                return new[] { DevicePowerMode.Active, DevicePowerMode.Idle, DevicePowerMode.Sleep }.Select(m => new PowerMode(m));
+            }
+        }
+
         public int SelectedSettingsTab
         {
             get

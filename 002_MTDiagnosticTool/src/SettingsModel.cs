@@ -842,7 +842,7 @@ namespace MTDiagnosticTool
         {
             byte[] report = new byte[InFeatureReport.PowerMode.GetLength()];
             report[0] = (byte)InFeatureReport.PowerMode;
-            if (!TelreroUSB.Instance.IsConnected || !TelreroUSB.Instance.ReadFeatureReport(report))
+            if (!TelreroUSB.Instance.IsConnected || !TelreroUSB.Instance.ReadFeatureReportEx(report))
             {
                 return DevicePowerMode.NotAvailable;
             }

@@ -20,7 +20,7 @@ namespace MTDiagnosticTool
             // through the dispatcher.
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
         #endregion

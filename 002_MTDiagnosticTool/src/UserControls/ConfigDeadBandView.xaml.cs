@@ -32,7 +32,7 @@ namespace MTDiagnosticTool.UserControls
         {
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
 

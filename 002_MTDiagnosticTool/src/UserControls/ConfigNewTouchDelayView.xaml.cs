@@ -31,7 +31,7 @@ namespace MTDiagnosticTool.UserControls
         {
             this.Dispatcher.InvokeIfRequired(() =>
                                                  {
-                                                     ((ICinchDisposable) this.DataContext).Dispose();
+                                                     ((ICinchDisposable) this.DataContext)?.Dispose();
                                                  });
         }
 

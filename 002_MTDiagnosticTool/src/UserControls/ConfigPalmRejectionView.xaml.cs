@@ -28,7 +28,7 @@ namespace MTDiagnosticTool.UserControls
         {
             this.Dispatcher.InvokeIfRequired(() =>
             {
-                ((ICinchDisposable)this.DataContext).Dispose();
+                ((ICinchDisposable)this.DataContext)?.Dispose();
             });
         }
 
