@@ -2451,6 +2451,15 @@ namespace MTDiagnosticTool
                 {
                     CameraSelectedMessageSink(cam);
                 }
+                else
+                {
+                    // The selected camera gets its LEDs' status in CameraSelectedMessageSink.
+                    Camera configFileCam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(cam.Id);
+                    foreach (Led led in cam.Leds.Values)
+                    {
+                        led.Status = Settings.GetLedStatus(led, configFileCam);
+                    }
+                }
             });
         }
 
