@@ -542,14 +542,13 @@ namespace MTDiagnosticTool
             Settings.MouseEnableData = pageTouchSupport.MouseEnableData;
             Settings.MouseEnablePipe = pageTouchSupport.MouseEnablePipe;
 
-            Settings.UsbPipesDirty = pageTouchSupport.UsbPipesDirty;
-
             Settings.MouseMode = pageMouseOptions.MouseMode;
             Settings.MouseRightClickEnable = pageMouseOptions.MouseRightClickEnable;
             Settings.MouseRightClickSensitivityEx = pageMouseOptions.MouseRightClickSensitivityEx;
             Settings.MouseMoveTrackMode = pageMouseOptions.MouseMoveTrackMode;
 
-            Settings.MouseDeadBand = pageDeadBand.MouseDeadBand;
+            // The Mouse Options page shows the dead band too; its edit wins over the Deadband page.
+            Settings.MouseDeadBand = pageMouseOptions.MouseDeadBand != Settings.MouseDeadBand ? pageMouseOptions.MouseDeadBand : pageDeadBand.MouseDeadBand;
 
             Settings.UsbBootDelay = pageUSBBootDelay.UsbBootDelay;
 
@@ -563,6 +562,8 @@ namespace MTDiagnosticTool
 
             Settings.NewTouchDelay = pageNewTouchDelay.NewTouchDelay;
             Settings.MaximumShadow = pageShadow.MaximumShadow;
+            Settings.SeparationThreshold = pageShadow.SeparationThreshold;
+            Settings.MinimumShadow = pageShadow.MinimumShadow;
 
             Settings.StylusEnabled = pageStylus.StylusEnabled;
             Settings.EraserEnabled = pageStylus.EraserEnabled;
@@ -622,6 +623,13 @@ namespace MTDiagnosticTool
             pageScreenRotation.CurrentScreenRotation =
                 pageScreenRotation.ScreenRotationList[(int)Settings.ScreenRotation];
 
+            pageTouchSupport.TouchWindowsEnableData = Settings.TouchWindowsEnableData;
+            pageTouchSupport.TouchWindowsEnablePipe = Settings.TouchWindowsEnablePipe;
+            pageTouchSupport.TouchTelreroEnableData = Settings.TouchTelreroEnableData;
+            pageTouchSupport.TouchTelreroEnablePipe = Settings.TouchTelreroEnablePipe;
+            pageTouchSupport.MouseEnableData = Settings.MouseEnableData;
+            pageTouchSupport.MouseEnablePipe = Settings.MouseEnablePipe;
+
             // Resolve UsbPipesDirty
             pageTouchSupport.ResolveUsbPipesDirty(this.Settings);
 
@@ -631,6 +639,7 @@ namespace MTDiagnosticTool
             pageMouseOptions.MouseMoveTrackMode = Settings.MouseMoveTrackMode;
 
             pageDeadBand.MouseDeadBand = Settings.MouseDeadBand;
+            pageMouseOptions.MouseDeadBand = Settings.MouseDeadBand;
 
             pageUSBBootDelay.UsbBootDelay = Settings.UsbBootDelay;
 
@@ -644,6 +653,8 @@ namespace MTDiagnosticTool
 
             pageNewTouchDelay.NewTouchDelay = Settings.NewTouchDelay;
             pageShadow.MaximumShadow = Settings.MaximumShadow;
+            pageShadow.SeparationThreshold = Settings.SeparationThreshold;
+            pageShadow.MinimumShadow = Settings.MinimumShadow;
 
             pageStylus.StylusEnabled = Settings.StylusEnabled;
             pageStylus.EraserEnabled = Settings.EraserEnabled;

@@ -213,7 +213,7 @@ namespace MTDiagnosticTool
             var writeAct = AcknowledgeState.Fail;
             var counter = 0;
             // The clone takes the encoded port parameters, leaving this.Settings unchanged until
-            // the device accepts them.
+            // the device accepts them; then this.Settings takes them, so later saves keep them.
             var cloneSettings = this.Settings.Clone();
 
             cloneSettings.ComPortParameters = this.GetAuxParameters(
@@ -259,6 +259,8 @@ namespace MTDiagnosticTool
                     this.ShowInfoDialogFromAsync();
                     return;
                 }
+                this.Settings.ComPortParameters = cloneSettings.ComPortParameters;
+                this.Settings.AuxPortParameters = cloneSettings.AuxPortParameters;
 
                 // Port 1 extras are sent only after the port setup is acknowledged. Any failure
                 // returns at once, so the port 2 extras and the OK popup are skipped.

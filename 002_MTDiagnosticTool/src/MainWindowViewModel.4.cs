@@ -160,6 +160,8 @@ namespace MTDiagnosticTool
 
             await LoadCompilerOptions();
             await LoadTouchBoundaryAsync(null);
+            // Every save writes the aux ports from Settings, so they are read as the device has them.
+            await LoadAuxPortSettingsAsync();
             await RequestSetupAsync();
 
             // A reset asked for by RequestResetMessage ends here: its colleagues get the settings

@@ -1401,8 +1401,8 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Applies the chosen profile of the device's configuration file and saves it to the
-        /// device.
+        /// Lays the chosen profile of the device's configuration file over the current settings,
+        /// as Load from file does, and saves them to the device.
         /// </summary>
         private void ExecuteTaskbarIconProfileSelectedCommand(object args)
         {
@@ -1413,7 +1413,7 @@ namespace MTDiagnosticTool
             }
             SettingsModel.CurrentProfile = profile;
             SettingsModel fileSettings = XMLConfigReader.Instance.CreateSettingsFromFile(
-                XMLConfigReader.Instance.GetConfigurationFile(TelreroUSB.Instance.MediaName, TelreroUSB.Instance.MajorRevision, TelreroUSB.Instance.MinorRevision));
+                XMLConfigReader.Instance.GetConfigurationFile(TelreroUSB.Instance.MediaName, TelreroUSB.Instance.MajorRevision, TelreroUSB.Instance.MinorRevision), this.Settings.Clone());
             if (fileSettings != null)
             {
                 this.Settings = fileSettings;
@@ -1482,12 +1482,14 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// The legacy settings are loaded completely before the save runs, so the save writes the
-        /// values that were just loaded.
+        /// values that were just loaded; a failed load saves nothing.
         /// </summary>
         private async void LoadSettingsLegacyAsync()
         {
-            await LoadSettingsLegacyTaskAsync();
-            this.ExecuteSaveSettingsCommand("Device Settings Loaded");
+            if (await LoadSettingsLegacyTaskAsync())
+            {
+                this.ExecuteSaveSettingsCommand("Device Settings Loaded");
+            }
         }
 
         #endregion

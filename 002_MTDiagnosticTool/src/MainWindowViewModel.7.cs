@@ -182,6 +182,14 @@ namespace MTDiagnosticTool
             // operands is reversed.
             this.Settings.IMFrameTime = ea.Data[11] + (ea.Data[12] << 8);
 
+            // Firmware before 6.0 answers no modes block, and before 6.5 no stylus block: the
+            // legacy load reads the rest of what it answers.
+            if (!this.Is530Ready)
+            {
+                this.usbBusy = false;
+                return retVal;
+            }
+
             this.currentReadAcknowledgeId = 7;
             ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
@@ -217,6 +225,12 @@ namespace MTDiagnosticTool
             // Byte 13 is read only when Is1033Ready is set; otherwise HoverThreshold keeps its
             // previous value.
             if (this.Is1033Ready) { this.Settings.HoverThreshold = Convert.ToByte(ea.Data[13]); }
+
+            if (!this.Is650Ready)
+            {
+                this.usbBusy = false;
+                return retVal;
+            }
 
             this.currentReadAcknowledgeId = 9;
             ackState = AcknowledgeState.Fail;

@@ -370,11 +370,27 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Firmware before 7.16 is read block by block in the same way.
+        /// Firmware before 7.16 is read block by block in the same way, as far as its revision
+        /// answers; below 6.5, where that load stops before the stylus block, the screen masks
+        /// with the touch confidence, then the transforms (from 6.0) are read with the legacy
+        /// readers. The pipes read are the device's own, so they are not left dirty.
         /// </summary>
-        private Task<bool> LoadSettingsLegacyTaskAsync()
+        private async Task<bool> LoadSettingsLegacyTaskAsync()
         {
-            return this.LoadSettingsAsync(true);
+            if (!await this.LoadSettingsAsync(true))
+            {
+                return false;
+            }
+            if (!this.Is650Ready)
+            {
+                this.Settings.UsbPipesDirty = false;
+                await this.LoadLegacyScreenMask(true);
+                if (this.Is530Ready)
+                {
+                    await this.LoadLegacyTransforms();
+                }
+            }
+            return true;
         }
 
         /// <summary>

@@ -64,7 +64,6 @@ namespace MTDiagnosticTool
         private bool mouseEnablePipe;
         private bool mouseRightClickEnable;
         private double mouseRightClickSensitivity = 2.0;
-        private int mouseRightClickSensitivityEx;
         private int mouseDeadBand = 10;
         private bool mouseMoveTrackMode;
         private byte hoverThreshold;
@@ -367,40 +366,44 @@ namespace MTDiagnosticTool
             set { mouseMode = value; OnPropertyChanged("MouseMode"); }
         }
 
+        /// <summary>
+        /// A change of any of the six pipe flags marks the pipes dirty, so the next save asks to
+        /// reboot the device with them, whichever view made the change.
+        /// </summary>
         public bool TouchWindowsEnableData
         {
             get { return touchWindowsEnableData; }
-            set { touchWindowsEnableData = value; OnPropertyChanged("TouchWindowsEnableData"); }
+            set { UsbPipesDirty |= touchWindowsEnableData != value; touchWindowsEnableData = value; OnPropertyChanged("TouchWindowsEnableData"); }
         }
 
         public bool TouchWindowsEnablePipe
         {
             get { return touchWindowsEnablePipe; }
-            set { touchWindowsEnablePipe = value; OnPropertyChanged("TouchWindowsEnablePipe"); }
+            set { UsbPipesDirty |= touchWindowsEnablePipe != value; touchWindowsEnablePipe = value; OnPropertyChanged("TouchWindowsEnablePipe"); }
         }
 
         public bool TouchTelreroEnableData
         {
             get { return touchTelreroEnableData; }
-            set { touchTelreroEnableData = value; OnPropertyChanged("TouchTelreroEnableData"); }
+            set { UsbPipesDirty |= touchTelreroEnableData != value; touchTelreroEnableData = value; OnPropertyChanged("TouchTelreroEnableData"); }
         }
 
         public bool TouchTelreroEnablePipe
         {
             get { return touchTelreroEnablePipe; }
-            set { touchTelreroEnablePipe = value; OnPropertyChanged("TouchTelreroEnablePipe"); }
+            set { UsbPipesDirty |= touchTelreroEnablePipe != value; touchTelreroEnablePipe = value; OnPropertyChanged("TouchTelreroEnablePipe"); }
         }
 
         public bool MouseEnableData
         {
             get { return mouseEnableData; }
-            set { mouseEnableData = value; OnPropertyChanged("MouseEnableData"); }
+            set { UsbPipesDirty |= mouseEnableData != value; mouseEnableData = value; OnPropertyChanged("MouseEnableData"); }
         }
 
         public bool MouseEnablePipe
         {
             get { return mouseEnablePipe; }
-            set { mouseEnablePipe = value; OnPropertyChanged("MouseEnablePipe"); }
+            set { UsbPipesDirty |= mouseEnablePipe != value; mouseEnablePipe = value; OnPropertyChanged("MouseEnablePipe"); }
         }
 
         public bool MouseRightClickEnable
@@ -412,13 +415,17 @@ namespace MTDiagnosticTool
         public double MouseRightClickSensitivity
         {
             get { return mouseRightClickSensitivity; }
-            set { mouseRightClickSensitivity = value; OnPropertyChanged("MouseRightClickSensitivity"); }
+            set { mouseRightClickSensitivity = value; OnPropertyChanged("MouseRightClickSensitivity"); OnPropertyChanged("MouseRightClickSensitivityEx"); }
         }
 
+        /// <summary>
+        /// The device's byte (0-30) for MouseRightClickSensitivity: ten times it, truncated; a
+        /// byte above 30 is taken as 30.
+        /// </summary>
         public int MouseRightClickSensitivityEx
         {
-            get { return mouseRightClickSensitivityEx; }
-            set { mouseRightClickSensitivityEx = value; OnPropertyChanged("MouseRightClickSensitivityEx"); }
+            get { return (int)(mouseRightClickSensitivity * 10.0); }
+            set { MouseRightClickSensitivity = Math.Min(value, 30) / 10.0; }
         }
 
         public int MouseDeadBand

@@ -556,8 +556,8 @@ namespace MTDiagnosticTool
                             if (isGreaterThan6)
                             {
                                 // The value parsed from the file is stored in
-                                // MouseRightClickSensitivity, but the comparison uses
-                                // MouseRightClickSensitivityEx on both models.
+                                // MouseRightClickSensitivity, and the comparison uses the device
+                                // byte derived from it, MouseRightClickSensitivityEx, on both models.
                                 filesettings.MouseRightClickSensitivity = double.Parse((node as XmlElement).InnerText, CultureInfo.InvariantCulture);
                                 if (filesettings.MouseRightClickSensitivityEx != devicesettings.MouseRightClickSensitivityEx) isOk = false;
                             }

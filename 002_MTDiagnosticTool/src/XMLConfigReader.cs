@@ -387,13 +387,13 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// Reads top-level settings, then overlays the profile named by
-        /// SettingsModel.CurrentProfile. Returns null if the file is missing or any value fails to
-        /// parse.
+        /// SettingsModel.CurrentProfile, over the given settings or else over defaults. Returns
+        /// null if the file is missing or any value fails to parse.
         /// </summary>
-        public SettingsModel CreateSettingsFromFile(string configFile)
+        public SettingsModel CreateSettingsFromFile(string configFile, SettingsModel dSettings = null)
         {
             // Created before the existence check, so a missing file still costs one allocation.
-            SettingsModel dSettings = new SettingsModel();
+            dSettings = dSettings ?? new SettingsModel();
             if (!File.Exists(configFile))
             {
                 return null;
