@@ -2236,6 +2236,7 @@ namespace MTDiagnosticTool
                     }
                 }
             }
+            this.NotifyPropertyChanged(stencilListChangeArgs);
         }
 
         private void BgWorker_DoWork(object sender, DoWorkEventArgs e)

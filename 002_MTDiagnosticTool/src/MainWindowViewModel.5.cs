@@ -1422,7 +1422,8 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Asks the device for the shape detection report selected by the parameter.
+        /// Sends the device the shape detection request with the parameter; the shapes come back
+        /// through ShapeMoveEvent and ShapeUpEvent.
         /// </summary>
         private void ExecuteGetShape(EventToCommandArgs args)
         {
@@ -1431,7 +1432,7 @@ namespace MTDiagnosticTool
             report[1] = args == null ? (byte)0 : Convert.ToByte(args.CommandParameter ?? 0);
             if (TelreroUSB.Instance.IsConnected)
             {
-                TelreroUSB.Instance.ReadFeatureReportEx(report);
+                TelreroUSB.Instance.WriteFeatureReport(report);
             }
         }
 

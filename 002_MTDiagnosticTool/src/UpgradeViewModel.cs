@@ -79,8 +79,7 @@ namespace MTDiagnosticTool
                 messageBoxService.ShowError("The upgrade cannot start: open a valid firmware file with a device connected.");
                 return;
             }
-            Mediator.Instance.NotifyColleagues<bool>("UpgradeStartedMessage", true);
-            device.ExecuteStartUpgradeCommand(0);
+            device.ExecuteStartUpgradeCommand(-1);
             NotifyPropertyChanged(deviceModeStringChangeArgs);
         }
 
