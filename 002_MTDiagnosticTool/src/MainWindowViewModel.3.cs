@@ -2247,6 +2247,7 @@ namespace MTDiagnosticTool
                     }
                 }
             }
+            this.NotifyPropertyChanged(stencilListChangeArgs);
         }
 
         private void BgWorker_DoWork(object sender, DoWorkEventArgs e)
