@@ -6,9 +6,6 @@ using MTDiagnosticTool;
 using Telrero.USBLib;
 using Xunit;
 
-// The tests share TelreroUSB, the media folder and the mediator's TestCompleteMessage.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace MTDiagnosticTool.Tests
 {
     public class LedVisibilityAndVersionTests
