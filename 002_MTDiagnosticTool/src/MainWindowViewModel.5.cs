@@ -1178,37 +1178,31 @@ namespace MTDiagnosticTool
         private void ExecuteTouchWindowsEnableDataToggleCommand(object args)
         {
             Settings.TouchWindowsEnableData = !Settings.TouchWindowsEnableData;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteTouchWindowsEnablePipeToggleCommand(object args)
         {
             Settings.TouchWindowsEnablePipe = !Settings.TouchWindowsEnablePipe;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteTouchTelreroEnableDataToggleCommand(object args)
         {
             Settings.TouchTelreroEnableData = !Settings.TouchTelreroEnableData;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteTouchTelreroEnablePipeToggleCommand(object args)
         {
             Settings.TouchTelreroEnablePipe = !Settings.TouchTelreroEnablePipe;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteMouseEnableDataToggleCommand(object args)
         {
             Settings.MouseEnableData = !Settings.MouseEnableData;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteMouseEnablePipeToggleCommand(object args)
         {
             Settings.MouseEnablePipe = !Settings.MouseEnablePipe;
-            Settings.UsbPipesDirty = true;
         }
 
         private void ExecuteMouseRightClickToggleCommand(object args)
