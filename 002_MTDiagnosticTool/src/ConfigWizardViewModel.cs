@@ -547,8 +547,11 @@ namespace MTDiagnosticTool
             Settings.MouseRightClickSensitivityEx = pageMouseOptions.MouseRightClickSensitivityEx;
             Settings.MouseMoveTrackMode = pageMouseOptions.MouseMoveTrackMode;
 
-            // The Mouse Options page shows the dead band too; its edit wins over the Deadband page.
+            // The Mouse Options page shows the dead band too; its edit wins over the Deadband page,
+            // and both pages then hold the value kept, so a second copy changes nothing.
             Settings.MouseDeadBand = pageMouseOptions.MouseDeadBand != Settings.MouseDeadBand ? pageMouseOptions.MouseDeadBand : pageDeadBand.MouseDeadBand;
+            pageMouseOptions.MouseDeadBand = Settings.MouseDeadBand;
+            pageDeadBand.MouseDeadBand = Settings.MouseDeadBand;
 
             Settings.UsbBootDelay = pageUSBBootDelay.UsbBootDelay;
 

@@ -338,8 +338,10 @@ namespace MTDiagnosticTool
             if (this.LEDDataFromXMLFile == true)
                 this.LedDataType = "File: ";
 
-            // Get the model of the selected camera (the first camera when none is selected) and select it
-            CameraViewModel camera = SensorBarsVM.SelectMany(x => x.Cameras).First(x => this.SelectedCamera == null || x.Id == this.SelectedCamera.Id);
+            // Get the model of the selected camera (the first camera when none is selected or its id
+            // is not among the copies) and select it
+            IEnumerable<CameraViewModel> cameras = SensorBarsVM.SelectMany(x => x.Cameras);
+            CameraViewModel camera = cameras.FirstOrDefault(x => this.SelectedCamera != null && x.Id == this.SelectedCamera.Id) ?? cameras.First();
             camera.IsSelected = true;
             this.CameraSelectedMessageSink(camera); 
 

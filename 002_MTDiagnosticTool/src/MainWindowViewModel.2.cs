@@ -185,6 +185,9 @@ namespace MTDiagnosticTool
         //Keyed by camera Id
         private Dictionary<int, CameraViewModel> cameras = new Dictionary<int, CameraViewModel>();
 
+        //Ids of the cameras that have sent readings since the last setup; null once all have
+        private HashSet<int> setupCamerasReported;
+
         //Groups all the viualizations
         private Grid deviceGrid = new Grid();
 

@@ -2395,7 +2395,8 @@ namespace MTDiagnosticTool
                     test.SensorBars = this.sensorBars;
                 }
                 this.testVersionVM.UpdateSetupConfiguration(e.Configuration);
-                Mediator.Instance.NotifyColleagues<bool>("SetupCompleteMessage", true);
+                // SetupCompleteMessage goes once every active camera has sent its readings.
+                this.setupCamerasReported = new HashSet<int>();
             });
         }
 
@@ -2446,7 +2447,8 @@ namespace MTDiagnosticTool
                 CameraViewModel cam = barVM.Cameras[e.Camera.Id % perBar];
                 cam.Id = e.Camera.Id;
                 cam.Status = CameraStatus.OK;
-                cam.Leds = e.Camera.Leds;
+                // A copy: the read thread replaces the entries of its own dictionary on every packet.
+                cam.Leds = new Dictionary<int, Led>(e.Camera.Leds);
                 this.cameras[e.Camera.Id] = cam;
                 if (cam.IsSelected)
                 {
@@ -2454,12 +2456,26 @@ namespace MTDiagnosticTool
                 }
                 else
                 {
-                    // The selected camera gets its LEDs' status in CameraSelectedMessageSink.
+                    // The selected camera gets its LEDs' status and band in CameraSelectedMessageSink.
+                    if (XMLConfigReader.Instance.SetupConfiguration.SensorBars.Count() == 0)
+                    {
+                        XMLConfigReader.Instance.CreateConfig();
+                    }
                     Camera configFileCam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(cam.Id);
                     foreach (Led led in cam.Leds.Values)
                     {
                         led.Status = Settings.GetLedStatus(led, configFileCam);
+                        if (configFileCam != null)
+                        {
+                            Settings.SetLedBand(led, configFileCam);
+                        }
                     }
+                }
+                if (this.setupCamerasReported != null && this.setupCamerasReported.Add(cam.Id)
+                    && this.setupCamerasReported.Count == SetupConfiguration.ActiveCameras)
+                {
+                    this.setupCamerasReported = null;
+                    Mediator.Instance.NotifyColleagues<bool>("SetupCompleteMessage", true);
                 }
             });
         }

@@ -832,25 +832,7 @@ namespace MTDiagnosticTool
                     cam.Leds[ledIndex].Status = Settings.GetLedStatus(cam.Leds[ledIndex], configFileCam);
                     if (configFileCam != null)
                     {
-                        if (Settings.UseLEDRangeValues == true)
-                        {
-                            // A missing Max or Min falls back to Value times the threshold. For
-                            // example, Value 200 with LedThresholdMax 1.2 gives 240.
-                            if (configFileCam.Leds[ledIndex].Max == null)
-                                cam.Leds[ledIndex].Max = (int)(configFileCam.Leds[ledIndex].Value * (Settings.LedThresholdMax));
-                            else
-                                cam.Leds[ledIndex].Max = configFileCam.Leds[ledIndex].Max;
-
-                            if (configFileCam.Leds[ledIndex].Min == null)
-                                cam.Leds[ledIndex].Min = (int)(configFileCam.Leds[ledIndex].Value * (Settings.LedThresholdMin));
-                            else
-                                cam.Leds[ledIndex].Min = configFileCam.Leds[ledIndex].Min;
-                        }
-                        else
-                        {
-                            cam.Leds[ledIndex].Max = (int)(configFileCam.Leds[ledIndex].Value * (Settings.LedThresholdMax));
-                            cam.Leds[ledIndex].Min = (int)(configFileCam.Leds[ledIndex].Value * (Settings.LedThresholdMin));
-                        }
+                        Settings.SetLedBand(cam.Leds[ledIndex], configFileCam);
 
                         // LEDs the bars show in the fail colour count as failures; TotalFailedLeds
                         // is reset to 0 at the top for each selection.

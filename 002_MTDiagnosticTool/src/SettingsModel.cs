@@ -810,6 +810,33 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
+        /// Gives a reading the band it is judged against, from the saved setup's camera.
+        /// </summary>
+        public void SetLedBand(Led led, Camera setupCamera)
+        {
+            Led saved = setupCamera.Leds[led.Id];
+            if (UseLEDRangeValues == true)
+            {
+                // A missing Max or Min falls back to Value times the threshold. For
+                // example, Value 200 with LedThresholdMax 1.2 gives 240.
+                if (saved.Max == null)
+                    led.Max = (int)(saved.Value * (LedThresholdMax));
+                else
+                    led.Max = saved.Max;
+
+                if (saved.Min == null)
+                    led.Min = (int)(saved.Value * (LedThresholdMin));
+                else
+                    led.Min = saved.Min;
+            }
+            else
+            {
+                led.Max = (int)(saved.Value * (LedThresholdMax));
+                led.Min = (int)(saved.Value * (LedThresholdMin));
+            }
+        }
+
+        /// <summary>
         /// Sets the matrix from the four calibration points (left-top, right-top, right-bottom,
         /// left-bottom, as fractions of the screen) and the margin points from them.
         /// </summary>
@@ -874,12 +901,12 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Reads the power mode report (byte 1 is the mode) from the connected device;
-        /// NotAvailable when it cannot be read.
+        /// Reads the power mode report (byte 1 is the mode) from the connected device, into a
+        /// buffer of the Input report's length as every Ex read; NotAvailable when it cannot be read.
         /// </summary>
         public DevicePowerMode GetPowerMode()
         {
-            byte[] report = new byte[InFeatureReport.PowerMode.GetLength()];
+            byte[] report = new byte[InFeatureReport.Input.GetLength()];
             report[0] = (byte)InFeatureReport.PowerMode;
             if (!TelreroUSB.Instance.IsConnected || !TelreroUSB.Instance.ReadFeatureReportEx(report))
             {

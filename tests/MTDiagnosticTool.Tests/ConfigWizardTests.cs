@@ -9,7 +9,9 @@ namespace MTDiagnosticTool.Tests
     {
         /// <summary>
         /// Configuration wizard: the settings handed to the wizard take the values edited on its
-        /// pages when Finish is pressed, and go to the main window to be saved.
+        /// pages when Finish is pressed, and go to the main window to be saved; closing the wizard
+        /// copies the pages again and keeps the dead band set on the Deadband page, which the
+        /// Mouse Options page then shows too.
         /// </summary>
         [Fact]
         public void FinishWritesThePagesIntoTheSettingsAndAsksToSaveThem()
@@ -24,12 +26,19 @@ namespace MTDiagnosticTool.Tests
             MultiTouchSupportViewModel pipes = wizard.ConfigWizardPages.OfType<MultiTouchSupportViewModel>().Single();
             pipes.TouchTelreroEnableData = !settings.TouchTelreroEnableData;
             pipes.TouchWindowsEnableData = settings.TouchWindowsEnableData;
+            wizard.Group2Command.Execute(null);
+            DeadBandViewModel deadBand = wizard.ConfigWizardPages.OfType<DeadBandViewModel>().Single();
+            deadBand.MouseDeadBand = settings.MouseDeadBand + 2;
             wizard.FinishPageCommand.Execute(null);
+            Mediator.Instance.NotifyColleagues<SettingsModel>("UpdateSettingsConfigurationDataMessage", settings);
 
             Assert.Same(settings, saved);
             Assert.Equal(pipes.TouchTelreroEnableData, settings.TouchTelreroEnableData);
             Assert.Equal(pipes.TouchWindowsEnableData, settings.TouchWindowsEnableData);
             Assert.True(settings.UsbPipesDirty);
+            Assert.Equal(deadBand.MouseDeadBand, settings.MouseDeadBand);
+            wizard.Group3Command.Execute(null);
+            Assert.Equal(deadBand.MouseDeadBand, wizard.ConfigWizardPages.OfType<MouseOptionsViewModel>().Single().MouseDeadBand);
         }
     }
 }
