@@ -34,10 +34,11 @@ namespace USBUninstaller64
         {
         	int devsWell = 0;
         	
+        	IntPtr pGuid = new IntPtr(NativeMethods.INVALID_HANDLE_VALUE);
         	try {
 	        	// The set holds present devices that expose the USB device interface class; the
 	        	// same handle is used for both the device and the interface enumeration below.
-	        	IntPtr pGuid = NativeMethods.SetupDiGetClassDevs( ref usbClassGuid, null, 0, DIGCF_DEVICEINTERFACE | DIGCF_PRESENT );
+	        	pGuid = NativeMethods.SetupDiGetClassDevs( ref usbClassGuid, null, 0, DIGCF_DEVICEINTERFACE | DIGCF_PRESENT );
 	            if (pGuid.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
 	            {
 	            	NativeMethods.SP_DEVINFO_DATA did = CreateDeviceInfoData();
@@ -70,13 +71,13 @@ namespace USBUninstaller64
 		                	string devicePath = GetDevicePath(pGuid, interfaceData, ref did);
 		                	
 		                	// A null path, from a failed detail call, is recorded once like any
-		                	// other path and never matches, since Contains would throw on null.
+		                	// other path and never matches.
 		                	if ( devicePaths.Any( x => x == devicePath ) == true )
 		                		continue;
 		                	
 		                	devicePaths.Add( devicePath );
 		                	
-		                	if ( devicePath.Contains( vid ) && devicePath.Contains( pid ) )
+		                	if ( devicePath != null && devicePath.Contains( vid ) && devicePath.Contains( pid ) )
 		                	{
 				                Console.Write("Uninstalling:  ");
 				                Console.WriteLine(devicePath);
@@ -96,7 +97,7 @@ namespace USBUninstaller64
 		                }
 	                }
 	            	
-	            	// The list is released only on the normal path; an exception skips this call.
+	            	// An exception releases the list in the catch below.
 	            	NativeMethods.SetupDiDestroyDeviceInfoList( pGuid );
 	            	
 	                // The count is printed in hexadecimal, so 16 removed devices show as 10.
@@ -104,6 +105,8 @@ namespace USBUninstaller64
 	            }
         	}
         	catch (Exception) {
+        		if (pGuid.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
+        			NativeMethods.SetupDiDestroyDeviceInfoList( pGuid );
         	}
         }
         

@@ -337,9 +337,7 @@ namespace Telrero.USBLib
                 if (data[0] == 0xfd || data[0] == 0x0E)
                     writePacket[2] = data[1];
 
-                // This goes through the singleton rather than this object, so the request only
-                // reaches the device if this object is the singleton.
-                Instance.WriteFeatureReport(writePacket);
+                WriteFeatureReport(writePacket);
 
                 // Give firmware time to do magic
                 Thread.Sleep(20);
