@@ -56,8 +56,8 @@ namespace MTDiagnosticTool
             SavingSettings = true;
             double firmwareVersion;
             // The revision is parsed with the invariant culture, so "7.51" reads the same on any
-            // locale. If it does not parse, nothing is sent, but usbBusy and SavingSettings stay
-            // set because this branch is the only one that clears them.
+            // locale. If it does not parse, nothing is sent, and the else branch below reports it
+            // and clears usbBusy and SavingSettings.
             if (double.TryParse(TelreroUSB.Instance.RevisionNumber, NumberStyles.Any, CultureInfo.InvariantCulture, out firmwareVersion))
             {
                 SaveSettingsProgressTotal = GetTotalSettings(firmwareVersion);
@@ -334,10 +334,10 @@ namespace MTDiagnosticTool
                 if (rebootRequired)
                 {
                     // The device is given 2000 ms after the reboot request before its driver
-                    // entries are uninstalled to force a rescan. Thread.Sleep blocks the calling
-                    // thread for that time.
+                    // entries are uninstalled to force a rescan. The wait is awaited, so the
+                    // calling thread is not blocked.
                     TelreroUSB.Instance.RequestReboot();
-                    Thread.Sleep(2000);
+                    await TaskEx.Delay(2000);
                     if (!TelreroUSB.Instance.UninstallDevices())
                     {
                         InfoPopupMessage = "USB rescan was unsuccessful.";
@@ -355,6 +355,13 @@ namespace MTDiagnosticTool
                 // reset to finish.
                 Mediator.Instance.NotifyColleagues<SettingsModel>("RequestResetCompleteMessage", Settings);
                 requestToSaveSettings = false;
+            }
+            else
+            {
+                SavingSettings = false;
+                InfoPopupMessage = "Revision number check failed.";
+                ShowInfoDialogFromAsync(null);
+                usbBusy = false;
             }
         }
 
@@ -396,9 +403,8 @@ namespace MTDiagnosticTool
             if (is1033Ready)
                 buffer[13] = Convert.ToByte(dummy.StylusUpThreshold);
             TelreroUSB.Instance.SaveSettings(buffer);
-            // The wait time is random, between 150 ms and TIMEOUT. Random.Next excludes the upper
-            // bound, and it throws if TIMEOUT is below 150.
-            await Utility.TimeoutAfter(tmp, r.Next(150, TIMEOUT));
+            // The acknowledgement is waited for up to TIMEOUT milliseconds.
+            await Utility.TimeoutAfter(tmp, TIMEOUT);
             // Only a completed ack is read. A timed-out or faulted wait is reported as Timeout, so
             // Result never throws here.
             if (tmp.Status == TaskStatus.RanToCompletion)

@@ -58,9 +58,9 @@ namespace MTDiagnosticTool
             data[10] = (byte)(sm.EraserMaxArea & 0xff);
             data[11] = (byte)(sm.EraserMaxArea >> 8);
             TelreroUSB.Instance.SaveSettings(data);
-            // The wait is drawn at random from 150 up to TIMEOUT, excluding TIMEOUT itself.
+            // The wait lasts up to TIMEOUT milliseconds.
             // Whether the acknowledgement arrived is decided by the task status afterwards.
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             // Any status other than RanToCompletion, including a task that is still pending, is
             // reported as Timeout.
             if (task.Status == TaskStatus.RanToCompletion)
@@ -197,7 +197,7 @@ namespace MTDiagnosticTool
             }
 
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
@@ -233,7 +233,7 @@ namespace MTDiagnosticTool
             data[8] = (byte)((int)((sm.RightMask / 100.0) * Utility.MAX_UINT16) & 0xff);
             data[9] = (byte)((int)((sm.RightMask / 100.0) * Utility.MAX_UINT16) >> 8);
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
@@ -263,7 +263,7 @@ namespace MTDiagnosticTool
             data[6] = (byte)(sm.WaterShadowMaxArea & 0xff);
             data[7] = (byte)(sm.WaterShadowMaxArea >> 8);
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
@@ -323,7 +323,7 @@ namespace MTDiagnosticTool
             data[33] = Utility.ScreenMaskToDataLo(sm.RegionMask4[3]);
             data[34] = Utility.ScreenMaskToDataHi(sm.RegionMask4[3]);
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
@@ -361,7 +361,7 @@ namespace MTDiagnosticTool
             data[11] = (byte)(sm.IMFrameTime & 0xff);
             data[12] = (byte)(sm.IMFrameTime >> 8);
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
@@ -394,7 +394,7 @@ namespace MTDiagnosticTool
             data[8] = (byte)sm.RecoverySpeed;
             data[9] = (byte)sm.FilterDepth;
             TelreroUSB.Instance.SaveSettings(data);
-            await Utility.TimeoutAfter(task, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task, TIMEOUT);
             if (task.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;

@@ -70,7 +70,7 @@ namespace MTDiagnosticTool
             // Wait for a response.
             // The response can come back at any time, and may be mixed in among other responses.
             // Wait up to TIMEOUT milliseconds to time out.
-            await Utility.TimeoutAfter(task1, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(task1, TIMEOUT);
 
             if (task1.Status == TaskStatus.RanToCompletion)
             {

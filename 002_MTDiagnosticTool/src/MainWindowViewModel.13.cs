@@ -94,10 +94,10 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(vbdata);
 
-            // Waits at most a random delay between 150 ms and TIMEOUT; when the acknowledgement
+            // Waits at most TIMEOUT milliseconds; when the acknowledgement
             // task has not completed by then, the attempt counts as a timeout and the caller may
             // send again.
-            await Utility.TimeoutAfter(saveButton, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(saveButton, TIMEOUT);
 
             if (saveButton.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
@@ -157,7 +157,7 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(mmData);
 
-            await Utility.TimeoutAfter(saveButton, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(saveButton, TIMEOUT);
 
             if (saveButton.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
@@ -263,7 +263,7 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(cpData);
 
-            await Utility.TimeoutAfter(saveSettings, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(saveSettings, TIMEOUT);
 
             if (saveSettings.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;

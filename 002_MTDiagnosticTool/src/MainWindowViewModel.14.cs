@@ -140,8 +140,8 @@ namespace MTDiagnosticTool
 				TelreroUSB.Instance.ReadFeatureReportEx(buffer);
 			}
 
-			// The wait is random, from 150 up to but not including TIMEOUT.
-			await Utility.TimeoutAfter(readAck, r.Next(150, TIMEOUT));
+			// The wait lasts up to TIMEOUT milliseconds.
+			await Utility.TimeoutAfter(readAck, TIMEOUT);
 			if (readAck.Status != TaskStatus.RanToCompletion)
 			{
 				return new AcknowledgeEventArgs((int)report, AcknowledgeState.Timeout);

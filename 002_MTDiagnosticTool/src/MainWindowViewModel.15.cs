@@ -415,9 +415,10 @@ namespace MTDiagnosticTool
                     if (usbpipes)
                     {
                         // The 2 s wait gives the device time to go through the reboot before the
-                        // uninstall forces Windows to re-enumerate it.
+                        // uninstall forces Windows to re-enumerate it; it is awaited, so the window
+                        // is not frozen.
                         TelreroUSB.Instance.RequestReboot();
-                        Thread.Sleep(2000);
+                        await System.Threading.Tasks.TaskEx.Delay(2000);
                         if (TelreroUSB.Instance.UninstallDevices() == false)
                         {
                             this.InfoPopupMessage = "USB rescan was unsuccessful.";

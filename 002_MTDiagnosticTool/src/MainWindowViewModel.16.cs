@@ -61,15 +61,20 @@ namespace MTDiagnosticTool
                     }
 
                     Buffer.BlockCopy(stringToCopy, 0, buffer, 1, stringToCopy.Length);
-                    TelreroUSB.Instance.WriteFeatureReport(buffer);
+                    if (!TelreroUSB.Instance.WriteFeatureReport(buffer))
+                    {
+                        messageBoxService.ShowError("The serial number was not written.");
+                    }
                 }
 
             }
             catch (Exception e)
             {
-                // Any failure, including a failed device write, is swallowed here and the user is
-                // not told.
+                // Any failure, such as a view that is not the main window, is shown to the user,
+                // and the box no longer counts as showing.
                 string msg = e.Message; // For a break point
+                InputSerialShowing = false;
+                messageBoxService.ShowError(msg);
             }
         }
 

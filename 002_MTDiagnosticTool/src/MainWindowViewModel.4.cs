@@ -47,10 +47,9 @@ namespace MTDiagnosticTool
             double val = Double.Parse(DeviceRev, CultureInfo.InvariantCulture);
             if (val > 0)
             {
-                // Below 4 every feature flag is cleared. At 4 and above flags are only ever set
-                // here, never cleared, so they build up: revision 7.45 enables 401 through 743 but
-                // not 751 and later.
-                if (val < 4)
+                // Every feature flag is cleared first, then set for each level the revision
+                // reaches, so a device keeps no flag of one connected before it: revision 7.45
+                // enables 401 through 743 but not 751 and later.
                 {
                     Is401Ready = false;
                     Is500Ready = false;
@@ -697,7 +696,7 @@ namespace MTDiagnosticTool
                 }
                 catch (Exception ex)
                 {
-
+                    this.messageBoxService.ShowError(ex.Message);
                 }
             }
         }

@@ -785,10 +785,16 @@ namespace MTDiagnosticTool
 
                         // Reads the configuration data for each item in the collection
                         // and reads the items state name configuration.
-                        itemconfigDoc.Load(xmlReader);
-                        // The reader is closed right after loading. The document keeps its own
-                        // copy of the nodes.
-                        xmlReader.Close();
+                        try
+                        {
+                            itemconfigDoc.Load(xmlReader);
+                        }
+                        finally
+                        {
+                            // The reader is closed right after loading, or when loading fails. The
+                            // document keeps its own copy of the nodes.
+                            xmlReader.Close();
+                        }
                         XmlElement elementRoot = itemconfigDoc.DocumentElement;
 
                         // Load the base settings from the file selected by the user.  

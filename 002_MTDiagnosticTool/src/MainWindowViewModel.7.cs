@@ -355,8 +355,13 @@ namespace MTDiagnosticTool
                 this.Settings.RightMask = Math.Round((1 - (double)(65535 - ((ea.Data[9] << 8) + ea.Data[8])) / (double)65535) * 100, 2);
             }
 
-            // This step runs only after every earlier block has succeeded.
-            await this.LoadTransformsAndRegionsMaskAsync();
+            // This step runs only after every earlier block has succeeded. Its failure, already
+            // shown by it, ends the load as the others do.
+            if (!await this.LoadTransformsAndRegionsMaskAsync())
+            {
+                this.usbBusy = false;
+                return false;
+            }
 
             // The pipes are marked clean only once the whole sequence has completed.
             this.Settings.UsbPipesDirty = false;

@@ -164,9 +164,9 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
-            // The wait is randomised between 150 ms and TIMEOUT. The task status is checked
+            // The wait lasts up to TIMEOUT milliseconds. The task status is checked
             // afterwards rather than relying on the awaited value.
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(11, AcknowledgeState.Timeout, null);
@@ -192,7 +192,7 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(18, AcknowledgeState.Timeout, null);
@@ -216,7 +216,7 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(14, AcknowledgeState.Timeout, null);
@@ -240,12 +240,10 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                // This timeout result carries id 9, not 12, so callers comparing ids see it as a
-                // report 9 timeout.
-                return new AcknowledgeEventArgs(9, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs(12, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -266,7 +264,7 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(9, AcknowledgeState.Timeout, null);
@@ -304,7 +302,7 @@ namespace MTDiagnosticTool
                 }
             }
 
-            await Utility.TimeoutAfter(ackTask, r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(7, AcknowledgeState.Timeout, null);

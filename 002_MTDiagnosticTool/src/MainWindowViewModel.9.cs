@@ -98,13 +98,12 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReport(statusReport);
             }
 
-            // The wait is randomised between 150 ms and TIMEOUT so repeated retries do not hit the
-            // device at a fixed rhythm; a task that has not run to completion by then is reported
-            // as TimedOut.
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            // The wait lasts up to TIMEOUT milliseconds; a task that has not run to completion by
+            // then is reported as TimedOut.
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
             }
 
             // The buffer is attached only when the acknowledgement succeeded and carries the id
@@ -145,7 +144,7 @@ namespace MTDiagnosticTool
                 }
             }
 
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(6, AcknowledgeState.Timeout, null);
@@ -185,7 +184,7 @@ namespace MTDiagnosticTool
 
             }
 
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(t, TIMEOUT);
 
             if (t.Status != TaskStatus.RanToCompletion)
             {
@@ -260,7 +259,7 @@ namespace MTDiagnosticTool
                 }
             }
 
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
@@ -286,7 +285,7 @@ namespace MTDiagnosticTool
             statusReport[0] = (byte)InFeatureReport.RegionsMask;
             TelreroUSB.Instance.ReadFeatureReportEx(statusReport);
 
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(10, AcknowledgeState.Timeout, null); 
@@ -348,7 +347,7 @@ namespace MTDiagnosticTool
                 TelreroUSB.Instance.ReadFeatureReport(statusReport);
             }
 
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
                 return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
@@ -474,12 +473,11 @@ namespace MTDiagnosticTool
 
 
             TelreroUSB.Instance.RequestSetup();
-            // Success means only that some acknowledgement arrived in time; its state is not
-            // inspected.
-            await Utility.TimeoutAfter(t, this.r.Next(150, TIMEOUT));
+            // Success means that an acknowledgement arrived in time and reports Ok.
+            await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status == TaskStatus.RanToCompletion)
             {
-                return true;
+                return t.Result.State == AcknowledgeState.Ok;
             }
             return false;
         }
