@@ -408,8 +408,6 @@ namespace MTDiagnosticTool
             if (Directory.Exists(stencilDirPath))
             {
                 List<string> fileList = Directory.GetFiles(stencilDirPath).ToList();
-                if (fileList.Count < 1)
-                    return;
                 foreach (String fileName in fileList)
                     if (fileName.ToLower().Contains(".jpg") || fileName.ToLower().Contains(".png"))
                         stencilList.Add(new Stencil(fileName,stencilDirPath));
@@ -476,7 +474,7 @@ namespace MTDiagnosticTool
 				}
 			}
 			if (timeout.Seconds > 0)
-				canStart = true;
+				CanStart = true;
 
 		}
 

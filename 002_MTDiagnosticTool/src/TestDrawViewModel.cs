@@ -363,7 +363,6 @@ namespace MTDiagnosticTool {
             if (!ParseMedia()) {
                 // Something failed in parsing the media file
                 Message = failMessage;
-                Status = TestStatus.Failed;
                 return;
             }
 
@@ -488,6 +487,7 @@ namespace MTDiagnosticTool {
 
             XmlNode test = root.SelectSingleNode("descendant::dt:DrawTestConfig", nsmgr);
             if (test == null) {
+                reader.Close();
                 CloseWindowCommand.Execute("No DrawTestConfig in XML");
                 return false;
             }
@@ -528,6 +528,7 @@ namespace MTDiagnosticTool {
             Rect = r;
             }   // End TRY
             catch {
+                reader.Close();
                 CloseWindowCommand.Execute("Config parse error");
                 return false;
             }
@@ -563,7 +564,8 @@ namespace MTDiagnosticTool {
         private void ExecuteEnterVMFiredCommand(EventToCommandArgs args) {
             if (!canStart) return;
 
-            int.TryParse((string)args.CommandParameter, out currentSegment);
+            if (!int.TryParse((string)args.CommandParameter, out currentSegment))
+                currentSegment = -1;
             NotifyPropertyChanged(currentSegmentChangeArgs);
             if (CurrentSegment != -1) {
                 segmentsCompleted[CurrentSegment] = true;
@@ -595,7 +597,8 @@ namespace MTDiagnosticTool {
             if (!canStart) return;
             lineStarted = true;
 
-            int.TryParse((string)args.CommandParameter, out currentSegment);
+            if (!int.TryParse((string)args.CommandParameter, out currentSegment))
+                currentSegment = -1;
 
             if (CurrentSegment != 0) {
                 CloseWindowCommand.Execute("Must begin at Start");

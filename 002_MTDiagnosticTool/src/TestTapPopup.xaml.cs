@@ -325,6 +325,7 @@ namespace MTDiagnosticTool
                 if (CompletedDots != dot.Id)
                 {
                     CloseWindowCommand.Execute("Sequence out of order");
+                    return;
                 }
 
             //if last one then success
@@ -378,7 +379,6 @@ namespace MTDiagnosticTool
             if (!ParseMedia())
             {
                 Message = failMessage;
-                Status = TestStatus.Failed;
 
                 return;
             }
@@ -446,10 +446,9 @@ namespace MTDiagnosticTool
                 CloseWindowCommand.Execute("Time Expired");
             }
 
-            // This assigns the field directly, so no change notification is raised for CanStart.
             if (timeout.Seconds > 0)
             {
-                canStart = true;
+                CanStart = true;
             }
         }
 
@@ -529,7 +528,6 @@ namespace MTDiagnosticTool
                 return false;
             }
 
-            // The reader is closed only on the success path.
             XmlReader reader = XmlReader.Create(configFile);
 
             XmlDocument doc = new XmlDocument();
@@ -551,6 +549,7 @@ namespace MTDiagnosticTool
                 // Comment nodes count toward ChildNodes but are skipped below.
                 if (tapTestNode.ChildNodes.Count < 1)
                 {
+                    reader.Close();
                     CloseWindowCommand.Execute("No Dot nodes in config file");
                     return false;
                 }
@@ -645,6 +644,7 @@ namespace MTDiagnosticTool
             }
             catch
             {
+                reader.Close();
                 CloseWindowCommand.Execute("Config parse error");
                 return false;
             }

@@ -300,9 +300,8 @@ namespace MTDiagnosticTool
                 }
             }
 
-            // timeout.Seconds is the seconds component, which is 0 at every whole minute; the
-            // field is set directly, so no change notification is raised.
-            if (timeout.Seconds > 0) canStart = true;
+            // timeout.Seconds is the seconds component, which is 0 at every whole minute.
+            if (timeout.Seconds > 0) CanStart = true;
         }
         /// <summary>
         /// The points are stored even when no run is active; only a Running status starts the
