@@ -89,8 +89,9 @@ namespace MTDiagnosticTool
 
                 var path = new DirectoryInfo(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/Themes");
                 
-                // GetFiles throws if the Themes folder next to the executable does not exist.
-                var filesInDir = path.GetFiles();
+                // A missing Themes folder next to the executable counts as one with no theme
+                // assemblies.
+                var filesInDir = path.Exists ? path.GetFiles() : new FileInfo[0];
                 foreach (var file in filesInDir)
                 {
                     if (file.Extension == ".dll")
@@ -184,7 +185,7 @@ namespace MTDiagnosticTool
 
         static void OnUnhandledException(object sender, UnhandledExceptionEventArgs args)
         {
-            logger.Debug("Gloabal error handler", args);
+            logger.Debug("Gloabal error handler {0}", args.ExceptionObject);
         }
 
         private void DispatcherUnhandledExceptionEventHandler(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)

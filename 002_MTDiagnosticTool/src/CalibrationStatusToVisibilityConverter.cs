@@ -98,9 +98,8 @@ namespace MTDiagnosticTool
 
             // check convert parameters
             string delimitedString = (String)parameter;
-            // Split yields an empty part for each doubled or trailing delimiter, and that part
-            // fails IsDefined below, so "A, B" hides the element.
-            string[] paramParts = delimitedString.Split(delimiters);
+            // Empty parts from doubled or trailing delimiters, as in "A, B", are dropped.
+            string[] paramParts = delimitedString.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             if (paramParts.Length < 1)
             {
                 // hide if there are no valid parameters 

@@ -34,9 +34,9 @@ namespace MTDiagnosticTool
         /// </summary>
         ~ConfigAux2PortView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

@@ -32,9 +32,9 @@ namespace MTDiagnosticTool
         /// </summary>
         ~ConfigConfidenceView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

@@ -160,13 +160,13 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// Finalizers run off the UI thread, so DataContext is read and disposed on the control's
-        /// dispatcher. DataContext must implement ICinchDisposable.
+        /// dispatcher. A DataContext that is not ICinchDisposable is skipped.
         /// </summary>
         ~ConfigMaskView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
 

@@ -30,13 +30,13 @@ namespace MTDiagnosticTool
         #region Finalizer
         /// <summary>
         /// The finalizer runs on the finalizer thread, and DataContext may only be read on the UI
-        /// thread, so the work is marshalled there. A null DataContext is skipped. Any other
-        /// DataContext must implement ICinchDisposable, or the cast throws.
+        /// thread, so the work is marshalled there. A DataContext that is null or not
+        /// ICinchDisposable is skipped.
         /// </summary>
         ~ConfigWizardMouseOptionsView()
         {
             // Freeing, cleaning, managed and unmanaged resources
-            this.Dispatcher.InvokeIfRequired(() => { if (DataContext != null) { ((ICinchDisposable)DataContext).Dispose(); } });
+            this.Dispatcher.InvokeAsync(() => { (DataContext as ICinchDisposable)?.Dispose(); });
         }
         #endregion
 

@@ -26,12 +26,12 @@ namespace MTDiagnosticTool
         /// </summary>
         ~ConfigWizardScreenRotationView()
         {
-            this.Dispatcher.InvokeIfRequired(()=> 
+            this.Dispatcher.InvokeAsync(()=> 
             {
-                // DataContext may never have been set; when it is, it must implement
-                // ICinchDisposable or the cast throws.
+                // DataContext may never have been set, or may not be ICinchDisposable; either is
+                // skipped.
                 if(this.DataContext != null)
-                    ((ICinchDisposable)this.DataContext).Dispose();
+                    (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

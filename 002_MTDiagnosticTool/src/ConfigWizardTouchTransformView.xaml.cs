@@ -27,12 +27,12 @@ namespace MTDiagnosticTool
         /// </summary>
         ~ConfigWizardTouchTransformView()
         {
-            this.Dispatcher.InvokeIfRequired(()=> 
+            this.Dispatcher.InvokeAsync(()=> 
             {
-                // Skips disposal when no view model was attached; a non-ICinchDisposable
-                // DataContext would throw here.
+                // Skips disposal when no view model was attached or the DataContext is not
+                // ICinchDisposable.
                 if(this.DataContext != null)
-                    ((ICinchDisposable)this.DataContext).Dispose();
+                    (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

@@ -67,6 +67,7 @@ namespace MTDiagnosticTool
                 if ((value >= 0) && (value <= 50))
                     mouseDeadBand = (int)(value / 2);
 
+                NotifyPropertyChanged(mouseDeadBandChangeArgs);
                 NotifyPropertyChanged(mouseDeadBandRadiusChangeArgs);
             }
         }

@@ -213,8 +213,9 @@ namespace MTDiagnosticTool
                 // and ScreenHeight.
                 SetScreenPixels();
 
-                // Configured physical dimensions take priority. Without them, ScreenWidth equals
-                // ScreenWidthPixels, so the millimetre conversion becomes a 1:1 mapping.
+                // Configured physical dimensions take priority, then those of the display data.
+                // Without either, ScreenWidth equals ScreenWidthPixels, so the millimetre
+                // conversion becomes a 1:1 mapping.
                 if (vm.Settings.ScreenWidth > 0 && vm.Settings.ScreenHeight > 0)
                 {
                     ScreenWidth = vm.Settings.ScreenWidth;
@@ -222,8 +223,8 @@ namespace MTDiagnosticTool
                 }
                 else
                 {
-                    ScreenWidth = ScreenWidthPixels;
-                    ScreenHeight = ScreenHeightPixels;
+                    ScreenWidth = EdidHelper.HasSettings ? EdidHelper.PhysicalWidth : ScreenWidthPixels;
+                    ScreenHeight = EdidHelper.HasSettings ? EdidHelper.PhysicalHeight : ScreenHeightPixels;
                 }
             }
             catch (OutOfMemoryException)

@@ -170,6 +170,7 @@ namespace MTDiagnosticTool
 				}
 				mouseRightClickSensitivity = value;
 				NotifyPropertyChanged(mouseRightClickSensitivityChangeArgs);
+				NotifyPropertyChanged(mouseRightClickSensitivityExChangeArgs);
 				// The pie end point is derived from this value, so its binding is refreshed too.
 				NotifyPropertyChanged(mouseRightClickSensitivityPiePointChangeArgs);
 			}
@@ -249,6 +250,7 @@ namespace MTDiagnosticTool
 					// 14.
 					mouseDeadBand = value / 2;
 				}
+				NotifyPropertyChanged(mouseDeadBandChangeArgs);
 				NotifyPropertyChanged(mouseDeadBandRadiusChangeArgs);
 			}
 		}

@@ -64,6 +64,7 @@ namespace MTDiagnosticTool
             {
                 revisionNumber = value;
                 NotifyPropertyChanged(revisionNumberChangeArgs);
+                NotifyPropertyChanged(hasrevisionNumberChangeArgs);
             }
         }
 

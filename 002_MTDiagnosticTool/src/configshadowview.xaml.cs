@@ -16,14 +16,14 @@ namespace MTDiagnosticTool
             InitializeComponent();
         }
         /// <summary>
-        /// Finalizers run on the finalizer thread, so disposing the view model is sent to this
-        /// control's dispatcher when needed.
+        /// Finalizers run on the finalizer thread, so disposing the view model is queued on this
+        /// control's dispatcher.
         /// </summary>
         ~ConfigShadowView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

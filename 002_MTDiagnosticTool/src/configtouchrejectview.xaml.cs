@@ -18,9 +18,9 @@ namespace MTDiagnosticTool
         {
             // Finalizers run off the UI thread, so disposing the DataContext view model goes
             // through the dispatcher.
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
         #endregion

@@ -30,9 +30,9 @@ namespace MTDiagnosticTool.UserControls
         /// </summary>
         ~ConfigDeadBandView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
 

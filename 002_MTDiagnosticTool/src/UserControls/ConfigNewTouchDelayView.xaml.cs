@@ -29,9 +29,9 @@ namespace MTDiagnosticTool.UserControls
         /// </summary>
         ~ConfigNewTouchDelayView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
                                                  {
-                                                     ((ICinchDisposable) this.DataContext)?.Dispose();
+                                                     (this.DataContext as ICinchDisposable)?.Dispose();
                                                  });
         }
 

@@ -26,9 +26,9 @@ namespace MTDiagnosticTool.UserControls
         /// </summary>
         ~ConfigPalmRejectionView()
         {
-            this.Dispatcher.InvokeIfRequired(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
-                ((ICinchDisposable)this.DataContext)?.Dispose();
+                (this.DataContext as ICinchDisposable)?.Dispose();
             });
         }
 
