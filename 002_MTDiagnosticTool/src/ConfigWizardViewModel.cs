@@ -775,13 +775,16 @@ namespace MTDiagnosticTool
                 tempData[38] = (byte)((data >> 16) & 0x000000FF);
                 tempData[39] = (byte)((data >> 24) & 0x000000FF);
 
-                // Any exception from building or writing the report is swallowed, so a failed
-                // write leaves no trace.
-                TelreroUSB.Instance.WriteFeatureReport(tempData);
+                // A write the device does not take, or an exception from building or writing the
+                // report, ends in the error message below.
+                if (TelreroUSB.Instance.WriteFeatureReport(tempData))
+                    return;
             }
             catch (Exception)
             {
             }
+
+            messageBoxService.ShowError("The device touch transform could not be reset.");
         }
 
         #endregion

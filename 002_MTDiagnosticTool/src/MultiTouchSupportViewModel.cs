@@ -160,10 +160,9 @@ namespace MTDiagnosticTool
 				|| TouchTelreroEnablePipe != settings.TouchTelreroEnablePipe
 				|| MouseEnableData != settings.MouseEnableData
 				|| MouseEnablePipe != settings.MouseEnablePipe) {
-				// This writes the field directly, so no UsbPipesDirty change is raised from here.
-				usbPipesDirty = true;
+				UsbPipesDirty = true;
 			} else {
-				usbPipesDirty = false;
+				UsbPipesDirty = false;
 			}
 			// force sync "MultiTouch" mode at last 
 			multiTouchEnabled = touchWindowsEnablePipe;

@@ -44,15 +44,16 @@ namespace MTDiagnosticTool
 				} else {
 					osType = OSType.Windows;
 				}
-				// Only this property is notified. The four OS flags are not refreshed here, so
-				// their bindings keep old values.
-				NotifyPropertyChanged(touchMacTransformEnableChangeArgs);
+				// The four OS flags follow the flag, so they are raised with it.
+				OSPropertyChanged();
 			}
 		}
 		/// <summary>
-		/// Raises all four OS flags together, since they all read the one osType field.
+		/// Raises all four OS flags and the Mac transform flag together, since they all follow the
+		/// one osType field.
 		/// </summary>
 		public void OSPropertyChanged() {
+			NotifyPropertyChanged(touchMacTransformEnableChangeArgs);
 			NotifyPropertyChanged(Windows78ChangeArgs);
 			NotifyPropertyChanged(MACOSChangeArgs);
 			NotifyPropertyChanged(LinuxChangeArgs);
@@ -63,9 +64,11 @@ namespace MTDiagnosticTool
 			get {
 				return (osType == OSType.Windows);
 			}
-			// The assigned value is ignored; any assignment selects Windows and clears the Mac
-			// transform. TouchMacTransformEnable is not notified.
+			// Assigning true selects Windows and clears the Mac transform. False, which a radio
+			// button writes when another OS is chosen, leaves the choice as it is.
 			set {
+				if (!value)
+					return;
 				osType = OSType.Windows;
 				touchMacTransformEnable = false;
 				OSPropertyChanged();
@@ -76,6 +79,8 @@ namespace MTDiagnosticTool
 				return (osType == OSType.MAC);
 			}
 			set {
+				if (!value)
+					return;
 				// Selecting MAC is the only case that turns the transform on.
 				osType = OSType.MAC;
 				touchMacTransformEnable = true;
@@ -87,6 +92,8 @@ namespace MTDiagnosticTool
 				return (osType == OSType.Linux);
 			}
 			set {
+				if (!value)
+					return;
 				osType = OSType.Linux;
 				touchMacTransformEnable = false;
 				OSPropertyChanged();
@@ -97,6 +104,8 @@ namespace MTDiagnosticTool
 				return (osType == OSType.Other);
 			}
 			set {
+				if (!value)
+					return;
 				osType = OSType.Other;
 				touchMacTransformEnable = false;
 				OSPropertyChanged();

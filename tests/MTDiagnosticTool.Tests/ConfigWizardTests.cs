@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Cinch;
 using MTDiagnosticTool;
@@ -39,6 +40,32 @@ namespace MTDiagnosticTool.Tests
             Assert.Equal(deadBand.MouseDeadBand, settings.MouseDeadBand);
             wizard.Group3Command.Execute(null);
             Assert.Equal(deadBand.MouseDeadBand, wizard.ConfigWizardPages.OfType<MouseOptionsViewModel>().Single().MouseDeadBand);
+        }
+
+        /// <summary>
+        /// Configuration wizard, Operating System page: the Mac transform box and the OS choice
+        /// follow each other and a change of either is raised for both; the false that the radio
+        /// button of the OS left behind writes keeps the OS chosen.
+        /// </summary>
+        [Fact]
+        public void OsChoiceAndMacTransformRaiseEachOther()
+        {
+            ConfigWizardViewModel wizard = new ConfigWizardViewModel(null, null);
+            wizard.Group1Command.Execute(null);
+            OSViewModel os = wizard.ConfigWizardPages.OfType<OSViewModel>().Single();
+            List<string> raised = new List<string>();
+            os.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+
+            os.TouchMacTransformEnable = true;
+            Assert.Contains("IsMACOS", raised);
+            Assert.Contains("IsWindows78", raised);
+
+            raised.Clear();
+            os.IsLinux = true;
+            os.IsMACOS = false;
+            Assert.Contains("TouchMacTransformEnable", raised);
+            Assert.True(os.IsLinux);
+            Assert.False(os.TouchMacTransformEnable);
         }
     }
 }
