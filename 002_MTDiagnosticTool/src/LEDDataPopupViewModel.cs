@@ -351,16 +351,13 @@ namespace MTDiagnosticTool
         void CameraSelectedMessageSink(CameraViewModel camera)
         {
             CameraViewModel cameraData = null;
-            // The count is reset before the filtering checks, so an ignored message still shows a
-            // count of 0.
-            TotalFailedLeds = 0;
 
             try
             {
                 // A camera tagged with another popup belongs to that popup, and an untagged camera
                 // belongs to the live device view, so a popup showing file data ignores it.
                 // Because camera is dereferenced here, a null camera throws and the exception is
-                // swallowed below.
+                // reported below.
                 if (camera.parentLEDDataPopupVM != null && camera.parentLEDDataPopupVM != this)
                     return;
                 else if (camera.parentLEDDataPopupVM == null && this.LEDDataFromXMLFile == true)
@@ -384,8 +381,8 @@ namespace MTDiagnosticTool
                         foreach (CameraViewModel cameraTemp in sensorBar.Cameras)
                         {
                             // Only an enabled camera with a matching Id becomes cameraData. If
-                            // none matches, cameraData stays null, the first LED access below
-                            // throws, and the catch leaves the LED bars cleared or half filled.
+                            // none matches, cameraData stays null and the LED bars are left as
+                            // they are below.
                             if (camera.Id.Equals(cameraTemp.Id) && cameraTemp.Status == CameraStatus.OK)
                             {
                                 cameraData = cameraTemp;
@@ -395,6 +392,12 @@ namespace MTDiagnosticTool
                                 cameraTemp.IsSelected = false;
                         }
                     }
+
+                    if (cameraData == null)
+                        return;
+
+                    // The count is reset only for the camera whose LEDs fill the bars below.
+                    TotalFailedLeds = 0;
 
                     foreach (LedBarViewModel ledBar in this.ledBars)
                     {
@@ -446,8 +449,9 @@ namespace MTDiagnosticTool
                     this.SelectedCamera = cameraData;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                messageBoxService.ShowError(ex.Message);
             }
         }
 
