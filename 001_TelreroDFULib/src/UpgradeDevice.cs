@@ -1295,7 +1295,6 @@ namespace Telrero.DFULib
                                 UpgradeStatus = UpgradeStatus.Download;
                                 BatchUpgradeMgr.NextPhase();
 
-                                OperationPending = false;
                                 Context.Operation = OPERATION_UPGRADE;
                                 // The buffered image was prepared by PrepareImageForOperation in
                                 // LaunchUpgrade. It is used only for this download step and is
@@ -1378,6 +1377,7 @@ namespace Telrero.DFULib
                                 {
                                     HandleTxtSuccess("Download successful !");
                                     file.BufferedImage = 0;                            // Already destroyed             
+                                    OperationPending = false;
                                 }
                                 // Verification is an upload of the just-written flash, launched
                                 // right after the download.
@@ -2524,10 +2524,10 @@ namespace Telrero.DFULib
                     if (STDFU_SelectCurrentConfiguration(&hDevice, 0, 0, lastAltSetIdx) == STDFUPRT_NOERROR)
                     {
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        // The loop clears status until the device reports dfuIDLE. It has no retry
-                        // limit, so a device that never returns to idle blocks the calling thread
-                        // here, unlike CheckDfuStatus which gives up after 0.5 s.
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        // The loop clears status until the device reports dfuIDLE. Like the other
+                        // waits here it gives up after TIMEOUT_DFU_STATUS_LOOPS_NUM tries, so a
+                        // device that never returns to idle does not block the calling thread.
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2543,7 +2543,7 @@ namespace Telrero.DFULib
                         STDFU_Dnload(&hDevice, buf, 5, 0);
 
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2554,7 +2554,7 @@ namespace Telrero.DFULib
                         if (STDFU_Upload(&hDevice, buf, 64, 1) == STDFUPRT_NOERROR)
                         {
                             STDFU_Getstatus(&hDevice, &dfuStatus);
-                            while (dfuStatus.bState != STATE_DFU_IDLE)
+                            for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                             {
                                 STDFU_Clrstatus(&hDevice);
                                 STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2661,7 +2661,7 @@ namespace Telrero.DFULib
                         }
                         
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2882,7 +2882,7 @@ namespace Telrero.DFULib
                     if (STDFU_SelectCurrentConfiguration(&hDevice, nConfigIdx, nInterfaceIdx, nAltSetIdx) == STDFUPRT_NOERROR)
                     {
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2891,7 +2891,7 @@ namespace Telrero.DFULib
                         STDFU_Dnload(&hDevice, buf, size, 0);
 
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2966,7 +2966,7 @@ namespace Telrero.DFULib
                     if (STDFU_SelectCurrentConfiguration(&hDevice, nConfigIdx, nInterfaceIdx, nAltSetIdx) == STDFUPRT_NOERROR)
                     {
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             STDFU_Clrstatus(&hDevice);
                             STDFU_Getstatus(&hDevice, &dfuStatus);
@@ -2975,12 +2975,13 @@ namespace Telrero.DFULib
                         STDFU_Dnload(&hDevice, buf, size, 0);
 
                         STDFU_Getstatus(&hDevice, &dfuStatus);
-                        while (dfuStatus.bState != STATE_DFU_IDLE)
+                        for (int tries = 0; dfuStatus.bState != STATE_DFU_IDLE && tries < TIMEOUT_DFU_STATUS_LOOPS_NUM; tries++)
                         {
                             // After a reset command the device may never return to dfuIDLE, so the
-                            // wait ends at once. The handle stays open in that case.
+                            // wait ends at once.
                             if (cmd == CMD_RESETDFUDEVICE)
                             {
+                                STDFU_Close(&hDevice);
                                 return true;
                             }
 
@@ -2988,6 +2989,7 @@ namespace Telrero.DFULib
                             STDFU_Getstatus(&hDevice, &dfuStatus);
                         }
                     }
+                    STDFU_Close(&hDevice);
                     LogUpgradeProgress("SendDFUCmd Done");
                     return true;
                 }

@@ -224,10 +224,10 @@ public partial class UpgradeFile
             versionNumber = value;
             // Despite the summary, the split is decimal, not by byte: 123 gives major 1, minor 23
             // and the string " 01.23".
-            int major = (int)versionNumber / 100;
-            int minor = (int)versionNumber % 100;
+            versionMajor = versionNumber / 100;
+            versionMinor = versionNumber % 100;
             // The leading space is part of the displayed string.
-            versionNumberString = string.Format(" {0:D2}.{1:D2}", major, minor);
+            versionNumberString = string.Format(" {0:D2}.{1:D2}", versionMajor, versionMinor);
         }
     }
 
@@ -415,9 +415,6 @@ public partial class UpgradeFile
                 uint ImageRead;
                 if (STDFUFILES_ReadImageFromDFUFile(ImageFile, Alternate,
                    &ImageRead) == STDFUFILES_NOERROR) {
-                    // Overwritten on every successful read, so when no alternate 0 is found, image
-                    // holds a handle that has already been destroyed.
-                    image = ImageRead;
                     byte nAlternate;
                     if (STDFUFILES_GetImageAlternate(ImageRead, &nAlternate) == STDFUFILES_NOERROR
                         && nAlternate == 0) { //* use alternate 0 only */
@@ -471,6 +468,8 @@ public partial class UpgradeFile
                     Image = hImage;
                 };
             }
+            // A created image that could not be named or filtered is released here.
+            if (!returnvalue) STDFUFILES_DestroyImage(&hImage);
         }
         return returnvalue;
     }
@@ -488,8 +487,10 @@ public partial class UpgradeFile
     { // returns STDFU error code
 
         uint hFile;
-        // The new file handle is discarded, so only the status code reaches the caller.
-        return STDFUFILES_CreateNewDFUFile(upFileName, &hFile, Vid, Pid, Bcd);
+        // The new file is closed at once, so only the status code reaches the caller.
+        uint result = STDFUFILES_CreateNewDFUFile(upFileName, &hFile, Vid, Pid, Bcd);
+        if (result == STDFUFILES_NOERROR) STDFUFILES_CloseDFUFile(hFile);
+        return result;
 
     }
 
@@ -510,11 +511,13 @@ public partial class UpgradeFile
             for (e = 0; e < nbElements; e++) {
                 ElementRead.Data = null;
                 BufferedElement.Data = null;
-                // The first call fetches only the length, and the second fills buffers sized from
-                // it.
-                if (STDFUFILES_GetImageElement(imageread, e, &ElementRead) == STDFUFILES_NOERROR) {
-                    // Both buffers use the read-back length, so the source element is assumed to
-                    // be at least as long.
+                // The first calls fetch only the lengths, and the second ones fill buffers sized
+                // from them.
+                if (STDFUFILES_GetImageElement(imageread, e, &ElementRead) == STDFUFILES_NOERROR
+                    && STDFUFILES_GetImageElement(BufferedImage, e, &BufferedElement) == STDFUFILES_NOERROR
+                    && BufferedElement.dwDataLength == ElementRead.dwDataLength) {
+                    // Both buffers use the read-back length, which the source element was checked
+                    // to share.
                     byte[] TempArray1 = new byte[ElementRead.dwDataLength];
                     byte[] TempArray2 = new byte[ElementRead.dwDataLength];
                     // The buffers are pinned only inside this block, so the Data pointers become

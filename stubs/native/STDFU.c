@@ -6,6 +6,7 @@
  *   app=7.18       application version (absent: unnamed device)
  *   slaves=2       slaves behind a Rev 2.1 master
  *   flaw=1         a flash byte that keeps its erased value (verify then fails)
+ *   error=1        the device stays in dfuERROR: CLRSTATUS does not end it and UPLOAD stalls
  * It answers status/state (dfuIDLE), DNLOAD block 0 commands (address pointer, SETDFUMODE,
  * SELECTSLAVE, SETSLAVESNUM, FINALIZE, RESET) and UPLOAD of block 1 ("VER" + DFU version + app
  * version + name, each version as the characters '0' + major, '0' + minor) and block 2 (slave
@@ -38,7 +39,7 @@ typedef struct {
 static struct {
     char path[1024];
     char name[64];
-    int named, slaves, flaw, scan, target, alt;
+    int named, slaves, flaw, error, scan, target, alt;
     unsigned dfuMajor, dfuMinor, dfu;
     uint8_t major[TARGETS], minor[TARGETS];
     uint8_t *flash[TARGETS];
@@ -77,6 +78,7 @@ static int load(void)
         }
         else if (sscanf(line, "slaves=%d", &dev.slaves) == 1) continue;
         else if (sscanf(line, "flaw=%d", &dev.flaw) == 1) continue;
+        else if (sscanf(line, "error=%d", &dev.error) == 1) continue;
     }
     if (fp) fclose(fp);
     dev.dfu = dev.dfuMajor * 100 + dev.dfuMinor;
@@ -138,6 +140,7 @@ uint32_t STDFU_Getstatus(uint32_t *phDevice, DFUSTATUS *pStatus)
 {
     memset(pStatus, 0, sizeof *pStatus);
     pStatus->bState = 2; /* dfuIDLE: every request completes at once */
+    if (load() && dev.error) pStatus->bState = 10; /* dfuERROR */
     return load() ? STDFU_NOERROR : STDFU_OPENDRIVERERROR;
 }
 
@@ -188,7 +191,7 @@ uint32_t STDFU_Dnload(uint32_t *phDevice, uint8_t *buf, uint32_t n, uint16_t blo
 uint32_t STDFU_Upload(uint32_t *phDevice, uint8_t *buf, uint32_t n, uint16_t block)
 {
     if (!load()) return STDFU_OPENDRIVERERROR;
-    if (dev.alt != 1 || n < 8) return STDFU_ERRORWHILEREADING;
+    if (dev.alt != 1 || n < 8 || dev.error) return STDFU_ERRORWHILEREADING;
     memset(buf, 0, n);
     if (block == 1) {
         snprintf((char *)buf, n, "VER%c%c", '0' + dev.dfuMajor, '0' + dev.dfuMinor);

@@ -55,9 +55,10 @@ namespace Telrero.DFULib.Tests
         }
 
         /// <summary>
-        /// Writes a DfuSe file: prefix, one target of alternate 0 with one element, suffix with CRC.
+        /// Writes a DfuSe file: prefix, one target of alternate 0 (or the one given) with one element,
+        /// suffix with CRC.
         /// </summary>
-        public string WriteDfu(string fileName, string target, ushort bcdDevice, byte[] data)
+        public string WriteDfu(string fileName, string target, ushort bcdDevice, byte[] data, byte alternate = 0)
         {
             var stream = new MemoryStream();
             var w = new BinaryWriter(stream);
@@ -68,7 +69,7 @@ namespace Telrero.DFULib.Tests
             w.Write((uint)(11 + 274 + 8 + data.Length));
             w.Write((byte)1);
             w.Write(Encoding.ASCII.GetBytes("Target"));
-            w.Write((byte)0);
+            w.Write(alternate);
             w.Write(1u);
             w.Write(name);
             w.Write((uint)(8 + data.Length));

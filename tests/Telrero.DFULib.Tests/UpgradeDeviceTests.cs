@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Telrero.DFULib.Tests
@@ -59,7 +60,7 @@ namespace Telrero.DFULib.Tests
         }
 
         [Fact]
-        public void FindDevice_InNormalModeThroughTheController_AndInDfuModeOnArrival()
+        public void FindDevice_InNormalModeThroughTheController_AndInDfuModeOnArrival_AndGivesUpOnADeviceStuckInError()
         {
             using (var bench = new DfuBench("name=TOUCH\ndfu=2.10\napp=7.10\nslaves=2\n"))
             {
@@ -78,6 +79,13 @@ namespace Telrero.DFULib.Tests
                 Assert.Equal(210u, device.VersionNumberDfu);
                 Assert.True(device.DfuRev21);
                 Assert.Equal(new List<int> { 0, 1 }, device.SlaveList);
+            }
+            using (var bench = new DfuBench("name=TOUCH\ndfu=2.10\napp=7.10\nerror=1\n"))
+            {
+                var device = new UpgradeDevice(new DeviceManagementDfu());
+                Task<bool> scan = Task.Run(() => device.FindDevice());
+                Assert.True(scan.Wait(TimeSpan.FromSeconds(10)));
+                Assert.False(scan.Result);
             }
         }
 
@@ -159,6 +167,33 @@ namespace Telrero.DFULib.Tests
                     Assert.All(device.BatchUpgradeDevices, x => Assert.Equal(BatchUpgradeStatus.Done, x.Status));
                     Assert.True(device.FindDeviceDfu());
                     Assert.Equal(718u, device.VersionNumberApp);
+                }
+            });
+        }
+
+        [Fact]
+        public void Images_NoneKeptWhenTheFileLostItsImage_AndVerifyFailsOnAShorterReadBack()
+        {
+            const uint upload = 2; // OPERATION_UPLOAD
+            DfuBench.OnOwnDispatcher(() =>
+            {
+                using (var bench = new DfuBench("name=TOUCH\ndfu=2.10\napp=7.10\n"))
+                {
+                    UpgradeDevice device = Found(bench);
+                    string path = bench.WriteDfu("m.dfu", "TOUCH", 0x0712, Firmware);
+                    Assert.True(device.ExecuteOpenFileCommand(path));
+                    // The file is replaced by one whose only image is for alternate 1.
+                    bench.WriteDfu("m.dfu", "TOUCH", 0x0712, Firmware, 1);
+                    device.ExecuteStartUpgradeCommand(-1);
+                    Assert.True(DfuBench.PumpUntil(() => device.UpgradeAborted, 30), device.StatusString);
+                    Assert.Equal("Failed to start erase operation - file error", device.StatusString);
+                    Assert.Equal(0u, device.File.Image);
+
+                    Assert.True(device.ExecuteOpenFileCommand(bench.WriteDfu("m2.dfu", "TOUCH", 0x0712, Firmware)));
+                    var readBack = new UpgradeFile(bench.WriteDfu("r.dfu", "TOUCH", 0x0712, Firmware.Take(Firmware.Length - 2).ToArray()));
+                    Assert.True(device.File.PrepareImageForOperation(upload));
+                    Assert.True(readBack.PrepareImageForOperation(upload));
+                    Assert.False(device.File.VerifyImages(readBack.Image));
                 }
             });
         }
