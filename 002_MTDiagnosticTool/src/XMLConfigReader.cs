@@ -106,10 +106,9 @@ namespace MTDiagnosticTool
             {
                 List<System.Version> filelist;
                 // FindLastIndex below returns the last index, in list order, whose version is at
-                // or below the firmware. The sort uses Major only, and OrderBy keeps the directory
-                // order among equal majors. With folders listed as 1.20 then 1.05 and firmware
-                // 1.30, index 1 (1.05) is chosen, not 1.20.
-                filelist = firmwareRevisions.OrderBy(x => x.Major).ToList();
+                // or below the firmware. The sort uses major then minor, so with folders 1.20 and
+                // 1.05 and firmware 1.30, 1.20 is chosen.
+                filelist = firmwareRevisions.OrderBy(x => x).ToList();
                 // Returns -1 when every folder is newer than the firmware, or when there are no
                 // folders. The range check below then skips the lookup and the method returns
                 // empty.
@@ -137,8 +136,8 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// Builds a layout for the connected device, or for the name and rev passed in. Returns
-        /// null when no layout file is found. Returns a partly filled Configuration if parsing
-        /// fails midway, because parse errors are swallowed.
+        /// null when no layout file is found or it fails to parse; the bars of a failed parse are
+        /// not kept in SetupConfiguration.
         /// </summary>
         public Configuration CreateConfig(string name = null, string rev = null)
         {
@@ -191,9 +190,8 @@ namespace MTDiagnosticTool
                 return null;
             }
 
-            // Neither the reader nor the file handle it holds is disposed here, so the file may
-            // stay open until collection.
-            XmlReader xmlReader = XmlReader.Create(configFile);
+            // Comments are skipped, so every child node read below is an element.
+            XmlReader xmlReader = XmlReader.Create(configFile, new XmlReaderSettings { IgnoreComments = true });
             XmlDocument myDocument = new XmlDocument();
 
             try
@@ -209,9 +207,8 @@ namespace MTDiagnosticTool
                 SetupConfiguration.Product = configNode.GetAttribute("Type");
                 configuration.Product = configNode.GetAttribute("Type");
                 // The expected structure is root, then bar elements, then camera elements, then
-                // LED elements. Any child node, including comments or whitespace nodes, is treated
-                // as an element and reading its Attributes throws. The catch below then ends
-                // parsing with whatever was added so far.
+                // LED elements. A missing or malformed attribute throws, and the catch below drops
+                // what was added so far.
                 foreach (XmlNode barNode in configNode.ChildNodes)
                 {
                     SensorBar sensorBar = new SensorBar();
@@ -259,6 +256,12 @@ namespace MTDiagnosticTool
             }
             catch (Exception )
             {
+                SetupConfiguration.SensorBars.RemoveAll(bar => configuration.SensorBars.Contains(bar));
+                return null;
+            }
+            finally
+            {
+                xmlReader.Close();
             }
 
             return configuration;
@@ -274,7 +277,7 @@ namespace MTDiagnosticTool
             if (!System.IO.File.Exists(filePath))
                 return false;
 
-            XmlReader xmlReader = XmlReader.Create(filePath);
+            XmlReader xmlReader = XmlReader.Create(filePath, new XmlReaderSettings { IgnoreComments = true });
             XmlDocument myDocument = new XmlDocument();
 
             // The previous SetupConfigurationEx is discarded even when this call later fails, so a
@@ -288,10 +291,9 @@ namespace MTDiagnosticTool
 
                 setupConfigurationEx.Product = topElem.GetAttribute("Type");
                 setupConfigurationEx.RevisionNumber = topElem.GetAttribute("Revision");
-                // Dashes are removed and the first 11 characters kept. For example,
-                // "MT-ABCDEFGHIJK" becomes "MTABCDEFGHIJ". A Type shorter than 11 characters after
-                // stripping throws, and the call returns false.
-                setupConfigurationEx.MediaName = setupConfigurationEx.Product.Replace("-", "").Substring(0, 11);
+                // Dashes are removed and at most the first 11 characters kept. For example,
+                // "MT-ABCDEFGHIJK" becomes "MTABCDEFGHIJ".
+                setupConfigurationEx.MediaName = new string(setupConfigurationEx.Product.Replace("-", "").Take(11).ToArray());
                 // Any Type containing INTERKIT replaces the truncated name with a fixed media
                 // name.
                 if (setupConfigurationEx.Product.Contains("INTERKIT"))
@@ -331,8 +333,8 @@ namespace MTDiagnosticTool
                 {
                     setupConfigurationEx.CamerasPerSensorBar = Convert.ToInt32(attr);
                 }
-                // Same bar, camera and LED structure as CreateConfig. Unlike that method, any
-                // parse error here turns into a false return.
+                // Same bar, camera and LED structure as CreateConfig. As there, any parse error
+                // here turns into a failed return.
                 foreach (XmlNode barNode in topElem.ChildNodes)
                 {
                     SensorBar sensorBar = new SensorBar();
@@ -375,6 +377,10 @@ namespace MTDiagnosticTool
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                xmlReader.Close();
             }
 
             // Validation runs only after a successful parse. CornerLeds is deliberately absent
@@ -546,10 +552,7 @@ namespace MTDiagnosticTool
                                 string sSlaveVersion = versionAttribute.Value;
                                 if (!string.IsNullOrEmpty(sSlaveVersion))
                                 {
-                                    // Uses the current culture, unlike the other decimal values.
-                                    // On a locale that uses a comma as the decimal separator,
-                                    // "1.5" is read differently.
-                                    settings.SlaveVersionNumber = Convert.ToDouble(sSlaveVersion);
+                                    settings.SlaveVersionNumber = double.Parse(sSlaveVersion, System.Globalization.CultureInfo.InvariantCulture);
                                 }
                             }
                         }
@@ -1030,7 +1033,8 @@ namespace MTDiagnosticTool
                     {
                         default:
                             {
-                                XmlAttribute profileName = profile.Attributes["Name"];
+                                // A comment has no attributes and is passed over.
+                                XmlAttribute profileName = profile.Attributes?["Name"];
                                 if (profileName != null)
                                 {
                                     string profileValue = profileName.Value;

@@ -118,9 +118,8 @@ namespace MTDiagnosticTool
                 }
 
                 saveFileService.Filter = "XML Files (*.xml)|*.xml";
-                // SaveFileName already ends in ".xml" after a previous save, so a second save
-                // offers a name such as "out.xml.xml".
-                saveFileService.FileName = this.SaveFileName + ".xml";
+                // SaveFileName ends in ".xml" by default and after a previous save.
+                saveFileService.FileName = this.SaveFileName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? this.SaveFileName : this.SaveFileName + ".xml";
                 bool? result = saveFileService.ShowDialog(null);
 
                 if (result == true)
@@ -131,26 +130,15 @@ namespace MTDiagnosticTool
                     // base name.
                     this.SaveFileName = saveFileService.FileName;
 
-                    // UTF8Encoding(false) writes no byte order mark. The writer creates or
-                    // overwrites the target file before the CSV is read, so a failed parse still
-                    // leaves a file behind.
-                    XmlTextWriter writer = new XmlTextWriter(this.SaveFileName, new UTF8Encoding(false));
-
-                    writer.Formatting = System.Xml.Formatting.Indented;
-
-                    writer.WriteStartDocument();
-
-                    // The Type and SN attributes are written later, after parsing. This works
-                    // because no child element or text has been written to Device yet.
-                    writer.WriteStartElement("Device", "urn:mtdiagnostic_app");
-
                     string line;
                     XMLDevice xd = new XMLDevice();
                     List<string[]> Lists = new List<string[]>();
-                    StreamReader file = new StreamReader(this.FileName);
+                    StreamReader file = null;
+                    XmlTextWriter writer;
 
                     try
                     {
+                        file = new StreamReader(this.FileName);
                         while ((line = file.ReadLine()) != null)
                         {
                             // The split is a plain comma split with no quoting, so a field
@@ -214,14 +202,30 @@ namespace MTDiagnosticTool
                                 xc.leds.Add(xl.Id, xl);
                             }
                         }
+
+                        // UTF8Encoding(false) writes no byte order mark. The writer creates or
+                        // overwrites the target file only once the whole CSV has been read, so a
+                        // failed parse leaves no file behind.
+                        writer = new XmlTextWriter(this.SaveFileName, new UTF8Encoding(false));
                     }
                     catch (Exception ex)
                     {
                         messageBoxService.ShowError(ex.Message);
+                        return;
+                    }
+                    finally
+                    {
+                        if (file != null)
+                        {
+                            file.Close();
+                        }
                     }
 
-                    file.Close();
+                    writer.Formatting = System.Xml.Formatting.Indented;
 
+                    writer.WriteStartDocument();
+
+                    writer.WriteStartElement("Device", "urn:mtdiagnostic_app");
                     writer.WriteAttributeString("Type", xd.Type);
                     // No shown code sets SN, so it stays null. WriteAttributeString then writes it
                     // as an empty attribute.
@@ -279,6 +283,7 @@ namespace MTDiagnosticTool
         {
             if (openFileService != null)
             {
+                StreamReader file = null;
                 try
                 {
                     string strCommandDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -306,7 +311,7 @@ namespace MTDiagnosticTool
                         string line;
                         XMLDevice xd = new XMLDevice();
                         List<string[]> Lists = new List<string[]>();
-                        StreamReader file = new StreamReader(this.FileName);
+                        file = new StreamReader(this.FileName);
                         while ((line = file.ReadLine()) != null)
                         {
                             string[] items = line.Trim().Split(',');
@@ -322,18 +327,21 @@ namespace MTDiagnosticTool
                             // characters. The last qualifying row wins.
                             if (xd.Type.Length > 11)
                             {
-                                // Substring throws when fewer than 11 characters remain after the
-                                // dashes are removed; the catch below reports that as an error.
-                                this.SaveFileName = xd.Type.Replace("-", "").Substring(0, 11);
+                                this.SaveFileName = new string(xd.Type.Replace("-", "").Take(11).ToArray());
                             }
                         }
-
-                        file.Close();
                     }
                 }
                 catch (Exception ex)
                 {
                     messageBoxService.ShowError(ex.Message);
+                }
+                finally
+                {
+                    if (file != null)
+                    {
+                        file.Close();
+                    }
                 }
 
             }

@@ -87,5 +87,43 @@ namespace MTDiagnosticTool.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        /// <summary>
+        /// A save that fails, on a CSV that starts with a header row or on a target another
+        /// program holds open, shows only its error; a CSV that fails leaves the target as it was.
+        /// </summary>
+        [Fact]
+        public void FailedSaveShowsOnlyItsError()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string csv = Path.Combine(folder, "leds.csv");
+                File.WriteAllLines(csv, new[] { "Type,Bar,Camera,Led,Visible,Value", "ST-22,1,0,0,True,120" });
+                var save = new ChosenFile { Choice = Path.Combine(folder, "out.xml") };
+                File.WriteAllText(save.Choice, "kept");
+                var messages = new Messages();
+                var converter = new XMLConverterViewModel(null, messages, save, null) { FileName = csv };
+
+                converter.SaveFileCommand.Execute(null);
+
+                Assert.StartsWith("error: ", messages.Shown.Single());
+                Assert.Equal("kept", File.ReadAllText(save.Choice));
+
+                File.WriteAllLines(csv, new[] { "ST-22,1,0,0,True,120" });
+                messages.Shown.Clear();
+                using (new FileStream(save.Choice, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    converter.SaveFileCommand.Execute(null);
+                }
+
+                Assert.StartsWith("error: ", messages.Shown.Single());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
