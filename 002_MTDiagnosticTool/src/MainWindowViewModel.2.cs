@@ -134,7 +134,6 @@ namespace MTDiagnosticTool
         byte com2DataBits = 8;
         byte com2StopBits = 1;
         uint com2BaudRate = 115200;
-        Random r = new Random();
 
         //New device detection
         private DispatcherTimer setupTimer = new DispatcherTimer();
