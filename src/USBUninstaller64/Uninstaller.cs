@@ -32,24 +32,21 @@ namespace USBUninstaller64
         /// </summary>
         public static void Uninstall( string vid, string pid )
         {
-        	int devsWell = 0;
+        	int removedDevices = 0;
         	
-        	IntPtr pGuid = new IntPtr(NativeMethods.INVALID_HANDLE_VALUE);
+        	IntPtr deviceInfoSet = new IntPtr(NativeMethods.INVALID_HANDLE_VALUE);
         	try {
 	        	// The set holds present devices that expose the USB device interface class; the
 	        	// same handle is used for both the device and the interface enumeration below.
-	        	pGuid = NativeMethods.SetupDiGetClassDevs( ref usbClassGuid, null, 0, DIGCF_DEVICEINTERFACE | DIGCF_PRESENT );
-	            if (pGuid.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
+	        	deviceInfoSet = NativeMethods.SetupDiGetClassDevs( ref usbClassGuid, null, 0, DIGCF_DEVICEINTERFACE | DIGCF_PRESENT );
+	            if (deviceInfoSet.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
 	            {
-	            	NativeMethods.SP_DEVINFO_DATA did = CreateDeviceInfoData();
-
-	            	NativeMethods.SP_DEVINSTALL_PARAMS deviceInstallParams = new NativeMethods.SP_DEVINSTALL_PARAMS();
-	            	deviceInstallParams.cbSize = Marshal.SizeOf(deviceInstallParams);
+	            	NativeMethods.SP_DEVINFO_DATA deviceInfoData = CreateDeviceInfoData();
 	            	
 	            	List<String> devicePaths = new List<String>();
 	            	
 	            	int i = 0;
-	            	while (NativeMethods.SetupDiEnumDeviceInfo(pGuid, i, ref did))
+	            	while (NativeMethods.SetupDiEnumDeviceInfo(deviceInfoSet, i, ref deviceInfoData))
 	                {
 	            		i ++;
 
@@ -61,14 +58,14 @@ namespace USBUninstaller64
 		                // Interfaces are enumerated across the whole set, not per device, so every
 		                // device pass revisits the same paths; the duplicate check below keeps
 		                // each path handled once.
-		                while ( NativeMethods.SetupDiEnumDeviceInterfaces( pGuid, 0, ref usbClassGuid, ix, ref interfaceData) )
+		                while ( NativeMethods.SetupDiEnumDeviceInterfaces( deviceInfoSet, 0, ref usbClassGuid, ix, ref interfaceData) )
 		                {
 		                	ix ++;
 		                	
 		                	// The path comes back with the matching device's info written into
-		                	// did, so the removal below acts on the device that owns this
+		                	// deviceInfoData, so the removal below acts on the device that owns this
 		                	// interface, not on the outer loop's device.
-		                	string devicePath = GetDevicePath(pGuid, interfaceData, ref did);
+		                	string devicePath = GetDevicePath(deviceInfoSet, interfaceData, ref deviceInfoData);
 		                	
 		                	// A null path, from a failed detail call, is recorded once like any
 		                	// other path and never matches.
@@ -84,13 +81,13 @@ namespace USBUninstaller64
 				                
 			                	// On failure the Win32 error is printed in hex; the loop continues
 			                	// with the remaining interfaces.
-			                	if ( NativeMethods.SetupDiCallClassInstaller( NativeMethods.DIF_REMOVE, pGuid, ref did ) == false ) {
+			                	if ( NativeMethods.SetupDiCallClassInstaller( NativeMethods.DIF_REMOVE, deviceInfoSet, ref deviceInfoData ) == false ) {
 			                		int lastError = Marshal.GetLastWin32Error();
 			                		Console.WriteLine(" Error: " + lastError.ToString("X") + " !!!");
 			                	}
 			                	else {
 			                		Console.WriteLine("OK");
-			                		devsWell ++;
+			                		removedDevices ++;
 			                	}
 		                	}
         	
@@ -98,27 +95,27 @@ namespace USBUninstaller64
 	                }
 	            	
 	            	// An exception releases the list in the catch below.
-	            	NativeMethods.SetupDiDestroyDeviceInfoList( pGuid );
+	            	NativeMethods.SetupDiDestroyDeviceInfoList( deviceInfoSet );
 	            	
 	                // The count is printed in hexadecimal, so 16 removed devices show as 10.
-	                Console.WriteLine("Removed " + devsWell.ToString("X") + " Devices" );
+	                Console.WriteLine("Removed " + removedDevices.ToString("X") + " Devices" );
 	            }
         	}
         	catch (Exception) {
-        		if (pGuid.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
-        			NativeMethods.SetupDiDestroyDeviceInfoList( pGuid );
+        		if (deviceInfoSet.ToInt64() != NativeMethods.INVALID_HANDLE_VALUE)
+        			NativeMethods.SetupDiDestroyDeviceInfoList( deviceInfoSet );
         	}
         }
         
         private static NativeMethods.SP_DEVINFO_DATA CreateDeviceInfoData()
         {
-            var devproperty = new NativeMethods.SP_DEVINFO_DATA();
-            devproperty.cbSize = Marshal.SizeOf(devproperty);
+            var deviceInfoData = new NativeMethods.SP_DEVINFO_DATA();
+            deviceInfoData.cbSize = Marshal.SizeOf(deviceInfoData);
 
-            devproperty.DevInst = 0;
-            devproperty.ClassGuid = Guid.Empty;
-            devproperty.Reserved = IntPtr.Zero;
-            return devproperty;
+            deviceInfoData.DevInst = 0;
+            deviceInfoData.ClassGuid = Guid.Empty;
+            deviceInfoData.Reserved = IntPtr.Zero;
+            return deviceInfoData;
         }
 		
         private static string GetDevicePath(IntPtr deviceInfoSet, NativeMethods.SP_DEVICE_INTERFACE_DATA deviceInterfaceData, ref NativeMethods.SP_DEVINFO_DATA deviceInfoData )
@@ -149,9 +146,6 @@ namespace USBUninstaller64
         
         public static bool IsAdministrator()
         {
-            var bit32 = Environment.Is64BitProcess;
-            var bit64 = Environment.Is64BitOperatingSystem;
-            
             Console.WriteLine(System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").ToString());
             
             WindowsIdentity current = WindowsIdentity.GetCurrent();
