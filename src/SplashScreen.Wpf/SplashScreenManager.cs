@@ -15,14 +15,14 @@ namespace SplashScreen.Wpf
 			{
                 var context = new SplashScreenWindowViewModel();
 
-                var ev = new AutoResetEvent(false);
+                var dispatcherReady = new AutoResetEvent(false);
 
 				var thread = new Thread(() =>
 					{
-						// Must be set before ev.Set(), because the caller resumes and may use the
-						// dispatcher as soon as the event fires.
+						// Must be set before dispatcherReady.Set(), because the caller resumes and may use
+						// the dispatcher as soon as the event fires.
 						context.Dispatcher = Dispatcher.CurrentDispatcher;
-                        ev.Set();
+                        dispatcherReady.Set();
 
                         // Queued so the window is created once Dispatcher.Run starts pumping this
                         // thread.
@@ -36,7 +36,7 @@ namespace SplashScreen.Wpf
 				thread.IsBackground = true;
 				thread.Start();
 
-                ev.WaitOne();
+                dispatcherReady.WaitOne();
 
 				return context;
 			}
