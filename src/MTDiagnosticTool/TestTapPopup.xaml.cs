@@ -6,7 +6,7 @@ namespace MTDiagnosticTool
     using Cinch;
 
     /// <summary>
-    /// Interaction logic for TestTapPopupWindow.xaml: the tap test's dots over the whole screen.
+    /// Interaction logic for TestTapPopup.xaml: the tap test's dots over the whole screen.
     /// A tap on a dot runs the dot's DotTapEventToVMFiredCommand, a tap beside them the test's
     /// TouchDownCommand.
     /// </summary>
