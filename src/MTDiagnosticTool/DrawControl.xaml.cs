@@ -272,7 +272,7 @@ namespace MTDiagnosticTool
             // Only finger touches or eraser input take the measured width, and only in line mode;
             // everything else uses the configured pen thickness.
             pen.Thickness = (lineMode && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
-            pen.Brush = (byte)mode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Brush = mode == DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)) : new SolidColorBrush(Utility.TouchColor.GetColor(p1.Id));
 
             // Start and end are the same point, so the renderer draws a single round-capped dot
             // whose size is the pen thickness.
@@ -357,7 +357,7 @@ namespace MTDiagnosticTool
             double start = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
             double end = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? MillimetersToPixels(p2.Width) : penThickness;
 
-            pen.Brush = (byte)this.DrawColorMode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Brush = this.DrawColorMode == DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)) : new SolidColorBrush(Utility.TouchColor.GetColor(p1.Id));
 
             DrawSurface.DrawLine(new Point(x1, y1), new Point(x2, y2), pen, p2.Type, p2.Mode, StylusEnabled, start, end);
         }

@@ -354,7 +354,7 @@ namespace MTDiagnosticTool
                     StartCalibrationCommand.Execute(null);
                     return;
                 }
-                ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+                CloseActivePopUpCommand.Execute(true);
             }
         }
         /// <summary>
@@ -428,7 +428,7 @@ namespace MTDiagnosticTool
         {
             Status = TestStatus.Passed;
             Mediator.Instance.NotifyColleagues<StylusCalibrationViewModel>("StylusCalibrationCompleteMessage", this);
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>
@@ -617,7 +617,7 @@ namespace MTDiagnosticTool
 			failMessage = (string) args;
 			IsShowing = false;
 			// Close Popup window
-			((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+			CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ namespace MTDiagnosticTool
         {
 			IsShowing = false;
 			Status = TestStatus.Idle;
-           ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+           CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>

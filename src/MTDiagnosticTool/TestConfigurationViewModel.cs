@@ -575,7 +575,7 @@ namespace MTDiagnosticTool
                                 // Enum.Parse accepts a member name or a number and is
                                 // case-sensitive. Text that matches neither throws, which fails
                                 // the test.
-                                filesettings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), Convert.ToString((node as XmlElement).InnerText));
+                                filesettings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), (node as XmlElement).InnerText);
                                 if (filesettings.MouseMode != devicesettings.MouseMode) isOk = false;
                             }
                             break;

@@ -337,7 +337,7 @@ namespace MTDiagnosticTool
                 Status = TestStatus.Passed;
                 Message = "Passed";
                 Mediator.Instance.NotifyColleagues<ITest>("TestCompleteMessage", this);
-               ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+               CloseActivePopUpCommand.Execute(true);
             }
         }
         #endregion
@@ -362,7 +362,7 @@ namespace MTDiagnosticTool
                 else
                 {
                  Mediator.Instance.NotifyColleagues<ITest>("TestCompleteMessage", this);
-                 ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+                 CloseActivePopUpCommand.Execute(true);
                 }
             }
         }
@@ -686,7 +686,7 @@ namespace MTDiagnosticTool
             // Records the reason first, because the unload caused by closing the popup passes
             // failMessage to Fail.
             failMessage = (string)args;
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
         }
 
         #endregion
