@@ -175,9 +175,9 @@ namespace MTDiagnosticTool
             if (null != winMwind)
             {
 
-                // Flag 2 asks for the nearest monitor, so a window lying across two monitors still
-                // resolves to one.
-                IntPtr ptr = WpfScreen.MonitorFromWindow(winMwind.Handle, (uint)2);
+                // MONITOR_DEFAULTTONEAREST asks for the nearest monitor, so a window lying across two
+                // monitors still resolves to one.
+                IntPtr ptr = WpfScreen.MonitorFromWindow(winMwind.Handle, WpfScreen.MONITOR_DEFAULTTONEAREST);
 
                 if (ptr != IntPtr.Zero) 
                 {

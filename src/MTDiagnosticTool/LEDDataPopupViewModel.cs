@@ -409,9 +409,9 @@ namespace MTDiagnosticTool
                         foreach (int ledIndex in ledBar.LedRange)
                         {
                                 // Limits are worked out and failures counted only when the setup
-                                // holds this camera and VisibilityUsage is 0. Otherwise the LEDs
+                                // holds this camera and VisibilityUsage is File. Otherwise the LEDs
                                 // are shown as they are and TotalFailedLeds stays 0.
-                                if (originalCamera != null && Settings.VisibilityUsage == 0)
+                                if (originalCamera != null && Settings.VisibilityUsage == VisibilityUsage.File)
                                 {
                                     // With UseLEDRangeValues, the device's stored limit wins when
                                     // it has one. Otherwise the limit is the reference Value times

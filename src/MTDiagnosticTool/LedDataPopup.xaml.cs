@@ -29,9 +29,9 @@ namespace MTDiagnosticTool
                     return;
                 Grid grid = new Grid();
                 grid.RenderTransformOrigin = new Point(0.5, 0.5);
-                // An LEDOrientation of 0 mirrors the bars horizontally around the grid centre; any
+                // A Clockwise LEDOrientation mirrors the bars horizontally around the grid centre; any
                 // other value leaves them unmirrored.
-                grid.RenderTransform = ((byte)vm.Settings.LEDOrientation == 0) ? (Transform)new ScaleTransform(-1, 1) : new ScaleTransform(1, 1);
+                grid.RenderTransform = (vm.Settings.LEDOrientation == LEDOrientation.Clockwise) ? (Transform)new ScaleTransform(-1, 1) : new ScaleTransform(1, 1);
                 RowDefinition row = new RowDefinition() { Height = new GridLength(25, GridUnitType.Star) };
                 grid.RowDefinitions.Add(row);   // only using one row
 

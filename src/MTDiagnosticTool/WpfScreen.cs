@@ -12,7 +12,7 @@ namespace MTDiagnosticTool
     /// </summary>
     public class WpfScreen
     {
-        private const uint MONITOR_DEFAULTTONEAREST = 2;
+        public const uint MONITOR_DEFAULTTONEAREST = 2;
 
         [DllImport("user32.dll", EntryPoint = "MonitorFromWindow")]
         private static extern IntPtr NativeMonitorFromWindow(IntPtr handle, uint flags);
