@@ -460,7 +460,7 @@ namespace MTDiagnosticTool
             this.InitialSelectedCamera();
             // The returned result is not used; the popup is shown with this view model as its data
             // context.
-            bool? done = uiVisualizerService.Show("LedDataPopup", this, false, null);
+            uiVisualizerService.Show("LedDataPopup", this, false, null);
         }
     }
 }

@@ -36,7 +36,6 @@ namespace MTDiagnosticTool
                 grid.RowDefinitions.Add(row);   // only using one row
 
                 //create columns
-                var cols = new ColumnDefinition[vm.SensorBars.Count];
                 // One equal-width star column per sensor bar, so four bars each get a quarter of
                 // the width.
                 for (int i = 0; i < vm.SensorBars.Count; i++)

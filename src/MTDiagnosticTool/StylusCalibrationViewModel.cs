@@ -598,7 +598,7 @@ namespace MTDiagnosticTool
 			// popup just restarts its countdown.
 			if (!IsShowing)
 			{
-				bool? dialogResult = uiVisualizerService.Show("StylusCalibrationPopup", this, false, null);
+				uiVisualizerService.Show("StylusCalibrationPopup", this, false, null);
 			}
             else
             {

@@ -14,12 +14,9 @@ using MEFedMVVM.ViewModelLocator;
 using System.Windows.Media;
 using MTDiagnosticTool.Helpers;
 using NLog;
-using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using System.Windows.Media;
 using System.Windows.Threading;
-using System.Xml;
 using Polyline = System.Windows.Shapes.Polyline;
 
 namespace MTDiagnosticTool {
@@ -478,7 +475,6 @@ namespace MTDiagnosticTool {
             
             XmlReader reader = XmlReader.Create(filePath);
             XmlDocument doc = new XmlDocument();
-            bool result;
             try {
             doc.Load(reader);
             XmlElement root = doc.DocumentElement;
@@ -550,7 +546,7 @@ namespace MTDiagnosticTool {
                 return;
 
             if (!IsShowing) {
-                var result = uiVisualizerService.Show("TestDrawPopup", this, false, null);
+                uiVisualizerService.Show("TestDrawPopup", this, false, null);
             } else {
                 InitVars();
             }

@@ -673,7 +673,7 @@ namespace MTDiagnosticTool
             {
                 // A first start opens the popup, and its load event calls InitVars; a retry while
                 // it is still open resets it directly.
-                var result = uiVisualizerService.Show("TestTapPopup", this, false, null);
+                uiVisualizerService.Show("TestTapPopup", this, false, null);
             }
             else
             {

@@ -369,7 +369,7 @@ namespace MTDiagnosticTool
             if (SetupComplete == false)
             {
                 RequestSetup();
-                bool? result = uiVisualizerService.ShowDialog("TestVisibilityPopup", this);
+                uiVisualizerService.ShowDialog("TestVisibilityPopup", this);
             }            
             // Checked again because the dialog may have closed on timeout or by the user without
             // setup finishing.

@@ -368,7 +368,7 @@ namespace MTDiagnosticTool
             {
                 // Showing the popup loads the view, whose ViewLoaded handler calls InitVars; an
                 // already visible popup is reinitialised directly.
-                bool? ret = uiVisualizerService.Show("TouchCalibrationPopup", this, false, null);
+                uiVisualizerService.Show("TouchCalibrationPopup", this, false, null);
             }
             else InitVars();
         }
