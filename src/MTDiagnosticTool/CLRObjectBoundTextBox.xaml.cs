@@ -65,14 +65,13 @@ namespace MTDiagnosticTool
                 // Removes the old binding, so the box is never bound to two sources.
                 BindingOperations.ClearAllBindings(txtBoxInUse);
 
-                var fullBindingPropertyName = BoundPropertyName;
                 // The source is the DataContext itself, so the path resolves against that object.
                 // UpdateSourceTrigger is read here, so a later UpdateDataSourceTrigger assignment
                 // waits for the next DataContext change.
                 var binding = new Binding
                 {
                     Source = this.DataContext,
-                    Path = new PropertyPath(fullBindingPropertyName),
+                    Path = new PropertyPath(BoundPropertyName),
                     Mode = BindingMode.TwoWay,
                     UpdateSourceTrigger = updateSourceTrigger,
                     ValidatesOnDataErrors = true,
@@ -204,9 +203,8 @@ namespace MTDiagnosticTool
         {
             set
             {
-                var dockValue = value;   
                 // Unlisted values dock the label to the left.
-                switch (dockValue)
+                switch (value)
                 {
                     case Dock.Left:
                         lbl.SetValue(DockPanel.DockProperty, Dock.Left);

@@ -431,8 +431,7 @@ namespace MTDiagnosticTool
             // A matrix that is not identity has to be cleared on both the page and the device
             // before recalibrating, so the new touches are not read through the old transform. If
             // the user cancels, nothing is reset and calibration does not start.
-            bool isResetAutoCalibration = CheckMatrixIdentity();
-            if (!isResetAutoCalibration)
+            if (!CheckMatrixIdentity())
             {
                 InfoPopupMessage = "Device touch transform data will be reset";
                 if (uiVisualizerService.ShowDialog("OkCancelPopup", this) == false)
@@ -454,8 +453,7 @@ namespace MTDiagnosticTool
         [MediatorMessageSink("WizardTouchCalibrationCompleteMessage")]
         private void WizardTouchCalibrationCompleteMessageSink(TouchCalibrationViewModel tcVM)
         {
-            System.Windows.Point[] calPoints = tcVM.CalTouch;
-            SetTouchCalibrationPoints(calPoints);
+            SetTouchCalibrationPoints(tcVM.CalTouch);
         }
 
         private void ResetDeviceTransformMatrix()

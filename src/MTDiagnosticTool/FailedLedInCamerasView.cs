@@ -27,8 +27,7 @@ namespace MTDiagnosticTool
             // With camsNum of zero or less the collection stays empty.
             for (int i = 0; i < camsNum; i++)
             {
-                FailedLEDS sbvm = new FailedLEDS(i);
-                leds.Add(sbvm);
+                leds.Add(new FailedLEDS(i));
             }
         }
 

@@ -60,8 +60,7 @@ namespace MTDiagnosticTool
             }
 
             // Get handle on main Grid panel in popup window
-            Grid gridPanel = new Grid();
-            gridPanel = window.LayoutRoot;
+            Grid gridPanel = window.LayoutRoot;
 
             // Reset selection range to full when zoom out button is clicked
             if(gridPanel != null)

@@ -48,15 +48,14 @@ namespace MTDiagnosticTool
                 LayoutRoot.Children.Add(grid);
                 foreach (var bar in vm.SensorBarsVM)
                 {
-                    var b = bar;        //need copy to avoid closure problems
                     var sbc = new SensorBarControl()
                     {
-                        DataContext = b
+                        DataContext = bar
                     };
                     Grid.SetRow(sbc, 1);
                     // The bar Id is used as its column index, so Ids are expected to run from zero
                     // up to the bar count minus one.
-                    Grid.SetColumn(sbc, b.Id);
+                    Grid.SetColumn(sbc, bar.Id);
                     grid.Children.Add(sbc);
                 }
             };

@@ -138,8 +138,7 @@ namespace MTDiagnosticTool
 
 		private double ConvertAreaToDiameter(double area)
 		{
-			var stylusDiameter = Math.Round((Math.Sqrt(area / Math.PI)*2), 1); 
-			return stylusDiameter;
+			return Math.Round((Math.Sqrt(area / Math.PI)*2), 1);
 		}
 
 		private double ConvertDiameterToArea(double diameter)

@@ -314,8 +314,7 @@ namespace MTDiagnosticTool {
         /// Fail the draw test if the mouse was not released withing the end point
         /// </summary>
         private void Fail(string msg) {
-            var status = Status;
-            if (status == TestStatus.Running) {
+            if (Status == TestStatus.Running) {
                 Status = TestStatus.Failed;
                 Message = msg;
 

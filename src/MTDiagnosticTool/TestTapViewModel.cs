@@ -434,9 +434,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private void OnTimerTick(object o, EventArgs e)
         {
-            TimeSpan s = TimeSpan.FromSeconds(1);
-
-            timeout = timeout.Add(s);
+            timeout = timeout.Add(TimeSpan.FromSeconds(1));
 
             TimeRemaining = MYTIMEOUT - timeout.TotalSeconds ;
 

@@ -194,8 +194,6 @@ namespace MTDiagnosticTool
         // Tests the version number of the slave devices
         private bool TestSlavesVersionNumber(SettingsModel devicesettings)
         {
-            bool testSucceeded = true;
-
             // If no slaves present, return true
             if (!hasSlaves)
             {
@@ -222,7 +220,7 @@ namespace MTDiagnosticTool
                 }
             }            
 
-            return testSucceeded;
+            return true;
         }
 
       

@@ -345,8 +345,7 @@ namespace MTDiagnosticTool
                 List<List<Led>> tmp = new List<List<Led>>();
                 foreach (var cam in kvp.Value.Cameras)
                 {
-                    List<Led> tmp2 = new List<Led>();
-                    tmp.Add(tmp2);
+                    tmp.Add(new List<Led>());
                 }
                 allFailedLedsMatrix.Add(tmp);
             }
@@ -499,8 +498,7 @@ namespace MTDiagnosticTool
             if (led.Id >= FailedLedsMatrix.Count) return;
             FailedLedInCamerasView f = FailedLedsMatrix[led.Id];
             if (camId >= f.Leds.Count) return;
-            var temp = f.Leds[camId];
-            temp.Update(led);
+            f.Leds[camId].Update(led);
             
         }
         /// <summary>
@@ -515,8 +513,7 @@ namespace MTDiagnosticTool
             // A new list is assigned so the binding is notified; clearing and refilling the same
             // list would raise no change.
             FailedLedsMatrix = new List<FailedLedInCamerasView>();
-            var tmpCount = temp.Count;
-            for (int i=0; i<tmpCount; i++)
+            for (int i=0; i<temp.Count; i++)
             {
                 var f = temp[i];
                 useLed = false;
@@ -555,8 +552,7 @@ namespace MTDiagnosticTool
                 int allowedWarnings = 0;
                 // A missing or non-numeric AllowedWarnings setting leaves the allowance at 0, so
                 // any failed LED row fails the test.
-                string val = ConfigurationManager.AppSettings.Get("AllowedWarnings");
-                int.TryParse(val, out allowedWarnings);
+                int.TryParse(ConfigurationManager.AppSettings.Get("AllowedWarnings"), out allowedWarnings);
                 // For example, with AllowedWarnings set to 2, two failed LED rows still pass with
                 // "Ok" and three give "Warning: 3 Leds".
                 if (failedLedsNumber > allowedWarnings)

@@ -81,9 +81,7 @@ namespace MTDiagnosticTool
             double a = p.X - q.X;
             double b = p.Y - q.Y;
 
-            double distance = Math.Sqrt((a * a) + (b * b));
-
-            return distance;
+            return Math.Sqrt((a * a) + (b * b));
         }
 
         public TouchCalibrationPopup()
@@ -301,8 +299,7 @@ namespace MTDiagnosticTool
 
                 // A window with zero actual width or height would yield infinite or NaN
                 // coordinates.
-                var temp = new Point(p.X / this.ActualWidth, p.Y / this.ActualHeight);
-                this.markerPoints[this.index] = temp;
+                this.markerPoints[this.index] = new Point(p.X / this.ActualWidth, p.Y / this.ActualHeight);
             }
 
             if (GetDistanceBetweenPoints(p, this.lastPoint) > 5)
