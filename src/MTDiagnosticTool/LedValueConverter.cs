@@ -25,10 +25,10 @@ namespace MTDiagnosticTool
             MainWindowViewModel mainWindowVM = values[0] as MainWindowViewModel;
             // Values[0] may instead be a popup view model. In that case ConvertEx applies the
             // popup's own settings and camera source.
-            LEDDataPopupViewModel led = values[0] as LEDDataPopupViewModel;
+            LEDDataPopupViewModel popupVM = values[0] as LEDDataPopupViewModel;
             if (mainWindowVM == null)
             {
-                if (led == null)
+                if (popupVM == null)
                 {
                     return Brushes.Transparent;
                 }
@@ -99,12 +99,12 @@ namespace MTDiagnosticTool
         {
             //[0] - LEDDataPopupViewModel
             //[1] - Led to check
-            LEDDataPopupViewModel mainWindowVM = values[0] as LEDDataPopupViewModel;
-            if (mainWindowVM == null)
+            LEDDataPopupViewModel popupVM = values[0] as LEDDataPopupViewModel;
+            if (popupVM == null)
             {
                 return Brushes.Transparent;
             }
-            CameraViewModel selectedCam = mainWindowVM.SelectedCamera;
+            CameraViewModel selectedCam = popupVM.SelectedCamera;
             if (selectedCam == null)
             {
                 return Brushes.Transparent;
@@ -122,18 +122,18 @@ namespace MTDiagnosticTool
             SolidColorBrush brush = new SolidColorBrush();
 
             if ((string)parameter == "Border")
-                brush.Color = mainWindowVM.LedFailColor;
+                brush.Color = popupVM.LedFailColor;
             else
-                brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                brush.Color = System.Windows.Media.Color.FromArgb(100, popupVM.LedFailColor.R, popupVM.LedFailColor.G, popupVM.LedFailColor.B);
             // Group mode follows the same rules as in Convert.
-            if (mainWindowVM.Settings.VisibilityUsage == VisibilityUsage.Group)
+            if (popupVM.Settings.VisibilityUsage == VisibilityUsage.Group)
             {
                 if (!LEDToCheck.GroupVisibility)
                 {
                     if ((string)parameter == "Border")
-                        brush.Color = mainWindowVM.LedFailColor;
+                        brush.Color = popupVM.LedFailColor;
                     else
-                        brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                        brush.Color = System.Windows.Media.Color.FromArgb(100, popupVM.LedFailColor.R, popupVM.LedFailColor.G, popupVM.LedFailColor.B);
                     return brush;
                 }
                 else
@@ -160,12 +160,12 @@ namespace MTDiagnosticTool
             }
             else
             {
-                SettingsModel SelectedSettings = mainWindowVM.Settings;
+                SettingsModel SelectedSettings = popupVM.Settings;
 
                 Camera cam = null;
                 // Chooses which loaded setup to compare against. SetupConfigurationEx is used when
                 // the popup's data came from an XML file.
-                if (mainWindowVM.LEDDataFromXMLFile)
+                if (popupVM.LEDDataFromXMLFile)
                     cam = XMLConfigReader.Instance.SetupConfigurationEx.GetCameraById(selectedCam.Id);
                 else
                     cam = XMLConfigReader.Instance.SetupConfiguration.GetCameraById(selectedCam.Id);
@@ -191,14 +191,14 @@ namespace MTDiagnosticTool
                     if (!LEDToCheck.Visibility)
                     {
                         if ((string)parameter == "Border")
-                            brush.Color = mainWindowVM.LedFailColor;
+                            brush.Color = popupVM.LedFailColor;
                         else
-                            brush.Color = System.Windows.Media.Color.FromArgb(100, mainWindowVM.LedFailColor.R, mainWindowVM.LedFailColor.G, mainWindowVM.LedFailColor.B);
+                            brush.Color = System.Windows.Media.Color.FromArgb(100, popupVM.LedFailColor.R, popupVM.LedFailColor.G, popupVM.LedFailColor.B);
                         return brush;
                     }
                     else
                     {
-                        if (mainWindowVM.Settings.UseLEDRangeValues)
+                        if (popupVM.Settings.UseLEDRangeValues)
                         {
                             // Range bounds are compared directly here, without the .Value used in
                             // Convert.
