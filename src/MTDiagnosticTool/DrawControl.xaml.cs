@@ -170,14 +170,14 @@ namespace MTDiagnosticTool
 
         private void SetScreenPixels()
         {
-            HwndSource winMwind = (HwndSource)PresentationSource.FromVisual(this);
+            HwndSource hwndSource = (HwndSource)PresentationSource.FromVisual(this);
 
-            if (null != winMwind)
+            if (null != hwndSource)
             {
 
                 // MONITOR_DEFAULTTONEAREST asks for the nearest monitor, so a window lying across two
                 // monitors still resolves to one.
-                IntPtr ptr = WpfScreen.MonitorFromWindow(winMwind.Handle, WpfScreen.MONITOR_DEFAULTTONEAREST);
+                IntPtr ptr = WpfScreen.MonitorFromWindow(hwndSource.Handle, WpfScreen.MONITOR_DEFAULTTONEAREST);
 
                 if (ptr != IntPtr.Zero) 
                 {
@@ -301,17 +301,17 @@ namespace MTDiagnosticTool
                 if (null == screen) return;
 
 
-                Point PL;
+                Point P1;
                 Point P2;
 
                 try
                 {
-                    PL = this.PointFromScreen(new Point((int)(p1.X * screen.DeviceBounds.Width), (int)(p1.Y * screen.DeviceBounds.Height)));
+                    P1 = this.PointFromScreen(new Point((int)(p1.X * screen.DeviceBounds.Width), (int)(p1.Y * screen.DeviceBounds.Height)));
                     P2 = this.PointFromScreen(new Point((int)(p2.X * screen.DeviceBounds.Width), (int)(p2.Y * screen.DeviceBounds.Height)));
 
-                    x1 = PL.X;
+                    x1 = P1.X;
                     x2 = P2.X;
-                    y1 = PL.Y;
+                    y1 = P1.Y;
                     y2 = P2.Y;
                 }
                 catch
@@ -322,7 +322,7 @@ namespace MTDiagnosticTool
                 HitTestResult HtResult;
                 // Points that do not hit this window are dropped, so touches outside the window
                 // leave no trace.
-                HtResult = WpfScreen.HitTest(Window.GetWindow(this), PL);
+                HtResult = WpfScreen.HitTest(Window.GetWindow(this), P1);
                 if (null == HtResult) return;
 
             }
