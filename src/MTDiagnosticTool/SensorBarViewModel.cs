@@ -23,7 +23,7 @@ namespace MTDiagnosticTool
         static PropertyChangedEventArgs camerasChangeArgs =
             ObservableHelper.CreateArgs<SensorBarViewModel>(x => x.Cameras);
 
-        static PropertyChangedEventArgs statusNumberChangeArgs =
+        static PropertyChangedEventArgs statusChangeArgs =
             ObservableHelper.CreateArgs<SensorBarViewModel>(x => x.Status);
 
         static PropertyChangedEventArgs shortStatusDescriptionChangeArgs =
@@ -91,7 +91,7 @@ namespace MTDiagnosticTool
             set 
             {
                 status = value;
-                NotifyPropertyChanged(statusNumberChangeArgs);
+                NotifyPropertyChanged(statusChangeArgs);
                 NotifyPropertyChanged(shortStatusDescriptionChangeArgs);
             }
         }

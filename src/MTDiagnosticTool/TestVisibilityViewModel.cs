@@ -53,10 +53,10 @@ namespace MTDiagnosticTool
         /// </summary>
         List<List<List<Led>>> allFailedLedsMatrix = new List<List<List<Led>>>();
 
-        private static PropertyChangedEventArgs failedLEDSChangeArgs = ObservableHelper.CreateArgs<TestVisibilityViewModel>(x => x.Failures);
+        private static PropertyChangedEventArgs failuresChangeArgs = ObservableHelper.CreateArgs<TestVisibilityViewModel>(x => x.Failures);
         private ObservableDictionary<int, FailedSensorbars> failures = new ObservableDictionary<int, FailedSensorbars>();
 
-        private static PropertyChangedEventArgs ledsChangeArgs = ObservableHelper.CreateArgs<TestVisibilityViewModel>(x => x.FailedLedsMatrix);
+        private static PropertyChangedEventArgs failedLedsMatrixChangeArgs = ObservableHelper.CreateArgs<TestVisibilityViewModel>(x => x.FailedLedsMatrix);
         private List<FailedLedInCamerasView> failedLedsMatrix;
 
         private static PropertyChangedEventArgs supportDetailsChangeArgs = ObservableHelper.CreateArgs<TestVisibilityViewModel>(x => x.SupportDetails);
@@ -156,7 +156,7 @@ namespace MTDiagnosticTool
             set
             {
                 failures = value;
-                NotifyPropertyChanged(failedLEDSChangeArgs);
+                NotifyPropertyChanged(failuresChangeArgs);
             }
         }
         public List<FailedLedInCamerasView> FailedLedsMatrix
@@ -165,7 +165,7 @@ namespace MTDiagnosticTool
             set
             {
                 failedLedsMatrix = value;
-                NotifyPropertyChanged(ledsChangeArgs);
+                NotifyPropertyChanged(failedLedsMatrixChangeArgs);
             }
         }
         public bool SupportDetails
@@ -342,12 +342,12 @@ namespace MTDiagnosticTool
 
             foreach (var kvp in SensorBars)
             {
-                List<List<Led>> tmp = new List<List<Led>>();
+                List<List<Led>> cameraLists = new List<List<Led>>();
                 foreach (var cam in kvp.Value.Cameras)
                 {
-                    tmp.Add(new List<Led>());
+                    cameraLists.Add(new List<Led>());
                 }
-                allFailedLedsMatrix.Add(tmp);
+                allFailedLedsMatrix.Add(cameraLists);
             }
             if (allFailedLedsMatrix.Count > 0)
             {
@@ -420,8 +420,8 @@ namespace MTDiagnosticTool
             // Camera ids are taken as global across bars: with 4 cameras per bar, camera 6 on bar
             // 1 gives index 6 - 1*4 = 2. barId is also used directly as the outer list index, so
             // bar ids must run 0,1,2… in dictionary order.
-            int c = camId - barId * camsPerSensorBar;
-            allFailedLedsMatrix[barId][c].Add(failedLed);
+            int cameraIndex = camId - barId * camsPerSensorBar;
+            allFailedLedsMatrix[barId][cameraIndex].Add(failedLed);
 
             HaveFailedLeds = true;
 
@@ -509,13 +509,13 @@ namespace MTDiagnosticTool
         {
             HaveFailedLeds = false;
             bool useLed;
-            var temp = FailedLedsMatrix;
+            var allRows = FailedLedsMatrix;
             // A new list is assigned so the binding is notified; clearing and refilling the same
             // list would raise no change.
             FailedLedsMatrix = new List<FailedLedInCamerasView>();
-            for (int i=0; i<temp.Count; i++)
+            for (int i=0; i<allRows.Count; i++)
             {
-                var f = temp[i];
+                var f = allRows[i];
                 useLed = false;
 
                 for (int j = 0; j < f.Leds.Count; j++)
