@@ -149,7 +149,7 @@ namespace MTDiagnosticTool
 			return (int)area;
 		}
 
-		private double GetMeanAverage()
+		private double GetMedian()
 		{
 			// This sorts touchWidthData in place, which changes the order that GetWeightedAverage
 			// weights by.

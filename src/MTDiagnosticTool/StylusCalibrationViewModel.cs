@@ -569,17 +569,17 @@ namespace MTDiagnosticTool
         {
 			// Only "StylusDraw" and "StylusErase" change the mode and labels; any other value,
 			// including null from a retry, keeps the previous ones.
-			string str = args as string;
+			string modeName = args as string;
 
-			if (!string.IsNullOrEmpty(str))
+			if (!string.IsNullOrEmpty(modeName))
 			{
-				if (str == "StylusDraw")
+				if (modeName == "StylusDraw")
 				{
 					Mode = StylusMode.Draw;
 					this.Name = "Stylus Calibration";
 					this.SizeName = "Stylus Size:   ";
 				}
-				else if (str == "StylusErase")
+				else if (modeName == "StylusErase")
 				{
 					Mode = StylusMode.Erase;
 					this.Name = "Eraser Calibration";
