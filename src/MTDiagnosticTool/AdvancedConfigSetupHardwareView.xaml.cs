@@ -112,7 +112,7 @@ namespace MTDiagnosticTool
 		/// Each grip raises this before the event bubbles up to the canvas's MouseDown, so the grip
 		/// is already recorded when the drag origin is taken there.
 		/// </summary>
-		private void MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		private void Grip_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			current.InputElement = (IInputElement)sender;
 			System.Windows.Shapes.Rectangle element = (System.Windows.Shapes.Rectangle)sender;
