@@ -343,7 +343,7 @@ namespace MTDiagnosticTool
             p[3].Y = (float)calPoints[3].Y;
 
             // This check comes after ResetTouchTransform has already used tt.
-            if (tt == null) return; ;
+            if (tt == null) return;
             tt.ResolveTransformMatrix(p);
 
             // Initialize transform matrix

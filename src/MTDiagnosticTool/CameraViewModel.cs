@@ -108,7 +108,7 @@ namespace MTDiagnosticTool
         /// </summary>
         private Dictionary<int, Led> leds = new Dictionary<int, Led>();
         /// <summary>
-        /// A camera stays NotInitialized until Status is set. Selection is ignored while in that
+        /// A camera stays UNKNOWN until Status is set. Selection is ignored while in that
         /// state.
         /// </summary>
         private CameraStatus status = CameraStatus.UNKNOWN;

@@ -107,8 +107,6 @@ namespace MTDiagnosticTool
                 this.IsChecked = false;
             }
 
-            this.State = ts;
-
             // Dot taps arrive through the Mediator as "DotTapMessage" and are handled by
             // DotTapMessageSink.
             Mediator.Instance.RegisterHandler("DotTapMessage", new Action<Dot>(DotTapMessageSink));
