@@ -170,14 +170,14 @@ namespace MTDiagnosticTool
 
         private void SetScreenPixels()
         {
-            HwndSource winMwind = (HwndSource)PresentationSource.FromVisual(this);
+            HwndSource hwndSource = (HwndSource)PresentationSource.FromVisual(this);
 
-            if (null != winMwind)
+            if (null != hwndSource)
             {
 
-                // Flag 2 asks for the nearest monitor, so a window lying across two monitors still
-                // resolves to one.
-                IntPtr ptr = WpfScreen.MonitorFromWindow(winMwind.Handle, (uint)2);
+                // MONITOR_DEFAULTTONEAREST asks for the nearest monitor, so a window lying across two
+                // monitors still resolves to one.
+                IntPtr ptr = WpfScreen.MonitorFromWindow(hwndSource.Handle, WpfScreen.MONITOR_DEFAULTTONEAREST);
 
                 if (ptr != IntPtr.Zero) 
                 {
@@ -272,7 +272,7 @@ namespace MTDiagnosticTool
             // Only finger touches or eraser input take the measured width, and only in line mode;
             // everything else uses the configured pen thickness.
             pen.Thickness = (lineMode && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
-            pen.Brush = (byte)mode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Brush = mode == DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)) : new SolidColorBrush(Utility.TouchColor.GetColor(p1.Id));
 
             // Start and end are the same point, so the renderer draws a single round-capped dot
             // whose size is the pen thickness.
@@ -301,17 +301,17 @@ namespace MTDiagnosticTool
                 if (null == screen) return;
 
 
-                Point PL;
+                Point P1;
                 Point P2;
 
                 try
                 {
-                    PL = this.PointFromScreen(new Point((int)(p1.X * screen.DeviceBounds.Width), (int)(p1.Y * screen.DeviceBounds.Height)));
+                    P1 = this.PointFromScreen(new Point((int)(p1.X * screen.DeviceBounds.Width), (int)(p1.Y * screen.DeviceBounds.Height)));
                     P2 = this.PointFromScreen(new Point((int)(p2.X * screen.DeviceBounds.Width), (int)(p2.Y * screen.DeviceBounds.Height)));
 
-                    x1 = PL.X;
+                    x1 = P1.X;
                     x2 = P2.X;
-                    y1 = PL.Y;
+                    y1 = P1.Y;
                     y2 = P2.Y;
                 }
                 catch
@@ -322,7 +322,7 @@ namespace MTDiagnosticTool
                 HitTestResult HtResult;
                 // Points that do not hit this window are dropped, so touches outside the window
                 // leave no trace.
-                HtResult = WpfScreen.HitTest(Window.GetWindow(this), PL);
+                HtResult = WpfScreen.HitTest(Window.GetWindow(this), P1);
                 if (null == HtResult) return;
 
             }
@@ -357,7 +357,7 @@ namespace MTDiagnosticTool
             double start = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? w1 : penThickness;
             double end = (ThicknessEnabled && (p1.Type == TouchType.Touch || p1.Mode == StylusMode.Erase)) ? MillimetersToPixels(p2.Width) : penThickness;
 
-            pen.Brush = (byte)this.DrawColorMode == (byte)DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, (byte)0, (byte)0, (byte)0)) : new SolidColorBrush(Utility.TouchColor.GetColor((int)p1.Id));
+            pen.Brush = this.DrawColorMode == DrawColorMode.Black ? new SolidColorBrush(Color.FromArgb(255, 0, 0, 0)) : new SolidColorBrush(Utility.TouchColor.GetColor(p1.Id));
 
             DrawSurface.DrawLine(new Point(x1, y1), new Point(x2, y2), pen, p2.Type, p2.Mode, StylusEnabled, start, end);
         }

@@ -60,8 +60,7 @@ namespace MTDiagnosticTool
             }
 
             // Get handle on main Grid panel in popup window
-            Grid gridPanel = new Grid();
-            gridPanel = window.LayoutRoot;
+            Grid gridPanel = window.LayoutRoot;
 
             // Reset selection range to full when zoom out button is clicked
             if(gridPanel != null)
@@ -409,9 +408,9 @@ namespace MTDiagnosticTool
                         foreach (int ledIndex in ledBar.LedRange)
                         {
                                 // Limits are worked out and failures counted only when the setup
-                                // holds this camera and VisibilityUsage is 0. Otherwise the LEDs
+                                // holds this camera and VisibilityUsage is File. Otherwise the LEDs
                                 // are shown as they are and TotalFailedLeds stays 0.
-                                if (originalCamera != null && Settings.VisibilityUsage == 0)
+                                if (originalCamera != null && Settings.VisibilityUsage == VisibilityUsage.File)
                                 {
                                     // With UseLEDRangeValues, the device's stored limit wins when
                                     // it has one. Otherwise the limit is the reference Value times
@@ -460,7 +459,7 @@ namespace MTDiagnosticTool
             this.InitialSelectedCamera();
             // The returned result is not used; the popup is shown with this view model as its data
             // context.
-            bool? done = uiVisualizerService.Show("LedDataPopup", this, false, null);
+            uiVisualizerService.Show("LedDataPopup", this, false, null);
         }
     }
 }

@@ -29,14 +29,13 @@ namespace MTDiagnosticTool
                     return;
                 Grid grid = new Grid();
                 grid.RenderTransformOrigin = new Point(0.5, 0.5);
-                // An LEDOrientation of 0 mirrors the bars horizontally around the grid centre; any
+                // A Clockwise LEDOrientation mirrors the bars horizontally around the grid centre; any
                 // other value leaves them unmirrored.
-                grid.RenderTransform = ((byte)vm.Settings.LEDOrientation == 0) ? (Transform)new ScaleTransform(-1, 1) : new ScaleTransform(1, 1);
+                grid.RenderTransform = (vm.Settings.LEDOrientation == LEDOrientation.Clockwise) ? (Transform)new ScaleTransform(-1, 1) : new ScaleTransform(1, 1);
                 RowDefinition row = new RowDefinition() { Height = new GridLength(25, GridUnitType.Star) };
                 grid.RowDefinitions.Add(row);   // only using one row
 
                 //create columns
-                var cols = new ColumnDefinition[vm.SensorBars.Count];
                 // One equal-width star column per sensor bar, so four bars each get a quarter of
                 // the width.
                 for (int i = 0; i < vm.SensorBars.Count; i++)
@@ -49,15 +48,14 @@ namespace MTDiagnosticTool
                 LayoutRoot.Children.Add(grid);
                 foreach (var bar in vm.SensorBarsVM)
                 {
-                    var b = bar;        //need copy to avoid closure problems
                     var sbc = new SensorBarControl()
                     {
-                        DataContext = b
+                        DataContext = bar
                     };
                     Grid.SetRow(sbc, 1);
                     // The bar Id is used as its column index, so Ids are expected to run from zero
                     // up to the bar count minus one.
-                    Grid.SetColumn(sbc, b.Id);
+                    Grid.SetColumn(sbc, bar.Id);
                     grid.Children.Add(sbc);
                 }
             };

@@ -138,8 +138,7 @@ namespace MTDiagnosticTool
 
 		private double ConvertAreaToDiameter(double area)
 		{
-			var stylusDiameter = Math.Round((Math.Sqrt(area / Math.PI)*2), 1); 
-			return stylusDiameter;
+			return Math.Round((Math.Sqrt(area / Math.PI)*2), 1);
 		}
 
 		private double ConvertDiameterToArea(double diameter)
@@ -150,7 +149,7 @@ namespace MTDiagnosticTool
 			return (int)area;
 		}
 
-		private double GetMeanAverage()
+		private double GetMedian()
 		{
 			// This sorts touchWidthData in place, which changes the order that GetWeightedAverage
 			// weights by.

@@ -354,7 +354,7 @@ namespace MTDiagnosticTool
                     StartCalibrationCommand.Execute(null);
                     return;
                 }
-                ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+                CloseActivePopUpCommand.Execute(true);
             }
         }
         /// <summary>
@@ -428,7 +428,7 @@ namespace MTDiagnosticTool
         {
             Status = TestStatus.Passed;
             Mediator.Instance.NotifyColleagues<StylusCalibrationViewModel>("StylusCalibrationCompleteMessage", this);
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>
@@ -569,17 +569,17 @@ namespace MTDiagnosticTool
         {
 			// Only "StylusDraw" and "StylusErase" change the mode and labels; any other value,
 			// including null from a retry, keeps the previous ones.
-			string str = args as string;
+			string modeName = args as string;
 
-			if (!string.IsNullOrEmpty(str))
+			if (!string.IsNullOrEmpty(modeName))
 			{
-				if (str == "StylusDraw")
+				if (modeName == "StylusDraw")
 				{
 					Mode = StylusMode.Draw;
 					this.Name = "Stylus Calibration";
 					this.SizeName = "Stylus Size:   ";
 				}
-				else if (str == "StylusErase")
+				else if (modeName == "StylusErase")
 				{
 					Mode = StylusMode.Erase;
 					this.Name = "Eraser Calibration";
@@ -598,7 +598,7 @@ namespace MTDiagnosticTool
 			// popup just restarts its countdown.
 			if (!IsShowing)
 			{
-				bool? dialogResult = uiVisualizerService.Show("StylusCalibrationPopup", this, false, null);
+				uiVisualizerService.Show("StylusCalibrationPopup", this, false, null);
 			}
             else
             {
@@ -617,7 +617,7 @@ namespace MTDiagnosticTool
 			failMessage = (string) args;
 			IsShowing = false;
 			// Close Popup window
-			((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+			CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ namespace MTDiagnosticTool
         {
 			IsShowing = false;
 			Status = TestStatus.Idle;
-           ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+           CloseActivePopUpCommand.Execute(true);
         }
 
         /// <summary>

@@ -14,12 +14,9 @@ using MEFedMVVM.ViewModelLocator;
 using System.Windows.Media;
 using MTDiagnosticTool.Helpers;
 using NLog;
-using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using System.Windows.Media;
 using System.Windows.Threading;
-using System.Xml;
 using Polyline = System.Windows.Shapes.Polyline;
 
 namespace MTDiagnosticTool {
@@ -317,8 +314,7 @@ namespace MTDiagnosticTool {
         /// Fail the draw test if the mouse was not released withing the end point
         /// </summary>
         private void Fail(string msg) {
-            var status = Status;
-            if (status == TestStatus.Running) {
+            if (Status == TestStatus.Running) {
                 Status = TestStatus.Failed;
                 Message = msg;
 
@@ -478,7 +474,6 @@ namespace MTDiagnosticTool {
             
             XmlReader reader = XmlReader.Create(filePath);
             XmlDocument doc = new XmlDocument();
-            bool result;
             try {
             doc.Load(reader);
             XmlElement root = doc.DocumentElement;
@@ -550,7 +545,7 @@ namespace MTDiagnosticTool {
                 return;
 
             if (!IsShowing) {
-                var result = uiVisualizerService.Show("TestDrawPopup", this, false, null);
+                uiVisualizerService.Show("TestDrawPopup", this, false, null);
             } else {
                 InitVars();
             }
