@@ -471,7 +471,7 @@ namespace MTDiagnosticTool
         private void ExecuteFinishPageCommand(Object args)
         {
             // Update settings model
-            this.UpdadateSettingsConfigurationData();
+            this.UpdateSettingsConfigurationData();
 
             // Save data to config file
             Mediator.Instance.NotifyColleagues<SettingsModel>("SaveWizardConfigurationDataMessage", this.Settings);
@@ -527,7 +527,7 @@ namespace MTDiagnosticTool
         /// supplied by UpdateWizardConfigurationDataMessage. The Stylus fields are copied even when
         /// the Stylus page is hidden.
         /// </summary>
-        private void UpdadateSettingsConfigurationData()
+        private void UpdateSettingsConfigurationData()
         {
             Settings.TouchMacTransformEnable = pageOS.TouchMacTransformEnable;
 
@@ -610,7 +610,7 @@ namespace MTDiagnosticTool
         [MediatorMessageSink("UpdateSettingsConfigurationDataMessage")]
         private void UpdateSettingsConfigurationDataMessageSink(SettingsModel sM)
         {
-            this.UpdadateSettingsConfigurationData();
+            this.UpdateSettingsConfigurationData();
         }
 
         [MediatorMessageSink("UpdateWizardConfigurationDataMessage")]
