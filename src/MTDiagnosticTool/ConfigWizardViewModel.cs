@@ -608,15 +608,15 @@ namespace MTDiagnosticTool
         }
 
         [MediatorMessageSink("UpdateSettingsConfigurationDataMessage")]
-        private void UpdateSettingsConfigurationDataMessageSink(SettingsModel sM)
+        private void UpdateSettingsConfigurationDataMessageSink(SettingsModel settings)
         {
             this.UpdateSettingsConfigurationData();
         }
 
         [MediatorMessageSink("UpdateWizardConfigurationDataMessage")]
-        private void UpdateWizardConfigurationDataMessageSink(SettingsModel sM)
+        private void UpdateWizardConfigurationDataMessageSink(SettingsModel settings)
         {
-            this.Settings = sM;
+            this.Settings = settings;
 
             pageOS.TouchMacTransformEnable = Settings.TouchMacTransformEnable;
 
@@ -695,7 +695,7 @@ namespace MTDiagnosticTool
         #region Mediator Messages 2 test device
 
         [MediatorMessageSink("ResetDeviceTransformMatrixMessage")]
-        private void ResetDeviceTransformMatrixMessageSink(CalibrationViewModel cVM)
+        private void ResetDeviceTransformMatrixMessageSink(CalibrationViewModel calibrationViewModel)
         {
             // Nothing is sent unless a device is connected and its firmware is revision 6.0 or
             // later.
