@@ -65,7 +65,7 @@ namespace MTDiagnosticTool
             set
             {
                 if ((value >= 0) && (value <= 50))
-                    mouseDeadBand = (int)(value / 2);
+                    mouseDeadBand = value / 2;
 
                 NotifyPropertyChanged(mouseDeadBandChangeArgs);
                 NotifyPropertyChanged(mouseDeadBandRadiusChangeArgs);

@@ -181,7 +181,7 @@ namespace MTDiagnosticTool
 		public int MouseRightClickSensitivityEx {
 			get {
 				// Truncates rather than rounds. For example, 2.0 gives 20 and 0.29 gives 2.
-				return (int)(mouseRightClickSensitivity * (double)10.0);
+				return (int)(mouseRightClickSensitivity * 10.0);
 			}
 			set {
 				//boundary condition
@@ -191,7 +191,7 @@ namespace MTDiagnosticTool
 				// This writes the field directly, skipping the 3.0 clamp in
 				// MouseRightClickSensitivity. The cap of 30 above keeps the result at 3.0 or less.
 				// Example: 25 becomes 2.5.
-				mouseRightClickSensitivity = ((double)value / (double)(10.0));
+				mouseRightClickSensitivity = ((double)value / 10.0);
 				NotifyPropertyChanged(mouseRightClickSensitivityExChangeArgs);
 				NotifyPropertyChanged(mouseRightClickSensitivityChangeArgs);
 				NotifyPropertyChanged(mouseRightClickSensitivityPiePointChangeArgs);
@@ -204,15 +204,14 @@ namespace MTDiagnosticTool
 			get {
 				// Each sensitivity unit turns the pie edge by 30 degrees, starting from straight
 				// up (-90 degrees). 0 points up and 3.0 points right (0 degrees).
-				double anchor = 30.0 * mouseRightClickSensitivity * DEGTORAD - 90.0 * DEGTORAD;
+				double angle = 30.0 * mouseRightClickSensitivity * DEGTORAD - 90.0 * DEGTORAD;
 				// The pie has its center at (75,75) and a radius of 50. Example: sensitivity 2.0
 				// gives an angle of -30 degrees, so X = 75 + 43.3, truncated to 118.
-				int endX = (int)(75.0 + 50 * Math.Cos(anchor));
+				int endX = (int)(75.0 + 50 * Math.Cos(angle));
 				// Screen Y grows downward, so negative angles lie above the center. For 2.0, Y =
 				// 75 - 25 = 50.
-				int endY = (int)(75.0 + 50 * Math.Sin(anchor));
-				Point point = new Point(endX, endY);
-				return point;
+				int endY = (int)(75.0 + 50 * Math.Sin(angle));
+				return new Point(endX, endY);
 			}
 			// The setter is empty so a two-way binding can write back without effect. The point is
 			// computed only from sensitivity.
