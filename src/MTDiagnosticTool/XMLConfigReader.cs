@@ -894,7 +894,7 @@ namespace MTDiagnosticTool
                         {
                             // Unlike VisibilityUsage, an unknown name throws here instead of
                             // falling back, and the whole load fails.
-                            settings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), Convert.ToString(configElement.InnerText));
+                            settings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), configElement.InnerText);
                         }
                         break;
                     case "MouseMoveTrackMode":
@@ -915,7 +915,7 @@ namespace MTDiagnosticTool
                     case "ScreenRotation":
                         {
                             // An unknown name throws, the same as MouseMode.
-                            settings.ScreenRotation = (ScreenOrientation)Enum.Parse(typeof(ScreenOrientation), Convert.ToString(configElement.InnerText));
+                            settings.ScreenRotation = (ScreenOrientation)Enum.Parse(typeof(ScreenOrientation), configElement.InnerText);
                         }
                         break;
                     case "TouchTransformM11":
@@ -1016,10 +1016,8 @@ namespace MTDiagnosticTool
         /// and loads it over settings. Element names are ignored. Returns false when there are no
         /// children or loading throws.
         /// </summary>
-        public bool ApplyProfileToSettings(SettingsModel _settings, XmlNode profilesNode, string profileSel)
+        public bool ApplyProfileToSettings(SettingsModel settings, XmlNode profilesNode, string profileSel)
         {
-            SettingsModel settings = _settings;
-
             if (!profilesNode.HasChildNodes)
             {
                 return false;
@@ -1037,8 +1035,7 @@ namespace MTDiagnosticTool
                                 XmlAttribute profileName = profile.Attributes?["Name"];
                                 if (profileName != null)
                                 {
-                                    string profileValue = profileName.Value;
-                                    if (profileValue == profileSel)
+                                    if (profileName.Value == profileSel)
                                     {
                                         // If the profile itself contains a Profiles element, it is
                                         // returned and then ignored, so profiles do not nest.
