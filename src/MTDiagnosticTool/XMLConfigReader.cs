@@ -104,23 +104,23 @@ namespace MTDiagnosticTool
 
             try
             {
-                List<System.Version> filelist;
+                List<System.Version> sortedRevisions;
                 // FindLastIndex below returns the last index, in list order, whose version is at
                 // or below the firmware. The sort uses major then minor, so with folders 1.20 and
                 // 1.05 and firmware 1.30, 1.20 is chosen.
-                filelist = firmwareRevisions.OrderBy(x => x).ToList();
+                sortedRevisions = firmwareRevisions.OrderBy(x => x).ToList();
                 // Returns -1 when every folder is newer than the firmware, or when there are no
                 // folders. The range check below then skips the lookup and the method returns
                 // empty.
-                int count = filelist.FindLastIndex(delegate(System.Version d) { return  d <= firmwareVersion ; });            
+                int index = sortedRevisions.FindLastIndex(delegate(System.Version d) { return  d <= firmwareVersion ; });            
 
-                if ((count >= 0) && (count < filelist.Count))
+                if ((index >= 0) && (index < sortedRevisions.Count))
                 {
                     // Minor is formatted with two digits. Folder 1.5 therefore produces the path
                     // "1.05", which only exists if the folder on disk was named that way.
                     // Splitting "1.05" and then byte-parsing gives 5, so the round trip works only
                     // for zero-padded names.
-                    string configpath = System.IO.Path.Combine(path, string.Format("{0}.{1:00}\\{2}{3}.xml", filelist[count].Major, filelist[count].Minor, name, config));
+                    string configpath = System.IO.Path.Combine(path, string.Format("{0}.{1:00}\\{2}{3}.xml", sortedRevisions[index].Major, sortedRevisions[index].Minor, name, config));
                     if (System.IO.File.Exists(configpath))
                     {
                         return configpath;
