@@ -55,11 +55,9 @@ namespace MTDiagnosticTool
         /// <param name="e">The event data.</param>
         private void OnCentralThumbDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
-           double Upper = rangeSlder.UpperValue;
-
             // Enforce a floor of 20 on the upper value once a central drag ends. Values of 20 or
             // more are left as they are, so 15 becomes 20 and 35 stays 35.
-            if (Upper < 20)
+            if (rangeSlder.UpperValue < 20)
             {
                 rangeSlder.UpperValue = 20;
             }
@@ -96,11 +94,9 @@ namespace MTDiagnosticTool
 
         private void OnUpperThumbDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
-            double Upper = rangeSlder.UpperValue;
-
             // Same floor of 20 as after a central drag, applied when only the upper thumb is
             // released.
-            if (Upper < 20)
+            if (rangeSlder.UpperValue < 20)
             {
                 rangeSlder.UpperValue = 20;
             }
