@@ -38,10 +38,10 @@ namespace MTDiagnosticTool
         ScreenOrientation mode;
         string src;
 
-        public ScreenRotationMode(ScreenOrientation or, string img) 
+        public ScreenRotationMode(ScreenOrientation orientation, string icon) 
         {
-            this.mode = or;
-            this.src = img;
+            this.mode = orientation;
+            this.src = icon;
         }
 
         public string Icon
