@@ -132,7 +132,7 @@ namespace MTDiagnosticTool
 
                     string line;
                     XMLDevice xd = new XMLDevice();
-                    List<string[]> Lists = new List<string[]>();
+                    List<string[]> rows = new List<string[]>();
                     StreamReader file = null;
                     XmlTextWriter writer;
 
@@ -144,10 +144,10 @@ namespace MTDiagnosticTool
                             // The split is a plain comma split with no quoting, so a field
                             // containing a comma shifts every later column.
                             string[] items = line.Trim().Split(',');
-                            Lists.Add(items);
+                            rows.Add(items);
                         }
 
-                        foreach (string[] items in Lists)
+                        foreach (string[] items in rows)
                         {
                             // Every row overwrites Type, so the Device gets the Type of the last
                             // row read.
@@ -310,15 +310,15 @@ namespace MTDiagnosticTool
 
                         string line;
                         XMLDevice xd = new XMLDevice();
-                        List<string[]> Lists = new List<string[]>();
+                        List<string[]> rows = new List<string[]>();
                         file = new StreamReader(this.FileName);
                         while ((line = file.ReadLine()) != null)
                         {
                             string[] items = line.Trim().Split(',');
-                            Lists.Add(items);
+                            rows.Add(items);
                         }
 
-                        foreach (string[] items in Lists)
+                        foreach (string[] items in rows)
                         {
                             xd.Type = items[0];
                             // Only Types longer than 11 characters change the name. Dashes are
