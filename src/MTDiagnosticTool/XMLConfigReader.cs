@@ -104,23 +104,23 @@ namespace MTDiagnosticTool
 
             try
             {
-                List<System.Version> filelist;
+                List<System.Version> sortedRevisions;
                 // FindLastIndex below returns the last index, in list order, whose version is at
                 // or below the firmware. The sort uses major then minor, so with folders 1.20 and
                 // 1.05 and firmware 1.30, 1.20 is chosen.
-                filelist = firmwareRevisions.OrderBy(x => x).ToList();
+                sortedRevisions = firmwareRevisions.OrderBy(x => x).ToList();
                 // Returns -1 when every folder is newer than the firmware, or when there are no
                 // folders. The range check below then skips the lookup and the method returns
                 // empty.
-                int count = filelist.FindLastIndex(delegate(System.Version d) { return  d <= firmwareVersion ; });            
+                int index = sortedRevisions.FindLastIndex(delegate(System.Version d) { return  d <= firmwareVersion ; });            
 
-                if ((count >= 0) && (count < filelist.Count))
+                if ((index >= 0) && (index < sortedRevisions.Count))
                 {
                     // Minor is formatted with two digits. Folder 1.5 therefore produces the path
                     // "1.05", which only exists if the folder on disk was named that way.
                     // Splitting "1.05" and then byte-parsing gives 5, so the round trip works only
                     // for zero-padded names.
-                    string configpath = System.IO.Path.Combine(path, string.Format("{0}.{1:00}\\{2}{3}.xml", filelist[count].Major, filelist[count].Minor, name, config));
+                    string configpath = System.IO.Path.Combine(path, string.Format("{0}.{1:00}\\{2}{3}.xml", sortedRevisions[index].Major, sortedRevisions[index].Minor, name, config));
                     if (System.IO.File.Exists(configpath))
                     {
                         return configpath;
@@ -894,7 +894,7 @@ namespace MTDiagnosticTool
                         {
                             // Unlike VisibilityUsage, an unknown name throws here instead of
                             // falling back, and the whole load fails.
-                            settings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), Convert.ToString(configElement.InnerText));
+                            settings.MouseMode = (MouseMode)Enum.Parse(typeof(MouseMode), configElement.InnerText);
                         }
                         break;
                     case "MouseMoveTrackMode":
@@ -915,7 +915,7 @@ namespace MTDiagnosticTool
                     case "ScreenRotation":
                         {
                             // An unknown name throws, the same as MouseMode.
-                            settings.ScreenRotation = (ScreenOrientation)Enum.Parse(typeof(ScreenOrientation), Convert.ToString(configElement.InnerText));
+                            settings.ScreenRotation = (ScreenOrientation)Enum.Parse(typeof(ScreenOrientation), configElement.InnerText);
                         }
                         break;
                     case "TouchTransformM11":
@@ -1016,10 +1016,8 @@ namespace MTDiagnosticTool
         /// and loads it over settings. Element names are ignored. Returns false when there are no
         /// children or loading throws.
         /// </summary>
-        public bool ApplyProfileToSettings(SettingsModel _settings, XmlNode profilesNode, string profileSel)
+        public bool ApplyProfileToSettings(SettingsModel settings, XmlNode profilesNode, string profileSel)
         {
-            SettingsModel settings = _settings;
-
             if (!profilesNode.HasChildNodes)
             {
                 return false;
@@ -1037,8 +1035,7 @@ namespace MTDiagnosticTool
                                 XmlAttribute profileName = profile.Attributes?["Name"];
                                 if (profileName != null)
                                 {
-                                    string profileValue = profileName.Value;
-                                    if (profileValue == profileSel)
+                                    if (profileName.Value == profileSel)
                                     {
                                         // If the profile itself contains a Profiles element, it is
                                         // returned and then ignored, so profiles do not nest.
