@@ -258,13 +258,9 @@ namespace Telrero.USBLib
 
         public bool SetPowerMode(byte[] data)
         {
-            byte[] buffer = data;
-
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
-
             if (connectedToDriver)
             {
-                return device.WriteFeatureData(buffer);
+                return device.WriteFeatureData(data);
             }
             return false;
         }
@@ -278,8 +274,6 @@ namespace Telrero.USBLib
             // This is parsed with InvariantCulture because RevisionNumber is built with a "."
             // separator. When disconnected it is "0.00", so the 0x03 to 0x1F prefixing is skipped.
             double rev = Double.Parse(RevisionNumber, CultureInfo.InvariantCulture);
-
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
 
             /* 
               0x8C Support Code. 1 will fix the lenth to 128 bytes.
@@ -313,7 +307,6 @@ namespace Telrero.USBLib
         {
             double rev = Double.Parse(RevisionNumber, CultureInfo.InvariantCulture);
 
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
             // The condition must match the one in WriteFeatureReport, because the 0xff handshake
             // packet built below passes through that method and gets re-prefixed with 0x20 there.
             if ((rev >= 7 && data[0] >= 0x03 && data[0] < 0x20) || data[0] == 0xff || data[0] == 0xfd || data[0] == 0xfe)
@@ -377,8 +370,6 @@ namespace Telrero.USBLib
         */
         public bool ReadFeatureReport(byte[] data)
         {
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
-
             if (connectedToDriver)
             {
                 return device.ReadFeatureData(data);
@@ -1252,7 +1243,6 @@ namespace Telrero.USBLib
                     RunWorkerCompleted(this, new WorkerBusyEventArgs(true));
 
                 var arg = e.Argument as byte[];
-                var outData = new HidReport(arg.Length, new HidDeviceData(arg, HidDeviceData.ReadStatus.NoDataRead));
                 device.WriteFeatureData(arg);
             }
             // The AutoResetEvent is signalled whether or not anything was written, including when
