@@ -321,7 +321,7 @@ namespace Telrero.USBLib
                   */
 
                 // Send request to Read
-                byte[] writePacket = new byte[(int)OutFeatureReport.Output.GetLength()];
+                byte[] writePacket = new byte[OutFeatureReport.Output.GetLength()];
                 writePacket[0] = 0xff;
                 writePacket[1] = data[0];
 
@@ -755,7 +755,7 @@ namespace Telrero.USBLib
             // Byte 62 is the packet sequence number. Each packet carries up to 10 contacts, so
             // packet n covers contact ids n*10 to n*10+9. For example, packet 2 slot 3 becomes id
             // 23.
-            packetCount = buffer[62];
+            packetCount = buffer[PACKET_LAST_BYTE];
 
             maxContacts = USBTOUCH_NUMPKTS_LEGACY;
            // Contact ids are global across packets rather than per packet, so the same slot in
@@ -1006,12 +1006,12 @@ namespace Telrero.USBLib
                     // Each Setup report replaces the whole configuration. Any earlier SensorBar or
                     // Camera objects, and the LED data gathered for them, are dropped.
                     DeviceConfiguration = new Configuration();
-                    DeviceConfiguration.Rows = (int)buff[2];
-                    DeviceConfiguration.Columns = (int)buff[3];
-                    DeviceConfiguration.CamerasPerSensorBar = (int)buff[4];
-                    DeviceConfiguration.HorizontalLeds = (int)buff[5];
-                    DeviceConfiguration.VerticalLeds = (int)buff[6];
-                    DeviceConfiguration.CornerLeds = (int)buff[7];
+                    DeviceConfiguration.Rows = buff[2];
+                    DeviceConfiguration.Columns = buff[3];
+                    DeviceConfiguration.CamerasPerSensorBar = buff[4];
+                    DeviceConfiguration.HorizontalLeds = buff[5];
+                    DeviceConfiguration.VerticalLeds = buff[6];
+                    DeviceConfiguration.CornerLeds = buff[7];
                     // This is the total LED count seen by each camera: the vertical LEDs on both
                     // sides per row, the horizontal LEDs per column, and two groups of corner
                     // LEDs. For example, with Rows=1, VerticalLeds=40, Columns=2,
@@ -1062,7 +1062,7 @@ namespace Telrero.USBLib
                         {
                             SensorBarStatus status = (SensorBarStatus)buff[i + 2];
                             if (status != SensorBarStatus.CalibrationDone &&
-                                (byte)status != 0 &&
+                                status != SensorBarStatus.Unconfigured &&
                                 status != SensorBarStatus.CalibrationTimeout &&
                                 status != SensorBarStatus.DFUMode &&
                                 status != SensorBarStatus.NoCommunication)
@@ -1196,7 +1196,7 @@ namespace Telrero.USBLib
                         // bits are the sensor value.
                         Int16 sensorValue = ((short)(((buff[localCount * 2 + 5] << 8) + buff[localCount * 2 + 6]) & 0x7FFF));
                         // shift to 32bit boundary to get the sign bit
-                        bool visibility = (((buff[localCount * 2 + 5]) & 0x80) == 0x80) ? true : false;
+                        bool visibility = (buff[localCount * 2 + 5] & 0x80) == 0x80;
 
                         if (camera.Leds.ContainsKey(ledId))
                         {
@@ -1288,8 +1288,8 @@ namespace Telrero.USBLib
                 }
                 if (!bgWorker.IsBusy)
                 {
-                    byte[] packet = new byte[(int)OutFeatureReport.ResetCalibration.GetLength()];
-                    packet[0] = 0x88;
+                    byte[] packet = new byte[OutFeatureReport.ResetCalibration.GetLength()];
+                    packet[0] = (byte)OutFeatureReport.ResetCalibration;
                     bgWorker.RunWorkerAsync(packet);
                 }
             }
@@ -1316,8 +1316,8 @@ namespace Telrero.USBLib
                 }
                 if (!bgWorker.IsBusy)
                 {
-                    byte[] packet = new byte[(int)OutFeatureReport.Reset.GetLength()];
-                    packet[0] = 0x89;
+                    byte[] packet = new byte[OutFeatureReport.Reset.GetLength()];
+                    packet[0] = (byte)OutFeatureReport.Reset;
                     bgWorker.RunWorkerAsync(packet);
                 }
             }
@@ -1354,8 +1354,8 @@ namespace Telrero.USBLib
                     }
                     if (!bgWorker.IsBusy)
                     {
-                        byte[] packet = new byte[(int)OutFeatureReport.Setup.GetLength()];
-                        packet[0] = 0x55;
+                        byte[] packet = new byte[OutFeatureReport.Setup.GetLength()];
+                        packet[0] = (byte)OutFeatureReport.Setup;
                         bgWorker.RunWorkerAsync(packet);
                     }
                 }
