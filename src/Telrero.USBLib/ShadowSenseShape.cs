@@ -86,8 +86,7 @@ namespace Telrero.USBLib
             string points = string.Empty;
             foreach (Point point in this.Vertices)
             {
-                string tmp = string.Format(" Vertex:  X: {0} Y:{1}", point.X, point.Y);
-                points += tmp;
+                points += string.Format(" Vertex:  X: {0} Y:{1}", point.X, point.Y);
             }     
             return string.Format("Shape ID={0} Vertices:{1} Width={2} Height={3} Type={4} {5}", Id, VertexCount, Width, Height, Type, points);
         }

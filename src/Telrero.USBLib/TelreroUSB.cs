@@ -887,8 +887,7 @@ namespace Telrero.USBLib
                 position_y = (buffer[i * 6 + 2] << 8) | buffer[i * 6 + 3];
                 contactWidth = (buffer[i * 6 + 4] << 8) | buffer[i * 6 + 5];
 
-                String strLog = String.Format(",{0:D4},{1:D4},{2:D4}", position_x, position_y, contactWidth);
-                streamPositionLog.Write(strLog);
+                streamPositionLog.Write(String.Format(",{0:D4},{1:D4},{2:D4}", position_x, position_y, contactWidth));
 
             }
 
@@ -1111,8 +1110,7 @@ namespace Telrero.USBLib
                 //Store the x and y positions and the contact width 
                 coord_x = ((buffer[i * 4 + 0] << 24) | (buffer[i * 4 + 1] << 16) | (buffer[i * 4 + 2] << 8) | buffer[i * 4 + 3]);
 
-                String strLog = String.Format(",{0:D10}", coord_x);
-                streamRawLog.Write(strLog);
+                streamRawLog.Write(String.Format(",{0:D10}", coord_x));
                 // A zero last word marks the end of a frame, which is when the line is ended.
                 if (i == (packets - 1) && coord_x == 0)
                 {
@@ -1142,8 +1140,7 @@ namespace Telrero.USBLib
                 // The angle is a signed 16-bit big-endian value. 31 values cover bytes 0 to 61.
                 angle = (short)((buffer[i * 2 + 0] << 8) | buffer[i * 2 + 1]);
 
-                String strLog = String.Format(",{0:D4}", angle);
-                streamAngleLog.Write(strLog);
+                streamAngleLog.Write(String.Format(",{0:D4}", angle));
                 if (i == (30) && angle == 0)
                 {
                     streamAngleLog.WriteLine("");
