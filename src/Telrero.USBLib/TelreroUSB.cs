@@ -403,7 +403,7 @@ namespace Telrero.USBLib
             {
                 //Determined operating system
                 //Determine if we need the 32 or 64bit devcon drivers
-                bool OS = Is64BitOperatingSystem();
+                bool is64Bit = Is64BitOperatingSystem();
 
                 //Check for devcon
                 string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -434,7 +434,7 @@ namespace Telrero.USBLib
                 /*When in manual mode the installer is just our 
                  * wrapper for the original IVT uninstaller for our devices
                 */
-                if (OS)
+                if (is64Bit)
                     uninstallerStartInfo.FileName = devconStartInfo.FileName = "devcon64.exe";
                 else
                     uninstallerStartInfo.FileName = devconStartInfo.FileName = "devcon32.exe";
@@ -505,7 +505,7 @@ namespace Telrero.USBLib
             {
                 //Determined operating system
                 //Determine if we need the 32 or 64bit devcon drivers
-                bool OS = Is64BitOperatingSystem();
+                bool is64Bit = Is64BitOperatingSystem();
 
                 //Check for devcon
                 string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -522,7 +522,7 @@ namespace Telrero.USBLib
                 /*When in manual mode the a manual uninstaller is just
                  * slightly modified from that provided by IVT
                 */
-                if (OS)
+                if (is64Bit)
                     startInfo.FileName = dir + "\\USBUninstaller64.exe";
                 else
                     startInfo.FileName = dir + "\\USBUninstaller32.exe";
@@ -932,7 +932,7 @@ namespace Telrero.USBLib
             int id = 0;
             int width = 0;
             int height = 0;
-            int val = 0;
+            int diagonal = 0;
             ShapeType shapeType;
             ShadowSenseShape ss = null;
             // 0xAA marks a valid shape record. Any other value yields null and no event.
@@ -969,7 +969,7 @@ namespace Telrero.USBLib
                 }
                 else
                 {
-                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, val, vertices, touches.ContainsKey(id) ? new Point(touches[id].X, touches[id].Y) : new Point());
+                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, diagonal, vertices, touches.ContainsKey(id) ? new Point(touches[id].X, touches[id].Y) : new Point());
                     // A shape is stored only if its touch exists. A shape that arrives before its
                     // touch down is still returned once but not kept.
                     if (touches.ContainsKey(id))
@@ -1015,7 +1015,7 @@ namespace Telrero.USBLib
                     // sides per row, the horizontal LEDs per column, and two groups of corner
                     // LEDs. For example, with Rows=1, VerticalLeds=40, Columns=2,
                     // HorizontalLeds=60 and CornerLeds=4, the total is 80+120+8=208.
-                    int ct = DeviceConfiguration.Rows * DeviceConfiguration.VerticalLeds * 2 + DeviceConfiguration.Columns * DeviceConfiguration.HorizontalLeds + DeviceConfiguration.CornerLeds * 2;
+                    int totalLeds = DeviceConfiguration.Rows * DeviceConfiguration.VerticalLeds * 2 + DeviceConfiguration.Columns * DeviceConfiguration.HorizontalLeds + DeviceConfiguration.CornerLeds * 2;
                     for (int i = 0; i < DeviceConfiguration.Columns; i++)
                     {
                         SensorBar sensorBar = new SensorBar(i);
@@ -1026,7 +1026,7 @@ namespace Telrero.USBLib
                             // ParseCameraData relies on when it divides by CamerasPerSensorBar.
                             if (buff[i * DeviceConfiguration.CamerasPerSensorBar + 8 + j] > 0)
                             {
-                                sensorBar.Cameras.Add(new Camera(i * DeviceConfiguration.CamerasPerSensorBar + j, ct));
+                                sensorBar.Cameras.Add(new Camera(i * DeviceConfiguration.CamerasPerSensorBar + j, totalLeds));
                                 DeviceConfiguration.ActiveCameras++;
                             }
                         }
@@ -1102,17 +1102,17 @@ namespace Telrero.USBLib
             }
             int elapsed_time = System.Environment.TickCount & int.MaxValue;
             streamRawLog.Write(String.Format("{0}", elapsed_time));
-            int coord_x;
+            int rawValue;
             // A raw packet holds 15 big-endian 32-bit words, covering bytes 0 to 59.
             int packets = 15;
             for (int i = 0; i < (packets); i++)
             {
                 //Store the x and y positions and the contact width 
-                coord_x = ((buffer[i * 4 + 0] << 24) | (buffer[i * 4 + 1] << 16) | (buffer[i * 4 + 2] << 8) | buffer[i * 4 + 3]);
+                rawValue = ((buffer[i * 4 + 0] << 24) | (buffer[i * 4 + 1] << 16) | (buffer[i * 4 + 2] << 8) | buffer[i * 4 + 3]);
 
-                streamRawLog.Write(String.Format(",{0:D10}", coord_x));
+                streamRawLog.Write(String.Format(",{0:D10}", rawValue));
                 // A zero last word marks the end of a frame, which is when the line is ended.
-                if (i == (packets - 1) && coord_x == 0)
+                if (i == (packets - 1) && rawValue == 0)
                 {
                     streamRawLog.WriteLine("");
                 }
