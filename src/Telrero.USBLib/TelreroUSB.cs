@@ -746,34 +746,34 @@ namespace Telrero.USBLib
             int position_x;
             int position_y;
             int contactWidth;
-            int packetIndex;
+            int contactId;
             #endregion
 
             int contactNum = 0;
-            int packetCount = 0;
+            int packetNumber = 0;
           
             // Byte 62 is the packet sequence number. Each packet carries up to 10 contacts, so
             // packet n covers contact ids n*10 to n*10+9. For example, packet 2 slot 3 becomes id
             // 23.
-            packetCount = buffer[PACKET_LAST_BYTE];
+            packetNumber = buffer[PACKET_LAST_BYTE];
 
             maxContacts = USBTOUCH_NUMPKTS_LEGACY;
            // Contact ids are global across packets rather than per packet, so the same slot in
            // different packets never collides in the touches dictionary.
-           contactNum =  packetCount * USBTOUCH_NUMPKTS_LEGACY;
+           contactNum =  packetNumber * USBTOUCH_NUMPKTS_LEGACY;
             if (contactNum > maxContacts)
                 maxContacts = contactNum;
             
          
             double x;
             double y;
-            Touch temp;
+            Touch touch;
 
             // The loop is bounded by 10 slots of 6 bytes each, which covers bytes 0 to 59. Bytes
             // 60 and 61 are only logged, and byte 62 is the sequence number.
             for (int i = 0; i < USBTOUCH_NUMPKTS_LEGACY && i < maxContacts; ++i)
             {
-                packetIndex = contactNum + i;
+                contactId = contactNum + i;
                 //Store the x and y positions and the contact width 
                 position_x = (buffer[i * 6 + 0] << 8) | buffer[i * 6 + 1];
                 position_y = (buffer[i * 6 + 2] << 8) | buffer[i * 6 + 3];
@@ -787,28 +787,28 @@ namespace Telrero.USBLib
                 if (position_x != 4095 || position_y != 4095 || contactWidth != 4095)
                 {
                     //A touch already exist, update accordingly
-                    if (touches.TryGetValue(packetIndex, out temp))
+                    if (touches.TryGetValue(contactId, out touch))
                     {
                         //Moving touch: Update the attributes and fire move event
                         if (contactWidth != 0)
                         {
-                            temp.X = x;
-                            temp.Y = y;
+                            touch.X = x;
+                            touch.Y = y;
                             // The low 13 bits hold the contact size. The top three bits are flags
                             // decoded below: bits 15 and 14 for type, bit 14 for eraser, and bit
                             // 13 for hover.
-                            temp.Width = contactWidth & 0x1FFF;
-                            temp.State = TouchState.TouchMove;
-                            temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                            temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                            temp.Hover = (contactWidth & 0x2000) > 0;
+                            touch.Width = contactWidth & 0x1FFF;
+                            touch.State = TouchState.TouchMove;
+                            touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                            touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                            touch.Hover = (contactWidth & 0x2000) > 0;
                             
                             //Update shape center match with touch 
-                            if (shapes.ContainsKey(packetIndex))
-                                shapes[packetIndex].TouchPoint = new Point(temp.X, temp.Y);
+                            if (shapes.ContainsKey(contactId))
+                                shapes[contactId].TouchPoint = new Point(touch.X, touch.Y);
 
                             if (TouchMoveEvent != null)
-                                TouchMoveEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                                TouchMoveEvent(this, new TelreroTouchEventArgs(touch.Clone()));
                         }
                     }
 
@@ -819,54 +819,54 @@ namespace Telrero.USBLib
                     */
                     else
                     {
-                        temp = new Touch();
-                        temp.Id = packetIndex;
-                        temp.X = x;
-                        temp.Y = y;
-                        temp.Width = contactWidth & 0x1FFF;
+                        touch = new Touch();
+                        touch.Id = contactId;
+                        touch.X = x;
+                        touch.Y = y;
+                        touch.Width = contactWidth & 0x1FFF;
                         // The touch is added before the down event fires, so a handler that
                         // re-enters will already find the id present.
-                        touches.Add(packetIndex, temp);
+                        touches.Add(contactId, touch);
 
-                        temp.State = TouchState.TouchDown;
+                        touch.State = TouchState.TouchDown;
 
-                        temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                        temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                        temp.Hover = (contactWidth & 0x2000) > 0;
+                        touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                        touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                        touch.Hover = (contactWidth & 0x2000) > 0;
                         
                         if (TouchDownEvent != null)
-                            TouchDownEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                            TouchDownEvent(this, new TelreroTouchEventArgs(touch.Clone()));
                     }
                 }
                 //Remove the touch and fire events
                 //This is encoded in firmware as well, touch up singnals even if no touch
                 //is detected so this method filters out the important touches
                 //Empty Packet, assumed up
-                else if (touches.TryGetValue(packetIndex, out temp))
+                else if (touches.TryGetValue(contactId, out touch))
                 {
-                    temp.X = 0;
-                    temp.Y = 0;
-                    temp.Width = 0;
-                    temp.State = TouchState.TouchUp;
-                    temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                    temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                    temp.Hover = (contactWidth & 0x2000) > 0;
+                    touch.X = 0;
+                    touch.Y = 0;
+                    touch.Width = 0;
+                    touch.State = TouchState.TouchUp;
+                    touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                    touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                    touch.Hover = (contactWidth & 0x2000) > 0;
                  
                     if (TouchUpEvent != null)
-                        TouchUpEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                        TouchUpEvent(this, new TelreroTouchEventArgs(touch.Clone()));
 
                     //If there's a shape that coincide with this 
                     //point pass it to the ShapeUpEvent
-                    if (shapes.ContainsKey(packetIndex))
+                    if (shapes.ContainsKey(contactId))
                     {
                         if (ShapeUpEvent != null)
-                            ShapeUpEvent(this, new TelreroShapeEventArgs(shapes[packetIndex]));
+                            ShapeUpEvent(this, new TelreroShapeEventArgs(shapes[contactId]));
 
                         // The shape is removed only after ShapeUpEvent has been raised, so
                         // handlers still receive the shape object.
-                        shapes.Remove(packetIndex);
+                        shapes.Remove(contactId);
                     }
-                    touches.Remove(packetIndex);
+                    touches.Remove(contactId);
                 }
             }
 
