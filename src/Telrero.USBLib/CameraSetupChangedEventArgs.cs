@@ -12,10 +12,10 @@ namespace Telrero.USBLib
 
         public Camera Camera;
 
-        public CameraSetupChangedEventArgs(Camera ws)
+        public CameraSetupChangedEventArgs(Camera camera)
         {
 
-            this.Camera = ws;
+            this.Camera = camera;
 
         }
     }

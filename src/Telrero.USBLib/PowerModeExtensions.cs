@@ -9,10 +9,10 @@ namespace Telrero.USBLib
         /// <summary>
         /// NotAvailable and any value outside the enum fall to "Unknown mode" instead of throwing.
         /// </summary>
-        public static string GetDescription(this DevicePowerMode id)
+        public static string GetDescription(this DevicePowerMode mode)
         {
 
-            switch (id)
+            switch (mode)
             {
 
                 case DevicePowerMode.Active:

@@ -12,10 +12,10 @@ namespace Telrero.USBLib
         /// Every named SensorBarStatus has a text here, so a new enum member needs a case or it
         /// will throw.
         /// </summary>
-        public static string GetShortDescription(this SensorBarStatus id)
+        public static string GetShortDescription(this SensorBarStatus status)
         {
 
-            switch (id)
+            switch (status)
             {
 
                 case SensorBarStatus.Unconfigured:

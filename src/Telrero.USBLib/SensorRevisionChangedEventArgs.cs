@@ -11,10 +11,10 @@ namespace Telrero.USBLib
 
         public Configuration Configuration;
 
-        public SensorRevisionChangedEventArgs(Configuration ws)
+        public SensorRevisionChangedEventArgs(Configuration configuration)
         {
 
-            this.Configuration = ws;
+            this.Configuration = configuration;
 
         }
     }

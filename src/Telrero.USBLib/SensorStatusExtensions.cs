@@ -8,9 +8,9 @@ namespace Telrero.USBLib
     public static class SensorStatusExtensions
     {
 
-        public static string GetDescription(this SensorStatus id)
+        public static string GetDescription(this SensorStatus status)
         {
-            switch (id)
+            switch (status)
             {
 
                 case SensorStatus.OK:

@@ -14,10 +14,10 @@ namespace Telrero.USBLib
 
         public int Id;
 
-        public SetupChangedEventArgs(Configuration ws)
+        public SetupChangedEventArgs(Configuration configuration)
         {
 
-            this.Configuration = ws;
+            this.Configuration = configuration;
 
         }
     }

@@ -13,10 +13,10 @@ namespace Telrero.USBLib
 
         public Touch Touch;
 
-        public TelreroTouchEventArgs(Touch t)
+        public TelreroTouchEventArgs(Touch touch)
         {
 
-            this.Touch = t;
+            this.Touch = touch;
         }
 
     }

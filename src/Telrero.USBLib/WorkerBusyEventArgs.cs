@@ -10,9 +10,9 @@ namespace Telrero.USBLib
 
         public bool Busy;
 
-        public WorkerBusyEventArgs(bool t)
+        public WorkerBusyEventArgs(bool busy)
         {
-            Busy = t;
+            Busy = busy;
         }
     }
 }
