@@ -410,7 +410,6 @@ namespace Telrero.USBLib
 
                 //Convert VID and PID to hex to pass into the command line
                 string VID = String.Format("{0:X}", VendorId);
-                string PID = String.Format("{0:X}", ProductId);
 
                 //Create a new process and start info
                 //Process
