@@ -258,13 +258,9 @@ namespace Telrero.USBLib
 
         public bool SetPowerMode(byte[] data)
         {
-            byte[] buffer = data;
-
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
-
             if (connectedToDriver)
             {
-                return device.WriteFeatureData(buffer);
+                return device.WriteFeatureData(data);
             }
             return false;
         }
@@ -278,8 +274,6 @@ namespace Telrero.USBLib
             // This is parsed with InvariantCulture because RevisionNumber is built with a "."
             // separator. When disconnected it is "0.00", so the 0x03 to 0x1F prefixing is skipped.
             double rev = Double.Parse(RevisionNumber, CultureInfo.InvariantCulture);
-
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
 
             /* 
               0x8C Support Code. 1 will fix the lenth to 128 bytes.
@@ -313,7 +307,6 @@ namespace Telrero.USBLib
         {
             double rev = Double.Parse(RevisionNumber, CultureInfo.InvariantCulture);
 
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
             // The condition must match the one in WriteFeatureReport, because the 0xff handshake
             // packet built below passes through that method and gets re-prefixed with 0x20 there.
             if ((rev >= 7 && data[0] >= 0x03 && data[0] < 0x20) || data[0] == 0xff || data[0] == 0xfd || data[0] == 0xfe)
@@ -328,7 +321,7 @@ namespace Telrero.USBLib
                   */
 
                 // Send request to Read
-                byte[] writePacket = new byte[(int)OutFeatureReport.Output.GetLength()];
+                byte[] writePacket = new byte[OutFeatureReport.Output.GetLength()];
                 writePacket[0] = 0xff;
                 writePacket[1] = data[0];
 
@@ -377,8 +370,6 @@ namespace Telrero.USBLib
         */
         public bool ReadFeatureReport(byte[] data)
         {
-            var outData = new HidReport(data.Length, new HidDeviceData(data, HidDeviceData.ReadStatus.NoDataRead));
-
             if (connectedToDriver)
             {
                 return device.ReadFeatureData(data);
@@ -412,14 +403,13 @@ namespace Telrero.USBLib
             {
                 //Determined operating system
                 //Determine if we need the 32 or 64bit devcon drivers
-                bool OS = Is64BitOperatingSystem();
+                bool is64Bit = Is64BitOperatingSystem();
 
                 //Check for devcon
                 string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 //Convert VID and PID to hex to pass into the command line
                 string VID = String.Format("{0:X}", VendorId);
-                string PID = String.Format("{0:X}", ProductId);
 
                 //Create a new process and start info
                 //Process
@@ -443,7 +433,7 @@ namespace Telrero.USBLib
                 /*When in manual mode the installer is just our 
                  * wrapper for the original IVT uninstaller for our devices
                 */
-                if (OS)
+                if (is64Bit)
                     uninstallerStartInfo.FileName = devconStartInfo.FileName = "devcon64.exe";
                 else
                     uninstallerStartInfo.FileName = devconStartInfo.FileName = "devcon32.exe";
@@ -514,7 +504,7 @@ namespace Telrero.USBLib
             {
                 //Determined operating system
                 //Determine if we need the 32 or 64bit devcon drivers
-                bool OS = Is64BitOperatingSystem();
+                bool is64Bit = Is64BitOperatingSystem();
 
                 //Check for devcon
                 string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -531,7 +521,7 @@ namespace Telrero.USBLib
                 /*When in manual mode the a manual uninstaller is just
                  * slightly modified from that provided by IVT
                 */
-                if (OS)
+                if (is64Bit)
                     startInfo.FileName = dir + "\\USBUninstaller64.exe";
                 else
                     startInfo.FileName = dir + "\\USBUninstaller32.exe";
@@ -755,34 +745,34 @@ namespace Telrero.USBLib
             int position_x;
             int position_y;
             int contactWidth;
-            int packetIndex;
+            int contactId;
             #endregion
 
             int contactNum = 0;
-            int packetCount = 0;
+            int packetNumber = 0;
           
             // Byte 62 is the packet sequence number. Each packet carries up to 10 contacts, so
             // packet n covers contact ids n*10 to n*10+9. For example, packet 2 slot 3 becomes id
             // 23.
-            packetCount = buffer[62];
+            packetNumber = buffer[PACKET_LAST_BYTE];
 
             maxContacts = USBTOUCH_NUMPKTS_LEGACY;
            // Contact ids are global across packets rather than per packet, so the same slot in
            // different packets never collides in the touches dictionary.
-           contactNum =  packetCount * USBTOUCH_NUMPKTS_LEGACY;
+           contactNum =  packetNumber * USBTOUCH_NUMPKTS_LEGACY;
             if (contactNum > maxContacts)
                 maxContacts = contactNum;
             
          
             double x;
             double y;
-            Touch temp;
+            Touch touch;
 
             // The loop is bounded by 10 slots of 6 bytes each, which covers bytes 0 to 59. Bytes
             // 60 and 61 are only logged, and byte 62 is the sequence number.
             for (int i = 0; i < USBTOUCH_NUMPKTS_LEGACY && i < maxContacts; ++i)
             {
-                packetIndex = contactNum + i;
+                contactId = contactNum + i;
                 //Store the x and y positions and the contact width 
                 position_x = (buffer[i * 6 + 0] << 8) | buffer[i * 6 + 1];
                 position_y = (buffer[i * 6 + 2] << 8) | buffer[i * 6 + 3];
@@ -796,28 +786,28 @@ namespace Telrero.USBLib
                 if (position_x != 4095 || position_y != 4095 || contactWidth != 4095)
                 {
                     //A touch already exist, update accordingly
-                    if (touches.TryGetValue(packetIndex, out temp))
+                    if (touches.TryGetValue(contactId, out touch))
                     {
                         //Moving touch: Update the attributes and fire move event
                         if (contactWidth != 0)
                         {
-                            temp.X = x;
-                            temp.Y = y;
+                            touch.X = x;
+                            touch.Y = y;
                             // The low 13 bits hold the contact size. The top three bits are flags
                             // decoded below: bits 15 and 14 for type, bit 14 for eraser, and bit
                             // 13 for hover.
-                            temp.Width = contactWidth & 0x1FFF;
-                            temp.State = TouchState.TouchMove;
-                            temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                            temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                            temp.Hover = (contactWidth & 0x2000) > 0;
+                            touch.Width = contactWidth & 0x1FFF;
+                            touch.State = TouchState.TouchMove;
+                            touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                            touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                            touch.Hover = (contactWidth & 0x2000) > 0;
                             
                             //Update shape center match with touch 
-                            if (shapes.ContainsKey(packetIndex))
-                                shapes[packetIndex].TouchPoint = new Point(temp.X, temp.Y);
+                            if (shapes.ContainsKey(contactId))
+                                shapes[contactId].TouchPoint = new Point(touch.X, touch.Y);
 
                             if (TouchMoveEvent != null)
-                                TouchMoveEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                                TouchMoveEvent(this, new TelreroTouchEventArgs(touch.Clone()));
                         }
                     }
 
@@ -828,54 +818,54 @@ namespace Telrero.USBLib
                     */
                     else
                     {
-                        temp = new Touch();
-                        temp.Id = packetIndex;
-                        temp.X = x;
-                        temp.Y = y;
-                        temp.Width = contactWidth & 0x1FFF;
+                        touch = new Touch();
+                        touch.Id = contactId;
+                        touch.X = x;
+                        touch.Y = y;
+                        touch.Width = contactWidth & 0x1FFF;
                         // The touch is added before the down event fires, so a handler that
                         // re-enters will already find the id present.
-                        touches.Add(packetIndex, temp);
+                        touches.Add(contactId, touch);
 
-                        temp.State = TouchState.TouchDown;
+                        touch.State = TouchState.TouchDown;
 
-                        temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                        temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                        temp.Hover = (contactWidth & 0x2000) > 0;
+                        touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                        touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                        touch.Hover = (contactWidth & 0x2000) > 0;
                         
                         if (TouchDownEvent != null)
-                            TouchDownEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                            TouchDownEvent(this, new TelreroTouchEventArgs(touch.Clone()));
                     }
                 }
                 //Remove the touch and fire events
                 //This is encoded in firmware as well, touch up singnals even if no touch
                 //is detected so this method filters out the important touches
                 //Empty Packet, assumed up
-                else if (touches.TryGetValue(packetIndex, out temp))
+                else if (touches.TryGetValue(contactId, out touch))
                 {
-                    temp.X = 0;
-                    temp.Y = 0;
-                    temp.Width = 0;
-                    temp.State = TouchState.TouchUp;
-                    temp.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
-                    temp.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
-                    temp.Hover = (contactWidth & 0x2000) > 0;
+                    touch.X = 0;
+                    touch.Y = 0;
+                    touch.Width = 0;
+                    touch.State = TouchState.TouchUp;
+                    touch.Type = (contactWidth & 0xC000) > 0 ? TouchType.Touch : TouchType.Stylus;
+                    touch.Mode = (contactWidth & 0x4000) > 0 ? StylusMode.Erase : StylusMode.Draw;
+                    touch.Hover = (contactWidth & 0x2000) > 0;
                  
                     if (TouchUpEvent != null)
-                        TouchUpEvent(this, new TelreroTouchEventArgs(temp.Clone()));
+                        TouchUpEvent(this, new TelreroTouchEventArgs(touch.Clone()));
 
                     //If there's a shape that coincide with this 
                     //point pass it to the ShapeUpEvent
-                    if (shapes.ContainsKey(packetIndex))
+                    if (shapes.ContainsKey(contactId))
                     {
                         if (ShapeUpEvent != null)
-                            ShapeUpEvent(this, new TelreroShapeEventArgs(shapes[packetIndex]));
+                            ShapeUpEvent(this, new TelreroShapeEventArgs(shapes[contactId]));
 
                         // The shape is removed only after ShapeUpEvent has been raised, so
                         // handlers still receive the shape object.
-                        shapes.Remove(packetIndex);
+                        shapes.Remove(contactId);
                     }
-                    touches.Remove(packetIndex);
+                    touches.Remove(contactId);
                 }
             }
 
@@ -896,8 +886,7 @@ namespace Telrero.USBLib
                 position_y = (buffer[i * 6 + 2] << 8) | buffer[i * 6 + 3];
                 contactWidth = (buffer[i * 6 + 4] << 8) | buffer[i * 6 + 5];
 
-                String strLog = String.Format(",{0:D4},{1:D4},{2:D4}", position_x, position_y, contactWidth);
-                streamPositionLog.Write(strLog);
+                streamPositionLog.Write(String.Format(",{0:D4},{1:D4},{2:D4}", position_x, position_y, contactWidth));
 
             }
 
@@ -942,7 +931,7 @@ namespace Telrero.USBLib
             int id = 0;
             int width = 0;
             int height = 0;
-            int val = 0;
+            int diagonal = 0;
             ShapeType shapeType;
             ShadowSenseShape ss = null;
             // 0xAA marks a valid shape record. Any other value yields null and no event.
@@ -979,7 +968,7 @@ namespace Telrero.USBLib
                 }
                 else
                 {
-                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, val, vertices, touches.ContainsKey(id) ? new Point(touches[id].X, touches[id].Y) : new Point());
+                    ss = new ShadowSenseShape(id, shapeType, numVertices, width, height, diagonal, vertices, touches.ContainsKey(id) ? new Point(touches[id].X, touches[id].Y) : new Point());
                     // A shape is stored only if its touch exists. A shape that arrives before its
                     // touch down is still returned once but not kept.
                     if (touches.ContainsKey(id))
@@ -1015,17 +1004,17 @@ namespace Telrero.USBLib
                     // Each Setup report replaces the whole configuration. Any earlier SensorBar or
                     // Camera objects, and the LED data gathered for them, are dropped.
                     DeviceConfiguration = new Configuration();
-                    DeviceConfiguration.Rows = (int)buff[2];
-                    DeviceConfiguration.Columns = (int)buff[3];
-                    DeviceConfiguration.CamerasPerSensorBar = (int)buff[4];
-                    DeviceConfiguration.HorizontalLeds = (int)buff[5];
-                    DeviceConfiguration.VerticalLeds = (int)buff[6];
-                    DeviceConfiguration.CornerLeds = (int)buff[7];
+                    DeviceConfiguration.Rows = buff[2];
+                    DeviceConfiguration.Columns = buff[3];
+                    DeviceConfiguration.CamerasPerSensorBar = buff[4];
+                    DeviceConfiguration.HorizontalLeds = buff[5];
+                    DeviceConfiguration.VerticalLeds = buff[6];
+                    DeviceConfiguration.CornerLeds = buff[7];
                     // This is the total LED count seen by each camera: the vertical LEDs on both
                     // sides per row, the horizontal LEDs per column, and two groups of corner
                     // LEDs. For example, with Rows=1, VerticalLeds=40, Columns=2,
                     // HorizontalLeds=60 and CornerLeds=4, the total is 80+120+8=208.
-                    int ct = DeviceConfiguration.Rows * DeviceConfiguration.VerticalLeds * 2 + DeviceConfiguration.Columns * DeviceConfiguration.HorizontalLeds + DeviceConfiguration.CornerLeds * 2;
+                    int totalLeds = DeviceConfiguration.Rows * DeviceConfiguration.VerticalLeds * 2 + DeviceConfiguration.Columns * DeviceConfiguration.HorizontalLeds + DeviceConfiguration.CornerLeds * 2;
                     for (int i = 0; i < DeviceConfiguration.Columns; i++)
                     {
                         SensorBar sensorBar = new SensorBar(i);
@@ -1036,7 +1025,7 @@ namespace Telrero.USBLib
                             // ParseCameraData relies on when it divides by CamerasPerSensorBar.
                             if (buff[i * DeviceConfiguration.CamerasPerSensorBar + 8 + j] > 0)
                             {
-                                sensorBar.Cameras.Add(new Camera(i * DeviceConfiguration.CamerasPerSensorBar + j, ct));
+                                sensorBar.Cameras.Add(new Camera(i * DeviceConfiguration.CamerasPerSensorBar + j, totalLeds));
                                 DeviceConfiguration.ActiveCameras++;
                             }
                         }
@@ -1071,7 +1060,7 @@ namespace Telrero.USBLib
                         {
                             SensorBarStatus status = (SensorBarStatus)buff[i + 2];
                             if (status != SensorBarStatus.CalibrationDone &&
-                                (byte)status != 0 &&
+                                status != SensorBarStatus.Unconfigured &&
                                 status != SensorBarStatus.CalibrationTimeout &&
                                 status != SensorBarStatus.DFUMode &&
                                 status != SensorBarStatus.NoCommunication)
@@ -1112,18 +1101,17 @@ namespace Telrero.USBLib
             }
             int elapsed_time = System.Environment.TickCount & int.MaxValue;
             streamRawLog.Write(String.Format("{0}", elapsed_time));
-            int coord_x;
+            int rawValue;
             // A raw packet holds 15 big-endian 32-bit words, covering bytes 0 to 59.
             int packets = 15;
             for (int i = 0; i < (packets); i++)
             {
                 //Store the x and y positions and the contact width 
-                coord_x = ((buffer[i * 4 + 0] << 24) | (buffer[i * 4 + 1] << 16) | (buffer[i * 4 + 2] << 8) | buffer[i * 4 + 3]);
+                rawValue = ((buffer[i * 4 + 0] << 24) | (buffer[i * 4 + 1] << 16) | (buffer[i * 4 + 2] << 8) | buffer[i * 4 + 3]);
 
-                String strLog = String.Format(",{0:D10}", coord_x);
-                streamRawLog.Write(strLog);
+                streamRawLog.Write(String.Format(",{0:D10}", rawValue));
                 // A zero last word marks the end of a frame, which is when the line is ended.
-                if (i == (packets - 1) && coord_x == 0)
+                if (i == (packets - 1) && rawValue == 0)
                 {
                     streamRawLog.WriteLine("");
                 }
@@ -1151,8 +1139,7 @@ namespace Telrero.USBLib
                 // The angle is a signed 16-bit big-endian value. 31 values cover bytes 0 to 61.
                 angle = (short)((buffer[i * 2 + 0] << 8) | buffer[i * 2 + 1]);
 
-                String strLog = String.Format(",{0:D4}", angle);
-                streamAngleLog.Write(strLog);
+                streamAngleLog.Write(String.Format(",{0:D4}", angle));
                 if (i == (30) && angle == 0)
                 {
                     streamAngleLog.WriteLine("");
@@ -1205,7 +1192,7 @@ namespace Telrero.USBLib
                         // bits are the sensor value.
                         Int16 sensorValue = ((short)(((buff[localCount * 2 + 5] << 8) + buff[localCount * 2 + 6]) & 0x7FFF));
                         // shift to 32bit boundary to get the sign bit
-                        bool visibility = (((buff[localCount * 2 + 5]) & 0x80) == 0x80) ? true : false;
+                        bool visibility = (buff[localCount * 2 + 5] & 0x80) == 0x80;
 
                         if (camera.Leds.ContainsKey(ledId))
                         {
@@ -1252,7 +1239,6 @@ namespace Telrero.USBLib
                     RunWorkerCompleted(this, new WorkerBusyEventArgs(true));
 
                 var arg = e.Argument as byte[];
-                var outData = new HidReport(arg.Length, new HidDeviceData(arg, HidDeviceData.ReadStatus.NoDataRead));
                 device.WriteFeatureData(arg);
             }
             // The AutoResetEvent is signalled whether or not anything was written, including when
@@ -1298,8 +1284,8 @@ namespace Telrero.USBLib
                 }
                 if (!bgWorker.IsBusy)
                 {
-                    byte[] packet = new byte[(int)OutFeatureReport.ResetCalibration.GetLength()];
-                    packet[0] = 0x88;
+                    byte[] packet = new byte[OutFeatureReport.ResetCalibration.GetLength()];
+                    packet[0] = (byte)OutFeatureReport.ResetCalibration;
                     bgWorker.RunWorkerAsync(packet);
                 }
             }
@@ -1326,8 +1312,8 @@ namespace Telrero.USBLib
                 }
                 if (!bgWorker.IsBusy)
                 {
-                    byte[] packet = new byte[(int)OutFeatureReport.Reset.GetLength()];
-                    packet[0] = 0x89;
+                    byte[] packet = new byte[OutFeatureReport.Reset.GetLength()];
+                    packet[0] = (byte)OutFeatureReport.Reset;
                     bgWorker.RunWorkerAsync(packet);
                 }
             }
@@ -1364,8 +1350,8 @@ namespace Telrero.USBLib
                     }
                     if (!bgWorker.IsBusy)
                     {
-                        byte[] packet = new byte[(int)OutFeatureReport.Setup.GetLength()];
-                        packet[0] = 0x55;
+                        byte[] packet = new byte[OutFeatureReport.Setup.GetLength()];
+                        packet[0] = (byte)OutFeatureReport.Setup;
                         bgWorker.RunWorkerAsync(packet);
                     }
                 }
