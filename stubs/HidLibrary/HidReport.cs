@@ -7,8 +7,7 @@ namespace HidLibrary
     {
         public enum ReadStatus
         {
-            Success = 0,
-            NoDataRead = 3
+            Success = 0
         }
 
         public HidDeviceData(byte[] data, ReadStatus status)
