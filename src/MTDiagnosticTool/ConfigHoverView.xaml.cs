@@ -6,7 +6,7 @@ using Cinch;
 namespace MTDiagnosticTool
 {
     /// <summary>
-    /// ConfigViewHover.xaml.cs
+    /// ConfigHoverView.xaml.cs
     /// </summary>
     [ViewnameToViewLookupKeyMetadata("ConfigHoverView", typeof(ConfigHoverView))]
     public partial class ConfigHoverView : UserControl, IWorkSpaceAware
