@@ -129,7 +129,7 @@ namespace MTDiagnosticTool
             }
         }
 
-        private void MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Grip_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Records the grip for the canvas MouseDown that follows. Name picks the case in
             // Canvas_MouseMove.

@@ -57,9 +57,9 @@ namespace MTDiagnosticTool
         {
             // Enforce a floor of 20 on the upper value once a central drag ends. Values of 20 or
             // more are left as they are, so 15 becomes 20 and 35 stays 35.
-            if (rangeSlder.UpperValue < 20)
+            if (rangeSlider.UpperValue < 20)
             {
-                rangeSlder.UpperValue = 20;
+                rangeSlider.UpperValue = 20;
             }
             
         }
@@ -96,9 +96,9 @@ namespace MTDiagnosticTool
         {
             // Same floor of 20 as after a central drag, applied when only the upper thumb is
             // released.
-            if (rangeSlder.UpperValue < 20)
+            if (rangeSlider.UpperValue < 20)
             {
-                rangeSlder.UpperValue = 20;
+                rangeSlider.UpperValue = 20;
             }
           
         }

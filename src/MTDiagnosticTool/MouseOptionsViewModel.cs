@@ -61,7 +61,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs mouseMoveTrackModeChangeArgs = ObservableHelper.CreateArgs<MouseOptionsViewModel>(x => x.MouseMoveTrackMode);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		/// <summary>
 		/// Notify Mouse Mode Changes
 		/// </summary>

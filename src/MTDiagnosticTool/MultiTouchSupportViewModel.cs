@@ -42,7 +42,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs usbPipesDirtyChangeArgs = ObservableHelper.CreateArgs<MultiTouchSupportViewModel>(x => x.UsbPipesDirty);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		/// <summary>
 		/// These six flag setters raise no change notification. A bound control will not update if
 		/// the value is changed from code.

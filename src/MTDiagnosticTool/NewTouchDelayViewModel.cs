@@ -28,7 +28,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs newTouchDelayChangeArgs = ObservableHelper.CreateArgs<NewTouchDelayViewModel>(x => x.NewTouchDelay);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int NewTouchDelay
 		{
 			get

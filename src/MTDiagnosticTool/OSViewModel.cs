@@ -30,7 +30,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs OtherOSChangeArgs = ObservableHelper.CreateArgs<OSViewModel>(x => x.IsOtherOS);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public bool TouchMacTransformEnable {
 			get {
 				return touchMacTransformEnable;

@@ -49,7 +49,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs nameChangeArgs = ObservableHelper.CreateArgs<PageBaseViewModel>(x => x.Name);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int Id
 		{
 			get

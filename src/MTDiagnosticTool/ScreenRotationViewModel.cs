@@ -37,7 +37,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs screenRotationListChangeArgs = ObservableHelper.CreateArgs<ScreenRotationViewModel>(x => x.ScreenRotationList);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public ScreenOrientation ScreenRotation
 		{
 			// Setting the orientation directly does not change CurrentScreenRotation. The two can

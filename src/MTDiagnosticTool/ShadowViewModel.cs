@@ -32,7 +32,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs minimumShadowChangeArgs = ObservableHelper.CreateArgs<ShadowViewModel>(x => x.MinimumShadow);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int SeparationThreshold
 		{
 			get

@@ -41,7 +41,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs eraserEnabledChangeArgs = ObservableHelper.CreateArgs<StylusViewModel>(x => x.EraserEnabled);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int StylusMaxArea
 		{
 			get

@@ -37,7 +37,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs touchRejectMaxAreaFullScreenChangeArgs = ObservableHelper.CreateArgs<TouchRejectViewModel>(x => x.TouchRejectMaxAreaFullScreen);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int TouchRejectMaxArea
 		{
 			get

@@ -24,7 +24,7 @@ namespace MTDiagnosticTool
 		static PropertyChangedEventArgs usbBootDelayChangeArgs = ObservableHelper.CreateArgs<USBBootDelayViewModel>(x => x.UsbBootDelay);
 		#endregion
 
-		#region Proterties
+		#region Properties
 		public int UsbBootDelay
 		{
 			get
