@@ -2002,7 +2002,7 @@ namespace Telrero.DFULib
             }
         }
 
-        private void OnUpgradeDeviceChanged(object sender, UpgrateDeviceChangedEventArgs args)
+        private void OnUpgradeDeviceChanged(object sender, UpgradeDeviceChangedEventArgs args)
         {
             if ((byte)DeviceMode > (byte)DeviceMode.Normal)
             {

@@ -32,6 +32,6 @@ public class ButtonsStatusChangedEventArgs : EventArgs
 /// <summary>
 /// Raised when the upgraded device arrives or leaves.
 /// </summary>
-public class UpgrateDeviceChangedEventArgs : EventArgs
+public class UpgradeDeviceChangedEventArgs : EventArgs
 {
 }
