@@ -1054,7 +1054,7 @@ namespace Telrero.DFULib
             pContext.Operation = OPERATION_UPLOAD;       // Operation under way
             pContext.bDontSendFFTransfersForUpgrade = 0; //BOOL
 
-            if (!file.PrepareImageForOperation((uint)OPERATION_UPLOAD))
+            if (!file.PrepareImageForOperation(OPERATION_UPLOAD))
             {
                 HandleError(pContext);
                 return;
@@ -1536,7 +1536,7 @@ namespace Telrero.DFULib
 
                 // The image prepared here is used by the erase. The buffered copy kept by the file
                 // is used for the download that follows it.
-                if (!file.PrepareImageForOperation((uint)OPERATION_UPGRADE) || file.Image == 0)
+                if (!file.PrepareImageForOperation(OPERATION_UPGRADE) || file.Image == 0)
                 {
                     HandleTxtError("Failed to start erase operation - file error");
                     return;
@@ -1596,7 +1596,7 @@ namespace Telrero.DFULib
         {
             if (DfuRev21) 
             {
-                SendDFUCmd((byte)CMD_FINALIZEDFUUPGRADE, -1);
+                SendDFUCmd(CMD_FINALIZEDFUUPGRADE, -1);
             }
 
             HandleTxtSuccess("Device Successfully Upgraded");
@@ -2004,7 +2004,7 @@ namespace Telrero.DFULib
 
         private void OnUpgradeDeviceChanged(object sender, UpgradeDeviceChangedEventArgs args)
         {
-            if ((byte)DeviceMode > (byte)DeviceMode.Normal)
+            if (DeviceMode > DeviceMode.Normal)
             {
                 if (Upgrading)
                 {
@@ -2591,7 +2591,7 @@ namespace Telrero.DFULib
                                     // Rev 2.1 path below. The minor digit is added through the
                                     // property setter so VersionNumberDfuString is rebuilt
                                     // ("02.10").
-                                    versionNumberDfu = (uint)buf[3];
+                                    versionNumberDfu = buf[3];
                                     versionNumberDfu -= 0x30;
                                     versionNumberDfu *= 100;
                                     VersionNumberDfu += (byte)(buf[4] - 0x30);
@@ -2807,7 +2807,7 @@ namespace Telrero.DFULib
             }
             // Version = byte1 × 100 + byte2, e.g. 3 and 12 give 312.
             versionNumberApp = (uint)featureData[1] * 100;
-            VersionNumberApp += (uint)featureData[2];
+            VersionNumberApp += featureData[2];
         }
 
         public unsafe bool OpenDeviceCheck()
