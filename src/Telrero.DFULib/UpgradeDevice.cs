@@ -1759,7 +1759,7 @@ namespace Telrero.DFULib
                 return false;
             }
             // UpgradeStatus 0 is Idle; any running phase blocks a new start.
-            if (UpgradeStatus != 0)
+            if (UpgradeStatus != UpgradeStatus.Idle)
             {
                 return false;
             }
@@ -1813,7 +1813,7 @@ namespace Telrero.DFULib
             }
 
             // An aborted upgrade may be restarted even if its status was not reset to Idle.
-            if ((UpgradeStatus != 0) && (!UpgradeAborted))
+            if ((UpgradeStatus != UpgradeStatus.Idle) && (!UpgradeAborted))
             {
                 return false;
             }
@@ -1951,7 +1951,7 @@ namespace Telrero.DFULib
                 return false;
             }
 
-            if (UpgradeStatus != 0)
+            if (UpgradeStatus != UpgradeStatus.Idle)
             {
                 return false;
             }
