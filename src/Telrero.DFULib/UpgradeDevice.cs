@@ -2431,9 +2431,7 @@ namespace Telrero.DFULib
 
         async Task<bool> GetDFUDeviceNameAsync(String devicepath)
         {
-            bool result;
-            result = await TaskEx.Run(() => GetDFUDeviceName(devicepath));
-            return result;
+            return await TaskEx.Run(() => GetDFUDeviceName(devicepath));
        }
 
         private async Task<bool> GetDFUSlaveInfoAsync()
