@@ -2491,7 +2491,7 @@ namespace Telrero.DFULib
             DFUSTATUS dfuStatus = new DFUSTATUS();
             uint lastAltSetIdx = 1;
             Byte[] buffer = new Byte[255];
-            String tmp;
+            String nameBlock;
 
             // Everything reported by a previous device is cleared first, so a path that cannot be
             // opened leaves the mode NotFound.
@@ -2558,9 +2558,9 @@ namespace Telrero.DFULib
                                 STDFU_Getstatus(&hDevice, &dfuStatus);
                             }
 
-                            tmp = System.Text.Encoding.ASCII.GetString(buffer);
-                            DeviceName = tmp;
-                            int n = tmp.Length;
+                            nameBlock = System.Text.Encoding.ASCII.GetString(buffer);
+                            DeviceName = nameBlock;
+                            int n = nameBlock.Length;
                             for (int i = 0; i < n; i++)
                             {
                                 if (buf[i] == 0) break;
@@ -2568,8 +2568,8 @@ namespace Telrero.DFULib
                             // The name is re-read as a NUL-terminated ANSI string so its length
                             // stops at the first zero byte, unlike the 255-char ASCII decode
                             // above. The loop above has no effect on the result.
-                            tmp = Marshal.PtrToStringAnsi((IntPtr)buf);
-                            n = tmp.Length;
+                            nameBlock = Marshal.PtrToStringAnsi((IntPtr)buf);
+                            n = nameBlock.Length;
 
                             // Fewer than 5 characters cannot hold "VER" plus two version digits,
                             // so the device is treated as an old unnamed DFU device.
@@ -2617,18 +2617,18 @@ namespace Telrero.DFULib
                                         // The stored application version uses the same two ASCII
                                         // digits as the DFU version, e.g. '1','7' gives 117 and
                                         // shows as " 01.17".
-                                        uint au = (uint)buf[5];
-                                        au -= 0x30;
-                                        au *= 100;
-                                        au += (byte)(buf[6] - 0x30);
-                                        versionNumberFlash = au;                                                        // Show valid firmware version
+                                        uint appVersion = buf[5];
+                                        appVersion -= 0x30;
+                                        appVersion *= 100;
+                                        appVersion += (byte)(buf[6] - 0x30);
+                                        versionNumberFlash = appVersion;                                                // Show valid firmware version
                                         VersionNumberApp = versionNumberFlash;                                          // the firmware that is started
 
                                         // The product name starts at offset 7, after "VER" (3
                                         // bytes), two DFU version digits and two app version
                                         // digits. A reply of "VER2117NAME" yields DeviceName
                                         // "NAME".
-                                        DeviceName = tmp.Substring(7);
+                                        DeviceName = nameBlock.Substring(7);
                                         DeviceMode = DeviceMode.Dfu;
 
                                         if (DfuRev21)
