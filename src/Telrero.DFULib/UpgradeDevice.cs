@@ -1091,7 +1091,7 @@ namespace Telrero.DFULib
         /* this timer is the heart beat of the viewmodel. The properties of the viewmodel reflect the state of the thread. */
         private unsafe void OnTimerTick(object o, EventArgs e)
         {
-            String StatusString = "";
+            String statusText = "";
 
             // The shared Context is refilled by STDFUPRT_GetOperationStatus. Clearing the device
             // link first keeps a stale path from earlier operations out of it.
@@ -1239,8 +1239,8 @@ namespace Telrero.DFULib
                         switch (Context.Operation)
                         {
                             case OPERATION_UPLOAD:
-                                StatusString = String.Format("Upgrading - Uploading {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Upgrading - Uploading {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 if (DeviceStatusChanged != null)
                                 {
@@ -1248,28 +1248,28 @@ namespace Telrero.DFULib
                                 }
                                 break;
                             case OPERATION_UPGRADE:
-                                StatusString = String.Format("Upgrading - Downloading {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Upgrading - Downloading {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_DETACH:
-                                StatusString = String.Format("Detaching {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Detaching {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_RETURN:
-                                StatusString = String.Format("Leaving DFU mode  {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Leaving DFU mode  {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_ERASE:
                                 if (DfuRev21 || DfuRev20)
                                 {
-                                    StatusString = "Upgrading - Erase Phase - Wait...";
+                                    statusText = "Upgrading - Erase Phase - Wait...";
                                 }
                                 else
                                 {
-                                    StatusString = String.Format("Upgrading - Erase Phase {0:D3} %...", Context.Percent);
+                                    statusText = String.Format("Upgrading - Erase Phase {0:D3} %...", Context.Percent);
                                 }
                                 this.ProgressPercent = Context.Percent;
                                 break;
@@ -1278,7 +1278,7 @@ namespace Telrero.DFULib
 
                         }
 
-                        this.StatusString = StatusString;
+                        this.StatusString = statusText;
 
                         // Job is done when Upgrading is done or if still in Erase Mode and the page has reached 100 percents
                         if (Context.Percent == 100)
