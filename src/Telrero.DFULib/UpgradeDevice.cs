@@ -2288,7 +2288,7 @@ namespace Telrero.DFULib
             // Up to 128 device paths can be returned. The first null entry ends the list.
             string[] stringPath = new string[128];
             int i = 0;
-            bool m_device = false;
+            bool deviceFound = false;
 
             try
             {
@@ -2305,9 +2305,9 @@ namespace Telrero.DFULib
                             // A path matches when it contains both the VID and PID of the USB
                             // singleton in uppercase hex without padding, e.g. VID 0x483 matches
                             // "483".
-                            m_device = (stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.VID)) && stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.PID)));
+                            deviceFound = (stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.VID)) && stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.PID)));
 
-                            if (m_device)
+                            if (deviceFound)
                             {
                                 usbDeviceFound = true;
                                 LogUpgradeProgress("Found Telrero USB Class Device");
@@ -2322,9 +2322,9 @@ namespace Telrero.DFULib
             {
                 DeviceManagementDfu.LogError("FindDeviceUsbClass Exception " + e.ToString());
                 versionNumberDfu = 0;
-                m_device = false;
+                deviceFound = false;
             }
-            return m_device;
+            return deviceFound;
         }
 
 
