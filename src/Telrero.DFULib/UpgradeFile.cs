@@ -405,7 +405,7 @@ public partial class UpgradeFile
     /// <returns>True if an image for alternate 0 was found and filtered.</returns>
     public unsafe bool PrepareImageForOperation(uint opcode)
     {
-        bool VerOk = false;
+        bool imageFound = false;
         byte NbImages;
         uint ImageFile;
         if (STDFUFILES_OpenExistingDFUFile(filename, &ImageFile,
@@ -419,7 +419,7 @@ public partial class UpgradeFile
                     if (STDFUFILES_GetImageAlternate(ImageRead, &nAlternate) == STDFUFILES_NOERROR
                         && nAlternate == 0) { //* use alternate 0 only */
                         image = ImageRead;
-                        VerOk = true;
+                        imageFound = true;
                         break;
                     }
                     // Images not for alternate 0 are freed here; the kept one skips this through
@@ -430,7 +430,7 @@ public partial class UpgradeFile
             // Closing the file does not release the image already read from it, so the handle
             // stays usable below.
             STDFUFILES_CloseDFUFile(ImageFile);
-            if (VerOk == false) return false;
+            if (imageFound == false) return false;
 			// The duplicate is made before any filtering so that both copies start from the same
 			// unfiltered data.
 			fixed (uint* pbufferedimage = &bufferedimage) {
@@ -443,7 +443,7 @@ public partial class UpgradeFile
 												   transferoptimized);
 			}
 		}
-        return VerOk;
+        return imageFound;
     }
 
     /// <summary>
