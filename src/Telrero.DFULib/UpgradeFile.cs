@@ -518,13 +518,13 @@ public partial class UpgradeFile
                     && BufferedElement.dwDataLength == ElementRead.dwDataLength) {
                     // Both buffers use the read-back length, which the source element was checked
                     // to share.
-                    byte[] TempArray1 = new byte[ElementRead.dwDataLength];
-                    byte[] TempArray2 = new byte[ElementRead.dwDataLength];
+                    byte[] readData = new byte[ElementRead.dwDataLength];
+                    byte[] bufferedData = new byte[ElementRead.dwDataLength];
                     // The buffers are pinned only inside this block, so the Data pointers become
                     // invalid after it ends.
-                    fixed (byte* pData1 = TempArray1, pData2 = TempArray2) {
-                        ElementRead.Data = pData1;
-                        BufferedElement.Data = pData2;
+                    fixed (byte* pReadData = readData, pBufferedData = bufferedData) {
+                        ElementRead.Data = pReadData;
+                        BufferedElement.Data = pBufferedData;
                         if (STDFUFILES_GetImageElement(imageread, e, &ElementRead) == STDFUFILES_NOERROR) {
                             if (STDFUFILES_GetImageElement(BufferedImage,
                                                     e,
