@@ -2436,14 +2436,14 @@ namespace Telrero.DFULib
 
         private async Task<bool> GetDFUSlaveInfoAsync()
         {
-            bool dfuMode = false;
+            bool slaveInfoRead = false;
 
             await TaskEx.Run(() =>
             {
-                dfuMode = GetDFUSlaveInfoWithRetry();
+                slaveInfoRead = GetDFUSlaveInfoWithRetry();
             });
 
-            return dfuMode;
+            return slaveInfoRead;
         }
 
         /// <summary>
