@@ -1054,7 +1054,7 @@ namespace Telrero.DFULib
             pContext.Operation = OPERATION_UPLOAD;       // Operation under way
             pContext.bDontSendFFTransfersForUpgrade = 0; //BOOL
 
-            if (!file.PrepareImageForOperation((uint)OPERATION_UPLOAD))
+            if (!file.PrepareImageForOperation(OPERATION_UPLOAD))
             {
                 HandleError(pContext);
                 return;
@@ -1091,7 +1091,7 @@ namespace Telrero.DFULib
         /* this timer is the heart beat of the viewmodel. The properties of the viewmodel reflect the state of the thread. */
         private unsafe void OnTimerTick(object o, EventArgs e)
         {
-            String StatusString = "";
+            String statusText = "";
 
             // The shared Context is refilled by STDFUPRT_GetOperationStatus. Clearing the device
             // link first keeps a stale path from earlier operations out of it.
@@ -1239,8 +1239,8 @@ namespace Telrero.DFULib
                         switch (Context.Operation)
                         {
                             case OPERATION_UPLOAD:
-                                StatusString = String.Format("Upgrading - Uploading {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Upgrading - Uploading {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 if (DeviceStatusChanged != null)
                                 {
@@ -1248,28 +1248,28 @@ namespace Telrero.DFULib
                                 }
                                 break;
                             case OPERATION_UPGRADE:
-                                StatusString = String.Format("Upgrading - Downloading {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Upgrading - Downloading {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_DETACH:
-                                StatusString = String.Format("Detaching {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Detaching {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_RETURN:
-                                StatusString = String.Format("Leaving DFU mode  {0:D3} %...", Context.Percent);
-                                this.StatusString = StatusString;
+                                statusText = String.Format("Leaving DFU mode  {0:D3} %...", Context.Percent);
+                                this.StatusString = statusText;
                                 this.ProgressPercent = Context.Percent;
                                 break;
                             case OPERATION_ERASE:
                                 if (DfuRev21 || DfuRev20)
                                 {
-                                    StatusString = "Upgrading - Erase Phase - Wait...";
+                                    statusText = "Upgrading - Erase Phase - Wait...";
                                 }
                                 else
                                 {
-                                    StatusString = String.Format("Upgrading - Erase Phase {0:D3} %...", Context.Percent);
+                                    statusText = String.Format("Upgrading - Erase Phase {0:D3} %...", Context.Percent);
                                 }
                                 this.ProgressPercent = Context.Percent;
                                 break;
@@ -1278,7 +1278,7 @@ namespace Telrero.DFULib
 
                         }
 
-                        this.StatusString = StatusString;
+                        this.StatusString = statusText;
 
                         // Job is done when Upgrading is done or if still in Erase Mode and the page has reached 100 percents
                         if (Context.Percent == 100)
@@ -1536,7 +1536,7 @@ namespace Telrero.DFULib
 
                 // The image prepared here is used by the erase. The buffered copy kept by the file
                 // is used for the download that follows it.
-                if (!file.PrepareImageForOperation((uint)OPERATION_UPGRADE) || file.Image == 0)
+                if (!file.PrepareImageForOperation(OPERATION_UPGRADE) || file.Image == 0)
                 {
                     HandleTxtError("Failed to start erase operation - file error");
                     return;
@@ -1596,7 +1596,7 @@ namespace Telrero.DFULib
         {
             if (DfuRev21) 
             {
-                SendDFUCmd((byte)CMD_FINALIZEDFUUPGRADE, -1);
+                SendDFUCmd(CMD_FINALIZEDFUUPGRADE, -1);
             }
 
             HandleTxtSuccess("Device Successfully Upgraded");
@@ -1759,7 +1759,7 @@ namespace Telrero.DFULib
                 return false;
             }
             // UpgradeStatus 0 is Idle; any running phase blocks a new start.
-            if (UpgradeStatus != 0)
+            if (UpgradeStatus != UpgradeStatus.Idle)
             {
                 return false;
             }
@@ -1813,7 +1813,7 @@ namespace Telrero.DFULib
             }
 
             // An aborted upgrade may be restarted even if its status was not reset to Idle.
-            if ((UpgradeStatus != 0) && (!UpgradeAborted))
+            if ((UpgradeStatus != UpgradeStatus.Idle) && (!UpgradeAborted))
             {
                 return false;
             }
@@ -1951,7 +1951,7 @@ namespace Telrero.DFULib
                 return false;
             }
 
-            if (UpgradeStatus != 0)
+            if (UpgradeStatus != UpgradeStatus.Idle)
             {
                 return false;
             }
@@ -2002,9 +2002,9 @@ namespace Telrero.DFULib
             }
         }
 
-        private void OnUpgradeDeviceChanged(object sender, UpgrateDeviceChangedEventArgs args)
+        private void OnUpgradeDeviceChanged(object sender, UpgradeDeviceChangedEventArgs args)
         {
-            if ((byte)DeviceMode > (byte)DeviceMode.Normal)
+            if (DeviceMode > DeviceMode.Normal)
             {
                 if (Upgrading)
                 {
@@ -2288,7 +2288,7 @@ namespace Telrero.DFULib
             // Up to 128 device paths can be returned. The first null entry ends the list.
             string[] stringPath = new string[128];
             int i = 0;
-            bool m_device = false;
+            bool deviceFound = false;
 
             try
             {
@@ -2305,9 +2305,9 @@ namespace Telrero.DFULib
                             // A path matches when it contains both the VID and PID of the USB
                             // singleton in uppercase hex without padding, e.g. VID 0x483 matches
                             // "483".
-                            m_device = (stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.VID)) && stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.PID)));
+                            deviceFound = (stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.VID)) && stringPath[i].Contains(String.Format("{0:X}",TelreroUSB.Instance.PID)));
 
-                            if (m_device)
+                            if (deviceFound)
                             {
                                 usbDeviceFound = true;
                                 LogUpgradeProgress("Found Telrero USB Class Device");
@@ -2322,9 +2322,9 @@ namespace Telrero.DFULib
             {
                 DeviceManagementDfu.LogError("FindDeviceUsbClass Exception " + e.ToString());
                 versionNumberDfu = 0;
-                m_device = false;
+                deviceFound = false;
             }
-            return m_device;
+            return deviceFound;
         }
 
 
@@ -2431,21 +2431,19 @@ namespace Telrero.DFULib
 
         async Task<bool> GetDFUDeviceNameAsync(String devicepath)
         {
-            bool result;
-            result = await TaskEx.Run(() => GetDFUDeviceName(devicepath));
-            return result;
+            return await TaskEx.Run(() => GetDFUDeviceName(devicepath));
        }
 
         private async Task<bool> GetDFUSlaveInfoAsync()
         {
-            bool dfuMode = false;
+            bool slaveInfoRead = false;
 
             await TaskEx.Run(() =>
             {
-                dfuMode = GetDFUSlaveInfoWithRetry();
+                slaveInfoRead = GetDFUSlaveInfoWithRetry();
             });
 
-            return dfuMode;
+            return slaveInfoRead;
         }
 
         /// <summary>
@@ -2493,7 +2491,7 @@ namespace Telrero.DFULib
             DFUSTATUS dfuStatus = new DFUSTATUS();
             uint lastAltSetIdx = 1;
             Byte[] buffer = new Byte[255];
-            String tmp;
+            String nameBlock;
 
             // Everything reported by a previous device is cleared first, so a path that cannot be
             // opened leaves the mode NotFound.
@@ -2560,9 +2558,9 @@ namespace Telrero.DFULib
                                 STDFU_Getstatus(&hDevice, &dfuStatus);
                             }
 
-                            tmp = System.Text.Encoding.ASCII.GetString(buffer);
-                            DeviceName = tmp;
-                            int n = tmp.Length;
+                            nameBlock = System.Text.Encoding.ASCII.GetString(buffer);
+                            DeviceName = nameBlock;
+                            int n = nameBlock.Length;
                             for (int i = 0; i < n; i++)
                             {
                                 if (buf[i] == 0) break;
@@ -2570,8 +2568,8 @@ namespace Telrero.DFULib
                             // The name is re-read as a NUL-terminated ANSI string so its length
                             // stops at the first zero byte, unlike the 255-char ASCII decode
                             // above. The loop above has no effect on the result.
-                            tmp = Marshal.PtrToStringAnsi((IntPtr)buf);
-                            n = tmp.Length;
+                            nameBlock = Marshal.PtrToStringAnsi((IntPtr)buf);
+                            n = nameBlock.Length;
 
                             // Fewer than 5 characters cannot hold "VER" plus two version digits,
                             // so the device is treated as an old unnamed DFU device.
@@ -2591,7 +2589,7 @@ namespace Telrero.DFULib
                                     // Rev 2.1 path below. The minor digit is added through the
                                     // property setter so VersionNumberDfuString is rebuilt
                                     // ("02.10").
-                                    versionNumberDfu = (uint)buf[3];
+                                    versionNumberDfu = buf[3];
                                     versionNumberDfu -= 0x30;
                                     versionNumberDfu *= 100;
                                     VersionNumberDfu += (byte)(buf[4] - 0x30);
@@ -2619,18 +2617,18 @@ namespace Telrero.DFULib
                                         // The stored application version uses the same two ASCII
                                         // digits as the DFU version, e.g. '1','7' gives 117 and
                                         // shows as " 01.17".
-                                        uint au = (uint)buf[5];
-                                        au -= 0x30;
-                                        au *= 100;
-                                        au += (byte)(buf[6] - 0x30);
-                                        versionNumberFlash = au;                                                        // Show valid firmware version
+                                        uint appVersion = buf[5];
+                                        appVersion -= 0x30;
+                                        appVersion *= 100;
+                                        appVersion += (byte)(buf[6] - 0x30);
+                                        versionNumberFlash = appVersion;                                                // Show valid firmware version
                                         VersionNumberApp = versionNumberFlash;                                          // the firmware that is started
 
                                         // The product name starts at offset 7, after "VER" (3
                                         // bytes), two DFU version digits and two app version
                                         // digits. A reply of "VER2117NAME" yields DeviceName
                                         // "NAME".
-                                        DeviceName = tmp.Substring(7);
+                                        DeviceName = nameBlock.Substring(7);
                                         DeviceMode = DeviceMode.Dfu;
 
                                         if (DfuRev21)
@@ -2807,7 +2805,7 @@ namespace Telrero.DFULib
             }
             // Version = byte1 × 100 + byte2, e.g. 3 and 12 give 312.
             versionNumberApp = (uint)featureData[1] * 100;
-            VersionNumberApp += (uint)featureData[2];
+            VersionNumberApp += featureData[2];
         }
 
         public unsafe bool OpenDeviceCheck()

@@ -405,7 +405,7 @@ public partial class UpgradeFile
     /// <returns>True if an image for alternate 0 was found and filtered.</returns>
     public unsafe bool PrepareImageForOperation(uint opcode)
     {
-        bool VerOk = false;
+        bool imageFound = false;
         byte NbImages;
         uint ImageFile;
         if (STDFUFILES_OpenExistingDFUFile(filename, &ImageFile,
@@ -419,7 +419,7 @@ public partial class UpgradeFile
                     if (STDFUFILES_GetImageAlternate(ImageRead, &nAlternate) == STDFUFILES_NOERROR
                         && nAlternate == 0) { //* use alternate 0 only */
                         image = ImageRead;
-                        VerOk = true;
+                        imageFound = true;
                         break;
                     }
                     // Images not for alternate 0 are freed here; the kept one skips this through
@@ -430,7 +430,7 @@ public partial class UpgradeFile
             // Closing the file does not release the image already read from it, so the handle
             // stays usable below.
             STDFUFILES_CloseDFUFile(ImageFile);
-            if (VerOk == false) return false;
+            if (imageFound == false) return false;
 			// The duplicate is made before any filtering so that both copies start from the same
 			// unfiltered data.
 			fixed (uint* pbufferedimage = &bufferedimage) {
@@ -443,7 +443,7 @@ public partial class UpgradeFile
 												   transferoptimized);
 			}
 		}
-        return VerOk;
+        return imageFound;
     }
 
     /// <summary>
@@ -518,13 +518,13 @@ public partial class UpgradeFile
                     && BufferedElement.dwDataLength == ElementRead.dwDataLength) {
                     // Both buffers use the read-back length, which the source element was checked
                     // to share.
-                    byte[] TempArray1 = new byte[ElementRead.dwDataLength];
-                    byte[] TempArray2 = new byte[ElementRead.dwDataLength];
+                    byte[] readData = new byte[ElementRead.dwDataLength];
+                    byte[] bufferedData = new byte[ElementRead.dwDataLength];
                     // The buffers are pinned only inside this block, so the Data pointers become
                     // invalid after it ends.
-                    fixed (byte* pData1 = TempArray1, pData2 = TempArray2) {
-                        ElementRead.Data = pData1;
-                        BufferedElement.Data = pData2;
+                    fixed (byte* pReadData = readData, pBufferedData = bufferedData) {
+                        ElementRead.Data = pReadData;
+                        BufferedElement.Data = pBufferedData;
                         if (STDFUFILES_GetImageElement(imageread, e, &ElementRead) == STDFUFILES_NOERROR) {
                             if (STDFUFILES_GetImageElement(BufferedImage,
                                                     e,
