@@ -674,7 +674,7 @@ namespace MTDiagnosticTool
             // each member's description rather than its identifier.
             foreach (SettingsProfile e in Enum.GetValues(typeof(SettingsProfile)))
             {
-                string name = ((SettingsProfile)e).GetDescription();
+                string name = e.GetDescription();
                 ProfileList.Add(name);
             }
             //Initialize Default Profile

@@ -47,7 +47,7 @@ namespace MTDiagnosticTool
                 {
                     // Byte 0 holds the report ID and the UTF-16 text starts at byte 1; unused
                     // bytes stay zero.
-                    byte[] buffer = new byte[(int)OutFeatureReport.Serial.GetLength()];
+                    byte[] buffer = new byte[OutFeatureReport.Serial.GetLength()];
                     buffer[0] = (byte)OutFeatureReport.Serial;
                     byte[] stringBytes = Encoding.Unicode.GetBytes(stringValue);
                     byte[] stringToCopy = stringBytes;

@@ -26,25 +26,25 @@ namespace MTDiagnosticTool
 
         private void SaveSettingsAndCloseActivePopup()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void LoadSettingsAndCloseActivePopup()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void CloseActivePopupAndShowInfo()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void CloseActivePopupAndShowInfoDialog()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
@@ -282,8 +282,7 @@ namespace MTDiagnosticTool
                     return false;
                 }
 
-                // The cast goes through Byte before it becomes the enum.
-                this.Settings.WaterRejectMode = (WaterRejectMode)(Byte)Convert.ToInt32(ea.Data[1]);
+                this.Settings.WaterRejectMode = (WaterRejectMode)ea.Data[1];
                 this.Settings.WaterRejectAmount = Convert.ToInt32(ea.Data[2]);
                 this.Settings.WaterShadowMinArea = (ea.Data[4] << 8) + ea.Data[3];
                 this.Settings.WaterShadowMaxArea = (ea.Data[6] << 8) + ea.Data[5];

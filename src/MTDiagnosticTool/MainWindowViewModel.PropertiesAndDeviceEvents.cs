@@ -977,8 +977,7 @@ namespace MTDiagnosticTool
         {
             get
             {
-                //explicit cast to subclass from interface; necessary for handling command args
-                return (TestVisibilityViewModel)testVisibilityVM;
+                return testVisibilityVM;
             }
         }
 

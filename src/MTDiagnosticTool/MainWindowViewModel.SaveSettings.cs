@@ -380,7 +380,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] buffer = new byte[(int)OutFeatureReport.StylusShadows.GetLength()];
+            byte[] buffer = new byte[OutFeatureReport.StylusShadows.GetLength()];
             buffer[0] = 32;
             buffer[1] = (byte)OutFeatureReport.StylusShadows;
             // 16-bit values are packed low byte first. For example, 300 (0x012C) is written as

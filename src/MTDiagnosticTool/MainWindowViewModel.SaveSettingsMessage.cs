@@ -191,9 +191,9 @@ namespace MTDiagnosticTool
                         tfReport[1] = filterSettings;
                         // 16-bit values are sent little-endian, low byte first. For example, an
                         // area of 1000 (0x03E8) is sent as E8 then 03.
-                        tfReport[2] = (byte)(int)(this.Settings.TouchRejectMinArea & 0xff);
+                        tfReport[2] = (byte)(this.Settings.TouchRejectMinArea & 0xff);
                         tfReport[3] = (byte)(this.Settings.TouchRejectMinArea >> 8);
-                        tfReport[4] = (byte)(int)(this.Settings.TouchRejectMaxArea & 0xff);
+                        tfReport[4] = (byte)(this.Settings.TouchRejectMaxArea & 0xff);
                         tfReport[5] = (byte)(this.Settings.TouchRejectMaxArea >> 8);
                         tfReport[6] = (byte)this.Settings.AMBrightness;
                         tfReport[7] = (byte)this.Settings.AMFrameTime;

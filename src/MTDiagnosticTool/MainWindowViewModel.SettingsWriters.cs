@@ -40,7 +40,7 @@ namespace MTDiagnosticTool
             }
             // The buffer size comes from the report code's GetLength(). Writing an index past that
             // length throws, so new fields need the length to grow with them.
-            byte[] data = new byte[(int)OutFeatureReport.Stylus.GetLength()];
+            byte[] data = new byte[OutFeatureReport.Stylus.GetLength()];
             // In this report the code sits at index 1 after a leading 32, so all field offsets are
             // shifted by one compared with reports that start with the code.
             data[0] = 32;
@@ -85,7 +85,7 @@ namespace MTDiagnosticTool
             // true sends gain and offset values placed into the same nine slots.
             bool tm = sm.SelectedTouchTransformMode;
             bool en = sm.TouchMacTransformEnable;
-            byte[] data = new byte[(int)OutFeatureReport.TouchTransform.GetLength()];
+            byte[] data = new byte[OutFeatureReport.TouchTransform.GetLength()];
 
             data[0] = (byte)OutFeatureReport.TouchTransform;
             data[1] = Convert.ToByte(tm);
@@ -218,7 +218,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.ScreenMask.GetLength()];
+            byte[] data = new byte[OutFeatureReport.ScreenMask.GetLength()];
             data[0] = (byte)OutFeatureReport.ScreenMask;
             data[1] = (byte)sm.TouchConfidence;
             // Edge masks are percentages mapped onto the 16-bit range. 25 gives a quarter of
@@ -251,7 +251,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.Water.GetLength()];
+            byte[] data = new byte[OutFeatureReport.Water.GetLength()];
             // Like the colour-change report, this one carries a leading 32, with the report code
             // at index 1.
             data[0] = 32;
@@ -281,7 +281,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.RegionsMask.GetLength()];
+            byte[] data = new byte[OutFeatureReport.RegionsMask.GetLength()];
             data[0] = 32;
             data[1] = (byte)OutFeatureReport.RegionsMask;
             // Byte 2 holds the region enable state, taken from Settings rather than from the model
@@ -341,7 +341,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.CalibrationDataEx.GetLength()];
+            byte[] data = new byte[OutFeatureReport.CalibrationDataEx.GetLength()];
             data[0] = (byte)OutFeatureReport.CalibrationDataEx;
             // Byte 1 is a bit field. Bit 0 is the reject enable, and bit 1 is set when the maximum
             // area means the full screen.
@@ -379,7 +379,7 @@ namespace MTDiagnosticTool
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] data = new byte[(int)OutFeatureReport.CalibrationData.GetLength()];
+            byte[] data = new byte[OutFeatureReport.CalibrationData.GetLength()];
             data[0] = (byte)OutFeatureReport.CalibrationData;
             data[1] = (byte)sm.UsbBootDelay;
             data[2] = (byte)sm.NewTouchDelay;

@@ -35,7 +35,7 @@ namespace MTDiagnosticTool
 
             var task1 = this.writeAckEvent.Task;
             // The buffer size comes from the report id, so every byte not set below is sent as 0.
-            var data = new byte[(int)OutFeatureReport.TouchModes.GetLength()];
+            var data = new byte[OutFeatureReport.TouchModes.GetLength()];
 
             data[0] = (byte)OutFeatureReport.TouchModes;
             data[1] = (byte)settings.MouseMode;
