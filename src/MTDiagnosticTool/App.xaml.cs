@@ -168,10 +168,8 @@ namespace MTDiagnosticTool
                 }
 
 
-                AppDomain currentDomain = default(AppDomain);
-                currentDomain = AppDomain.CurrentDomain;
                 // The handler only logs. It does not stop the process from terminating.
-                currentDomain.UnhandledException += OnUnhandledException;
+                AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
                 application.DispatcherUnhandledException += application.DispatcherUnhandledExceptionEventHandler;
 
                 MainWindow window = new MainWindow() { Topmost = true };

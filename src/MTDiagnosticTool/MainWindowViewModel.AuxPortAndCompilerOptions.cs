@@ -113,8 +113,7 @@ namespace MTDiagnosticTool
 
 		public async void ApplyDefaultScreenMask()
 		{
-			bool res = await LoadTransformsAndRegionsMaskAsync();
-			if (res)
+			if (await LoadTransformsAndRegionsMaskAsync())
 			{
 				await SaveSettingsAsync("Default settings applied");
 			}

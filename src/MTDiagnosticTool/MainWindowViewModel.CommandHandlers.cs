@@ -255,7 +255,7 @@ namespace MTDiagnosticTool
 
         private void ExecuteTestReportCommand(object args)
         {
-            var result = this.uiVisualizerService.ShowDialog("TestReportPopup", this);
+            this.uiVisualizerService.ShowDialog("TestReportPopup", this);
         }
 
         #endregion
@@ -286,7 +286,7 @@ namespace MTDiagnosticTool
 
         private void ExecuteAboutCommand(object args)
         {
-            var result = this.uiVisualizerService.ShowDialog("AboutPopup", this);
+            this.uiVisualizerService.ShowDialog("AboutPopup", this);
         }
         #endregion
 
@@ -296,7 +296,7 @@ namespace MTDiagnosticTool
         {
             DrawPopupViewModel drawPopupViewModel = new DrawPopupViewModel();
 
-            var result = this.uiVisualizerService.ShowDialog("DrawPopup", this);
+            this.uiVisualizerService.ShowDialog("DrawPopup", this);
         }
         #endregion
 
@@ -309,7 +309,7 @@ namespace MTDiagnosticTool
         private void ExecuteXMLConverterPopupCommand(object args)
         {
             XMLConverterViewModel xmlConverterViewModel = new XMLConverterViewModel(this.uiVisualizerService, this.messageBoxService, this.saveFileService,this.openFileService);
-            var result = this.uiVisualizerService.ShowDialog("XMLConverterPopup",xmlConverterViewModel);
+            this.uiVisualizerService.ShowDialog("XMLConverterPopup",xmlConverterViewModel);
         }
 
         #endregion 
@@ -349,7 +349,7 @@ namespace MTDiagnosticTool
 
             // Show is non-modal, so this method returns at once. The draw control is rebuilt in
             // OnDrawWindowClosed when the popup closes.
-            var result = this.uiVisualizerService.Show("DrawPopup", this, false, OnDrawWindowClosed);
+            this.uiVisualizerService.Show("DrawPopup", this, false, OnDrawWindowClosed);
             this.CurrentTabitem = (byte)oldMode;
         }
 
@@ -534,7 +534,7 @@ namespace MTDiagnosticTool
                 // Nothing can be saved without a connected device, because the Type and Revision
                 // attributes are read from it.
                 this.InfoPopupMessage = "Device not found: \nConnect ShadowSense device";
-                var result = this.uiVisualizerService.ShowDialog("InformationPopup", this);
+                this.uiVisualizerService.ShowDialog("InformationPopup", this);
 
                 return;
             }

@@ -593,7 +593,7 @@ namespace MTDiagnosticTool
             this.receivedSetupCommand = false;
 
 
-            this.sensorBars = new Dictionary<int, SensorBarViewModel>(); ;
+            this.sensorBars = new Dictionary<int, SensorBarViewModel>();
             this.LedBars = new List<LedBarViewModel>();
             this.cameras = new Dictionary<int, CameraViewModel>();
             this.selectedCamera = null;
@@ -856,10 +856,7 @@ namespace MTDiagnosticTool
         {
             if (tcVM.Status == TestStatus.Passed)
             {
-                Point[] calpoints = new Point[4];
-                calpoints = tcVM.CalTouch;
-
-                Settings.SetTouchCalibrationPoints(calpoints);
+                Settings.SetTouchCalibrationPoints(tcVM.CalTouch);
             }
         }
 
@@ -981,7 +978,7 @@ namespace MTDiagnosticTool
 
             // The layout is emptied before asking for a new setup. If the device is disconnected,
             // it stays empty.
-            this.sensorBars = new Dictionary<int, SensorBarViewModel>(); ;
+            this.sensorBars = new Dictionary<int, SensorBarViewModel>();
             this.LedBars = new List<LedBarViewModel>();
             this.cameras = new Dictionary<int, CameraViewModel>();
             this.selectedCamera = null;

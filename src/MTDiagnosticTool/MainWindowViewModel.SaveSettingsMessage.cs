@@ -467,9 +467,7 @@ namespace MTDiagnosticTool
         {
             // The matrix reset runs off the UI thread. Calibration only starts if the reset
             // reports success.
-            bool result = await this.ResetTransforms(sm);
-
-            if (result)
+            if (await this.ResetTransforms(sm))
             {
                 this.touchCalibrationVM.StartCalibrationCommand.Execute(null);
             }
