@@ -32,7 +32,7 @@ namespace MTDiagnosticTool
 			{
 				return false;
 			}
-			currentReadAcknowledgeId = 13;
+			currentReadAcknowledgeId = (int)InFeatureReport.ComPort;
 			// Retries until an Ok acknowledge, RETRYCOUNT attempts, or cancellation. If
 			// cancellation is already requested, no read happens and ackState stays InternalError,
 			// so the load fails.
@@ -79,10 +79,8 @@ namespace MTDiagnosticTool
 		{
 			AcknowledgeState ackState = AcknowledgeState.Fail;
 			AcknowledgeEventArgs e = new AcknowledgeEventArgs();
-			byte i = 3;
-			// The acknowledge id is set to 3 before the loop reuses i as the retry counter.
-			currentReadAcknowledgeId = i;
-			for (i = 0; i < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); i = (byte)(i + 1))
+			currentReadAcknowledgeId = (int)InFeatureReport.CalibrationData;
+			for (byte i = 0; i < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); i++)
 			{
 				e = await LoadCalibrationAsync();
 				ackState = e.State;

@@ -103,7 +103,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationDataEx, AcknowledgeState.Timeout, null);
             }
 
             // The buffer is attached only when the acknowledgement succeeded and carries the id
@@ -147,7 +147,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(6, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.ScreenMask, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -188,7 +188,7 @@ namespace MTDiagnosticTool
 
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(8, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.TouchTransform, AcknowledgeState.Timeout, null);
             }
           
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
@@ -262,7 +262,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationDataEx, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -288,7 +288,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(10, AcknowledgeState.Timeout, null); 
+                return new AcknowledgeEventArgs((int)InFeatureReport.RegionsMask, AcknowledgeState.Timeout, null); 
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -350,7 +350,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationData, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {

@@ -112,7 +112,7 @@ namespace MTDiagnosticTool
             this.usbBusy = true;
             // The acknowledge id is set to the block being requested before each retry loop. Each
             // block gets its own id: 3, 4, 7, 9, 11, 12 and then 6.
-            this.currentReadAcknowledgeId = 3;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.CalibrationData;
             AcknowledgeState ackState = AcknowledgeState.Fail;
             AcknowledgeEventArgs ea = new AcknowledgeEventArgs();
             // The loop ends on IsDone, after RETRYCOUNT tries, or when cancellation is requested.
@@ -147,7 +147,7 @@ namespace MTDiagnosticTool
             this.Settings.RecoverySpeed = ea.Data[8];
             this.Settings.FilterDepth = ea.Data[9];
             this.Settings.CompilerOptions = (CompilerState)ea.Data[12];
-            this.currentReadAcknowledgeId = 4;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.CalibrationDataEx;
             ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
@@ -190,7 +190,7 @@ namespace MTDiagnosticTool
                 return retVal;
             }
 
-            this.currentReadAcknowledgeId = 7;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.TouchModes;
             ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
@@ -263,7 +263,7 @@ namespace MTDiagnosticTool
             // flag is set. A skipped block leaves its settings untouched.
             if (this.is751Ready)
             {
-                this.currentReadAcknowledgeId = 11;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.Water;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
@@ -290,7 +290,7 @@ namespace MTDiagnosticTool
 
             if (this.is741Ready)
             {
-                this.currentReadAcknowledgeId = 12;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.StylusShadows;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
@@ -321,7 +321,7 @@ namespace MTDiagnosticTool
 
             if (this.Is401Ready)
             {
-                this.currentReadAcknowledgeId = 6;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
@@ -348,10 +348,10 @@ namespace MTDiagnosticTool
                 // The raw mask is a little-endian 16-bit value scaled to a percentage. The
                 // expression reduces to raw / 65535 * 100, rounded to 2 places. For example,
                 // 0x8000 (32768) gives 50.0, 0 gives 0 and 65535 gives 100.
-                this.Settings.TopMask = Math.Round((1 - (double)(65535 - ((ea.Data[3] << 8) + ea.Data[2])) / (double)65535) * 100, 2);
-                this.Settings.BottomMask = Math.Round((1 - (double)(65535 - ((ea.Data[5] << 8) + ea.Data[4])) / (double)65535) * 100, 2);
-                this.Settings.LeftMask = Math.Round((1 - (double)(65535 - ((ea.Data[7] << 8) + ea.Data[6])) / (double)65535) * 100, 2);
-                this.Settings.RightMask = Math.Round((1 - (double)(65535 - ((ea.Data[9] << 8) + ea.Data[8])) / (double)65535) * 100, 2);
+                this.Settings.TopMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[3] << 8) + ea.Data[2])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.BottomMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[5] << 8) + ea.Data[4])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.LeftMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[7] << 8) + ea.Data[6])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.RightMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[9] << 8) + ea.Data[8])) / (double)Utility.MAX_UINT16) * 100, 2);
             }
 
             // This step runs only after every earlier block has succeeded. Its failure, already

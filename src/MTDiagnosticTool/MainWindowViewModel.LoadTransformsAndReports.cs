@@ -29,7 +29,7 @@ namespace MTDiagnosticTool
         private async Task<bool> LoadTransformsAndRegionsMaskAsync()
         {
             int retry = 0;
-            currentReadAcknowledgeId = 8;
+            currentReadAcknowledgeId = (int)InFeatureReport.TouchTransform;
             AcknowledgeState state = AcknowledgeState.Idle;
             AcknowledgeEventArgs ack = new AcknowledgeEventArgs();
             retry = 0;
@@ -101,7 +101,7 @@ namespace MTDiagnosticTool
 
             // The region-mask read is matched to id 10. Responses whose Id differs come back
             // without the data buffer attached.
-            currentReadAcknowledgeId = 10;
+            currentReadAcknowledgeId = (int)InFeatureReport.RegionsMask;
             state = AcknowledgeState.Idle;
             ack = new AcknowledgeEventArgs();
             retry = 0;
@@ -160,7 +160,7 @@ namespace MTDiagnosticTool
             // Timeout result.
             if (is650Ready)
             {
-                data[0] = 11;
+                data[0] = (byte)InFeatureReport.Water;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
@@ -169,7 +169,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(11, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.Water, AcknowledgeState.Timeout, null);
             }
 
             // The caller's buffer is attached only when the acknowledge is a success for the id
@@ -188,14 +188,14 @@ namespace MTDiagnosticTool
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
-                data[0] = 18;
+                data[0] = (byte)InFeatureReport.USBMirror;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(18, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.USBMirror, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -212,14 +212,14 @@ namespace MTDiagnosticTool
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
-                data[0] = 14;
+                data[0] = (byte)InFeatureReport.VirtualButtons;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(14, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.VirtualButtons, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -236,14 +236,14 @@ namespace MTDiagnosticTool
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (is741Ready)
             {
-                data[0] = 12;
+                data[0] = (byte)InFeatureReport.StylusShadows;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(12, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.StylusShadows, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -286,18 +286,18 @@ namespace MTDiagnosticTool
             byte[] data = new byte[InFeatureReport.TouchModes.GetLength()];
             if (Is530Ready)
             {
-                data[0] = 7;
+                data[0] = (byte)InFeatureReport.TouchModes;
                 if (Is650Ready)
                 {
                     // The new array is the one attached to the result, so the returned Data length
                     // depends on Is650Ready.
                     data = new byte[InFeatureReport.Input.GetLength()];
-                    data[0] = 7;
+                    data[0] = (byte)InFeatureReport.TouchModes;
                     TelreroUSB.Instance.ReadFeatureReportEx(data);
                 }
                 else
                 {
-                    data[0] = 7;
+                    data[0] = (byte)InFeatureReport.TouchModes;
                     TelreroUSB.Instance.ReadFeatureReport(data);
                 }
             }
@@ -305,7 +305,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(7, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.TouchModes, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)

@@ -80,7 +80,7 @@ namespace MTDiagnosticTool
                             {
                                 // The acknowledge id is set before each write, presumably so the
                                 // ack handler can match the device reply to this group.
-                                currentWriteAcknowledgeId = 7;
+                                currentWriteAcknowledgeId = (int)OutFeatureReport.TouchModes;
                                 // The loop ends on the first acknowledgement, after RETRYCOUNT
                                 // tries, or on cancellation. Cancellation leaves ackState
                                 // non-acknowledged, so the failure path below reports it.
@@ -112,7 +112,7 @@ namespace MTDiagnosticTool
                     }
                     else
                     {
-                        currentWriteAcknowledgeId = 7;
+                        currentWriteAcknowledgeId = (int)OutFeatureReport.TouchModes;
                         for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                         {
                             ackState = await WriteTouchSettingsAsync(clone);
@@ -130,7 +130,7 @@ namespace MTDiagnosticTool
 
                 SaveSettingsProgress = 2;
                 InfoPopupMessage = "Saving Configuration.";
-                currentWriteAcknowledgeId = 3;
+                currentWriteAcknowledgeId = (int)OutFeatureReport.CalibrationData;
                 // ackState is reset before each group. Otherwise the previous group's Acknowledged
                 // would skip this loop entirely.
                 ackState = AcknowledgeState.Idle;
@@ -152,7 +152,7 @@ namespace MTDiagnosticTool
                 // keeps the count steady for SaveSettingsProgressTotal.
                 if (firmwareVersion >= 4.0)
                 {
-                    currentWriteAcknowledgeId = 4;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.CalibrationDataEx;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -171,7 +171,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Charms.";
                 if (firmwareVersion >= 4.2)
                 {
-                    currentWriteAcknowledgeId = 6;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.ScreenMask;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -190,7 +190,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Transformations.";
                 if (firmwareVersion >= 5.3)
                 {
-                    currentWriteAcknowledgeId = 8;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.TouchTransform;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -210,7 +210,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Stylus Data.";
                 if (firmwareVersion >= 7.0)
                 {
-                    currentWriteAcknowledgeId = 9;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.Stylus;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -229,7 +229,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Regions Mask Data.";
                 if (firmwareVersion >= 7.2)
                 {
-                    currentWriteAcknowledgeId = 10;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.RegionsMask;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -250,7 +250,7 @@ namespace MTDiagnosticTool
                 // 7.51 sends stylus shadows but not liquid rejection data.
                 if (firmwareVersion >= 7.51)
                 {
-                    currentWriteAcknowledgeId = 11;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.Water;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -269,7 +269,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Liquid Rejection Data.";
                 if (firmwareVersion >= 7.41)
                 {
-                    currentWriteAcknowledgeId = 12;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.StylusShadows;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -288,7 +288,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Auxiliary Port Data.";
                 // The auxiliary port group has no version gate and is sent to every device whose
                 // revision parses.
-                currentWriteAcknowledgeId = 13;
+                currentWriteAcknowledgeId = (int)OutFeatureReport.ComPort;
                 ackState = AcknowledgeState.Idle;
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
@@ -381,7 +381,7 @@ namespace MTDiagnosticTool
                 return AcknowledgeState.Canceled;
             }
             byte[] buffer = new byte[OutFeatureReport.StylusShadows.GetLength()];
-            buffer[0] = 32;
+            buffer[0] = (byte)OutFeatureReport.Output;
             buffer[1] = (byte)OutFeatureReport.StylusShadows;
             // 16-bit values are packed low byte first. For example, 300 (0x012C) is written as
             // 0x2C at byte 2 and 0x01 at byte 3. Bits above 16 are dropped.

@@ -217,17 +217,17 @@ namespace MTDiagnosticTool
                         tcReport[0] = (byte)OutFeatureReport.ScreenMask;
                         tcReport[1] = this.Settings.TouchConfidence;
                         // TOP
-                        tcReport[2] = (byte)((int)((this.Settings.TopMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[3] = (byte)((int)((this.Settings.TopMask / 100) * 0xFFFF) >> 8);
+                        tcReport[2] = (byte)((int)((this.Settings.TopMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[3] = (byte)((int)((this.Settings.TopMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Bottom
-                        tcReport[4] = (byte)((int)((this.Settings.BottomMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[5] = (byte)((int)((this.Settings.BottomMask / 100) * 0xFFFF) >> 8);
+                        tcReport[4] = (byte)((int)((this.Settings.BottomMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[5] = (byte)((int)((this.Settings.BottomMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Left
-                        tcReport[6] = (byte)((int)((this.Settings.LeftMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[7] = (byte)((int)((this.Settings.LeftMask / 100) * 0xFFFF) >> 8);
+                        tcReport[6] = (byte)((int)((this.Settings.LeftMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[7] = (byte)((int)((this.Settings.LeftMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Right
-                        tcReport[8] = (byte)((int)((this.Settings.RightMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[9] = (byte)((int)((this.Settings.RightMask / 100) * 0xFFFF) >> 8);
+                        tcReport[8] = (byte)((int)((this.Settings.RightMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[9] = (byte)((int)((this.Settings.RightMask / 100) * Utility.MAX_UINT16) >> 8);
 
                         TelreroUSB.Instance.WriteFeatureReport(tcReport);
                     }

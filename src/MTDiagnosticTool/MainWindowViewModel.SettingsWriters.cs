@@ -43,7 +43,7 @@ namespace MTDiagnosticTool
             byte[] data = new byte[OutFeatureReport.Stylus.GetLength()];
             // In this report the code sits at index 1 after a leading 32, so all field offsets are
             // shifted by one compared with reports that start with the code.
-            data[0] = 32;
+            data[0] = (byte)OutFeatureReport.Output;
             data[1] = (byte)OutFeatureReport.Stylus;
             data[2] = Convert.ToByte(sm.StylusEnabled);
             data[3] = Convert.ToByte(sm.EraserEnabled);
@@ -254,7 +254,7 @@ namespace MTDiagnosticTool
             byte[] data = new byte[OutFeatureReport.Water.GetLength()];
             // Like the colour-change report, this one carries a leading 32, with the report code
             // at index 1.
-            data[0] = 32;
+            data[0] = (byte)OutFeatureReport.Output;
             data[1] = (byte)OutFeatureReport.Water;
             data[2] = (byte)sm.WaterRejectMode;
             data[3] = (byte)sm.WaterRejectAmount;
@@ -282,7 +282,7 @@ namespace MTDiagnosticTool
                 return AcknowledgeState.Canceled;
             }
             byte[] data = new byte[OutFeatureReport.RegionsMask.GetLength()];
-            data[0] = 32;
+            data[0] = (byte)OutFeatureReport.Output;
             data[1] = (byte)OutFeatureReport.RegionsMask;
             // Byte 2 holds the region enable state, taken from Settings rather than from the model
             // passed in.

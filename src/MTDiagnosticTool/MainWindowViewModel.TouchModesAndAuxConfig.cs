@@ -78,7 +78,7 @@ namespace MTDiagnosticTool
             }
 
             // Unknown error.
-            return (AcknowledgeState)255;
+            return AcknowledgeState.Timeout;
         }
 
         /// <summary>

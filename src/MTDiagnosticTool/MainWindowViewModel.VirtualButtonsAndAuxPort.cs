@@ -59,7 +59,7 @@ namespace MTDiagnosticTool
                 return AcknowledgeState.Canceled;
 
             var vbdata = new byte[OutFeatureReport.VirtualButtons.GetLength()];            
-            vbdata[0] = 32;
+            vbdata[0] = (byte)OutFeatureReport.Output;
             vbdata[1] = (byte)OutFeatureReport.VirtualButtons;
             vbdata[2] = (byte)vb.Id;
             // Coordinates and sizes go out little-endian, low byte first; X = 0x0123 gives bytes
@@ -151,7 +151,7 @@ namespace MTDiagnosticTool
                 return AcknowledgeState.Canceled;
 
             var mmData = new byte[OutFeatureReport.USBMirror.GetLength()];            
-            mmData[0] = 32;
+            mmData[0] = (byte)OutFeatureReport.Output;
             mmData[1] = (byte)OutFeatureReport.USBMirror;
             mmData[2] = (byte)GetMirrorMask();
 
@@ -229,7 +229,7 @@ namespace MTDiagnosticTool
             uint comBaud = GetBaudFromParams(sm.ComPortParameters);
 
             var cpData = new byte[OutFeatureReport.ComPort.GetLength()];
-            cpData[0] = 32;
+            cpData[0] = (byte)OutFeatureReport.Output;
             cpData[1] = (byte)OutFeatureReport.ComPort;
             cpData[2] = (byte)sm.ComPortFunction;
             cpData[3] = 0;
