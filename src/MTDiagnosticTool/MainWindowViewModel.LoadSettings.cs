@@ -196,7 +196,7 @@ namespace MTDiagnosticTool
 
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadReport7Async();
+                ea = await LoadTouchModesReportAsync();
                 ackState = ea.State;
             }
             if (ackState != AcknowledgeState.Ok)
@@ -238,7 +238,7 @@ namespace MTDiagnosticTool
 
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadReport9Async();
+                ea = await LoadStylusReportAsync();
                 ackState = ea.State;
             }
             if (ackState != AcknowledgeState.Ok)
@@ -268,7 +268,7 @@ namespace MTDiagnosticTool
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadReport11Async();
+                    ea = await LoadWaterReportAsync();
                     ackState = ea.State;
                 }
 
@@ -295,7 +295,7 @@ namespace MTDiagnosticTool
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadReport12Async();
+                    ea = await LoadStylusShadowsReportAsync();
                     ackState = ea.State;
                 }
 

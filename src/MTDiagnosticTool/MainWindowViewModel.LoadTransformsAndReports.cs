@@ -151,7 +151,7 @@ namespace MTDiagnosticTool
         /// Sets up a new completion source before the request, so an acknowledge arriving during
         /// the read completes this call's task. Any earlier pending read's source is replaced.
         /// </summary>
-        private async Task<AcknowledgeEventArgs> LoadReport11Async()
+        private async Task<AcknowledgeEventArgs> LoadWaterReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -181,7 +181,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport18Async()
+        private async Task<AcknowledgeEventArgs> LoadUsbMirrorReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -205,7 +205,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport14Async()
+        private async Task<AcknowledgeEventArgs> LoadVirtualButtonReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -229,7 +229,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport12Async()
+        private async Task<AcknowledgeEventArgs> LoadStylusShadowsReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -253,7 +253,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport9Async()
+        private async Task<AcknowledgeEventArgs> LoadStylusReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -277,7 +277,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport7Async()
+        private async Task<AcknowledgeEventArgs> LoadTouchModesReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
