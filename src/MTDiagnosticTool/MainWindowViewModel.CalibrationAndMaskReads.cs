@@ -121,7 +121,7 @@ namespace MTDiagnosticTool
         /// Loads the masks ex from the doc
         /// </summary>
         /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
-        private async Task<AcknowledgeEventArgs>  LoadMaskAndTransformsEx()
+        private async Task<AcknowledgeEventArgs>  LoadScreenMaskEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
@@ -157,10 +157,10 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Loads the screen mask and transforms ex.
+        /// Loads the transforms ex.
         /// </summary>
         /// <returns></returns>
-        private async Task<AcknowledgeEventArgs> LoadScreenMaskAndTransformsEx()
+        private async Task<AcknowledgeEventArgs> LoadTransformsEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
@@ -272,14 +272,14 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Loads the touch report ex.
+        /// Loads the regions mask ex.
         /// </summary>
         /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
-        private async Task<AcknowledgeEventArgs> LoadTouchReportEx()
+        private async Task<AcknowledgeEventArgs> LoadRegionsMaskEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            // The touch report is always requested through the extended read, with no
+            // The regions mask report is always requested through the extended read, with no
             // firmware-level check.
             byte[] statusReport = new byte[InFeatureReport.Input.GetLength()];
             statusReport[0] = (byte)InFeatureReport.RegionsMask;
@@ -399,7 +399,7 @@ namespace MTDiagnosticTool
         private async Task LoadLegacyScreenMask(bool goConfidence)
         {
             this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
-            AcknowledgeEventArgs ea = await this.LoadMaskAndTransformsEx();
+            AcknowledgeEventArgs ea = await this.LoadScreenMaskEx();
             if (ea.State != AcknowledgeState.Ok || ea.Data == null)
             {
                 return;

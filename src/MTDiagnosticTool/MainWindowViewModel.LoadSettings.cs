@@ -326,7 +326,7 @@ namespace MTDiagnosticTool
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadMaskAndTransformsEx();
+                    ea = await LoadScreenMaskEx();
                     ackState = ea.State;
                 }
 

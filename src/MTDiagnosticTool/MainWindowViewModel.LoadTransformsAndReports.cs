@@ -39,7 +39,7 @@ namespace MTDiagnosticTool
             {
                 // Each attempt returns fresh ack data, so only the last attempt's Data is decoded
                 // below.
-                ack = await LoadScreenMaskAndTransformsEx();
+                ack = await LoadTransformsEx();
                 state = ack.State;
             }
 
@@ -107,7 +107,7 @@ namespace MTDiagnosticTool
             retry = 0;
             while (retry++ < RETRYCOUNT && state != AcknowledgeState.Ok && !token.IsCancellationRequested)
             {
-                ack = await LoadTouchReportEx();
+                ack = await LoadRegionsMaskEx();
                 state = ack.State;
             }
 
