@@ -135,7 +135,7 @@ namespace MTDiagnosticTool
         byte com2StopBits = 1;
         uint com2BaudRate = 115200;
 
-        //New device detection
+        //Request Setup
         private DispatcherTimer setupTimer = new DispatcherTimer();
 
         //Save Settings
@@ -145,8 +145,8 @@ namespace MTDiagnosticTool
         /// </summary>
         private byte saveSettingsProgressTotal = 6;
 
-        //Request Setup
-        DispatcherTimer timer = new DispatcherTimer();
+        //New device detection
+        DispatcherTimer connectTimer = new DispatcherTimer();
 
         //Product info
         string cmSerial = "";

@@ -2222,10 +2222,10 @@ namespace MTDiagnosticTool
             }
 
             // Keep trying to connect to the device
-            this.timer = new DispatcherTimer();
-            this.timer.Interval = TimeSpan.FromMilliseconds(500);
-            this.timer.Tick += OnConnectTimerTick;
-            this.timer.Start();
+            this.connectTimer = new DispatcherTimer();
+            this.connectTimer.Interval = TimeSpan.FromMilliseconds(500);
+            this.connectTimer.Tick += OnConnectTimerTick;
+            this.connectTimer.Start();
 
             // Load the stencil images
             this.stencilList = new List<Stencil>();
@@ -2276,7 +2276,7 @@ namespace MTDiagnosticTool
                 {
                     return;
                 }
-                this.timer.Stop();
+                this.connectTimer.Stop();
                 ConnectDevice();
             }
         }
@@ -2296,7 +2296,7 @@ namespace MTDiagnosticTool
                 this.DeviceSerial = "";
                 ShowTaskbarIconNotification(false);
                 InitVars();
-                this.timer.Start();
+                this.connectTimer.Start();
             });
         }
 
