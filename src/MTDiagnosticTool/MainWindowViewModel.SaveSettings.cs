@@ -370,12 +370,12 @@ namespace MTDiagnosticTool
         /// matching acknowledgement. A timeout returns Timeout, and cancellation before sending
         /// returns Canceled.
         /// </summary>
-        private async Task<AcknowledgeState> SaveStylusShadows(SettingsModel dummy)
+        private async Task<AcknowledgeState> SaveStylusShadows(SettingsModel sm)
         {
             // A fresh completion source is created before the report is sent, so an ack from an
             // earlier attempt cannot complete this one.
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            Task<AcknowledgeEventArgs> tmp = writeAckEvent.Task;
+            Task<AcknowledgeEventArgs> ackTask = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
                 return AcknowledgeState.Canceled;
@@ -385,29 +385,29 @@ namespace MTDiagnosticTool
             buffer[1] = (byte)OutFeatureReport.StylusShadows;
             // 16-bit values are packed low byte first. For example, 300 (0x012C) is written as
             // 0x2C at byte 2 and 0x01 at byte 3. Bits above 16 are dropped.
-            buffer[2] = (byte)(dummy.StylusShadowMinArea & 0xFF);
-            buffer[3] = (byte)(dummy.StylusShadowMinArea >> 8);
-            buffer[4] = (byte)(dummy.StylusShadowMaxArea & 0xFF);
-            buffer[5] = (byte)(dummy.StylusShadowMaxArea >> 8);
-            buffer[6] = (byte)(dummy.EraserShadowMinArea & 0xFF);
-            buffer[7] = (byte)(dummy.EraserShadowMinArea >> 8);
-            buffer[8] = (byte)(dummy.EraserShadowMaxArea & 0xFF);
-            buffer[9] = (byte)(dummy.EraserShadowMaxArea >> 8);
-            buffer[10] = (byte)(dummy.StylusPalmRejectionRadius & 0xFF);
-            buffer[11] = (byte)(dummy.StylusPalmRejectionRadius >> 8);
+            buffer[2] = (byte)(sm.StylusShadowMinArea & 0xFF);
+            buffer[3] = (byte)(sm.StylusShadowMinArea >> 8);
+            buffer[4] = (byte)(sm.StylusShadowMaxArea & 0xFF);
+            buffer[5] = (byte)(sm.StylusShadowMaxArea >> 8);
+            buffer[6] = (byte)(sm.EraserShadowMinArea & 0xFF);
+            buffer[7] = (byte)(sm.EraserShadowMinArea >> 8);
+            buffer[8] = (byte)(sm.EraserShadowMaxArea & 0xFF);
+            buffer[9] = (byte)(sm.EraserShadowMaxArea >> 8);
+            buffer[10] = (byte)(sm.StylusPalmRejectionRadius & 0xFF);
+            buffer[11] = (byte)(sm.StylusPalmRejectionRadius >> 8);
             // Bytes 12 and 13 are filled only when the matching readiness flag is set; otherwise
             // they go out as zero. Convert.ToByte throws OverflowException for values outside 0 to
             // 255.
             if (is994Ready)
-                buffer[12] = (byte)dummy.IRFrequency;
+                buffer[12] = (byte)sm.IRFrequency;
             if (is1033Ready)
-                buffer[13] = Convert.ToByte(dummy.StylusUpThreshold);
+                buffer[13] = Convert.ToByte(sm.StylusUpThreshold);
             TelreroUSB.Instance.SaveSettings(buffer);
             // The acknowledgement is waited for up to TIMEOUT milliseconds.
-            await Utility.TimeoutAfter(tmp, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             // Only a completed ack is read. A timed-out or faulted wait is reported as Timeout, so
             // Result never throws here.
-            if (tmp.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
             }
