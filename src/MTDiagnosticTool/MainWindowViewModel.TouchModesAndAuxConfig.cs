@@ -33,7 +33,7 @@ namespace MTDiagnosticTool
             // earlier write's late reply from completing this wait.
             this.writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
 
-            var task1 = this.writeAckEvent.Task;
+            var ackTask = this.writeAckEvent.Task;
             // The buffer size comes from the report id, so every byte not set below is sent as 0.
             var data = new byte[OutFeatureReport.TouchModes.GetLength()];
 
@@ -70,9 +70,9 @@ namespace MTDiagnosticTool
             // Wait for a response.
             // The response can come back at any time, and may be mixed in among other responses.
             // Wait up to TIMEOUT milliseconds to time out.
-            await Utility.TimeoutAfter(task1, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (task1.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
             {
                 return this.writeAckEvent.Task.Result.State;
             }

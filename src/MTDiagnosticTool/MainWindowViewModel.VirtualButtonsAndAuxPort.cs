@@ -47,13 +47,13 @@ namespace MTDiagnosticTool
             else
                 return false;
         }
-        async Task<AcknowledgeState> SaveVirtualButtons(VirtualButtonViewModel vb)
+        async Task<AcknowledgeState> SaveVirtualButton(VirtualButtonViewModel vb)
         {
             // A fresh completion source is made per attempt before anything is sent, so an
             // acknowledgement for this write completes only this attempt's task and a late one
             // from an earlier attempt has nothing left to finish.
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveButton = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
@@ -97,9 +97,9 @@ namespace MTDiagnosticTool
             // Waits at most TIMEOUT milliseconds; when the acknowledgement
             // task has not completed by then, the attempt counts as a timeout and the caller may
             // send again.
-            await Utility.TimeoutAfter(saveButton, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveButton.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;
@@ -113,7 +113,7 @@ namespace MTDiagnosticTool
             // Retries stop on the first acknowledgement, on cancellation, or after RETRYCOUNT
             // attempts; if the token is already cancelled no attempt runs and the result is false.
             for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Ok  && !token.IsCancellationRequested; i++)
-                ret = await SaveVirtualButtons(vb);
+                ret = await SaveVirtualButton(vb);
 
             return ret == AcknowledgeState.Ok;
         }
@@ -145,7 +145,7 @@ namespace MTDiagnosticTool
         async Task<AcknowledgeState> SaveMirrorMask()
         {
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveButton = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
@@ -157,9 +157,9 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(mmData);
 
-            await Utility.TimeoutAfter(saveButton, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveButton.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;
@@ -218,7 +218,7 @@ namespace MTDiagnosticTool
         async Task<AcknowledgeState> SaveAuxPort(SettingsModel sm)
         {
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveSettings = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
@@ -263,9 +263,9 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(cpData);
 
-            await Utility.TimeoutAfter(saveSettings, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveSettings.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;            
