@@ -369,12 +369,12 @@ namespace MTDiagnosticTool
                         // Get control
                         var length = result.Data[10];
                         var data = Utility.SubArray(result.Data, 11, length);
-                        button.Control0 = this.SetControl(data);
+                        button.Control0 = this.ControlToHex(data);
 
                         // Get control 2
                         length = result.Data[36];
                         data = Utility.SubArray(result.Data, 37, length);
-                        button.Control1 = this.SetControl(data);
+                        button.Control1 = this.ControlToHex(data);
 
                         for (var x = 0; x < result.Data.Length; x++)
                         {

@@ -75,7 +75,7 @@ namespace MTDiagnosticTool
 
             if (!String.IsNullOrWhiteSpace(vb.Control0))
             {
-                byte[] ctl = GetControl(vb.Control0);
+                byte[] ctl = ControlFromHex(vb.Control0);
                 // Control0 is written as a length byte at offset 11 followed by its bytes from
                 // offset 12; Control1 starts at offset 37, so Control0 has 25 bytes of room before
                 // it reaches the Control1 area.
@@ -86,7 +86,7 @@ namespace MTDiagnosticTool
 
             if (!String.IsNullOrWhiteSpace(vb.Control1))
             {
-                byte[] ctl = GetControl(vb.Control1);
+                byte[] ctl = ControlFromHex(vb.Control1);
                 vbdata[37] = (byte)ctl.Length;
                 for (int ctlIdx = 0; ctlIdx < ctl.Length; ctlIdx++)
                     vbdata[38 + ctlIdx] = ctl[ctlIdx];

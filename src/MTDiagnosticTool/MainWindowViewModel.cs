@@ -217,7 +217,7 @@ namespace MTDiagnosticTool
         /// Splits a hex string into two-character pairs, for example "0A1B" gives {0x0A, 0x1B}. An
         /// odd trailing character is parsed on its own, and any parse error returns an empty array.
         /// </summary>
-        byte[] GetControl(string s)
+        byte[] ControlFromHex(string s)
         {
             byte[] b = new byte[0];
             try
@@ -239,7 +239,7 @@ namespace MTDiagnosticTool
         /// <summary>
         /// Writes each byte as two uppercase hex digits, for example {0x0A, 0x1B} gives "0A1B".
         /// </summary>
-        string SetControl(byte[] data)
+        string ControlToHex(byte[] data)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < data.Length; i++)
