@@ -148,16 +148,16 @@ namespace MTDiagnosticTool
         /// parity, bit 28 the data-bit flag and bits 27-0 the baud rate. Baud rates above
         /// 0x0FFFFFFF are truncated to the low 28 bits.
         /// </summary>
-        uint GetAuxParameters(byte s, byte d, byte p, uint b)
+        uint GetAuxParameters(byte stopBits, byte dataBits, byte parity, uint baud)
         {
-            uint baudrate = b & 0x0fffffff;
+            uint baudrate = baud & 0x0fffffff;
             // Any stop-bit value below 2 clears bit 31, so 0 and 1 both encode as one stop bit.
-            uint stop = s < 2 ? 0 : ((uint)1 << 31);
-            uint par = ((uint)p & 0x3) << 29;
+            uint stop = stopBits < 2 ? 0 : ((uint)1 << 31);
+            uint par = ((uint)parity & 0x3) << 29;
             // Bit 28 is set only when the low bit of the data-bit count is zero, so an even count
-            // such as 8 sets it and an odd count such as 7 clears it. For example s=1, d=8, p=0,
-            // b=9600 gives 0x10002580.
-            uint data = (d & 0x1) > 0 ? (uint)0 : ((uint)1 << 28);
+            // such as 8 sets it and an odd count such as 7 clears it. For example stopBits=1,
+            // dataBits=8, parity=0, baud=9600 gives 0x10002580.
+            uint data = (dataBits & 0x1) > 0 ? (uint)0 : ((uint)1 << 28);
 
             return stop | data | par | baudrate;
         }
