@@ -2145,10 +2145,10 @@ namespace MTDiagnosticTool
                 this.ConfigurationViewMode = (ConfigurationViewMode)Enum.Parse(typeof(ConfigurationViewMode), configurationViewModeSetting);
             }
 
-            bool flag;
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("CMMode"), out flag))
+            bool enabled;
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("CMMode"), out enabled))
             {
-                CMMode = flag;
+                CMMode = enabled;
             }
             CMName = ConfigurationManager.AppSettings.Get("CMName");
             CMSerial = ConfigurationManager.AppSettings.Get("CMSerial");
@@ -2178,9 +2178,9 @@ namespace MTDiagnosticTool
 
             // When the value differs, the setter also saves it to App.Config and pushes it to the
             // USB library.
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("AdminUsb"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("AdminUsb"), out enabled))
             {
-                AdminUsb = flag;
+                AdminUsb = enabled;
             }
 
             // This is called explicitly because the setters above call AlertDrawControl only when
@@ -2200,25 +2200,25 @@ namespace MTDiagnosticTool
             CurrentTabitem = (int)ViewMode;
 
             // Which views are available
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("DiagnosticView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("DiagnosticView"), out enabled))
             {
-                DiagnosticViewEnabled = flag;
+                DiagnosticViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("SettingsView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("SettingsView"), out enabled))
             {
-                SettingsViewEnabled = flag;
+                SettingsViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("TestView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("TestView"), out enabled))
             {
-                TestViewEnabled = flag;
+                TestViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("UpgradeView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("UpgradeView"), out enabled))
             {
-                UpgradeViewEnabled = flag;
+                UpgradeViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("WizardView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("WizardView"), out enabled))
             {
-                WizardViewEnabled = flag;
+                WizardViewEnabled = enabled;
             }
 
             // Keep trying to connect to the device
