@@ -141,13 +141,13 @@ namespace MTDiagnosticTool
 
                 // Bootstrapping runs while the splash is shown. The sleeps only keep each status
                 // message visible.
-                using (SplashScreen.Wpf.ISplashScreen mutex = SplashScreen.Wpf.SplashScreenManager.CreateSplashScreen())
+                using (SplashScreen.Wpf.ISplashScreen splash = SplashScreen.Wpf.SplashScreenManager.CreateSplashScreen())
                 {
-                    mutex.SetContentObject(typeof(SplashView));
-                    mutex.Message = "Starting application.";
+                    splash.SetContentObject(typeof(SplashView));
+                    splash.Message = "Starting application.";
 
-                    mutex.Message = "Loading Themes";
-                    mutex.Message = "Initializing Bootstrapper.";
+                    splash.Message = "Loading Themes";
+                    splash.Message = "Initializing Bootstrapper.";
 
                     var asms = new List<Assembly>();
 
@@ -158,13 +158,13 @@ namespace MTDiagnosticTool
                     // the view models it imports can be resolved.
                     CinchBootStrapper.Initialise(asms);
 
-                    mutex.Message = "Finding devices.";
+                    splash.Message = "Finding devices.";
                     System.Threading.Thread.Sleep(300);
                     
-                    mutex.Message = "Loading resources.";
+                    splash.Message = "Loading resources.";
                     System.Threading.Thread.Sleep(200);
 
-                    mutex.Message = "Ready.";
+                    splash.Message = "Ready.";
                 }
 
 
