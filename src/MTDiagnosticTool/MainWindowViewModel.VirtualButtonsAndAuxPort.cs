@@ -14,7 +14,6 @@ using Telrero.USBLib;
 using MTDiagnosticTool.Helpers;
 using NLog;
 
-#pragma warning disable 414
 namespace MTDiagnosticTool
 {
     public partial class MainWindowViewModel : Cinch.ViewModelBase, IDisposable
@@ -273,4 +272,3 @@ namespace MTDiagnosticTool
         #endregion
     }
 }
-#pragma warning restore 414
