@@ -34,7 +34,7 @@ namespace MTDiagnosticTool
 			}
 			currentReadAcknowledgeId = (int)InFeatureReport.ComPort;
 			// Retries until an Ok acknowledge, RETRYCOUNT attempts, or cancellation. If
-			// cancellation is already requested, no read happens and ackState stays InternalError,
+			// cancellation is already requested, no read happens and ackState stays Fail,
 			// so the load fails.
 			for (retry = 0; retry < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); retry++)
 			{
@@ -127,7 +127,7 @@ namespace MTDiagnosticTool
 			var buffer = new Byte[report.GetLength()];
 			if (Is1040Ready == true)
 			{
-				// The buffer is resized to the Com2Response length, whatever report was asked for.
+				// The buffer is resized to the Input report length, whatever report was asked for.
 				buffer = new Byte[InFeatureReport.Input.GetLength()];
 				buffer[0] = (byte)report;
 				if (id != 0xFF)

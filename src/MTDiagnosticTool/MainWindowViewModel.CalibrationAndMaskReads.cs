@@ -57,7 +57,7 @@ namespace MTDiagnosticTool
                     count++;
                 }
 
-                // Cancellation also leaves the state other than Successful, so a cancelled reset
+                // Cancellation also leaves the state other than Ok, so a cancelled reset
                 // shows the failure dialog too.
                 if (state != AcknowledgeState.Ok)
                 {
@@ -99,7 +99,7 @@ namespace MTDiagnosticTool
             }
 
             // The wait lasts up to TIMEOUT milliseconds; a task that has not run to completion by
-            // then is reported as TimedOut.
+            // then is reported as Timeout.
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
@@ -127,7 +127,7 @@ namespace MTDiagnosticTool
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.ScreenMask.GetLength()];
             // Below the 500 level no read is issued at all, so the wait always runs out and the
-            // caller sees TimedOut with id 6.
+            // caller sees Timeout with id 6.
             if (this.Is500Ready)
             {
                 statusReport[0] = (byte)InFeatureReport.ScreenMask;
@@ -166,7 +166,7 @@ namespace MTDiagnosticTool
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.TouchTransform.GetLength()];
             statusReport[0] = (byte)InFeatureReport.TouchTransform;
-            // Below the 530 level nothing is sent and the call ends in TimedOut with id 8 after
+            // Below the 530 level nothing is sent and the call ends in Timeout with id 8 after
             // the wait.
             if (this.Is530Ready)
             {
@@ -209,7 +209,7 @@ namespace MTDiagnosticTool
             AcknowledgeState state = AcknowledgeState.Idle;
             int count = 0;
             // Reads are retried up to RETRYCOUNT times and stop early on success or cancellation,
-            // so the state after the loop may be Busy, TimedOut or a device failure.
+            // so the state after the loop may be Idle, Timeout or a device failure.
             while (count < RETRYCOUNT && (state != AcknowledgeState.Ok && !this.token.IsCancellationRequested))
             {
                 r = await this.LoadCalibrationExAsync();
@@ -241,7 +241,7 @@ namespace MTDiagnosticTool
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.CalibrationDataEx.GetLength()];
-            // Below the 401 level nothing is sent and the call ends in TimedOut with id 4 after
+            // Below the 401 level nothing is sent and the call ends in Timeout with id 4 after
             // the wait.
             if (this.Is401Ready)
             {

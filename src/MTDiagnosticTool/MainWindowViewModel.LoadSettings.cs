@@ -115,8 +115,8 @@ namespace MTDiagnosticTool
             this.currentReadAcknowledgeId = (int)InFeatureReport.CalibrationData;
             AcknowledgeState ackState = AcknowledgeState.Fail;
             AcknowledgeEventArgs ea = new AcknowledgeEventArgs();
-            // The loop ends on IsDone, after RETRYCOUNT tries, or when cancellation is requested.
-            // Cancelling leaves ackState short of IsDone, so it shows the same failure popup as
+            // The loop ends on Ok, after RETRYCOUNT tries, or when cancellation is requested.
+            // Cancelling leaves ackState short of Ok, so it shows the same failure popup as
             // running out of retries.
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {

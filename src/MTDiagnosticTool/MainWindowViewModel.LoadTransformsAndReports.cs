@@ -23,7 +23,7 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// Reads the transform report, then the region-mask report, each up to RETRYCOUNT times or
-        /// until cancelled. Returns false and shows a dialog when a read does not end in Success;
+        /// until cancelled. Returns false and shows a dialog when a read does not end in Ok;
         /// returns true without reading masks when is720Ready is false.
         /// </summary>
         private async Task<bool> LoadTransformsAndRegionsMaskAsync()
@@ -44,7 +44,7 @@ namespace MTDiagnosticTool
             }
 
             // This also covers the case where cancellation stopped the loop before any attempt,
-            // because state then stays Waiting.
+            // because state then stays Idle.
             if (state != AcknowledgeState.Ok)
             {
                 SavingSettings = false;

@@ -131,7 +131,7 @@ namespace MTDiagnosticTool
                 SaveSettingsProgress = 2;
                 InfoPopupMessage = "Saving Configuration.";
                 currentWriteAcknowledgeId = (int)OutFeatureReport.CalibrationData;
-                // ackState is reset before each group. Otherwise the previous group's Acknowledged
+                // ackState is reset before each group. Otherwise the previous group's Ok
                 // would skip this loop entirely.
                 ackState = AcknowledgeState.Idle;
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)

@@ -198,7 +198,7 @@ namespace MTDiagnosticTool
                     state = args.State;
                 }
                 // On failure the saving state is cleared and the user is told the last state seen,
-                // such as Timeout or Cancelled, before Failed is returned.
+                // such as Timeout or Canceled, before Fail is returned.
                 if (state != AcknowledgeState.Ok)
                 {
                     SavingSettings = false;
