@@ -191,9 +191,9 @@ namespace MTDiagnosticTool
                         tfReport[1] = filterSettings;
                         // 16-bit values are sent little-endian, low byte first. For example, an
                         // area of 1000 (0x03E8) is sent as E8 then 03.
-                        tfReport[2] = (byte)(int)(this.Settings.TouchRejectMinArea & 0xff);
+                        tfReport[2] = (byte)(this.Settings.TouchRejectMinArea & 0xff);
                         tfReport[3] = (byte)(this.Settings.TouchRejectMinArea >> 8);
-                        tfReport[4] = (byte)(int)(this.Settings.TouchRejectMaxArea & 0xff);
+                        tfReport[4] = (byte)(this.Settings.TouchRejectMaxArea & 0xff);
                         tfReport[5] = (byte)(this.Settings.TouchRejectMaxArea >> 8);
                         tfReport[6] = (byte)this.Settings.AMBrightness;
                         tfReport[7] = (byte)this.Settings.AMFrameTime;
@@ -217,17 +217,17 @@ namespace MTDiagnosticTool
                         tcReport[0] = (byte)OutFeatureReport.ScreenMask;
                         tcReport[1] = this.Settings.TouchConfidence;
                         // TOP
-                        tcReport[2] = (byte)((int)((this.Settings.TopMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[3] = (byte)((int)((this.Settings.TopMask / 100) * 0xFFFF) >> 8);
+                        tcReport[2] = (byte)((int)((this.Settings.TopMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[3] = (byte)((int)((this.Settings.TopMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Bottom
-                        tcReport[4] = (byte)((int)((this.Settings.BottomMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[5] = (byte)((int)((this.Settings.BottomMask / 100) * 0xFFFF) >> 8);
+                        tcReport[4] = (byte)((int)((this.Settings.BottomMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[5] = (byte)((int)((this.Settings.BottomMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Left
-                        tcReport[6] = (byte)((int)((this.Settings.LeftMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[7] = (byte)((int)((this.Settings.LeftMask / 100) * 0xFFFF) >> 8);
+                        tcReport[6] = (byte)((int)((this.Settings.LeftMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[7] = (byte)((int)((this.Settings.LeftMask / 100) * Utility.MAX_UINT16) >> 8);
                         // Right
-                        tcReport[8] = (byte)((int)((this.Settings.RightMask / 100) * 0xFFFF) & 0xff);
-                        tcReport[9] = (byte)((int)((this.Settings.RightMask / 100) * 0xFFFF) >> 8);
+                        tcReport[8] = (byte)((int)((this.Settings.RightMask / 100) * Utility.MAX_UINT16) & 0xff);
+                        tcReport[9] = (byte)((int)((this.Settings.RightMask / 100) * Utility.MAX_UINT16) >> 8);
 
                         TelreroUSB.Instance.WriteFeatureReport(tcReport);
                     }
@@ -467,9 +467,7 @@ namespace MTDiagnosticTool
         {
             // The matrix reset runs off the UI thread. Calibration only starts if the reset
             // reports success.
-            bool result = await this.ResetTransforms(sm);
-
-            if (result)
+            if (await this.ResetTransforms(sm))
             {
                 this.touchCalibrationVM.StartCalibrationCommand.Execute(null);
             }

@@ -57,7 +57,7 @@ namespace MTDiagnosticTool
                     count++;
                 }
 
-                // Cancellation also leaves the state other than Successful, so a cancelled reset
+                // Cancellation also leaves the state other than Ok, so a cancelled reset
                 // shows the failure dialog too.
                 if (state != AcknowledgeState.Ok)
                 {
@@ -99,11 +99,11 @@ namespace MTDiagnosticTool
             }
 
             // The wait lasts up to TIMEOUT milliseconds; a task that has not run to completion by
-            // then is reported as TimedOut.
+            // then is reported as Timeout.
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationDataEx, AcknowledgeState.Timeout, null);
             }
 
             // The buffer is attached only when the acknowledgement succeeded and carries the id
@@ -121,13 +121,13 @@ namespace MTDiagnosticTool
         /// Loads the masks ex from the doc
         /// </summary>
         /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
-        private async Task<AcknowledgeEventArgs>  LoadMaskAndTransformsEx()
+        private async Task<AcknowledgeEventArgs>  LoadScreenMaskEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.ScreenMask.GetLength()];
             // Below the 500 level no read is issued at all, so the wait always runs out and the
-            // caller sees TimedOut with id 6.
+            // caller sees Timeout with id 6.
             if (this.Is500Ready)
             {
                 statusReport[0] = (byte)InFeatureReport.ScreenMask;
@@ -147,7 +147,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(6, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.ScreenMask, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -157,16 +157,16 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Loads the screen mask and transforms ex.
+        /// Loads the transforms ex.
         /// </summary>
         /// <returns></returns>
-        private async Task<AcknowledgeEventArgs> LoadScreenMaskAndTransformsEx()
+        private async Task<AcknowledgeEventArgs> LoadTransformsEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.TouchTransform.GetLength()];
             statusReport[0] = (byte)InFeatureReport.TouchTransform;
-            // Below the 530 level nothing is sent and the call ends in TimedOut with id 8 after
+            // Below the 530 level nothing is sent and the call ends in Timeout with id 8 after
             // the wait.
             if (this.Is530Ready)
             {
@@ -188,7 +188,7 @@ namespace MTDiagnosticTool
 
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(8, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.TouchTransform, AcknowledgeState.Timeout, null);
             }
           
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
@@ -209,7 +209,7 @@ namespace MTDiagnosticTool
             AcknowledgeState state = AcknowledgeState.Idle;
             int count = 0;
             // Reads are retried up to RETRYCOUNT times and stop early on success or cancellation,
-            // so the state after the loop may be Busy, TimedOut or a device failure.
+            // so the state after the loop may be Idle, Timeout or a device failure.
             while (count < RETRYCOUNT && (state != AcknowledgeState.Ok && !this.token.IsCancellationRequested))
             {
                 r = await this.LoadCalibrationExAsync();
@@ -241,7 +241,7 @@ namespace MTDiagnosticTool
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
             byte[] statusReport = new byte[InFeatureReport.CalibrationDataEx.GetLength()];
-            // Below the 401 level nothing is sent and the call ends in TimedOut with id 4 after
+            // Below the 401 level nothing is sent and the call ends in Timeout with id 4 after
             // the wait.
             if (this.Is401Ready)
             {
@@ -262,7 +262,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(4, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationDataEx, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -272,14 +272,14 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Loads the touch report ex.
+        /// Loads the regions mask ex.
         /// </summary>
         /// <returns>A <see cref="Task"/> representing the asynchronous operation. The task result is the <see cref="AcknowledgeEventArgs"/></returns>
-        private async Task<AcknowledgeEventArgs> LoadTouchReportEx()
+        private async Task<AcknowledgeEventArgs> LoadRegionsMaskEx()
         {
             this.readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> t = this.readAckEvent.Task;
-            // The touch report is always requested through the extended read, with no
+            // The regions mask report is always requested through the extended read, with no
             // firmware-level check.
             byte[] statusReport = new byte[InFeatureReport.Input.GetLength()];
             statusReport[0] = (byte)InFeatureReport.RegionsMask;
@@ -288,7 +288,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(10, AcknowledgeState.Timeout, null); 
+                return new AcknowledgeEventArgs((int)InFeatureReport.RegionsMask, AcknowledgeState.Timeout, null); 
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -350,7 +350,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(t, TIMEOUT);
             if (t.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(3, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.CalibrationData, AcknowledgeState.Timeout, null);
             }
             if (this.readAckEvent.Task.Result.State == AcknowledgeState.Ok && this.readAckEvent.Task.Result.Id == this.currentReadAcknowledgeId)
             {
@@ -399,7 +399,7 @@ namespace MTDiagnosticTool
         private async Task LoadLegacyScreenMask(bool goConfidence)
         {
             this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
-            AcknowledgeEventArgs ea = await this.LoadMaskAndTransformsEx();
+            AcknowledgeEventArgs ea = await this.LoadScreenMaskEx();
             if (ea.State != AcknowledgeState.Ok || ea.Data == null)
             {
                 return;

@@ -26,25 +26,25 @@ namespace MTDiagnosticTool
 
         private void SaveSettingsAndCloseActivePopup()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void LoadSettingsAndCloseActivePopup()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void CloseActivePopupAndShowInfo()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
         private void CloseActivePopupAndShowInfoDialog()
         {
-            ((SimpleCommand<object, object>)CloseActivePopUpCommand).Execute(true);
+            CloseActivePopUpCommand.Execute(true);
             ShowInfoDialogFromAsync(this);
         }
 
@@ -112,11 +112,11 @@ namespace MTDiagnosticTool
             this.usbBusy = true;
             // The acknowledge id is set to the block being requested before each retry loop. Each
             // block gets its own id: 3, 4, 7, 9, 11, 12 and then 6.
-            this.currentReadAcknowledgeId = 3;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.CalibrationData;
             AcknowledgeState ackState = AcknowledgeState.Fail;
             AcknowledgeEventArgs ea = new AcknowledgeEventArgs();
-            // The loop ends on IsDone, after RETRYCOUNT tries, or when cancellation is requested.
-            // Cancelling leaves ackState short of IsDone, so it shows the same failure popup as
+            // The loop ends on Ok, after RETRYCOUNT tries, or when cancellation is requested.
+            // Cancelling leaves ackState short of Ok, so it shows the same failure popup as
             // running out of retries.
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
@@ -147,7 +147,7 @@ namespace MTDiagnosticTool
             this.Settings.RecoverySpeed = ea.Data[8];
             this.Settings.FilterDepth = ea.Data[9];
             this.Settings.CompilerOptions = (CompilerState)ea.Data[12];
-            this.currentReadAcknowledgeId = 4;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.CalibrationDataEx;
             ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
@@ -190,13 +190,13 @@ namespace MTDiagnosticTool
                 return retVal;
             }
 
-            this.currentReadAcknowledgeId = 7;
+            this.currentReadAcknowledgeId = (int)InFeatureReport.TouchModes;
             ackState = AcknowledgeState.Fail;
             ea = new AcknowledgeEventArgs();
 
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadReport7Async();
+                ea = await LoadTouchModesReportAsync();
                 ackState = ea.State;
             }
             if (ackState != AcknowledgeState.Ok)
@@ -238,7 +238,7 @@ namespace MTDiagnosticTool
 
             for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
             {
-                ea = await LoadReport9Async();
+                ea = await LoadStylusReportAsync();
                 ackState = ea.State;
             }
             if (ackState != AcknowledgeState.Ok)
@@ -263,12 +263,12 @@ namespace MTDiagnosticTool
             // flag is set. A skipped block leaves its settings untouched.
             if (this.is751Ready)
             {
-                this.currentReadAcknowledgeId = 11;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.Water;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadReport11Async();
+                    ea = await LoadWaterReportAsync();
                     ackState = ea.State;
                 }
 
@@ -282,8 +282,7 @@ namespace MTDiagnosticTool
                     return false;
                 }
 
-                // The cast goes through Byte before it becomes the enum.
-                this.Settings.WaterRejectMode = (WaterRejectMode)(Byte)Convert.ToInt32(ea.Data[1]);
+                this.Settings.WaterRejectMode = (WaterRejectMode)ea.Data[1];
                 this.Settings.WaterRejectAmount = Convert.ToInt32(ea.Data[2]);
                 this.Settings.WaterShadowMinArea = (ea.Data[4] << 8) + ea.Data[3];
                 this.Settings.WaterShadowMaxArea = (ea.Data[6] << 8) + ea.Data[5];
@@ -291,12 +290,12 @@ namespace MTDiagnosticTool
 
             if (this.is741Ready)
             {
-                this.currentReadAcknowledgeId = 12;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.StylusShadows;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadReport12Async();
+                    ea = await LoadStylusShadowsReportAsync();
                     ackState = ea.State;
                 }
 
@@ -322,12 +321,12 @@ namespace MTDiagnosticTool
 
             if (this.Is401Ready)
             {
-                this.currentReadAcknowledgeId = 6;
+                this.currentReadAcknowledgeId = (int)InFeatureReport.ScreenMask;
                 ackState = AcknowledgeState.Fail;
                 ea = new AcknowledgeEventArgs();
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
-                    ea = await LoadMaskAndTransformsEx();
+                    ea = await LoadScreenMaskEx();
                     ackState = ea.State;
                 }
 
@@ -349,10 +348,10 @@ namespace MTDiagnosticTool
                 // The raw mask is a little-endian 16-bit value scaled to a percentage. The
                 // expression reduces to raw / 65535 * 100, rounded to 2 places. For example,
                 // 0x8000 (32768) gives 50.0, 0 gives 0 and 65535 gives 100.
-                this.Settings.TopMask = Math.Round((1 - (double)(65535 - ((ea.Data[3] << 8) + ea.Data[2])) / (double)65535) * 100, 2);
-                this.Settings.BottomMask = Math.Round((1 - (double)(65535 - ((ea.Data[5] << 8) + ea.Data[4])) / (double)65535) * 100, 2);
-                this.Settings.LeftMask = Math.Round((1 - (double)(65535 - ((ea.Data[7] << 8) + ea.Data[6])) / (double)65535) * 100, 2);
-                this.Settings.RightMask = Math.Round((1 - (double)(65535 - ((ea.Data[9] << 8) + ea.Data[8])) / (double)65535) * 100, 2);
+                this.Settings.TopMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[3] << 8) + ea.Data[2])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.BottomMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[5] << 8) + ea.Data[4])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.LeftMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[7] << 8) + ea.Data[6])) / (double)Utility.MAX_UINT16) * 100, 2);
+                this.Settings.RightMask = Math.Round((1 - (double)(Utility.MAX_UINT16 - ((ea.Data[9] << 8) + ea.Data[8])) / (double)Utility.MAX_UINT16) * 100, 2);
             }
 
             // This step runs only after every earlier block has succeeded. Its failure, already

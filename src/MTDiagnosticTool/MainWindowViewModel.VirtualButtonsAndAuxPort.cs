@@ -14,7 +14,6 @@ using Telrero.USBLib;
 using MTDiagnosticTool.Helpers;
 using NLog;
 
-#pragma warning disable 414
 namespace MTDiagnosticTool
 {
     public partial class MainWindowViewModel : Cinch.ViewModelBase, IDisposable
@@ -47,19 +46,19 @@ namespace MTDiagnosticTool
             else
                 return false;
         }
-        async Task<AcknowledgeState> SaveVirtualButtons(VirtualButtonViewModel vb)
+        async Task<AcknowledgeState> SaveVirtualButton(VirtualButtonViewModel vb)
         {
             // A fresh completion source is made per attempt before anything is sent, so an
             // acknowledgement for this write completes only this attempt's task and a late one
             // from an earlier attempt has nothing left to finish.
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveButton = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
 
             var vbdata = new byte[OutFeatureReport.VirtualButtons.GetLength()];            
-            vbdata[0] = 32;
+            vbdata[0] = (byte)OutFeatureReport.Output;
             vbdata[1] = (byte)OutFeatureReport.VirtualButtons;
             vbdata[2] = (byte)vb.Id;
             // Coordinates and sizes go out little-endian, low byte first; X = 0x0123 gives bytes
@@ -75,7 +74,7 @@ namespace MTDiagnosticTool
 
             if (!String.IsNullOrWhiteSpace(vb.Control0))
             {
-                byte[] ctl = GetControl(vb.Control0);
+                byte[] ctl = ControlFromHex(vb.Control0);
                 // Control0 is written as a length byte at offset 11 followed by its bytes from
                 // offset 12; Control1 starts at offset 37, so Control0 has 25 bytes of room before
                 // it reaches the Control1 area.
@@ -86,7 +85,7 @@ namespace MTDiagnosticTool
 
             if (!String.IsNullOrWhiteSpace(vb.Control1))
             {
-                byte[] ctl = GetControl(vb.Control1);
+                byte[] ctl = ControlFromHex(vb.Control1);
                 vbdata[37] = (byte)ctl.Length;
                 for (int ctlIdx = 0; ctlIdx < ctl.Length; ctlIdx++)
                     vbdata[38 + ctlIdx] = ctl[ctlIdx];
@@ -97,9 +96,9 @@ namespace MTDiagnosticTool
             // Waits at most TIMEOUT milliseconds; when the acknowledgement
             // task has not completed by then, the attempt counts as a timeout and the caller may
             // send again.
-            await Utility.TimeoutAfter(saveButton, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveButton.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;
@@ -113,7 +112,7 @@ namespace MTDiagnosticTool
             // Retries stop on the first acknowledgement, on cancellation, or after RETRYCOUNT
             // attempts; if the token is already cancelled no attempt runs and the result is false.
             for (int i = 0; i < RETRYCOUNT && ret != AcknowledgeState.Ok  && !token.IsCancellationRequested; i++)
-                ret = await SaveVirtualButtons(vb);
+                ret = await SaveVirtualButton(vb);
 
             return ret == AcknowledgeState.Ok;
         }
@@ -145,21 +144,21 @@ namespace MTDiagnosticTool
         async Task<AcknowledgeState> SaveMirrorMask()
         {
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveButton = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
 
             var mmData = new byte[OutFeatureReport.USBMirror.GetLength()];            
-            mmData[0] = 32;
+            mmData[0] = (byte)OutFeatureReport.Output;
             mmData[1] = (byte)OutFeatureReport.USBMirror;
             mmData[2] = (byte)GetMirrorMask();
 
             TelreroUSB.Instance.SaveSettings(mmData);
 
-            await Utility.TimeoutAfter(saveButton, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveButton.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;
@@ -199,7 +198,7 @@ namespace MTDiagnosticTool
                     state = args.State;
                 }
                 // On failure the saving state is cleared and the user is told the last state seen,
-                // such as Timeout or Cancelled, before Failed is returned.
+                // such as Timeout or Canceled, before Fail is returned.
                 if (state != AcknowledgeState.Ok)
                 {
                     SavingSettings = false;
@@ -218,7 +217,7 @@ namespace MTDiagnosticTool
         async Task<AcknowledgeState> SaveAuxPort(SettingsModel sm)
         {
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            var saveSettings = writeAckEvent.Task;
+            var ackTask = writeAckEvent.Task;
 
             if (token.IsCancellationRequested)
                 return AcknowledgeState.Canceled;
@@ -229,7 +228,7 @@ namespace MTDiagnosticTool
             uint comBaud = GetBaudFromParams(sm.ComPortParameters);
 
             var cpData = new byte[OutFeatureReport.ComPort.GetLength()];
-            cpData[0] = 32;
+            cpData[0] = (byte)OutFeatureReport.Output;
             cpData[1] = (byte)OutFeatureReport.ComPort;
             cpData[2] = (byte)sm.ComPortFunction;
             cpData[3] = 0;
@@ -263,9 +262,9 @@ namespace MTDiagnosticTool
 
             TelreroUSB.Instance.SaveSettings(cpData);
 
-            await Utility.TimeoutAfter(saveSettings, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (saveSettings.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
                 return writeAckEvent.Task.Result.State;
             else
                 return AcknowledgeState.Timeout;            
@@ -273,4 +272,3 @@ namespace MTDiagnosticTool
         #endregion
     }
 }
-#pragma warning restore 414

@@ -977,8 +977,7 @@ namespace MTDiagnosticTool
         {
             get
             {
-                //explicit cast to subclass from interface; necessary for handling command args
-                return (TestVisibilityViewModel)testVisibilityVM;
+                return testVisibilityVM;
             }
         }
 
@@ -2146,10 +2145,10 @@ namespace MTDiagnosticTool
                 this.ConfigurationViewMode = (ConfigurationViewMode)Enum.Parse(typeof(ConfigurationViewMode), configurationViewModeSetting);
             }
 
-            bool flag;
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("CMMode"), out flag))
+            bool enabled;
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("CMMode"), out enabled))
             {
-                CMMode = flag;
+                CMMode = enabled;
             }
             CMName = ConfigurationManager.AppSettings.Get("CMName");
             CMSerial = ConfigurationManager.AppSettings.Get("CMSerial");
@@ -2179,9 +2178,9 @@ namespace MTDiagnosticTool
 
             // When the value differs, the setter also saves it to App.Config and pushes it to the
             // USB library.
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("AdminUsb"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("AdminUsb"), out enabled))
             {
-                AdminUsb = flag;
+                AdminUsb = enabled;
             }
 
             // This is called explicitly because the setters above call AlertDrawControl only when
@@ -2201,32 +2200,32 @@ namespace MTDiagnosticTool
             CurrentTabitem = (int)ViewMode;
 
             // Which views are available
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("DiagnosticView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("DiagnosticView"), out enabled))
             {
-                DiagnosticViewEnabled = flag;
+                DiagnosticViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("SettingsView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("SettingsView"), out enabled))
             {
-                SettingsViewEnabled = flag;
+                SettingsViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("TestView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("TestView"), out enabled))
             {
-                TestViewEnabled = flag;
+                TestViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("UpgradeView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("UpgradeView"), out enabled))
             {
-                UpgradeViewEnabled = flag;
+                UpgradeViewEnabled = enabled;
             }
-            if (bool.TryParse(ConfigurationManager.AppSettings.Get("WizardView"), out flag))
+            if (bool.TryParse(ConfigurationManager.AppSettings.Get("WizardView"), out enabled))
             {
-                WizardViewEnabled = flag;
+                WizardViewEnabled = enabled;
             }
 
             // Keep trying to connect to the device
-            this.timer = new DispatcherTimer();
-            this.timer.Interval = TimeSpan.FromMilliseconds(500);
-            this.timer.Tick += OnConnectTimerTick;
-            this.timer.Start();
+            this.connectTimer = new DispatcherTimer();
+            this.connectTimer.Interval = TimeSpan.FromMilliseconds(500);
+            this.connectTimer.Tick += OnConnectTimerTick;
+            this.connectTimer.Start();
 
             // Load the stencil images
             this.stencilList = new List<Stencil>();
@@ -2277,7 +2276,7 @@ namespace MTDiagnosticTool
                 {
                     return;
                 }
-                this.timer.Stop();
+                this.connectTimer.Stop();
                 ConnectDevice();
             }
         }
@@ -2297,7 +2296,7 @@ namespace MTDiagnosticTool
                 this.DeviceSerial = "";
                 ShowTaskbarIconNotification(false);
                 InitVars();
-                this.timer.Start();
+                this.connectTimer.Start();
             });
         }
 

@@ -33,9 +33,9 @@ namespace MTDiagnosticTool
             // earlier write's late reply from completing this wait.
             this.writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
 
-            var task1 = this.writeAckEvent.Task;
+            var ackTask = this.writeAckEvent.Task;
             // The buffer size comes from the report id, so every byte not set below is sent as 0.
-            var data = new byte[(int)OutFeatureReport.TouchModes.GetLength()];
+            var data = new byte[OutFeatureReport.TouchModes.GetLength()];
 
             data[0] = (byte)OutFeatureReport.TouchModes;
             data[1] = (byte)settings.MouseMode;
@@ -70,15 +70,15 @@ namespace MTDiagnosticTool
             // Wait for a response.
             // The response can come back at any time, and may be mixed in among other responses.
             // Wait up to TIMEOUT milliseconds to time out.
-            await Utility.TimeoutAfter(task1, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
 
-            if (task1.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
             {
                 return this.writeAckEvent.Task.Result.State;
             }
 
             // Unknown error.
-            return (AcknowledgeState)255;
+            return AcknowledgeState.Timeout;
         }
 
         /// <summary>
@@ -369,12 +369,12 @@ namespace MTDiagnosticTool
                         // Get control
                         var length = result.Data[10];
                         var data = Utility.SubArray(result.Data, 11, length);
-                        button.Control0 = this.SetControl(data);
+                        button.Control0 = this.ControlToHex(data);
 
                         // Get control 2
                         length = result.Data[36];
                         data = Utility.SubArray(result.Data, 37, length);
-                        button.Control1 = this.SetControl(data);
+                        button.Control1 = this.ControlToHex(data);
 
                         for (var x = 0; x < result.Data.Length; x++)
                         {

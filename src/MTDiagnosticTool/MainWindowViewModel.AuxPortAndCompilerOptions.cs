@@ -32,9 +32,9 @@ namespace MTDiagnosticTool
 			{
 				return false;
 			}
-			currentReadAcknowledgeId = 13;
+			currentReadAcknowledgeId = (int)InFeatureReport.ComPort;
 			// Retries until an Ok acknowledge, RETRYCOUNT attempts, or cancellation. If
-			// cancellation is already requested, no read happens and ackState stays InternalError,
+			// cancellation is already requested, no read happens and ackState stays Fail,
 			// so the load fails.
 			for (retry = 0; retry < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); retry++)
 			{
@@ -79,10 +79,8 @@ namespace MTDiagnosticTool
 		{
 			AcknowledgeState ackState = AcknowledgeState.Fail;
 			AcknowledgeEventArgs e = new AcknowledgeEventArgs();
-			byte i = 3;
-			// The acknowledge id is set to 3 before the loop reuses i as the retry counter.
-			currentReadAcknowledgeId = i;
-			for (i = 0; i < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); i = (byte)(i + 1))
+			currentReadAcknowledgeId = (int)InFeatureReport.CalibrationData;
+			for (byte i = 0; i < RETRYCOUNT && (ackState != AcknowledgeState.Ok && !token.IsCancellationRequested); i++)
 			{
 				e = await LoadCalibrationAsync();
 				ackState = e.State;
@@ -113,8 +111,7 @@ namespace MTDiagnosticTool
 
 		public async void ApplyDefaultScreenMask()
 		{
-			bool res = await LoadTransformsAndRegionsMaskAsync();
-			if (res)
+			if (await LoadTransformsAndRegionsMaskAsync())
 			{
 				await SaveSettingsAsync("Default settings applied");
 			}
@@ -130,7 +127,7 @@ namespace MTDiagnosticTool
 			var buffer = new Byte[report.GetLength()];
 			if (Is1040Ready == true)
 			{
-				// The buffer is resized to the Com2Response length, whatever report was asked for.
+				// The buffer is resized to the Input report length, whatever report was asked for.
 				buffer = new Byte[InFeatureReport.Input.GetLength()];
 				buffer[0] = (byte)report;
 				if (id != 0xFF)

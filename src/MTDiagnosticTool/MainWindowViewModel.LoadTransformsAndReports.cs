@@ -23,13 +23,13 @@ namespace MTDiagnosticTool
 
         /// <summary>
         /// Reads the transform report, then the region-mask report, each up to RETRYCOUNT times or
-        /// until cancelled. Returns false and shows a dialog when a read does not end in Success;
+        /// until cancelled. Returns false and shows a dialog when a read does not end in Ok;
         /// returns true without reading masks when is720Ready is false.
         /// </summary>
         private async Task<bool> LoadTransformsAndRegionsMaskAsync()
         {
             int retry = 0;
-            currentReadAcknowledgeId = 8;
+            currentReadAcknowledgeId = (int)InFeatureReport.TouchTransform;
             AcknowledgeState state = AcknowledgeState.Idle;
             AcknowledgeEventArgs ack = new AcknowledgeEventArgs();
             retry = 0;
@@ -39,12 +39,12 @@ namespace MTDiagnosticTool
             {
                 // Each attempt returns fresh ack data, so only the last attempt's Data is decoded
                 // below.
-                ack = await LoadScreenMaskAndTransformsEx();
+                ack = await LoadTransformsEx();
                 state = ack.State;
             }
 
             // This also covers the case where cancellation stopped the loop before any attempt,
-            // because state then stays Waiting.
+            // because state then stays Idle.
             if (state != AcknowledgeState.Ok)
             {
                 SavingSettings = false;
@@ -101,13 +101,13 @@ namespace MTDiagnosticTool
 
             // The region-mask read is matched to id 10. Responses whose Id differs come back
             // without the data buffer attached.
-            currentReadAcknowledgeId = 10;
+            currentReadAcknowledgeId = (int)InFeatureReport.RegionsMask;
             state = AcknowledgeState.Idle;
             ack = new AcknowledgeEventArgs();
             retry = 0;
             while (retry++ < RETRYCOUNT && state != AcknowledgeState.Ok && !token.IsCancellationRequested)
             {
-                ack = await LoadTouchReportEx();
+                ack = await LoadRegionsMaskEx();
                 state = ack.State;
             }
 
@@ -151,7 +151,7 @@ namespace MTDiagnosticTool
         /// Sets up a new completion source before the request, so an acknowledge arriving during
         /// the read completes this call's task. Any earlier pending read's source is replaced.
         /// </summary>
-        private async Task<AcknowledgeEventArgs> LoadReport11Async()
+        private async Task<AcknowledgeEventArgs> LoadWaterReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -160,7 +160,7 @@ namespace MTDiagnosticTool
             // Timeout result.
             if (is650Ready)
             {
-                data[0] = 11;
+                data[0] = (byte)InFeatureReport.Water;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
@@ -169,7 +169,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(11, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.Water, AcknowledgeState.Timeout, null);
             }
 
             // The caller's buffer is attached only when the acknowledge is a success for the id
@@ -181,21 +181,21 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport18Async()
+        private async Task<AcknowledgeEventArgs> LoadUsbMirrorReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
-                data[0] = 18;
+                data[0] = (byte)InFeatureReport.USBMirror;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(18, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.USBMirror, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -205,21 +205,21 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport14Async()
+        private async Task<AcknowledgeEventArgs> LoadVirtualButtonReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (Is1040Ready)
             {
-                data[0] = 14;
+                data[0] = (byte)InFeatureReport.VirtualButtons;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(14, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.VirtualButtons, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -229,21 +229,21 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport12Async()
+        private async Task<AcknowledgeEventArgs> LoadStylusShadowsReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
             byte[] data = new byte[InFeatureReport.Input.GetLength()];
             if (is741Ready)
             {
-                data[0] = 12;
+                data[0] = (byte)InFeatureReport.StylusShadows;
                 TelreroUSB.Instance.ReadFeatureReportEx(data);
             }
 
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(12, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.StylusShadows, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)
@@ -253,7 +253,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport9Async()
+        private async Task<AcknowledgeEventArgs> LoadStylusReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -277,7 +277,7 @@ namespace MTDiagnosticTool
             return readAckEvent.Task.Result;
         }
 
-        private async Task<AcknowledgeEventArgs> LoadReport7Async()
+        private async Task<AcknowledgeEventArgs> LoadTouchModesReportAsync()
         {
             readAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
             Task<AcknowledgeEventArgs> ackTask = readAckEvent.Task;
@@ -286,18 +286,18 @@ namespace MTDiagnosticTool
             byte[] data = new byte[InFeatureReport.TouchModes.GetLength()];
             if (Is530Ready)
             {
-                data[0] = 7;
+                data[0] = (byte)InFeatureReport.TouchModes;
                 if (Is650Ready)
                 {
                     // The new array is the one attached to the result, so the returned Data length
                     // depends on Is650Ready.
                     data = new byte[InFeatureReport.Input.GetLength()];
-                    data[0] = 7;
+                    data[0] = (byte)InFeatureReport.TouchModes;
                     TelreroUSB.Instance.ReadFeatureReportEx(data);
                 }
                 else
                 {
-                    data[0] = 7;
+                    data[0] = (byte)InFeatureReport.TouchModes;
                     TelreroUSB.Instance.ReadFeatureReport(data);
                 }
             }
@@ -305,7 +305,7 @@ namespace MTDiagnosticTool
             await Utility.TimeoutAfter(ackTask, TIMEOUT);
             if (ackTask.Status != TaskStatus.RanToCompletion)
             {
-                return new AcknowledgeEventArgs(7, AcknowledgeState.Timeout, null);
+                return new AcknowledgeEventArgs((int)InFeatureReport.TouchModes, AcknowledgeState.Timeout, null);
             }
 
             if (readAckEvent.Task.Result.State == AcknowledgeState.Ok && readAckEvent.Task.Result.Id == currentReadAcknowledgeId)

@@ -80,7 +80,7 @@ namespace MTDiagnosticTool
                             {
                                 // The acknowledge id is set before each write, presumably so the
                                 // ack handler can match the device reply to this group.
-                                currentWriteAcknowledgeId = 7;
+                                currentWriteAcknowledgeId = (int)OutFeatureReport.TouchModes;
                                 // The loop ends on the first acknowledgement, after RETRYCOUNT
                                 // tries, or on cancellation. Cancellation leaves ackState
                                 // non-acknowledged, so the failure path below reports it.
@@ -112,7 +112,7 @@ namespace MTDiagnosticTool
                     }
                     else
                     {
-                        currentWriteAcknowledgeId = 7;
+                        currentWriteAcknowledgeId = (int)OutFeatureReport.TouchModes;
                         for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                         {
                             ackState = await WriteTouchSettingsAsync(clone);
@@ -130,8 +130,8 @@ namespace MTDiagnosticTool
 
                 SaveSettingsProgress = 2;
                 InfoPopupMessage = "Saving Configuration.";
-                currentWriteAcknowledgeId = 3;
-                // ackState is reset before each group. Otherwise the previous group's Acknowledged
+                currentWriteAcknowledgeId = (int)OutFeatureReport.CalibrationData;
+                // ackState is reset before each group. Otherwise the previous group's Ok
                 // would skip this loop entirely.
                 ackState = AcknowledgeState.Idle;
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
@@ -152,7 +152,7 @@ namespace MTDiagnosticTool
                 // keeps the count steady for SaveSettingsProgressTotal.
                 if (firmwareVersion >= 4.0)
                 {
-                    currentWriteAcknowledgeId = 4;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.CalibrationDataEx;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -171,7 +171,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Charms.";
                 if (firmwareVersion >= 4.2)
                 {
-                    currentWriteAcknowledgeId = 6;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.ScreenMask;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -190,7 +190,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Transformations.";
                 if (firmwareVersion >= 5.3)
                 {
-                    currentWriteAcknowledgeId = 8;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.TouchTransform;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -210,7 +210,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Stylus Data.";
                 if (firmwareVersion >= 7.0)
                 {
-                    currentWriteAcknowledgeId = 9;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.Stylus;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -229,7 +229,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Regions Mask Data.";
                 if (firmwareVersion >= 7.2)
                 {
-                    currentWriteAcknowledgeId = 10;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.RegionsMask;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -250,7 +250,7 @@ namespace MTDiagnosticTool
                 // 7.51 sends stylus shadows but not liquid rejection data.
                 if (firmwareVersion >= 7.51)
                 {
-                    currentWriteAcknowledgeId = 11;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.Water;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -269,7 +269,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Liquid Rejection Data.";
                 if (firmwareVersion >= 7.41)
                 {
-                    currentWriteAcknowledgeId = 12;
+                    currentWriteAcknowledgeId = (int)OutFeatureReport.StylusShadows;
                     ackState = AcknowledgeState.Idle;
                     for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                     {
@@ -288,7 +288,7 @@ namespace MTDiagnosticTool
                 InfoPopupMessage = "Saving Auxiliary Port Data.";
                 // The auxiliary port group has no version gate and is sent to every device whose
                 // revision parses.
-                currentWriteAcknowledgeId = 13;
+                currentWriteAcknowledgeId = (int)OutFeatureReport.ComPort;
                 ackState = AcknowledgeState.Idle;
                 for (int i = 0; i < RETRYCOUNT && ackState != AcknowledgeState.Ok && !token.IsCancellationRequested; i++)
                 {
@@ -370,44 +370,44 @@ namespace MTDiagnosticTool
         /// matching acknowledgement. A timeout returns Timeout, and cancellation before sending
         /// returns Canceled.
         /// </summary>
-        private async Task<AcknowledgeState> SaveStylusShadows(SettingsModel dummy)
+        private async Task<AcknowledgeState> SaveStylusShadows(SettingsModel sm)
         {
             // A fresh completion source is created before the report is sent, so an ack from an
             // earlier attempt cannot complete this one.
             writeAckEvent = new TaskCompletionSource<AcknowledgeEventArgs>();
-            Task<AcknowledgeEventArgs> tmp = writeAckEvent.Task;
+            Task<AcknowledgeEventArgs> ackTask = writeAckEvent.Task;
             if (token.IsCancellationRequested)
             {
                 return AcknowledgeState.Canceled;
             }
-            byte[] buffer = new byte[(int)OutFeatureReport.StylusShadows.GetLength()];
-            buffer[0] = 32;
+            byte[] buffer = new byte[OutFeatureReport.StylusShadows.GetLength()];
+            buffer[0] = (byte)OutFeatureReport.Output;
             buffer[1] = (byte)OutFeatureReport.StylusShadows;
             // 16-bit values are packed low byte first. For example, 300 (0x012C) is written as
             // 0x2C at byte 2 and 0x01 at byte 3. Bits above 16 are dropped.
-            buffer[2] = (byte)(dummy.StylusShadowMinArea & 0xFF);
-            buffer[3] = (byte)(dummy.StylusShadowMinArea >> 8);
-            buffer[4] = (byte)(dummy.StylusShadowMaxArea & 0xFF);
-            buffer[5] = (byte)(dummy.StylusShadowMaxArea >> 8);
-            buffer[6] = (byte)(dummy.EraserShadowMinArea & 0xFF);
-            buffer[7] = (byte)(dummy.EraserShadowMinArea >> 8);
-            buffer[8] = (byte)(dummy.EraserShadowMaxArea & 0xFF);
-            buffer[9] = (byte)(dummy.EraserShadowMaxArea >> 8);
-            buffer[10] = (byte)(dummy.StylusPalmRejectionRadius & 0xFF);
-            buffer[11] = (byte)(dummy.StylusPalmRejectionRadius >> 8);
+            buffer[2] = (byte)(sm.StylusShadowMinArea & 0xFF);
+            buffer[3] = (byte)(sm.StylusShadowMinArea >> 8);
+            buffer[4] = (byte)(sm.StylusShadowMaxArea & 0xFF);
+            buffer[5] = (byte)(sm.StylusShadowMaxArea >> 8);
+            buffer[6] = (byte)(sm.EraserShadowMinArea & 0xFF);
+            buffer[7] = (byte)(sm.EraserShadowMinArea >> 8);
+            buffer[8] = (byte)(sm.EraserShadowMaxArea & 0xFF);
+            buffer[9] = (byte)(sm.EraserShadowMaxArea >> 8);
+            buffer[10] = (byte)(sm.StylusPalmRejectionRadius & 0xFF);
+            buffer[11] = (byte)(sm.StylusPalmRejectionRadius >> 8);
             // Bytes 12 and 13 are filled only when the matching readiness flag is set; otherwise
             // they go out as zero. Convert.ToByte throws OverflowException for values outside 0 to
             // 255.
             if (is994Ready)
-                buffer[12] = (byte)dummy.IRFrequency;
+                buffer[12] = (byte)sm.IRFrequency;
             if (is1033Ready)
-                buffer[13] = Convert.ToByte(dummy.StylusUpThreshold);
+                buffer[13] = Convert.ToByte(sm.StylusUpThreshold);
             TelreroUSB.Instance.SaveSettings(buffer);
             // The acknowledgement is waited for up to TIMEOUT milliseconds.
-            await Utility.TimeoutAfter(tmp, TIMEOUT);
+            await Utility.TimeoutAfter(ackTask, TIMEOUT);
             // Only a completed ack is read. A timed-out or faulted wait is reported as Timeout, so
             // Result never throws here.
-            if (tmp.Status == TaskStatus.RanToCompletion)
+            if (ackTask.Status == TaskStatus.RanToCompletion)
             {
                 return writeAckEvent.Task.Result.State;
             }
