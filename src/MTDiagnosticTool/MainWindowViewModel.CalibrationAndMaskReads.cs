@@ -457,7 +457,7 @@ namespace MTDiagnosticTool
         }
 
         /// <summary>
-        /// Sends the setup request to the damn thing and waits for succussful feature report.
+        /// Sends the setup request to the device and waits for a successful feature report.
         /// </summary>
         /// <returns>
         /// True if setup request was sent and successul, otherwise false.

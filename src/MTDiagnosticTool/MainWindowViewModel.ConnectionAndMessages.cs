@@ -873,8 +873,8 @@ namespace MTDiagnosticTool
 
             // Sizes the drawing surface from the bars container after a 250 ms delay, which gives
             // layout time to produce ActualWidth and ActualHeight.
-            this.drawControl.Width = viewHandle.DiagnosticViewControl.BarsContrainer.ActualWidth - cameraPadding.Right;
-            this.drawControl.Height = viewHandle.DiagnosticViewControl.BarsContrainer.ActualHeight - led2VControl.ActualWidth - cameraPadding.Bottom;
+            this.drawControl.Width = viewHandle.DiagnosticViewControl.BarsContainer.ActualWidth - cameraPadding.Right;
+            this.drawControl.Height = viewHandle.DiagnosticViewControl.BarsContainer.ActualHeight - led2VControl.ActualWidth - cameraPadding.Bottom;
 
             // Grows the surface by two cells' worth in each direction. With Height 300 and Rows 3,
             // 200 is added.

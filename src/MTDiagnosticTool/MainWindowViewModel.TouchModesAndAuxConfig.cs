@@ -77,7 +77,6 @@ namespace MTDiagnosticTool
                 return this.writeAckEvent.Task.Result.State;
             }
 
-            // Unknown error.
             return AcknowledgeState.Timeout;
         }
 
