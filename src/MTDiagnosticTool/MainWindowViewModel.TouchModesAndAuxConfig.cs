@@ -117,7 +117,7 @@ namespace MTDiagnosticTool
 
             if (await this.LoadAuxPortSettingsAsync())
             {
-                // Port 1 has no Baantan case, so a port 1 in Baantan mode loads nothing extra.
+                // Port 1 has no GPIOButtons case, so a port 1 in GPIOButtons mode loads nothing extra.
                 switch (this.Settings.ComPortFunction)
                 {
                     case AuxPortFunction.VirtualButtons:
@@ -221,7 +221,7 @@ namespace MTDiagnosticTool
                 (byte)this.com1Parity,
                 this.com1BaudRate);
 
-            // In Baantan mode the second port parameters are always sent as 0, and the com2 fields
+            // In GPIOButtons mode the second port parameters are always sent as 0, and the com2 fields
             // are ignored.
             cloneSettings.AuxPortParameters = (cloneSettings.AuxPortFunction == AuxPortFunction.GPIOButtons) ? 0
                 : this.GetAuxParameters(
@@ -296,8 +296,8 @@ namespace MTDiagnosticTool
 
                 switch (this.Settings.AuxPortFunction)
                 {
-                    // Baantan and Baanthru both send com2VirtualButtons. Loading reads 2 buttons
-                    // for Baantan and 4 for Baanthru.
+                    // GPIOButtons and VirtualButtons both send com2VirtualButtons. Loading reads 2
+                    // buttons for GPIOButtons and 4 for VirtualButtons.
                     case AuxPortFunction.GPIOButtons:
                     case AuxPortFunction.VirtualButtons:
                         this.InfoPopupMessage = string.Format("Save Settings \nVirtual Buttons");
